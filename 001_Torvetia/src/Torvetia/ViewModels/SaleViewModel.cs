@@ -1,0 +1,622 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Threading;
+using App.Resources;
+using Torvetia.Core.Abstractions;
+using Torvetia.Core.Models;
+using Torvetia.Core.Services;
+using Torvetia.Data;
+using Torvetia.Devices;
+using Torvetia.Extensions;
+using Torvetia.Fiscal;
+using Torvetia.Services.Payments;
+
+namespace Torvetia.ViewModels
+{
+    public partial class SaleViewModel : ViewModelBase, ISaleHost
+    {
+        private PaymentRepository cardPaymentRepository;
+
+        public PaymentRepository CardPayments
+        {
+            get
+            {
+                return cardPaymentRepository;
+            }
+            set
+            {
+                cardPaymentRepository = value;
+            }
+        }
+
+        private UnknownSaleRepository unknownSalesRepository;
+
+        public UnknownSaleRepository UnknownSalesRepo
+        {
+            get
+            {
+                return unknownSalesRepository;
+            }
+            set
+            {
+                unknownSalesRepository = value;
+            }
+        }
+
+        /// <summary>
+        /// Returns true when there is nothing left to settle, or when no payment repository is set
+        /// at all.
+        /// </summary>
+        private bool TryResolveCardPayments()
+        {
+            if (CardPayments == null)
+            {
+                return true;
+            }
+            var ok = CardPayments.Unresolved();
+            if (ok.Count == 0)
+            {
+                return true;
+            }
+            ReconcileCardPayments(ok);
+            // Re-reads the repository rather than trusting the list passed in, so the caller gets
+            // false while any payment is still open, including when the operator declined to
+            // reconcile.
+            return CardPayments.Unresolved().Count == 0;
+        }
+
+        /// <summary>
+        /// Settles card payments left open from earlier sales using the terminal's single last
+        /// transaction. At most one open payment can be matched to it; every other one is marked
+        /// declined.
+        /// </summary>
+        private void ReconcileCardPayments(List<OpenCardPayment> o)
+        {
+            Window p = Application.Current != null ? Application.Current.MainWindow : null;
+            string q = string.Join(StringTable.CachedString24(), o.Select((OpenCardPayment ale) => ale.SaleNo.ToString()));
+            // Nothing is touched unless the operator agrees; the open payments stay unresolved.
+            if (MessageBox.Show(p, StringTable.agl() + q + StringTable.agM(), StringTable.agm(), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+            using (IPaymentTerminal r = PaymentTerminalFactory.Create(settingsRepository))
+            {
+                // With no terminal configured the payments stay open and only a toast is shown.
+                if (r == null)
+                {
+                    PublishToast(StringTable.agN());
+                    return;
+                }
+                CardResult s;
+                try
+                {
+                    // Any terminal failure here leaves every payment unresolved, so
+                    // TryResolveCardPayments reports false.
+                    s = r.LastTransaction();
+                }
+                catch (Exception t)
+                {
+                    MessageBox.Show(p, StringTable.agn() + t.Message, StringTable.CachedString131());
+                    return;
+                }
+                foreach (OpenCardPayment v in o)
+                {
+                    // A payment is matched only when the last transaction was approved, has the
+                    // same amount in cents, carries a reference number, and that reference is not
+                    // already stored. Otherwise the payment is resolved as declined and the
+                    // operator is told.
+                    if (s == null || !s.Approved || s.AmountCents != v.AmountCents
+                        || string.IsNullOrEmpty(s.Rrn) || CardPayments.RrnExists(s.Rrn))
+                    {
+                        CardPayments.Resolve(v.Id, CardResult.Declined(StringTable.agO()));
+                        PublishToast(StringTable.ago() + v.SaleNo + StringTable.agP());
+                        continue;
+                    }
+                    // The payment is stored as settled before the void is offered, so declining
+                    // the void still leaves it resolved with this transaction.
+                    s.ResultText = StringTable.agp();
+                    CardPayments.Resolve(v.Id, s);
+                    if (MessageBox.Show(p, StringTable.agQ() + Money.Text(v.AmountCents) + StringTable.agq() + s.MaskedPan + StringTable.agR() + s.Rrn + StringTable.agr(),
+                        StringTable.agS(), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+                    {
+                        CardResult x = r.Void(v.AmountCents, s.Rrn, s.AuthCode, null);
+                        // The reversal is recorded whatever the terminal answers; the toast
+                        // reports whether it was approved.
+                        CardPayments.InsertReversal(v.Id, x, currentUser.Id);
+                        PublishToast(x.Approved ? StringTable.agT() : StringTable.ags() + x.ResultText);
+                    }
+                    // Clearing the last transaction after its first use means the remaining open
+                    // payments fall into the declined branch, so one terminal transaction never
+                    // settles two sales.
+                    s = null;
+                }
+                return;
+            }
+        }
+
+        /// <summary>
+        /// Runs one card charge through the payment window and always returns a result. A missing
+        /// terminal gives a declined result, and a window closed without a result gives an unknown
+        /// one.
+        /// </summary>
+        private CardResult RunCardPayment(SalePayment o)
+        {
+            CardResult p;
+            using (IPaymentTerminal q = PaymentTerminalFactory.Create(settingsRepository))
+            {
+                if (q == null)
+                {
+                    p = CardResult.Declined(StringTable.agt());
+                }
+                else
+                {
+                    CardPaymentWindow r = new CardPaymentWindow(q, o.AmountCents, CardRrnExists);
+                    // An owner is set only once the main window is loaded; otherwise the dialog is
+                    // shown without one.
+                    if (Application.Current != null && Application.Current.MainWindow != null && Application.Current.MainWindow.IsLoaded)
+                    {
+                        r.Owner = Application.Current.MainWindow;
+                    }
+                    r.ShowDialog();
+                    p = r.Result ?? CardResult.Unknown(StringTable.agU());
+                }
+            }
+            // A failure while saving the outcome is only toasted, so the caller still gets the
+            // terminal's result and the charge is not lost from the sale flow.
+            try {
+                if (CardPayments != null) { CardPayments.Resolve(o.Id, p); }
+            }
+            catch (Exception ale) { PublishToast(StringTable.agu() + ale.Message); }
+            return p;
+        }
+
+        /// <summary>
+        /// Adds the card slip as non-fiscal text to the receipt already open on the device. The
+        /// setting defaults to true, so slips print unless turned off, and a printer error is only
+        /// toasted and does not fail the sale.
+        /// </summary>
+        private void PrintCardReceipt(CardResult o)
+        {
+            if (!settingsRepository.GetBool(StringTable.CachedString74(), StringTable.agV(), true))
+            {
+                return;
+            }
+            try
+            {
+                foreach (string r in o.ReceiptLines())
+                {
+                    fiscalDevice.AddNonFiscalText(r);
+                }
+            }
+            catch (Exception s)
+            {
+                PublishToast(StringTable.agv() + s.Message);
+            }
+        }
+
+        private void CancelOnPinpadError(long o, FiscalOp p, Sale q, FiscalPinpadException r)
+        {
+            CancelSaleAfterFailure(o, p, q, StringTable.agW() + FiscalPinpadException.Text(r.Code) + StringTable.agw() + r.Code + StringTable.agX());
+        }
+
+        /// <summary>
+        /// Runs end-of-day on the pinpad only when the fiscal device also acts as a pinpad;
+        /// otherwise it does nothing.
+        /// </summary>
+        private void RunPinpadEndOfDay()
+        {
+            IFiscalPinpad o = fiscalDevice as IFiscalPinpad;
+            if (o == null)
+            {
+                return;
+            }
+            Window p = Application.Current != null ? Application.Current.MainWindow : null;
+            if (MessageBox.Show(p, StringTable.agx(), StringTable.agY(), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+            // The previous cursor is saved so it can be restored on both the success and failure
+            // paths.
+            Cursor q = Mouse.OverrideCursor;
+            Mouse.OverrideCursor = Cursors.Wait;
+            try
+            {
+                DebugLog.Write(StringTable.RJ(), StringTable.agy());
+                o.PinpadEndOfDay();
+                DebugLog.Write(StringTable.RJ(), StringTable.agZ());
+            }
+            catch (Exception r)
+            {
+                // The cursor is restored before the error box so the dialog does not show a wait
+                // cursor; finally restores it again, which is harmless.
+                Mouse.OverrideCursor = q;
+                DebugLog.Write(StringTable.RJ(), StringTable.agz() + r.Message);
+                MessageBox.Show(p, StringTable.aHA() + r.Message + StringTable.aHa(), StringTable.agY(), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                return;
+            }
+            finally
+            {
+                Mouse.OverrideCursor = q;
+            }
+            MessageBox.Show(p, StringTable.aHB(), StringTable.agY(), MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+
+        /// <summary>
+        /// Builds the warning from the error code text and the code itself. The amount is added
+        /// only when above zero, and the card digits only when not empty.
+        /// </summary>
+        private void ShowPinpadError(FiscalPinpadException o)
+        {
+            MessageBox.Show(Application.Current != null ? Application.Current.MainWindow : null, StringTable.aHb() + FiscalPinpadException.Text(o.Code) + StringTable.agw() + o.Code + StringTable.CachedString236()
+                + (o.AmountCents > 0 ? StringTable.aHC() + Money.Text(o.AmountCents) + StringTable.CachedString224() : StringTable.CachedString19())
+                + (o.CardLast.Length > 0 ? StringTable.aHc() + o.CardLast + StringTable.CachedString224() : StringTable.CachedString19()) + StringTable.aHD(),
+                StringTable.CachedString131(), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        /// <summary>
+        /// Declined card results cancel the sale normally. Any other outcome, such as unknown,
+        /// cancels the fiscal receipt, marks the fiscal operation with status 3 and the sale with
+        /// status 4, and tells the operator, because money may have been taken.
+        /// </summary>
+        private void ApplyCardOutcome(long o, FiscalOp p, Sale q, CardResult r)
+        {
+            if (r.Outcome == PaymentState.Declined)
+            {
+                CancelSaleAfterFailure(o, p, q, StringTable.aHd() + r.ResultText);
+                return;
+            }
+            string s = null;
+            // A failure to cancel the receipt is not thrown; its message is kept and added to the
+            // stored error and the warning.
+            try
+            {
+                fiscalDevice.CancelReceipt();
+            }
+            catch (Exception ale)
+            {
+                s = ale.Message;
+            }
+            p.Status = 3;
+            p.ErrorInfo = StringTable.aHE() + r.ResultText + (s != null ? StringTable.aHe() + s : StringTable.CachedString19());
+            fiscalOpRepository.Update(p);
+            saleRepository.UpdateStatus(o, 4, null, null);
+            // The sale is reset before the warning is shown, so the screen is already clear while
+            // the dialog is open.
+            ResetSale();
+            MessageBox.Show(Application.Current != null ? Application.Current.MainWindow : null, StringTable.aHF() + (s != null ? StringTable.aHf() + s + StringTable.CachedString23() : StringTable.CachedString19()) + StringTable.HO() + r.ResultText + StringTable.aHG(),
+                StringTable.CachedString131(), MessageBoxButton.OK, MessageBoxImage.Warning);
+        }
+
+        private readonly IItemRepository itemRepository;
+        private readonly ISettingsRepository settingsRepository;
+        private readonly IKeyBindingRepository keyBindingRepository;
+        private readonly ISaleRepository saleRepository;
+        private readonly ICashBookRepository cashBookRepository;
+        private readonly IFiscalOpRepository fiscalOpRepository;
+        private readonly IUserRepository userRepository;
+        private readonly IPriceRuleRepository priceRuleRepository;
+        private IFiscalDevice fiscalDevice;
+        private readonly SaleInputResolver saleInputResolver;
+        private EventHandler<SaleClosedEventArgs> saleClosedHandler;
+        private EventHandler<string> toastHandler;
+        private EventHandler dupChosen;
+        private EventHandler deliveryHandler;
+        private EventHandler attentionRequested;
+        private EventHandler searchHandler;
+        private EventHandler partnerHandler;
+        private EventHandler rulePreviewHandler;
+        private Dictionary<string, string> bindingsByKey = new Dictionary<string, string>();
+        private readonly ObservableCollection<Item> suggestionItems = new ObservableCollection<Item>();
+        private bool suggestVisible;
+        private Item selectedSuggestion;
+        private string deviceTextValue;
+        private bool deviceOkValue;
+        private User currentUser;
+        private Partner selectedPartner;
+        private bool isPartnerRequired;
+        private string pinBuffer = StringTable.CachedString19();
+        private readonly RelayCommand extraCommand;
+        private bool enableBarcode = true;
+        private bool enableQuickKeys = true;
+        private bool confirmOnDelete;
+        private bool autoPrintReceipt;
+        private bool isRefundMode;
+        private bool askQuantity;
+        private Func<int, decimal> quantityPriceFunc;
+        private Action beforeFiscalCashAction;
+        private bool isRoundingEnabled = true;
+        private bool combineRules;
+        private IReadOnlyList<PriceRule> priceRules = new List<PriceRule>();
+        private string lastMessageText = StringTable.CachedString19();
+        private bool isCartDirty;
+        private string modeText = StringTable.aHg();
+        private string groupSizeValue = StringTable.RS();
+        private string footerText = StringTable.RS();
+        private bool contrastValue;
+        private int selectedLineIndex;
+        private bool isWeightMode;
+        private string helpText = StringTable.aHH();
+        /// <summary>
+        /// NaN until a price has been recorded.
+        /// </summary>
+        private double lastPrice = double.NaN;
+        private double tileAvailableWidth;
+        private long discountCents;
+        private bool isBlocked;
+        private string appliedRulesText = StringTable.CachedString19();
+        private string blockReason;
+        private PriceRuleResult priceRuleResult = new PriceRuleResult();
+        private SaleLineVm selectedLine;
+        private readonly bool shortCodeEnabled;
+        private readonly ObservableCollection<SaleLineVm> lines = new ObservableCollection<SaleLineVm>();
+        private readonly ObservableCollection<Item> availableItems = new ObservableCollection<Item>();
+        private readonly ObservableCollection<GroupTile> topGroupTiles = new ObservableCollection<GroupTile>();
+        private readonly ObservableCollection<GroupTile> allGroupTiles = new ObservableCollection<GroupTile>();
+        private readonly ObservableCollection<Group> groupList;
+        private Group currentGroup;
+        private bool isTopGroupsVisible = true;
+        private readonly RelayCommand addItemRelay;
+        private readonly RelayCommand endOfDayCommand;
+        private List<Item> filteredItems = new List<Item>();
+        private readonly Dictionary<int, byte[]> imageCache = new Dictionary<int, byte[]>();
+        private readonly ObservableCollection<Item> dupChoices = new ObservableCollection<Item>();
+        private decimal dupQuantity = decimal.One;
+        /// <summary>
+        /// Group id used for the tile that lists items from every group.
+        /// </summary>
+        public const int AllGroupId = -1;
+        private int selectedGroupId;
+        private int pageIndex;
+        private bool isCreditPending;
+        private Func<UnknownCodeRequest, bool> unknownCodeHandler;
+        private bool dupIsManual;
+        private bool dupVisible;
+        private int dupIndex;
+        private readonly RelayCommand chooseItemCommand;
+        private bool isCreditRequired;
+        private Func<CreditAsk, CreditAnswer> askCredit;
+        private Func<Partner> partnerProvider;
+        private long creditCents;
+        private string barcodeHint = StringTable.CachedString104();
+        private long balanceAfterCents;
+        private bool isCardReading;
+        private string givenAmountText = StringTable.CachedString19();
+        private bool exactOnOpen;
+        private string receiptHeader;
+        private string exactGivenText;
+        private string cashierName;
+        private bool isBusy;
+        private string cardTerminal;
+        private TableState table;
+        private long? openOrderId;
+        private EventHandler changedHandler;
+        /// <summary>
+        /// MinValue until the first sale has been recorded.
+        /// </summary>
+        private DateTime lastSaleTime = DateTime.MinValue;
+        private EventHandler<SaleLineVm> cancelSentHandler;
+        private bool isDisposed;
+        private DispatcherTimer draftTimer;
+        private bool draftArmed;
+        private bool draftSuppressed;
+        private bool draftErrorReported;
+        private EventHandler operatorSwitched;
+        private int otherDraftCount;
+        private KochanRepository kochanRepository;
+        private EventHandler kochanHandler;
+        private KochanSession kochanSession;
+        private bool isKochanActive;
+
+        /// <summary>
+        /// The order matters: settings are loaded before the groups, and the tiles are built before
+        /// the first group with a real group is shown. The commands are created last.
+        /// </summary>
+        public SaleViewModel(IItemRepository items, ISettingsRepository settings, IKeyBindingRepository keys, ISaleRepository sales, ICashBookRepository cashBook, IFiscalOpRepository fiscalOps, IUserRepository users, IPriceRuleRepository rules, IFiscalDevice fiscal, User op)
+        {
+            itemRepository = items;
+            settingsRepository = settings;
+            keyBindingRepository = keys;
+            saleRepository = sales;
+            cashBookRepository = cashBook;
+            fiscalOpRepository = fiscalOps;
+            userRepository = users;
+            priceRuleRepository = rules;
+            fiscalDevice = fiscal;
+            currentUser = op;
+            saleInputResolver = new SaleInputResolver(items);
+            shortCodeEnabled = settings.GetBool(StringTable.CachedString74(), StringTable.aHh(), true);
+            ReloadSaleSettings();
+            groupList = new ObservableCollection<Group>(items.GetGroups());
+            RebuildTopGroups();
+            // A tile without a group is skipped, so the first group shown is always a real one;
+            // with no such tile, no group is shown.
+            GroupTile first = TopGroups.FirstOrDefault(t => t.Group != null);
+            if (first != null)
+            {
+                ShowGroup(first.Group);
+            }
+            ReloadBindings();
+            InitDeviceText();
+            addItemRelay = new RelayCommand(AddItemFromTag, null);
+            // This command is bound to choosing a group from a tile's tag, whatever the field name
+            // suggests.
+            endOfDayCommand = new RelayCommand(ChooseGroupFromTag, null);
+            chooseItemCommand = new RelayCommand(ChooseItemFromTag, null);
+            extraCommand = new RelayCommand(ChooseItemByCode, null);
+        }
+
+        public event EventHandler<SaleClosedEventArgs> SaleClosed
+        {
+            add { saleClosedHandler += value; }
+            remove { saleClosedHandler -= value; }
+        }
+
+        public event EventHandler<string> ToastRequested
+        {
+            add { toastHandler += value; }
+            remove { toastHandler -= value; }
+        }
+
+        public event EventHandler FocusSaleRequested
+        {
+            add { dupChosen += value; }
+            remove { dupChosen -= value; }
+        }
+
+        public event EventHandler DeliveryRequested
+        {
+            add { deliveryHandler += value; }
+            remove { deliveryHandler -= value; }
+        }
+
+        public event EventHandler FocusPaymentRequested
+        {
+            add { attentionRequested += value; }
+            remove { attentionRequested -= value; }
+        }
+
+        public event EventHandler SearchRequested
+        {
+            add { searchHandler += value; }
+            remove { searchHandler -= value; }
+        }
+
+        public event EventHandler PartnerRequested
+        {
+            add { partnerHandler += value; }
+            remove { partnerHandler -= value; }
+        }
+
+        public event EventHandler RulePreviewRequested
+        {
+            add { rulePreviewHandler += value; }
+            remove { rulePreviewHandler -= value; }
+        }
+
+        public IReadOnlyList<Item> SearchItems(string term, int limit) => itemRepository.Search(term, limit);
+
+        public ObservableCollection<Item> Suggestions => suggestionItems;
+
+        public bool SuggestVisible
+        {
+            get => suggestVisible;
+            set => Set(ref suggestVisible, value, StringTable.aHI());
+        }
+
+        public Item SelectedSuggestion
+        {
+            get => selectedSuggestion;
+            set => Set(ref selectedSuggestion, value, StringTable.aHi());
+        }
+
+        #region Menu autocomplete
+
+        /// <summary>
+        /// Shows up to 8 matches once at least two characters are typed after trimming, and never
+        /// while an overlay is open. A search error is treated as no matches, and the first match
+        /// is preselected.
+        /// </summary>
+        public void UpdateSuggestions(string text)
+        {
+            text = (text ?? StringTable.CachedString19()).Trim();
+            Suggestions.Clear();
+            if (text.Length < 2 || AnyOverlay)
+            {
+                SuggestVisible = false;
+                SelectedSuggestion = null;
+                return;
+            }
+            IReadOnlyList<Item> m;
+            try { m = itemRepository.Search(text, 8); }
+            catch (Exception) { m = new List<Item>(); }
+            foreach (Item mi in m)
+            {
+                Suggestions.Add(mi);
+            }
+            SelectedSuggestion = Suggestions.Count > 0 ? Suggestions[0] : null;
+            SuggestVisible = Suggestions.Count > 0;
+        }
+
+        public void MoveSuggestion(int delta)
+        {
+            if (!SuggestVisible || Suggestions.Count == 0)
+            {
+                return;
+            }
+            int j = SelectedSuggestion == null ? -1 : Suggestions.IndexOf(SelectedSuggestion);
+            // The index is clamped to the list, so moving past either end stays on the first or
+            // last item. With no selection, moving down by one picks the first item.
+            j = Math.Max(0, Math.Min(Suggestions.Count - 1, j + delta));
+            SelectedSuggestion = Suggestions[j];
+        }
+
+        public void HideSuggestions()
+        {
+            SuggestVisible = false;
+            SelectedSuggestion = null;
+            Suggestions.Clear();
+        }
+
+        /// <summary>
+        /// The highlighted suggestion counts only while the list is visible.
+        /// </summary>
+        public void SubmitTyped(string input) => SubmitTyped(input, SuggestVisible ? SelectedSuggestion : null);
+
+        public void SubmitTyped(string input, Item pick)
+        {
+            InputMatch m = saleInputResolver.Resolve(input, false);
+            // The picked suggestion wins only when the input resolves as a sale binding. Any other
+            // input, such as a code, is submitted as typed and the pick is ignored.
+            if (m.Kind == InputKind.SaleBinding && pick != null)
+            {
+                HideSuggestions();
+                AddItem(pick);
+                return;
+            }
+            HideSuggestions();
+            SubmitInput(input);
+        }
+
+        public void AcceptSuggestion(Item item)
+        {
+            HideSuggestions();
+            if (item != null)
+            {
+                AddItem(item);
+            }
+            // The focus event fires even when no item was given, so the sale input gets focus back
+            // after the list closes.
+            dupChosen?.Invoke(this, EventArgs.Empty);
+        }
+
+        #endregion
+
+        /// <summary>
+        /// Every toast is also written to the debug log, even when nobody has subscribed to the
+        /// event.
+        /// </summary>
+        private void PublishToast(string o)
+        {
+            DebugLog.Write(StringTable.aHJ(), o);
+            toastHandler?.Invoke(this, o);
+        }
+
+        IList<SaleLineVm> ISaleHost.Lines => Lines;
+        User ISaleHost.Operator => currentUser;
+        IFiscalDevice ISaleHost.Fiscal => fiscalDevice;
+        ISettingsRepository ISaleHost.Settings => settingsRepository;
+        IItemRepository ISaleHost.Items => itemRepository;
+        void ISaleHost.Toast(string o) => PublishToast(o);
+        void ISaleHost.FocusSale() => dupChosen?.Invoke(this, EventArgs.Empty);
+        /// <summary>
+        /// The exact-given amount is resynced between the two notifications, so the second property
+        /// is raised with the updated value.
+        /// </summary>
+        void ISaleHost.PrepaidChanged() { Raise(StringTable.aHj()); ResyncExactGiven(); Raise(StringTable.aHK()); }
+        void ISaleHost.OverlayChanged() => Raise(StringTable.aHk());
+    }
+}
