@@ -41,11 +41,11 @@ namespace Torvetia.Setup
                 var code = 0;
                 try
                 {
-                    if (a.Uninstall) Installer.Uninstall(a.From);
+                    if (a.Uninstall) Installer.Uninstall(a.From, null);
                     else
                     {
                         Installer.Install(a.Dir ?? Installer.DefaultDir,
-                            createDesktop: !a.NoDesktop, createStartMenu: !a.NoStartMenu);
+                            desktopShortcut: !a.NoDesktop, startMenu: !a.NoStartMenu, progress: null);
                         if (a.Launch) Installer.Launch(a.Dir ?? Installer.DefaultDir);
                     }
                 }

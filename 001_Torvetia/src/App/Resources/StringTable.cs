@@ -9,7 +9,7 @@ namespace App.Resources
     /// length means shifting every later offset by the same amount.
     /// </summary>
     [StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
-    internal class StringTable
+    internal partial class StringTable
     {
         /// <summary>
         /// One UTF-8 block holding every text back to back, with no separators or terminators. Each

@@ -357,7 +357,6 @@ namespace Torvetia.ViewModels
         private readonly ObservableCollection<GroupTile> topGroupTiles = new ObservableCollection<GroupTile>();
         private readonly ObservableCollection<GroupTile> allGroupTiles = new ObservableCollection<GroupTile>();
         private readonly ObservableCollection<Group> groupList;
-        private Group currentGroup;
         private bool isTopGroupsVisible = true;
         private readonly RelayCommand addItemRelay;
         private readonly RelayCommand endOfDayCommand;

@@ -1,0 +1,75 @@
+extern alias setup;
+using System;
+using System.IO;
+using setup::Torvetia.Setup;
+using Torvetia.Core.Services;
+using Torvetia.Services;
+using Xunit;
+
+namespace Torvetia.Tests;
+
+public class SetupTests
+{
+    [Fact]
+    public void SetupArgs_ReadsEverySwitch_AndIgnoresUnknown()
+    {
+        var a = new SetupArgs(new[] { "/S", "/uninstall", "/nodesktop", "/nostartmenu", "/launch",
+            "/DIR=\"D:\\Kasa X\"", "/from=C:\\Old", "/whatever" });
+        Assert.True(a.Silent && a.Uninstall && a.NoDesktop && a.NoStartMenu && a.Launch);
+        Assert.Equal("D:\\Kasa X", a.Dir);
+        Assert.Equal("C:\\Old", a.From);
+
+        var none = new SetupArgs(new[] { "/unknown" });
+        Assert.False(none.Silent || none.Uninstall || none.NoDesktop || none.NoStartMenu || none.Launch);
+        Assert.Null(none.Dir);
+    }
+
+    [Fact]
+    public void NetFxCheck_ReadsTheForcedRelease()
+    {
+        try
+        {
+            Environment.SetEnvironmentVariable("UITEST_NETFX_RELEASE", "461808");
+            Assert.Equal(461808, NetFxCheck.InstalledRelease());
+            Assert.False(NetFxCheck.Has48);
+            Assert.Equal("4.7.2", NetFxCheck.Describe(NetFxCheck.InstalledRelease()));
+            Environment.SetEnvironmentVariable("UITEST_NETFX_RELEASE", "533320");
+            Assert.True(NetFxCheck.Has48);
+            Assert.Equal("4.8.1", NetFxCheck.Describe(NetFxCheck.InstalledRelease()));
+        }
+        finally { Environment.SetEnvironmentVariable("UITEST_NETFX_RELEASE", null); }
+    }
+
+    [Fact]
+    public void Installer_CarriesThePayloadAndItsVersion()
+    {
+        Assert.True(Installer.HasPayload);
+        Assert.Equal(App.Printing.VersionInfo.ProductVersion, Installer.PayloadVersion);
+    }
+
+    [Fact]
+    public void DataRoot_Override_NewLayout_AndLegacyWhileItHoldsData()
+    {
+        using (var t = new TempRoot())
+        {
+            Assert.Equal(t.Dir, AppPaths.DataRoot);
+            Assert.Equal(Path.Combine(t.Dir, AppPaths.DbFileName), AppPaths.DefaultDbPath());
+        }
+        using (var t = new TempRoot(asDataDir: false))
+        {
+            var fresh = Path.Combine(t.Dir, AppPaths.CompanyFolderName, AppPaths.AppFolderName);
+            Assert.Equal(fresh, AppPaths.DataRoot);
+
+            var legacy = Path.Combine(t.Dir, AppPaths.AppFolderName);
+            Directory.CreateDirectory(legacy);
+            File.WriteAllText(Path.Combine(legacy, AppPaths.DbFileName), "");
+            AppPaths.ResetDataRoot();
+            Assert.Equal(legacy, AppPaths.DataRoot);
+
+            Directory.CreateDirectory(fresh);
+            File.WriteAllText(Path.Combine(fresh, AppPaths.DbFileName), "");
+            AppPaths.ResetDataRoot();
+            Assert.Equal(fresh, AppPaths.DataRoot);
+        }
+    }
+}
