@@ -79,7 +79,7 @@ namespace Torvetia.Admin
             else if (r.Answered) { unconfirmedCount++; weightText.Text = "—"; weightText.Foreground = Brushes.Gray; statusText.Text = r.Note ?? "Весы ответили — вес не подтвержден, нажмите еще."; }
             else { noAnswerCount++; weightText.Text = "нет"; weightText.Foreground = ResourceBrush("Cn", Brushes.Firebrick); statusText.Text = r.Note ?? "Нет ответа от весов. Проверьте порт/скорость/кабель."; }
             exchangeText.Text = "PC → весы:  " + ElicomFrame.Hex(r.Sent) + "\r\nВесы → PC:  " + (r.Received == null || r.Received.Length == 0 ? "(нет ответа)" : ElicomFrame.Hex(r.Received));
-            countersText.Text = "Успешных: " + okCount + "    Нет ответа: " + unconfirmedCount + "    Ошибок: " + noAnswerCount;
+            countersText.Text = "Успешных: " + okCount + "    Нет ответа: " + noAnswerCount + "    Ошибок: " + unconfirmedCount;
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace Torvetia.Admin
         public static string Run(DevicePanel p, ISettingsRepository settings)
         {
             // If parsing fails, scaleNo stays 0.
-            byte scaleNo; byte.TryParse(settings.Get(Keys.ScaleNo, "01", Keys.IdGlobal), out scaleNo);
+            byte scaleNo; byte.TryParse(settings.Get(global::App.Resources.StringTable.CachedString17(), global::App.Resources.StringTable.StringAt2656(), "01"), out scaleNo);
             var scale = Scales.Create(new ScaleConfig { Model = p.ModelKey, Network = p.IsTcp, Port = p.Port, Baud = p.Baud, Host = p.Host, NetPort = p.TcpPort, ScaleNo = scaleNo });
             // A null result means no specific scale model was chosen.
             if (scale == null) return "Выберите конкретные весы (TIS или DT-W).";
