@@ -1523,4 +1523,6 @@ internal partial class StringTable
     public static string yp() { return CachedStrings[5093]; }
     public static string yq() { return CachedStrings[5094]; }
     public static string zo() { return CachedStrings[5095]; }
+    public static string PrintedLinesSuffix() { return CachedStrings[5096]; }
+    public static string SavedToPrefix() { return CachedStrings[5097]; }
 }
