@@ -804,6 +804,7 @@ internal partial class StringTable
     public static string StringAt2702() { return CachedStrings[2702]; }
     public static string StringAt2703() { return CachedStrings[2703]; }
     public static string StringAt2704() { return CachedStrings[2704]; }
+    public static string StringAt3293() { return CachedStrings[3293]; }
     public static string StringAt3294() { return CachedStrings[3294]; }
     public static string StringAt3295() { return CachedStrings[3295]; }
     public static string StringAt3296() { return CachedStrings[3296]; }

@@ -90,7 +90,7 @@ namespace Torvetia.Admin
         public static string Run(DevicePanel p, ISettingsRepository settings)
         {
             // If parsing fails, scaleNo stays 0.
-            byte scaleNo; byte.TryParse(settings.Get(Keys.ScaleNo, "01", Keys.IdGlobal), out scaleNo);
+            byte scaleNo; byte.TryParse(settings.Get(Keys.IdGlobal, Keys.ScaleNo, "01"), out scaleNo);
             var scale = Scales.Create(new ScaleConfig { Model = p.ModelKey, Network = p.IsTcp, Port = p.Port, Baud = p.Baud, Host = p.Host, NetPort = p.TcpPort, ScaleNo = scaleNo });
             // A null result means no specific scale model was chosen.
             if (scale == null) return "Выберите конкретные весы (TIS или DT-W).";

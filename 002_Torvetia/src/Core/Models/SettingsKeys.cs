@@ -1,0 +1,86 @@
+namespace Torvetia.Core.Models
+{
+    /// <summary>Разделите и ключовете на настройките на екрана за продажба и стойностите им.</summary>
+    public static class SettingsKeys
+    {
+        // Раздели: продажбата и работното място (касата).
+        public const string Sale = "Sale";
+        public const string Point = "Point";
+
+        public const string On = "on";
+        public const string Off = "off";
+
+        public const string LookingForSmthg = "LookingForSmthg";
+        public const string LookingOn1from = "LookingOn1from";
+        public const string AutoSumClick = "AutoSumClick";
+        public const string CancelAsOperationReturn = "CancelAsOperationReturn";
+        public const string ShowStockColumn = "ShowStockColumn";
+        public const string ShowColumnHeaders = "ShowColumnHeaders";
+        public const string ItemTypeMode = "ItemTypeMode";
+        public const string RulesEnabled = "RulesEnabled";
+        public const string RulesCombine = "RulesCombine";
+        public const string RulesPreview = "RulesPreview";
+        public const string PriceSearch = "PriceSearch";
+        public const string PriceSearchOff = Off;
+        public const string MaxInlineQty = "MaxInlineQty";
+        public const string UnpFixedMode = "UnpFixedMode";
+        public const string UnpFixedModeOn = On;
+        public const string UnpFixedModeOff = Off;
+        public const string UnpFixedCode = "UnpFixedCode";
+        public const string UnpFixedCodeDefault = "0000";
+        public const string AfterPickPanelMode = "AfterPickPanelMode";
+        public const string AfterPickPanelOn = On;
+        public const string AfterPickPanelOff = Off;
+        public const string RestaurantMode = "RestaurantMode";
+        public const string FiscalLineName = "FiscalLineName";
+        public const string FiscalLineNameDefault = "name";
+
+        public const string FiscalMode = "FiscalMode";
+        public const string FiscalModeOff = Off;
+        public const string FiscalDevice = "FiscalDevice";
+        public const string LabelPrinter = "LabelPrinter";
+        public const string TouchMode = "TouchMode";
+        public const string GroupsPosition = "GroupsPosition";
+        public const string GroupSize = "GroupSize";
+        public const string TileSize = "TileSize";
+        public const string Contrast = "Contrast";
+        public const string TileColumns = "TileColumns";
+        public const string TileMode = "TileMode";
+        public const string Paging = "Paging";
+        public const string TileSort = "TileSort";
+        public const string QuickPay = "QuickPay";
+        public const string ShowAllGroup = "ShowAllGroup";
+    }
+
+    public static class SettingKeys
+    {
+        // Раздел на Users.AutoOperatorNo (UserEditWindow).
+        public const string OperatorPrefix = "Users";
+
+        public const string Station = "Station";
+        public const string ProfitPct = "ProfitPct";
+        public const string ProfitDefault = "20";
+
+        // Раздел на Defaults.OpenPrintName: името на касиера върху сторно бележката.
+        public const string OpenPrintName = "Storno";
+
+        // Четат се без раздел (SettingsRepository.Get(key, default)): от раздела на продажбата.
+        public const string FiscalLineNameMode = SettingsKeys.FiscalLineName;
+        public const string FiscalMaxItemNameChars = "FiscalMaxItemNameChars";
+    }
+
+    public static class Defaults
+    {
+        public const string OpenPrintName = "PrintCashierName";
+    }
+
+    public static class Sk
+    {
+        public const string Section = "Documents";
+        public const string Firm = "FirmName";
+
+        public const string Purchases = "Purchases";
+        public const string SpayDefaultSource = "SupplierPayDefaultSource";
+        public const string OfferLinkOnSave = "OfferLinkOnSave";
+    }
+}
