@@ -6,8 +6,8 @@ namespace Torvetia.Core.Services
     /// <summary>
     /// Пренася данните от старата папка ProgramData\Torvetia в новата ProgramData\Zalvavia\Torvetia,
     /// докато старата е активна (AppPaths.LegacyIsActive). Файловете се копират; ако всички
-    /// оригинали се изтрият — Moved, ако някой остане (зает, без права) — Collected. И в двата
-    /// случая в старата папка остава бележката AppPaths.MovedMarkerName.
+    /// оригинали се изтрият — Moved, ако някой остане (зает, без права или вече го има в новата) —
+    /// Collected. И в двата случая в старата папка остава бележката AppPaths.MovedMarkerName.
     /// </summary>
     public static class DataRootMigration
     {
@@ -16,7 +16,6 @@ namespace Torvetia.Core.Services
         public sealed class Result
         {
             public Outcome Outcome { get; set; }
-            public string Error { get; set; }
         }
 
         public static Result Run()
@@ -31,7 +30,9 @@ namespace Torvetia.Core.Services
                 {
                     var dest = Path.Combine(target, file.Substring(legacy.Length).TrimStart('\\', '/'));
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
-                    if (!File.Exists(dest)) File.Copy(file, dest);
+                    // A file already in the new folder is left where both stand.
+                    if (File.Exists(dest)) { allMoved = false; continue; }
+                    File.Copy(file, dest);
                     try { File.Delete(file); }
                     catch (Exception) { allMoved = false; }
                 }
@@ -39,9 +40,9 @@ namespace Torvetia.Core.Services
                 AppPaths.ResetDataRoot();
                 return new Result { Outcome = allMoved ? Outcome.Moved : Outcome.Collected };
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return new Result { Outcome = Outcome.Failed, Error = ex.Message };
+                return new Result { Outcome = Outcome.Failed };
             }
         }
     }
