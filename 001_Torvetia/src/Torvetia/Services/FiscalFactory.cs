@@ -120,8 +120,8 @@ namespace Torvetia.Services
                 else
                     device = new DatecsFiscalDevice(transport, devNum, 1, enc, opr, fLog,
                         string.Equals(kind, "DP", StringComparison.OrdinalIgnoreCase)
-                            ? DatecsVariant.V17
-                            : DatecsVariant.V16);
+                            ? DatecsVariant.CashRegister
+                            : DatecsVariant.FiscalPrinter);
                 int cols;
                 // A stored width wins and is locked, so the device query below runs only once per
                 // configuration.
