@@ -54,6 +54,7 @@ namespace Torvetia.Fiscal.Tremol
                 for (int i = r[1] - 0x20 - 1 + 3; i > 0; i--) r.Add((byte)Next(byteTimeoutMs));
                 log?.Invoke("< " + DatecsProtocol.Hex(r));
                 int n = r.Count - 3;
+                if (n < 3) continue;
                 var cs = Cs(r, 1, n - 1);
                 if (r[2] != nbl || r[n] != cs[0] || r[n + 1] != cs[1] || r[n + 2] != 0x0A) continue;
                 return new ZfpReply { Ok = true, Data = cp1251.GetString(r.GetRange(3, n - 3).ToArray()) };
