@@ -350,7 +350,7 @@ namespace Torvetia
                     if (!lic.Status.HasUsableLicense)
                     {
                         PreviousVersions.StartupOk();
-                        LicenseWindow actWindow = new LicenseWindow(lic, firstRun: true);
+                        LicenseWindow actWindow = new LicenseWindow(lic, requireLicense: true);
                         if (actWindow.ShowDialog() != true || !lic.Status.HasUsableLicense)
                         {
                             Shutdown();
@@ -388,7 +388,7 @@ namespace Torvetia
                     if (ds.State == DemoState.Blocked && ds.NeedsContact)
                     {
                         MessageBox.Show(ds.Message, StringTable.CachedString63(), MessageBoxButton.OK, MessageBoxImage.Warning);
-                        new LicenseWindow(lic, firstRun: false).ShowDialog();
+                        new LicenseWindow(lic, requireLicense: false).ShowDialog();
                         lic.PingNow();
                         ds = lic.DemoStatusNow();
                     }

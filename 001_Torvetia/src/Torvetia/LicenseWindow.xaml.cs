@@ -6,6 +6,7 @@ using System.Windows.Media;
 using App.Resources;
 using Torvetia.Core.Services.Licensing;
 using Torvetia.Services;
+using LicenseManager = Torvetia.Services.LicenseManager;
 
 namespace Torvetia
 {

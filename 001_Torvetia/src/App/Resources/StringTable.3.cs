@@ -60,6 +60,7 @@ internal partial class StringTable
     public static string BlockReasonPrefix() { return CachedStrings[3953]; }
     public static string BlockReasonSeparator() { return CachedStrings[3954]; }
     public static string CachedString1257() { return CachedStrings[1257]; }
+    public static string CachedString1735() { return CachedStrings[1735]; }
     public static string CachedString1878() { return CachedStrings[1878]; }
     public static string CachedString1880() { return CachedStrings[1880]; }
     public static string CachedString3004() { return CachedStrings[3004]; }
@@ -74,6 +75,7 @@ internal partial class StringTable
     public static string CachedString3323() { return CachedStrings[3323]; }
     public static string CachedString3324() { return CachedStrings[3324]; }
     public static string CachedString3325() { return CachedStrings[3325]; }
+    public static string CachedString3326() { return CachedStrings[3326]; }
     public static string CachedString3327() { return CachedStrings[3327]; }
     public static string CachedString3328() { return CachedStrings[3328]; }
     public static string CachedString3329() { return CachedStrings[3329]; }

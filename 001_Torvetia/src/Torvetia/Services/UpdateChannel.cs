@@ -120,7 +120,7 @@ namespace Torvetia.Services
                     r.HasUpdate = false;
                     r.Mandatory = false;
                     r.NotCovered = true;
-                    r.NotCoveredText = StringTable.StringAt1257() + r.Version + StringTable.StringAt1258() + sup.Value.ToString(StringTable.CachedString11()) + StringTable.StringAt1259();
+                    r.NotCoveredText = StringTable.StringAt1257() + r.Version + StringTable.StringAt1258() + sup?.ToString(StringTable.CachedString11()) + StringTable.StringAt1259();
                 }
                 return r;
             }
