@@ -230,7 +230,7 @@ namespace Torvetia.ViewModels
         public void ReloadBindings()
         {
             // ToDictionary throws when two bindings share an AssignedTo value, ignoring case.
-            bindingsByKey = keyBindingRepository.GetAll().ToDictionary(b => b.AssignedTo, b => b.BindingCode, StringComparer.OrdinalIgnoreCase);
+            bindingsByKey = keyBindingRepository.GetAll().ToDictionary(b => b.Gesture, b => b.Action, StringComparer.OrdinalIgnoreCase);
             // PartnerText embeds a key label, so it is refreshed along with the key texts.
             Raise(nameof(PartnerText));
             Raise(nameof(PaymentKeyText));

@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using App.Resources;
 using Torvetia.Core.Abstractions;
-using Torvetia.Core.Enums;
 using Torvetia.Core.Models;
 using Torvetia.Core.Services;
 using Torvetia.Core.Services.Printing;
@@ -407,7 +406,7 @@ namespace Torvetia.ViewModels
             if (!EnsureFiscalDevice()) return StringTable.StringAt3688();
             var beforeFiscal = BeforeFiscalCash;
             if (beforeFiscal != null) beforeFiscal();
-            var fop = new FiscalOp { Utc = System.DateTime.UtcNow, Kind = FiscalKind.Cash, SaleId = m.SaleId, Status = FiscalStatus.Pending };
+            var fop = new FiscalOp { Utc = System.DateTime.UtcNow, Kind = FiscalOpKind.Sale, SaleId = m.SaleId, Status = FiscalOpStatus.Pending };
             // The op id is needed later for the receipt record and the cash-book entry.
             fop.Id = fiscalOpRepository.Insert(fop);
             try
@@ -438,7 +437,7 @@ namespace Torvetia.ViewModels
                 var res = fiscalDevice.CloseReceipt();
                 // The op is marked Ok right after CloseReceipt, before any bookkeeping. A later
                 // failure then cannot report a printed receipt as failed.
-                fop.Status = FiscalStatus.Ok; fop.ReceiptNo = res.ReceiptNo; fop.DeviceSerial = info.SerialNumber; fiscalOpRepository.Update(fop);
+                fop.Status = FiscalOpStatus.Done; fop.ReceiptNo = res.ReceiptNo; fop.DeviceSerial = info.SerialNumber; fiscalOpRepository.Update(fop);
                 // Callback and payment failures are caught locally, because the receipt has
                 // already been printed and cannot be taken back.
                 if (printed != null) { try { printed(res.GlobalDocNo ?? res.ReceiptNo); } catch (Exception) { } }
@@ -449,7 +448,7 @@ namespace Torvetia.ViewModels
                 {
                     saleRepository.SaveFiscalReceipt(new FiscalReceipt
                     {
-                        SaleId = m.SaleId, FiscalOpId = fop.Id, Utc = System.DateTime.UtcNow, Kind = FiscalKind.Cash,
+                        SaleId = m.SaleId, FiscalOpId = fop.Id, Utc = System.DateTime.UtcNow, Kind = FiscalOpKind.Sale,
                         DeviceModel = info.Model, DeviceSerial = info.SerialNumber, FiscalMemoryNo = info.FiscalMemoryNumber,
                         Unp = res.Unp ?? unp, ReceiptNo = res.ReceiptNo, GlobalDocNo = res.GlobalDocNo,
                         DeviceTime = res.DeviceTime == default ? (System.DateTime?)null : res.DeviceTime,
@@ -467,7 +466,7 @@ namespace Torvetia.ViewModels
             {
                 // The device call failed, so the op is marked Failed with the message. The sale
                 // status is left unchanged.
-                fop.Status = FiscalStatus.Failed; fop.ErrorInfo = ex.Message;
+                fop.Status = FiscalOpStatus.Failed; fop.ErrorInfo = ex.Message;
                 try { fiscalOpRepository.Update(fop); } catch (Exception) { /* грешка при грешка */ }
                 return ex.Message + StringTable.StringAt3692();
             }

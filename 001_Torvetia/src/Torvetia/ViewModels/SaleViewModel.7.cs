@@ -191,7 +191,7 @@ namespace Torvetia.ViewModels
                         OperatorNo = res.OperatorNo, TillNo = res.TillNo,
                         TotalCents = pending.TotalCents,
                         CashCents = pending.Payments.Where(p => p.Method == (int)PaymentKind.Cash).Sum(p => p.AmountCents),
-                        CardCents = pending.Payments.Where(p => p.Method == (int)PaymentKind.Emv).Sum(p => p.AmountCents),
+                        CardCents = pending.Payments.Where(p => p.Method == (int)PaymentKind.Card).Sum(p => p.AmountCents),
                         VoucherCents = pending.Payments.Where(p => p.Method == (int)PaymentKind.Voucher).Sum(p => p.AmountCents),
                         RawOpen = res.RawOpen, RawClose = res.RawClose
                     });

@@ -6,6 +6,6 @@ namespace Torvetia.Core.Models
         Cash = 0,
         Card = 1,
         Voucher = 2,
-        Credit = 3,
+        Credit = 6,
     }
 }
