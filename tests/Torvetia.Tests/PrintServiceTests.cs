@@ -1,0 +1,62 @@
+using System;
+using System.Linq;
+using System.Text;
+using Dapper;
+using Torvetia.Core.Services.Printing;
+using Torvetia.Data;
+using Torvetia.Devices;
+using Torvetia.Services.Printing;
+using Torvetia.Stubs;
+using Xunit;
+
+namespace Torvetia.Tests;
+
+// Left out of the test build (Torvetia.Tests.csproj) until PrintService.cs is in Torvetia.csproj: it waits for
+// LicenseGate (issue 10) and ReportRepository.Descendants (issue 7); PrintingRepository.Groups reads the item
+// groups of the sales data. KitchenSend is used because a closed sale prints only under a licence.
+public class PrintServiceTests
+{
+    private static string Text(byte[] ticket) => Encoding.GetEncoding(28591).GetString(ticket);
+    private static string Mik(string s) => Encoding.GetEncoding(28591).GetString(EscPosCharset.Encode(s, EscPosCharset.Mik));
+
+    [Fact]
+    public void OrderIsPrintedAsAJob_OnTheBackupWhenThePaperIsOut_AndReprintRepeatsIt()
+    {
+        using var root = new TempRoot();
+        using var kitchen = new EscPosPrinterStandIn { PaperOut = true };
+        using var spare = new EscPosPrinterStandIn();
+        var db = new Db();
+        new MigrationRunner(db).Run();
+        using (var c = db.Open()) c.Execute("CREATE TABLE IF NOT EXISTS groups (id INTEGER PRIMARY KEY, parent_id INTEGER)"); // until the sales data make it
+        var svc = new PrintService(db);
+        var b = new PrinterDef { Name = "Резервен", Kind = (int)PrinterKind.EscposTcp, Host = "127.0.0.1", TcpPort = spare.Port, Charset = EscPosCharset.Mik };
+        svc.Repo.SavePrinter(b);
+        var k = new PrinterDef { Name = "Кухня", Kind = (int)PrinterKind.EscposTcp, Host = "127.0.0.1", TcpPort = kitchen.Port, Charset = EscPosCharset.Mik, BackupPrinterId = b.Id };
+        svc.Repo.SavePrinter(k);
+        svc.Repo.SaveTask(new PrintTaskDef { Name = "Кухня", Event = (int)PrintEvent.KitchenSend, Document = (int)PrintDocumentKind.KitchenDish, PrinterId = k.Id });
+        string failed = null;
+        svc.Failed += m => failed = m;
+
+        svc.OnKitchenSend(new PrintSale { Place = "Маса 2", Time = DateTime.Now, Lines = { new PrintSaleLine { Name = "Супа", Qty = 2 } } });
+        var first = Text(Assert.Single(spare.Tickets(1)));
+        Assert.Contains(Mik("РЕЗЕРВ вместо принтера \"Кухня\""), first);
+        Assert.Contains(Mik("2 x Супа"), first);
+        var job = Assert.Single(svc.Repo.Jobs(10));
+        Assert.Equal((PrintJobStatus.PrintedOnBackup, (int?)b.Id), (job.Status, job.PrinterId));
+        Assert.Contains("нет бумаги", job.Error);
+        Assert.Contains("Резервен", failed);
+
+        // the stored copy goes again to the printer that printed it, now without the backup header
+        Assert.Null(svc.Reprint(job.Id, null));
+        var again = Text(spare.Tickets(2)[1]);
+        Assert.Contains(Mik("2 x Супа"), again);
+        Assert.DoesNotContain(Mik("РЕЗЕРВ"), again);
+
+        // with both printers down the job fails and keeps no printer
+        spare.Dispose();
+        Assert.NotNull(svc.Reprint(job.Id, k.Id));
+        job = svc.Repo.Job(job.Id);
+        Assert.Equal((PrintJobStatus.Failed, (int?)null), (job.Status, job.PrinterId));
+        Assert.Equal("принтер не найден", svc.Reprint(job.Id, null));
+    }
+}
