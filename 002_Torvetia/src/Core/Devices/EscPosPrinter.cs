@@ -42,7 +42,7 @@ namespace Torvetia.Devices
                 string text = l.Text ?? "";
                 W(Esc, 0x61, (byte)(l.Center ? 1 : 0));
                 if (l.Qr && text.Length > 0) Qr(W, text);
-                else if (l.Barcode && text.Length > 0) Barcode(W, text);
+                else if (l.Barcode && Barcode1D.Encode(text, out var kind) != null) Barcode(W, text, kind);
                 else
                 {
                     W(Esc, 0x45, (byte)(l.Bold ? 1 : 0));
@@ -59,10 +59,9 @@ namespace Torvetia.Devices
             return ms.ToArray();
         }
 
-        private static void Barcode(Action<byte[]> w, string text)
+        /// <summary>Баркодът с командата на принтера (GS k), с текста под него.</summary>
+        private static void Barcode(Action<byte[]> w, string text, Barcode1D.Kind kind)
         {
-            var bars = Barcode1D.Encode(text, out var kind);
-            if (bars == null) { w(Encoding.ASCII.GetBytes(text + "\n")); return; }
             w(new byte[] { Gs, 0x68, 80, Gs, 0x77, 2, Gs, 0x48, 2 });
             var data = Encoding.ASCII.GetBytes(text);
             switch (kind)

@@ -32,14 +32,14 @@ namespace Torvetia.Core.Pdf
             var bold = new XFont(PdfFonts.Sans, 8.5, XFontStyleEx.Bold);
             int n = t.Headers.Length;
             var widths = new double[n];
-            var measure = XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards);
-            for (int i = 0; i < n; i++)
-            {
-                double w = measure.MeasureString(t.Headers[i] ?? "", bold).Width;
-                foreach (var r in t.Rows.Concat(t.Totals != null ? new[] { t.Totals } : new string[0][]))
-                    if (i < r.Length) w = Math.Max(w, measure.MeasureString(r[i] ?? "", font).Width);
-                widths[i] = Math.Min(MaxCol, w + 2 * Pad);
-            }
+            using (var measure = XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards))
+                for (int i = 0; i < n; i++)
+                {
+                    double w = measure.MeasureString(t.Headers[i] ?? "", bold).Width;
+                    foreach (var r in t.Rows.Concat(t.Totals != null ? new[] { t.Totals } : new string[0][]))
+                        if (i < r.Length) w = Math.Max(w, measure.MeasureString(r[i] ?? "", font).Width);
+                    widths[i] = Math.Min(MaxCol, w + 2 * Pad);
+                }
             double sum = widths.Sum();
             bool landscape = sum > PageSize(false).Width - 2 * Margin;
             var size = PageSize(landscape);
@@ -59,7 +59,7 @@ namespace Torvetia.Core.Pdf
                 p.Height = XUnit.FromPoint(size.Height);
                 g = XGraphics.FromPdfPage(p);
                 page++;
-                g.DrawString((t.Footer ?? "") , font, XBrushes.Gray, new XPoint(Margin, size.Height - Margin / 2));
+                g.DrawString(t.Footer ?? "", font, XBrushes.Gray, new XPoint(Margin, size.Height - Margin / 2));
                 Cell(g, "стр. " + page, font, XBrushes.Gray, size.Width - Margin - 60, size.Height - Margin / 2 - 9, 60, true);
                 y = Margin;
                 if (withHead) Row(t.Headers, bold, true);
