@@ -48,6 +48,7 @@ namespace Torvetia.Stubs
             }
             catch (SocketException) { }
             catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { } // stopped before the first accept
         }
 
         public void Serve(Stream s)

@@ -27,7 +27,6 @@ public class PrintServiceTests
         using var spare = new EscPosPrinterStandIn();
         var db = new Db();
         new MigrationRunner(db).Run();
-        using (var c = db.Open()) c.Execute("CREATE TABLE IF NOT EXISTS groups (id INTEGER PRIMARY KEY, parent_id INTEGER)"); // until the sales data make it
         var svc = new PrintService(db);
         var b = new PrinterDef { Name = "Резервен", Kind = (int)PrinterKind.EscposTcp, Host = "127.0.0.1", TcpPort = spare.Port, Charset = EscPosCharset.Mik };
         svc.Repo.SavePrinter(b);

@@ -133,7 +133,7 @@ namespace Torvetia.Data
         public Dictionary<int, int?> Groups()
         {
             using (IDbConnection c = Db.Open())
-                return c.Query<(int Id, int? ParentId)>("SELECT id, parent_id FROM groups").ToDictionary(g => g.Id, g => g.ParentId);
+                return c.Query<(int Id, int? ParentId)>("SELECT id, parent_id FROM item_groups").ToDictionary(g => g.Id, g => g.ParentId);
         }
 
         /// <summary>Първият записан баркод на артикула, или null.</summary>
