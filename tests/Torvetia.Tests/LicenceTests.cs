@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using Torvetia.Core.Models;
 using Torvetia.Core.Services;
 using Torvetia.Core.Services.Licensing;
 using Torvetia.Data;
@@ -140,6 +141,34 @@ public class LicenceTests
         Assert.True(UpdateService.CoveredBySupport("2026-11-01", null));
         Assert.True(UpdateService.CoveredBySupport("2026-11-01", new DateTime(2026, 11, 1)));
         Assert.False(UpdateService.CoveredBySupport("2026-11-02", new DateTime(2026, 11, 1)));
+    }
+
+    [Fact]
+    public void DemoStartEvidenceIsTheEarliestSale()
+    {
+        using var root = new TempRoot();
+        var db = new Db();
+        new MigrationRunner(db).Run();
+        Assert.Null(DemoEvidence.EarliestUtc(db));
+        var sales = new SaleRepository(db);
+        var early = new DateTime(2026, 3, 1, 8, 30, 0, DateTimeKind.Utc);
+        sales.Insert(new Sale { SaleNo = 1, Status = 2, OperatorUserId = 1, OpenedUtc = early.AddDays(5) });
+        sales.Insert(new Sale { SaleNo = 2, Status = 2, OperatorUserId = 1, OpenedUtc = early });
+        Assert.Equal(early, DemoEvidence.EarliestUtc(db));
+    }
+
+    [Fact]
+    public void DemoContentFillsAnEmptyCatalogueOnly()
+    {
+        using var root = new TempRoot();
+        var db = new Db();
+        new MigrationRunner(db).Run();
+        Assert.True(DemoContent.IsEmpty(db));
+        int count = DemoContent.Apply(db, 1);
+        Assert.False(DemoContent.IsEmpty(db));
+        var items = new ItemRepository(db).GetTileItems();
+        Assert.Equal(count, items.Count);
+        Assert.All(items, i => Assert.True(i.PriceMicro > 0 && i.VatLetter != null && i.GroupId > 0));
     }
 
     /// <summary>A small HTTP server on 127.0.0.1 that serves the given paths (404 for others).</summary>

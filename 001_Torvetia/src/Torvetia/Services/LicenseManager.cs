@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Threading;
 using App.Resources;
+using Torvetia.Core.Models;
 using Torvetia.Core.Services;
 using Torvetia.Core.Services.Licensing;
 using Torvetia.Data;
@@ -30,6 +31,9 @@ namespace Torvetia.Services
 
         /// <summary>Изпълнява нова парола, изпратена от сървъра.</summary>
         public static Action<LoginResetCommand> LoginResetHandler { get; set; }
+
+        /// <summary>Каталогът, който Free режимът замразява (FrozenCatalog).</summary>
+        public static Func<IEnumerable<Item>> CatalogLoader { get; set; }
 
         /// <summary>Ваучери по телефона за демото се приемат в тази версия.</summary>
         public static bool DemoVouchersSupported => true;
@@ -133,6 +137,8 @@ namespace Torvetia.Services
                 }
             }
             Status = s;
+            // Каталогът се замразява веднъж, когато лицензът замръзне; без зареждащ — празен.
+            FrozenCatalog.Current = s.IsFrozen ? FrozenCatalog.Current ?? new FrozenCatalog(CatalogLoader?.Invoke() ?? new List<Item>()) : null;
             LicenseGate.Governs = Governs;
             LicenseGate.Status = s;
         }

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using Torvetia.Core.Abstractions;
+using Torvetia.Core.Models;
+using Torvetia.Data;
 
 namespace Torvetia.Services
 {
@@ -49,6 +52,17 @@ namespace Torvetia.Services
             return Save(Get(cfg, "items.csv"), "loader-items.csv");
         }
 
+        /// <summary>Изпраща активните артикули с цените им (JSON) на сървъра.</summary>
+        public static void SendItems(Db db, ISettingsRepository cfg)
+        {
+            List<Item> items = new ItemRepository(db).GetTileItems();
+            using (var ms = new MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(List<Item>)).WriteObject(ms, items);
+                Get(cfg, "items", ms.ToArray());
+            }
+        }
+
         /// <summary>Сваля доставките; връща пътя на файла.</summary>
         public static string DownloadStock(ISettingsRepository cfg) => Save(Get(cfg, "stock.csv"), "loader-stock.csv");
 
@@ -59,12 +73,19 @@ namespace Torvetia.Services
             return path;
         }
 
-        private static byte[] Get(ISettingsRepository cfg, string what)
+        /// <summary>GET, или POST на body, когато го има.</summary>
+        private static byte[] Get(ISettingsRepository cfg, string what, byte[] body = null)
         {
             if (!Configured(cfg)) throw new InvalidOperationException("Няма адрес или ключ на сървъра за каталога.");
             var req = WebRequest.Create(GetUrl(cfg).Trim().TrimEnd('/') + "/" + what);
             req.Timeout = TimeoutMs;
             req.Headers["X-Api-Key"] = cfg.Get(Scope, ApiKey, "");
+            if (body != null)
+            {
+                req.Method = "POST";
+                req.ContentType = "application/json";
+                using (var s = req.GetRequestStream()) s.Write(body, 0, body.Length);
+            }
             using (var resp = req.GetResponse())
             using (var s = resp.GetResponseStream())
             using (var ms = new MemoryStream())
