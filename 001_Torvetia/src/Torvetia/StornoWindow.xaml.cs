@@ -674,7 +674,7 @@ namespace Torvetia
 
             public static LineVm FromOriginal(StornoLine l)
             {
-                return new LineVm { original = l, priceMicro = l.UnitPriceMicro, qtyText = "1" };
+                return new LineVm { original = l, priceMicro = l.UnitPriceMicro, qty = 1, qtyText = "1" };
             }
 
             public static LineVm Manual(Item item, decimal qty, long priceMicro)

@@ -268,7 +268,7 @@ namespace Torvetia.Services
                 // own code, falling back to the formatted user id.
                 if (!SaleOptions.UnpFixedMode)
                     unpCode = string.IsNullOrEmpty(operatorUser.UnpCode)
-                        ? operatorUser.Id.ToString(App.Resources.StringTable.CachedString295())
+                        ? operatorUser.Id.ToString(global::App.Resources.StringTable.CachedString295())
                         : operatorUser.UnpCode;
                 else
                     unpCode = SaleOptions.UnpFixedCode;
