@@ -19,10 +19,10 @@ public static class ExtraColumns
     /// <summary>Все доступные дополнительные колонки журналов.</summary>
     public static readonly Def[] All =
     {
-        new Def { Key = "supplier",     Header = "Поставщик",       Path = nameof(DocRow.Supplier),     Width = 130 },
-        new Def { Key = "client",       Header = "Покупатель",      Path = nameof(DocRow.Client),       Width = 130 },
-        new Def { Key = "cost",         Header = "Себест.",  Path = nameof(DocRow.CostTxt), Width = 90, Right = true },
-        new Def { Key = "vatSum",       Header = "Сумма НДС",      Path = nameof(DocRow.VatSumTxt),    Width = 110, Right = true },
+        new Def { Key = "supplier",     Header = "Поставщик",       Path = "Supplier",     Width = 130 },
+        new Def { Key = "client",       Header = "Покупатель",      Path = "Client",       Width = 130 },
+        new Def { Key = "cost",         Header = "Себест.",  Path = nameof(EditLine.CostText), Width = 90, Right = true },
+        new Def { Key = "vatSum",       Header = "Сумма НДС",      Path = nameof(EditLine.VatAmountText),    Width = 110, Right = true },
     };
     /// <summary>Ключи из настроек → множество.</summary>
     public static HashSet<string> Parse(string csv) => new((csv ?? StringTable.CachedString19()).Split(new[] { ',' }, global::System.StringSplitOptions.RemoveEmptyEntries).Select(static c => c.Trim()));

@@ -349,7 +349,7 @@ namespace Torvetia.Admin
             // The date is restored only if the box is editable and the date is not earlier than
             // the first date the box allows.
             if (opDate.HasValue && dateBox.IsEnabled && (!dateBox.DisplayDateStart.HasValue || opDate.Value >= dateBox.DisplayDateStart.Value)) dateBox.SelectedDate = opDate.Value;
-            System.Collections.Generic.IDictionary<int, decimal> stocks = stockRepository.StockOf(draft.Lines.Select(l => l.ItemId));
+            System.Collections.Generic.IDictionary<int, decimal> stocks = stockRepository.StockOf(draft.Lines.Select(l => l.ItemId), StockMoment);
             int gone = 0;
             foreach (DraftLine l in draft.Lines)
             {

@@ -271,7 +271,7 @@ public static class SupplierPay
         var partner = existing?.PartnerName;
         if (partnerId is null)
         {
-            var pick = new PartnerPickWindow(admin, user) { Owner = owner, Title = Strings.PayPickSupplier };
+            var pick = new PartnerPickWindow(admin, user, null, false) { Owner = owner, Title = Strings.PayPickSupplier };
             if (pick.ShowDialog() != true || pick.Selected is null) return false;
             partnerId = pick.Selected.Id;
             partner = pick.Selected.Name;

@@ -202,7 +202,7 @@ public sealed class UnknownCodesPanel : UserControl
             return;
         }
 
-        ItemEditWindow editor = new(adminRepository, currentUser) { Owner = Window.GetWindow(this) };
+        ItemEditWindow editor = new(adminRepository, currentUser, null) { Owner = Window.GetWindow(this) };
         // Only parametric codes pre-fill the editor's code field; for other codes the new item's
         // code is left for staff to enter.
         if (code.Parametric)
