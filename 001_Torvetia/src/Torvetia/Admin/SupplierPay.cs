@@ -41,7 +41,7 @@ public static class SupplierPay
             // A missing device is turned into an exception so it takes the same warning-and-false
             // path as a device error.
             var f = device?.Invoke() ?? throw new InvalidOperationException(Strings.FErrNoDevice);
-            CashFlowUi.Check(owner, f, new CashBookRepository(db), new GaltatecRepository(db), settings, user,
+            CashFlowUi.Check(owner, f, new CashBookRepository(db), new KochanRepository(db), settings, user,
                 action);
             CashDrawer.Move(f, signedCents, text);
             return true;
@@ -95,7 +95,7 @@ public static class SupplierPay
                 // and the real drawer movement below checks again.
                 var f = device?.Invoke();
                 if (f != null)
-                    CashFlowUi.Check(owner, f, cashBook, new GaltatecRepository(stock.Database), settings, user,
+                    CashFlowUi.Check(owner, f, cashBook, new KochanRepository(stock.Database), settings, user,
                         payText + Strings.PayDrawerActionSuffix);
             }
             catch { /* ошибка здесь не прерывает оплату */ }

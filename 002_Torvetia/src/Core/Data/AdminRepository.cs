@@ -187,12 +187,12 @@ namespace Torvetia.Data
 
         // --- Групи ---
 
-        /// <summary>Групите от вида (1 артикули, 2 контрагенти); null — всички.</summary>
+        /// <summary>Групите от вида: 2 — на контрагентите, иначе на артикулите.</summary>
         public List<Group> Groups(int? kind = null)
         {
             using (var c = Db.Open())
-                return c.Query<Group>("SELECT id AS Id, name AS Name, parent_id AS ParentId, is_active AS IsActive FROM item_groups " +
-                                      "WHERE @kind IS NULL OR kind = @kind ORDER BY name", new { kind }).ToList();
+                return c.Query<Group>("SELECT id AS Id, name AS Name, parent_id AS ParentId, is_active AS IsActive FROM " +
+                                      (kind == 2 ? "partner_groups" : "item_groups") + " ORDER BY name").ToList();
         }
 
         /// <summary>Мести артикулите (вид 1) или контрагентите (вид 2) в групата.</summary>
@@ -202,7 +202,7 @@ namespace Torvetia.Data
             using (var c = Db.Open())
             using (var tx = c.BeginTransaction())
             {
-                c.Execute(kind == 1 ? "UPDATE items SET group_id = @groupId WHERE id IN @list" : "UPDATE partners SET group_id = @groupId WHERE id IN @list",
+                c.Execute(kind == 2 ? "UPDATE partners SET group_id = @groupId WHERE id IN @list" : "UPDATE items SET group_id = @groupId WHERE id IN @list",
                     new { groupId, list }, tx);
                 Audit(c, tx, userId, "Групи", "Преместване", list.Count + " в група " + groupId);
                 tx.Commit();
@@ -339,8 +339,8 @@ namespace Torvetia.Data
                     }
                     int? groupId = null;
                     if (!string.IsNullOrWhiteSpace(r.Group))
-                        groupId = c.QueryFirstOrDefault<int?>("SELECT id FROM item_groups WHERE kind = 1 AND name = @Group", r, tx)
-                                  ?? c.ExecuteScalar<int>("INSERT INTO item_groups (name, kind) VALUES (@Group, 1); SELECT last_insert_rowid();", r, tx);
+                        groupId = c.QueryFirstOrDefault<int?>("SELECT id FROM item_groups WHERE name = @Group", r, tx)
+                                  ?? c.ExecuteScalar<int>("INSERT INTO item_groups (name) VALUES (@Group); SELECT last_insert_rowid();", r, tx);
                     int? vatId = vat.FirstOrDefault(v => string.Equals(v.Letter, (r.VatLetter ?? "").Trim(), StringComparison.OrdinalIgnoreCase))?.Id;
                     var args = new
                     {

@@ -10,7 +10,7 @@ namespace Torvetia.Core.Models
         public string City { get; set; }
         public string Phone { get; set; }
         public string Email { get; set; }
-        /// <summary>Група контрагенти (item_groups с вид 2).</summary>
+        /// <summary>Група контрагенти (partner_groups).</summary>
         public int? GroupId { get; set; }
 
         public override string ToString() => Name;

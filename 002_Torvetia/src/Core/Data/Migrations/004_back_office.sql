@@ -1,10 +1,15 @@
 -- Back office: partners, stock documents, supplier invoices and payments, issued invoices, customer credit,
 -- scale PLUs, reports and the audit log.
 
--- kind: 1 item groups, 2 partner groups.
-ALTER TABLE item_groups ADD COLUMN kind INTEGER NOT NULL DEFAULT 1;
 -- The item's key on the catalogue server (ItemImportWindow's loader rows).
 ALTER TABLE items ADD COLUMN source_key TEXT;
+
+CREATE TABLE partner_groups (
+    id        INTEGER PRIMARY KEY AUTOINCREMENT,
+    name      TEXT NOT NULL,
+    parent_id INTEGER,
+    is_active INTEGER NOT NULL DEFAULT 1
+);
 
 CREATE TABLE partners (
     id       INTEGER PRIMARY KEY AUTOINCREMENT,
