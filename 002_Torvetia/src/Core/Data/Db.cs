@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.IO;
+using System.Runtime.InteropServices;
 using Microsoft.Data.Sqlite;
 using Torvetia.Core.Services;
 
@@ -10,6 +11,19 @@ namespace Torvetia.Data
     public sealed class Db
     {
         public string DbPath { get; }
+
+        // SQLite itself (e_sqlite3): on Windows the copy for this process's architecture, from the program's
+        // runtimes\win-<arch>\native folder, is loaded first, so that the provider finds it by name.
+        static Db()
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                LoadLibrary(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "runtimes",
+                    "win-" + RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant(), "native", "e_sqlite3.dll"));
+            SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_e_sqlite3());
+        }
+
+        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr LoadLibrary(string path);
 
         public Db() : this(DefaultPath()) { }
 
