@@ -582,6 +582,7 @@ namespace Torvetia
                 StartDailyTasks(db, bootSettings, win);
                 StartItemSync(db, bootSettings);
 
+                AppServices.Register(new ApiService(() => bootSettings.Get(StringTable.CachedString17(), StringTable.ApiPortKey(), StringTable.ApiPortDefault())));
                 AppServices.StartEnabled(bootSettings, text => win.ShowToastPublic(text));
                 string updateResult = UpdateApplier.TakeLastResult();
                 if (updateResult != null)

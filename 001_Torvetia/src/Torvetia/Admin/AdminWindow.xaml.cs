@@ -140,6 +140,12 @@ public partial class AdminWindow : Window
         _settings = settings;
         _device = device;
         _swapDevice = swapDevice;
+        // A report row opens the storno of its receipt through this hook (ReportWindow), as this
+        // user and on this window's device.
+        var stornos = new StornoRepository(db);
+        ReportActions.OpenStorno = (search, owner) => new StornoWindow(
+            new StornoService(device, stornos, new SaleRepository(db), new FiscalOpRepository(db), cashBook, settings),
+            stornos, new ItemRepository(db), users, cashBook, device, user) { Owner = owner, InitialSearch = search }.ShowDialog();
 
         RoleTabs();
         TrialBanner();
@@ -704,7 +710,7 @@ public partial class AdminWindow : Window
 
         var scope = StringTable.CachedString74();
         _settings.Set(scope, StringTable.InvoiceEndKey(), endText.Length > 0 ? end.ToString() : StringTable.CachedString19());
-        _settings.Set(scope, StringTable.InvoiceVatKey(), invoiceVatBox.IsChecked.GetValueOrDefault() ? StringTable.CachedString70() : StringTable.CachedString69());
+        _settings.Set(scope, StringTable.OnDeviceAllowedKey(), invoiceVatBox.IsChecked.GetValueOrDefault() ? StringTable.CachedString70() : StringTable.CachedString69());
         _settings.Set(scope, StringTable.CompanyNameKey(), companyNameBox.Text.Trim());
         _settings.Set(scope, StringTable.CompanyEikKey(), companyEikBox.Text.Trim());
         var vatRegistered = vatRegisteredBox.IsChecked.GetValueOrDefault();

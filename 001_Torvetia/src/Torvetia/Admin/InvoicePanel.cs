@@ -131,7 +131,7 @@ namespace Torvetia.Admin
                 var effective = list.Where(f => !f.Annulled).ToList();
                 _status.Text = list.Count + " фактури, от тях действителни " + effective.Count + " на стойност " + Fmt.Money(effective.Sum(f => f.TotalCents))
                     + (list.Count > effective.Count ? ", анулирани: " + (list.Count - effective.Count) : "")
-                    + "    •    Следващ №: " + _repo.NextNo() + "    •    Остават в партидата: " + AdminWindow.Sep(_repo.NosLeft()) + ".";
+                    + "    •    Следващ №: " + _repo.NextNo() + "    •    Остават в партидата: " + AdminWindow.InvoiceNumbersLeftText(_repo.NosLeft()) + ".";
             }
             catch (Exception ex) { _status.Text = "Грешка: " + ex.Message; }
         }

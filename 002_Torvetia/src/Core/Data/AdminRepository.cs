@@ -209,6 +209,30 @@ namespace Torvetia.Data
             }
         }
 
+        /// <summary>Записва групата от вида (2 — на контрагентите); Id 0 — нова. Групата не може да отиде
+        /// под себе си или под своя подгрупа.</summary>
+        public int SaveGroup(int kind, Group g, int userId)
+        {
+            var table = kind == 2 ? "partner_groups" : "item_groups";
+            using (var c = Db.Open())
+            using (var tx = c.BeginTransaction())
+            {
+                if (g.Id != 0 && g.ParentId.HasValue)
+                {
+                    var tree = c.Query<(int Id, int? ParentId)>("SELECT id, parent_id FROM " + table, transaction: tx).ToDictionary(x => x.Id, x => x.ParentId);
+                    if (ReportRepository.Descendants(tree, g.Id).Contains(g.ParentId.Value))
+                        throw new InvalidOperationException("Групата не може да е под себе си или под своя подгрупа.");
+                }
+                if (g.Id == 0)
+                    g.Id = c.ExecuteScalar<int>("INSERT INTO " + table + " (name, parent_id, is_active) VALUES (@Name, @ParentId, @IsActive); SELECT last_insert_rowid();", g, tx);
+                else
+                    c.Execute("UPDATE " + table + " SET name = @Name, parent_id = @ParentId, is_active = @IsActive WHERE id = @Id", g, tx);
+                Audit(c, tx, userId, "Групи", "Запис", g.Id + " " + g.Name);
+                tx.Commit();
+            }
+            return g.Id;
+        }
+
         // --- Контрагенти ---
 
         public List<Partner> Partners(string search)
@@ -246,6 +270,21 @@ namespace Torvetia.Data
         }
 
         public List<VatGroup> VatGroupsAll() => VatGroups();
+
+        public int SaveVatGroup(VatGroup v, int userId)
+        {
+            using (var c = Db.Open())
+            using (var tx = c.BeginTransaction())
+            {
+                if (v.Id == 0)
+                    v.Id = c.ExecuteScalar<int>("INSERT INTO vat_groups (letter, rate_percent) VALUES (@Letter, @RatePercent); SELECT last_insert_rowid();", v, tx);
+                else
+                    c.Execute("UPDATE vat_groups SET letter = @Letter, rate_percent = @RatePercent WHERE id = @Id", v, tx);
+                Audit(c, tx, userId, "ДДС", "Запис", v.Letter + " " + v.RatePercent);
+                tx.Commit();
+            }
+            return v.Id;
+        }
 
         public List<User> Users()
         {

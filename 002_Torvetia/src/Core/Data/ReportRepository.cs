@@ -20,7 +20,7 @@ namespace Torvetia.Data
         {
             using (var c = Db.Open())
                 return c.Query<ReportDef>("SELECT id AS Id, name AS Name, category AS Category, description AS Description, tier AS Tier, " +
-                                          "sort_order AS SortOrder, min_role AS MinRole, own_only AS OwnOnly FROM reports ORDER BY category, sort_order, name").ToList();
+                                          "sort_order AS SortOrder, min_role AS MinRole, own_only AS OwnOnly, sql AS Sql FROM reports ORDER BY category, sort_order, name").ToList();
         }
 
         public static bool Allowed(ReportDef report, User user) => user != null && user.Role >= report.MinRole;

@@ -12,5 +12,7 @@ namespace Torvetia.Core.Models
         public int SortOrder { get; set; }
         public int MinRole { get; set; }
         public bool OwnOnly { get; set; }
+        /// <summary>Заявката на справката (ReportSqlBuilder: @from, @to, @user, {items}).</summary>
+        public string Sql { get; set; }
     }
 }

@@ -12,5 +12,14 @@ namespace Torvetia.Core.Services
             using (var ms = new MemoryStream(Encoding.UTF8.GetBytes(json ?? "")))
                 return (T)new DataContractJsonSerializer(typeof(T)).ReadObject(ms);
         }
+
+        public static string Write<T>(T value) where T : class
+        {
+            using (var ms = new MemoryStream())
+            {
+                new DataContractJsonSerializer(typeof(T)).WriteObject(ms, value);
+                return Encoding.UTF8.GetString(ms.ToArray());
+            }
+        }
     }
 }

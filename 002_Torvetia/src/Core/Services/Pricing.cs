@@ -19,6 +19,8 @@ namespace Torvetia.Core.Services
             try { return Json.Read<PricingRule>(json); }
             catch (SerializationException) { return null; }
         }
+
+        public string ToJson() => Json.Write(this);
     }
 
     public static class Pricing
