@@ -102,7 +102,7 @@ public class AdminTests
     }
 
     [Fact]
-    public void ApiServiceAnswersOnThisMachineWhileItRuns()
+    public async System.Threading.Tasks.Task ApiServiceAnswersOnThisMachineWhileItRuns()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -115,7 +115,7 @@ public class AdminTests
         {
             Assert.True(service.IsRunning);
             using var http = new HttpClient();
-            Assert.StartsWith(AppName.Full, http.GetStringAsync(service.Url).Result);
+            Assert.StartsWith(AppName.Full, await http.GetStringAsync(service.Url));
         }
         finally
         {
@@ -124,6 +124,6 @@ public class AdminTests
         Assert.False(service.IsRunning);
         Assert.Null(service.Url);
         using var again = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
-        Assert.ThrowsAny<Exception>(() => again.GetStringAsync("http://localhost:" + port + "/").Result);
+        await Assert.ThrowsAnyAsync<Exception>(() => again.GetStringAsync("http://localhost:" + port + "/"));
     }
 }
