@@ -206,7 +206,7 @@ namespace Torvetia.Stubs.FiscalPrinter
                         else { long rest = Pay(Cents(data.Substring(2)), data[1] == 'P', data[1].ToString()); return J(rest > 0 ? "D" : "R", Money(Math.Abs(rest))); }
                     case 0x38: return J(Close(), journal.Count);
                     case 0x3C: Cancel(); return J();
-                    case 0x36: case 0x2A: Text(f[0]); return J();
+                    case 0x36: case 0x2A: Text(dialect == Dialect.Datecs ? data : f[0]); return J();
                     case 0x26: Open(3, null, null); return J(journal.Count + 1);
                     case 0x27: return J(Close());
                     case 0x46:
