@@ -483,7 +483,7 @@ namespace App.Printing
             Button defaultBtn = null;
             if (doPrint && device != null)
             {
-                defaultBtn = ControlFactory.CreateButton(isReprint ? StringTable.PrintButton() : StringTable.PrintAgainButton(), (s, e) =>
+                defaultBtn = ControlFactory.CreateButton(isReprint ? StringTable.PrintAgainButton() : StringTable.PrintButton(), (s, e) =>
                 {
                     IFiscalDevice dev = null;
                     try { dev = device(); } catch (Exception) { } // unavailable device => same "not printed" state
@@ -495,7 +495,7 @@ namespace App.Printing
                     // After one successful print, the next click counts as a repeat, and the log
                     // then records it as a dialog print instead of an automatic one. isReprint is
                     // captured by the lambda, so this change persists across clicks.
-                    if (err == null) isReprint = false;
+                    if (err == null) isReprint = true;
                 }, true);
                 bar.Children.Add(defaultBtn);
             }
@@ -511,7 +511,7 @@ namespace App.Printing
                     // RunInvoiceEmailFlow returns both success text and error text. The colour is
                     // picked by matching the prefix, so this string must stay the same as the
                     // success prefix used there.
-                    status.Foreground = err.StartsWith(StringTable.StringAt3838()) ? System.Windows.Media.Brushes.DarkGreen : System.Windows.Media.Brushes.Firebrick;
+                    status.Foreground = err.StartsWith(StringTable.SentToPrefix()) ? System.Windows.Media.Brushes.DarkGreen : System.Windows.Media.Brushes.Firebrick;
                     status.Text = err;
                 }
             }, false));

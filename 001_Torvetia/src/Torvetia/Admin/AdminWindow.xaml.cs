@@ -704,7 +704,7 @@ public partial class AdminWindow : Window
 
         var scope = StringTable.CachedString74();
         _settings.Set(scope, StringTable.InvoiceEndKey(), endText.Length > 0 ? end.ToString() : StringTable.CachedString19());
-        _settings.Set(scope, StringTable.InvoiceVatKey(), invoiceVatBox.IsChecked.GetValueOrDefault() ? StringTable.CachedString70() : StringTable.CachedString69());
+        _settings.Set(scope, StringTable.OnDeviceAllowedKey(), invoiceVatBox.IsChecked.GetValueOrDefault() ? StringTable.CachedString70() : StringTable.CachedString69());
         _settings.Set(scope, StringTable.CompanyNameKey(), companyNameBox.Text.Trim());
         _settings.Set(scope, StringTable.CompanyEikKey(), companyEikBox.Text.Trim());
         var vatRegistered = vatRegisteredBox.IsChecked.GetValueOrDefault();
