@@ -40,6 +40,8 @@ public class PrintServiceTests
         var first = Text(Assert.Single(spare.Tickets(1)));
         Assert.Contains(Mik("РЕЗЕРВ вместо принтера \"Кухня\""), first);
         Assert.Contains(Mik("2 x Супа"), first);
+        // the job is stored and the message raised after the ticket has gone
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => failed != null, 5000));
         var job = Assert.Single(svc.Repo.Jobs(10));
         Assert.Equal((PrintJobStatus.PrintedOnBackup, (int?)b.Id), (job.Status, job.PrinterId));
         Assert.Contains("нет бумаги", job.Error);
