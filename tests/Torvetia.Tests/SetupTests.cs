@@ -44,7 +44,7 @@ public class SetupTests
     public void Installer_CarriesThePayloadAndItsVersion()
     {
         Assert.True(Installer.HasPayload);
-        Assert.Equal(App.Printing.VersionInfo.ProductVersion, Installer.PayloadVersion);
+        Assert.Equal(global::App.Printing.VersionInfo.ProductVersion, Installer.PayloadVersion);
     }
 
     [Fact]

@@ -38,9 +38,13 @@ namespace Torvetia
         private DispatcherTimer dailyTimer;
         private string lastDailyRunDay;
 
+        /// <summary>Аргументът, с който прозорецът за възстановяване пуска програмата наново.</summary>
+        public const string NoRestoreArg = "--no-restore";
+
         public App()
         {
             // Installed in the constructor, before OnStartup creates any window.
+            global::App.Printing.AssemblyResolver.RegisterResolver();
             HotKeys.Install();
             FocusKeeper.Install();
             WindowFit.Install();
@@ -205,16 +209,17 @@ namespace Torvetia
             if (migration.Outcome == DataRootMigration.Outcome.Moved
                 || migration.Outcome == DataRootMigration.Outcome.Collected)
             {
-                DataAccess.TryGrantUsers(AppPaths.DataRoot, readOnly: true);
+                DataAccess.TryGrantUsers(AppPaths.DataRoot, deep: true);
                 if (migration.Outcome == DataRootMigration.Outcome.Moved)
                 {
-                    DataAccess.TryGrantUsers(AppPaths.LegacyDataRoot, readOnly: false);
+                    DataAccess.TryGrantUsers(AppPaths.LegacyDataRoot, deep: false);
                 }
             }
 
-            // RestartApplication starts the new process with this same argument, so restarted is
-            // true only for a process launched that way.
-            bool restarted = Array.IndexOf(e.Args ?? new string[0], StringTable.CachedString52()) >= 0;
+            // RestartApplication and the recovery window start the new process while this one still
+            // runs, so restarted is true only for a process launched that way.
+            bool noRestore = Array.IndexOf(e.Args ?? new string[0], NoRestoreArg) >= 0;
+            bool restarted = noRestore || Array.IndexOf(e.Args ?? new string[0], StringTable.CachedString52()) >= 0;
             if (!SingleInstance.Acquire(AppPaths.DataRoot, restarted))
             {
                 Shutdown();
@@ -223,13 +228,13 @@ namespace Torvetia
 
             if (!NetFxCheck.Has48)
             {
-                NetFxCheck.EnsureOrExplain(StringTable.CachedString21(), skipPrompt: false, appFolder: AppPaths.AppDir);
+                NetFxCheck.EnsureOrExplain(StringTable.CachedString21(), blocking: false, offlineDir: AppPaths.AppDir);
             }
 
-            // A result of 3 or more leads to the rollback offer. The paths below call StartupOk
-            // before ending on a deliberate decision, and once setup is complete. A startup that
-            // fails before any of them never calls it.
-            if (PreviousVersions.BeginStartup() >= 3)
+            // A result of 3 or more leads to the rollback offer, except after the recovery window's
+            // relaunch. The paths below call StartupOk before ending on a deliberate decision, and
+            // once setup is complete. A startup that fails before any of them never calls it.
+            if (PreviousVersions.BeginStartup() >= 3 && !noRestore)
             {
                 PreviousVersions.Info rollback = PreviousVersions.Latest();
                 int? fromSchema = rollback == null ? (int?)null : PreviousVersions.SchemaOf(rollback.DbCopy);
@@ -267,7 +272,7 @@ namespace Torvetia
             try
             {
                 AppPaths.EnsureDataFolders();
-                DataAccess.TryGrantUsers(AppPaths.DataRoot, readOnly: false);
+                DataAccess.TryGrantUsers(AppPaths.DataRoot, deep: false);
                 // Exit codes used here: 1 for an unexpected startup error, 2 when the database
                 // fails to open or migrate, 3 for a newer-database decision, and 4 when the
                 // database cannot be written.

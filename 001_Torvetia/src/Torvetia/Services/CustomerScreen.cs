@@ -93,7 +93,7 @@ namespace Torvetia.Services
                         Application.Current.MainWindow = null;
                 }
                 if (vm != null) win.Attach(vm);
-                win.PlaceOn(target.Value, forceTopMost: true);
+                win.PlaceOn(target.Value, topmost: true);
                 win.CoverAgain();     // screen may have changed: carry the cover over, keep it on top
             }
             catch (Exception ex) { DebugLog.Write("CustomerScreen", "Apply: " + ex.Message); }

@@ -233,14 +233,13 @@ namespace Torvetia.ViewModels
             bindingsByKey = keyBindingRepository.GetAll().ToDictionary(b => b.Gesture, b => b.Action, StringComparer.OrdinalIgnoreCase);
             // PartnerText embeds a key label, so it is refreshed along with the key texts.
             Raise(nameof(PartnerText));
-            Raise(nameof(PaymentKeyText));
-            Raise(nameof(CancelKeyText));
-            Raise(nameof(KitchenKeyText));
-            Raise(nameof(RefreshKeyText));
-            Raise(nameof(InventoryKeyText));
-            Raise(nameof(WeighKeyText));
-            Raise(nameof(PartnerKeyText));
-            Raise(nameof(DiscountKeyText));
+            Raise(nameof(PayKeyText));
+            Raise(nameof(MarkDeleteKeyText));
+            Raise(nameof(DeliveryKeyText));
+            Raise(nameof(ScanHelp));
+            Raise(nameof(SearchKeyText));
+            Raise(nameof(PayCardKeyText));
+            Raise(nameof(LockKeyText));
         }
 
         // --- настройки продажи ---
@@ -257,10 +256,10 @@ namespace Torvetia.ViewModels
             autoPrintReceipt = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.CancelAsOperationReturn, false);
             isRefundMode = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.ShowStockColumn, false);
             askQuantity = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.ShowColumnHeaders, false);
-            Raise(nameof(ShowColumnHeaders));
+            Raise(nameof(ShowStockColumn));
 
             barcodeHint = settingsRepository.Get(SettingsKeys.Sale, SettingsKeys.ItemTypeMode, SettingsKeys.Off);
-            Raise(nameof(ItemTypeMode));
+            Raise(nameof(CreditVisible));
             isRoundingEnabled = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.RulesEnabled, true);
             combineRules = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.RulesCombine, false);
 
@@ -273,8 +272,8 @@ namespace Torvetia.ViewModels
                 if (g.Key == "Kkt")
                     foreach (var m in g.Models)
                         if (m.Key == driver && m.Implemented) cardTerminal = m.Key;
-            Raise(nameof(ConfirmFiscal));
-            Raise(nameof(QuickMessagesEnabled));
+            Raise(nameof(CardEnabled));
+            Raise(nameof(PayButtonColumns));
             cashierName = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.LabelPrinter, FiscalDevices.None);
             GroupsPosition = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.GroupsPosition, GroupsPositions.Left);
             GroupSize = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.GroupSize, GroupsSizes.Normal);
@@ -286,12 +285,12 @@ namespace Torvetia.ViewModels
             TilePagingMode = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.Paging, PagingModes.TouchOnly);
             TileSortByName = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.TileSort, TileSorts.ByTouch) == TileSorts.ByName;
             QuickPay = settingsRepository.GetBool(SettingsKeys.Point, SettingsKeys.QuickPay, false);
-            Raise(nameof(QuickPayVisible));
+            Raise(nameof(QuickPay));
             var showAll = settingsRepository.GetBool(SettingsKeys.Point, SettingsKeys.ShowAllGroup, true);
             // The top groups are rebuilt only when the flag actually changes and the groups are
             // already loaded.
             if (showAll != ShowAllGroup) { ShowAllGroup = showAll; if (Groups != null) RebuildTopGroups(); }
-            Raise(nameof(GroupsColumnWidth));
+            Raise(nameof(GroupsPanelWidth));
             Raise(nameof(TileWidth));
             RaiseLayoutChanged();
             SaleOptions.PriceSearch = SaleOptions.ParsePriceSearch(settingsRepository.Get(SettingsKeys.Sale, SettingsKeys.PriceSearch, SettingsKeys.PriceSearchOff));
@@ -310,10 +309,7 @@ namespace Torvetia.ViewModels
             // repository it stays off.
             RestaurantMode = settingsRepository.Get(SettingsKeys.Sale, SettingsKeys.RestaurantMode, SettingsKeys.Off) == SettingsKeys.On && Services.RestaurantHub.Repo != null;
             Raise(nameof(RestaurantMode));
-            Raise(nameof(TableButtonVisible));
-            Raise(nameof(KitchenButtonVisible));
             SaleOptions.FiscalLineName = SaleOptions.ParseFiscalLineName(settingsRepository.Get(SettingsKeys.Sale, SettingsKeys.FiscalLineName, SettingsKeys.FiscalLineNameDefault));
-            Raise(nameof(SaleFiscalNamesVisible));
             // A failing repository leaves an empty rule list instead of breaking the settings
             // reload.
             try
@@ -363,6 +359,7 @@ namespace Torvetia.ViewModels
             }
         }
 
+        private string groupsPositionValue;
         public string GroupsPosition { get => groupsPositionValue; private set => groupsPositionValue = value; }
         public string GroupSize { get => groupSizeValue; private set => groupSizeValue = value; }
         public string TileSize { get => footerText; private set => footerText = value; }
@@ -384,7 +381,7 @@ namespace Torvetia.ViewModels
         public bool GroupsOnSide => GroupsPosition == GroupsPositions.Left || GroupsPosition == GroupsPositions.Right;
         public int GroupsGridRow => 0;
         public int GroupsGridRowSpan => GroupsOnSide ? 3 : 1;
-        public int GroupsGridColumn => GroupsPosition == GroupsPositions.Right ? 0 : GroupsPosition == GroupsPositions.Left ? 2 : 0;
+        public int GroupsGridColumn => GroupsPosition == GroupsPositions.Right ? 2 : 0;
         public int GroupsGridColumnSpan => GroupsOnSide ? 1 : 3;
 
         /// <summary>Ширина панели групп сбоку.</summary>

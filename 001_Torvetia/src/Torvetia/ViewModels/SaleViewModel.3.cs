@@ -244,7 +244,7 @@ namespace Torvetia.ViewModels
                 // Built-in overlays are checked first; extension overlays are queried only when
                 // none of them is open.
                 if (!PayVisible && !LockVisible && !DupVisible)
-                    return Torvetia.Extensions.Modules.Sale.Any(ss => IsExtensionOverlayOpen(ss));
+                    return Torvetia.Extensions.Modules.Sale.Any(ss => ss.IsOverlayOpen);
                 return true;
             }
         }
@@ -482,7 +482,7 @@ namespace Torvetia.ViewModels
                     break;
                 default:
                     // ни одно расширение не перехватило код
-                    if (!Torvetia.Extensions.Modules.Sale.Any(ss => ss.HandlesUnknown(input)))
+                    if (!Torvetia.Extensions.Modules.Sale.Any(ss => ss.TryHandleScan(input)))
                     {
                         var handler = UnknownCodeHandler;
                         // The unknown-code handler is offered only plain Latin codes; if it is

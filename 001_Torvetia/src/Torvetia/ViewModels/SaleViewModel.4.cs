@@ -33,7 +33,7 @@ namespace Torvetia.ViewModels
 
         public void ChooseDupSelected() => ChooseDupByIndex(DupIndex);
 
-        public RelayCommand ChooseDupCommand => buy;
+        public RelayCommand ChooseDupCommand => chooseItemCommand;
 
         public void ChooseDup(Item item)
         {
@@ -159,9 +159,9 @@ namespace Torvetia.ViewModels
         /// </summary>
         private bool RemoveUnpricedLines()
         {
-            // Only lines flagged OutOfStock are handled here. If removing them leaves the sale
+            // Only lines flagged StockNegative are handled here. If removing them leaves the sale
             // empty, the method returns false, so payment does not open on an empty bill.
-            var dead = Lines.Where(l => l.OutOfStock).ToList();
+            var dead = Lines.Where(l => l.StockNegative).ToList();
             if (dead.Count == 0) return true;
             if (enableQuickKeys)
             {
@@ -260,7 +260,7 @@ namespace Torvetia.ViewModels
         public string SaleNote
         {
             get => receiptHeader;
-            set { receiptHeader = value; Raise(nameof(RoundingNotice)); ScheduleDraftSave(); }
+            set { receiptHeader = value; Raise(nameof(SaleNote)); ScheduleDraftSave(); }
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace Torvetia.ViewModels
             var unsent = Lines.Where(l => !l.Sent).ToList();
             if (unsent.Count > 0)
             {
-                RestaurantHub.Repo.MarkSent(unsent.Select(l => l.Id));
+                RestaurantHub.Repo.MarkSent(unsent.Select(l => l.OrderLineId));
                 var ps = PrintService.Current; if (ps != null) ps.OnKitchenSend(BuildPrintSale(unsent));
             }
             RestaurantHub.Repo.CloseOrder(openOrderId.Value, saleId);
@@ -235,7 +235,7 @@ namespace Torvetia.ViewModels
                         var before = Lines.Count;
                         // The stored price is passed only when it differs from the item's current
                         // price. Otherwise the current price applies.
-                        AddItem(it, qty, l.PriceMicro != null && l.PriceMicro.Value != it.PriceMicro ? l.PriceMicro : null, standalone: true);
+                        AddItem(it, qty, l.PriceMicro != null && l.PriceMicro.Value != it.PriceMicro ? l.PriceMicro : null, qtyGiven: true);
                         // Comparing the line count tells whether AddItem actually appended a row.
                         // If it did not, the last row belongs to something else.
                         if (Lines.Count == before) { missing++; continue; } // не влезе — не пипаме чужд ред

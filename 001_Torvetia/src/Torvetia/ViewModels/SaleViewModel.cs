@@ -573,7 +573,7 @@ namespace Torvetia.ViewModels
             if (m.Kind == InputKind.SaleBinding && pick != null)
             {
                 HideSuggestions();
-                AddItem(pick);
+                AddItem(pick, 1m, null);
                 return;
             }
             HideSuggestions();
@@ -585,7 +585,7 @@ namespace Torvetia.ViewModels
             HideSuggestions();
             if (item != null)
             {
-                AddItem(item);
+                AddItem(item, 1m, null);
             }
             // The focus event fires even when no item was given, so the sale input gets focus back
             // after the list closes.

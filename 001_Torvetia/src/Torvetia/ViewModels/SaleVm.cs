@@ -1,16 +1,118 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Torvetia.Core.Models;
 using Torvetia.Core.Services;
+using Torvetia.Core.Services.Printing;
+using Torvetia.Fiscal;
 using Torvetia.Extensions;
 
 namespace Torvetia.ViewModels
 {
     public partial class SaleViewModel : ViewModelBase, ISaleHost
     {
+        /// <summary>Редът, по който работят правилата на цените; Tag носи реда на екрана.</summary>
+        private static PriceRuleLine ToPriceRuleLine(SaleLineVm l)
+        {
+            return new PriceRuleLine { Tag = l, ItemId = l.Item.Id, GroupId = l.Item.GroupId, Qty = l.Qty, GrossCents = l.GrossCents, VatRatePercent = l.Item.VatRatePercent };
+        }
+
+        /// <summary>Числовият код; нечисловите кодове отиват след тях.</summary>
+        private static long ParseItemCode(Item i)
+        {
+            long n;
+            return long.TryParse(i.Code, NumberStyles.None, CultureInfo.InvariantCulture, out n) ? n : long.MaxValue;
+        }
+
+        private static string CodeOrEmpty(Item i)
+        {
+            return i.Code ?? "";
+        }
+    }
+
+    /// <summary>Превръщанията на редовете и плащанията, които продажбата подава на LINQ.</summary>
+    public sealed class DelegateCache
+    {
+        public static readonly DelegateCache Instance = new DelegateCache();
+
+        public IEnumerable<SalePayment> PrepaidPayments(ISaleExtension e) { return e.PrepaidPayments(); }
+        public long PaymentCents(SalePayment p) { return p.AmountCents; }
+        public long PaymentAmountCents(SalePayment p) { return p.AmountCents; }
+        public long PaymentAmountInCents(SalePayment p) { return p.AmountCents; }
+        public int PaymentKind(SalePayment p) { return p.Kind; }
+        public bool IsKindTwoPayment(SalePayment p) { return p.Kind == (int)Torvetia.Core.Models.PaymentKind.Voucher; }
+
+        public FiscalPrintLines.Line ToFiscalLine(SaleLine l)
+        {
+            return new FiscalPrintLines.Line(l.FiscalName, l.VatLetter, l.UnitPriceMicro, l.Qty, l.DiscountCents);
+        }
+
+        public PrintSaleLine ToPrintLine(SaleLineVm l)
+        {
+            return new PrintSaleLine { ItemId = l.Item.Id, GroupId = l.Item.GroupId, Name = l.Item.Name, Qty = l.Qty, UnitPriceMicro = l.UnitPriceMicro, TotalCents = l.TotalCents, Note = l.LineNote };
+        }
+        public PrintSaleLine ToReceiptLine(SaleLineVm l) { return ToPrintLine(l); }
+        public PrintSaleLine ToKitchenPrintLine(SaleLineVm l) { return ToPrintLine(l); }
+
+        public TableOrderLine ToTableOrderLine(SaleLineVm l)
+        {
+            return new TableOrderLine { Id = l.OrderLineId, ItemId = l.Item.Id, Qty = l.Qty, UnitPriceMicro = l.UnitPriceMicro, Note = l.LineNote, SeatNo = l.SeatNo };
+        }
+
+        public bool IsUnsentNonPositive(SaleLineVm l) { return !l.Sent && l.Qty <= 0; }
+        public bool IsNotSent(SaleLineVm l) { return !l.Sent; }
+        public bool IsNotSentLine(SaleLineVm l) { return !l.Sent; }
+        public long OrderLineIdOf(SaleLineVm l) { return l.OrderLineId; }
+        public bool HasParkReason(SaleLineVm l) { return l.Tag != null && !string.IsNullOrEmpty(l.Tag.NoParkReason); }
+    }
+
+    /// <summary>Стойностите на настройките за вида на екрана за продажба.</summary>
+    public static class GroupsPositions
+    {
+        public const string Left = "left";
+        public const string Right = "right";
+    }
+
+    public static class GroupsSizes
+    {
+        public const string Small = "small";
+        public const string Normal = "normal";
+        public const string Big = "big";
+    }
+
+    public static class TileModes
+    {
+        public const string Full = "full";
+        public const string NameOnly = "name";
+    }
+
+    public static class PagingModes
+    {
+        public const string On = "on";
+        public const string TouchOnly = "touch";
+    }
+
+    public static class TileSorts
+    {
+        public const string ByTouch = "code";
+        public const string ByName = "name";
+    }
+
+    /// <summary>Ключовете на четките в ресурсите на приложението (App.xaml).</summary>
+    public static class StructThemeKeys
+    {
+        public const string TextMuted = "InkSoft";
+        public const string AccentOrange = "Accent";
+    }
+
+    public static class FormTexts
+    {
+        public const string KitchenTitle = "Кочан";
+        /// <summary>Действието, чиято клавиша избира контрагент.</summary>
+        public static string NoPartner { get { return global::App.Resources.StringTable.ActionPartner(); } }
     }
 
     /// <summary>Един ред от продажбата.</summary>
