@@ -48,6 +48,21 @@ public class SetupTests
     }
 
     [Fact]
+    public void Install_ExtractsTheProgram_AndASecondInstallOverwritesIt()
+    {
+        using var t = new TempRoot();
+        var dir = Path.Combine(t.Dir, "app");
+        var exe = Path.Combine(dir, "Torvetia.exe");
+        // Extraction runs anywhere; the steps after it (folder rights, registration under HKCU) need Windows.
+        Assert.ThrowsAny<Exception>(() => Installer.Install(dir, false, false, null));
+        Assert.True(File.Exists(exe));
+        Assert.True(File.Exists(Path.Combine(dir, "Torvetia.Core.dll")));
+        File.WriteAllText(exe, "old");
+        Assert.ThrowsAny<Exception>(() => Installer.Install(dir, false, false, null));
+        Assert.NotEqual("old", File.ReadAllText(exe));
+    }
+
+    [Fact]
     public void DataRoot_Override_NewLayout_AndLegacyWhileItHoldsData()
     {
         using (var t = new TempRoot())
