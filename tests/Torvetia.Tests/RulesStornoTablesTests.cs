@@ -52,19 +52,64 @@ public class RulesStornoTablesTests
         Assert.Equal(new[] { "Клиент" }, res.AppliedRuleNames);
     }
 
+    /// <summary>Бележка 17 (или дадената) на ФП 02000001: 3 хляба (330 с отстъпка 30) и мляко (360).</summary>
+    private static long FiscalizedSale(SaleRepository sales, long receiptNo = 17, DateTime? deviceTime = null)
+    {
+        var sale = new Sale { SaleNo = 1, Status = 1, OperatorUserId = 1, OpenedUtc = DateTime.UtcNow, TotalCents = 690, CurrencyId = 1 };
+        sale.Lines.Add(new SaleLine { ItemName = "Хляб", VatLetter = "Б", UnitPriceMicro = 1_200_000, Qty = 3, TotalCents = 330, DiscountCents = 30 });
+        sale.Lines.Add(new SaleLine { ItemName = "Мляко", VatLetter = "Б", UnitPriceMicro = 3_600_000, Qty = 1, TotalCents = 360 });
+        long saleId = sales.Insert(sale);
+        sales.UpdateStatus(saleId, 2, receiptNo, "DT1");
+        sales.SaveFiscalReceipt(new FiscalReceipt { SaleId = saleId, FiscalOpId = 1, Utc = DateTime.UtcNow, FiscalMemoryNo = "02000001",
+            ReceiptNo = receiptNo, DeviceTime = deviceTime ?? new DateTime(2026, 3, 4, 10, 30, 0), TotalCents = 690 });
+        return saleId;
+    }
+
+    [Fact]
+    public void StornoServiceRefusesAnOverReturnAndPrintsTheReturnOnTheDevice()
+    {
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        using var root = new TempRoot();
+        var db = NewDb();
+        var printer = new Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn(Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn.Dialect.Datecs);
+        var device = new Torvetia.Fiscal.Datecs.DatecsFiscalDevice(printer, "1", 1, 1251, 1, null, Torvetia.Fiscal.Datecs.DatecsVariant.FiscalPrinter);
+        device.OpenReceipt(FiscalReceiptType.Sale, null, "DT000001-AB12-0000001");
+        device.AddSaleLine("Хляб", 'Б', 1_200_000, 3m, 30);
+        device.AddSaleLine("Мляко", 'Б', 3_600_000, 1m);
+        device.Payment(PaymentKind.Cash, 690);
+        var sold = device.CloseReceipt();
+        var sales = new SaleRepository(db);
+        long saleId = FiscalizedSale(sales, sold.ReceiptNo, sold.DeviceTime);
+        var stornos = new StornoRepository(db);
+        var cash = new CashBookRepository(db);
+        var svc = new Torvetia.Services.StornoService(() => device, stornos, sales, new FiscalOpRepository(db), cash, new SettingsRepository(db));
+
+        var original = stornos.FindByFiscal("02000001", sold.ReceiptNo, sold.DeviceTime);
+        var bread = stornos.Lines(saleId)[0];
+        var req = new StornoRequest { Type = StornoType.Refund, Original = original, OrigReceiptNo = sold.ReceiptNo,
+            OrigDeviceTime = sold.DeviceTime, OrigFiscalMemoryNo = "02000001" };
+        req.Lines.Add(new StornoRequestLine { OrigLineId = bread.LineId, ItemName = "Хляб", VatLetter = "Б", VatRatePercent = 20,
+            UnitPriceMicro = 1_200_000, Qty = 4, TotalCents = bread.RefundCents(4) });
+        Assert.Contains("available for return", svc.Validate(req));
+        req.Lines[0].Qty = 2;
+        req.Lines[0].TotalCents = bread.RefundCents(2);
+        Assert.Contains("Not enough money", svc.Validate(req));
+
+        cash.Add(new CashBookEntry { Utc = DateTime.UtcNow, DeviceId = 1, OperatorUserId = 1, Kind = 2, AmountCents = 1000 });
+        var res = svc.Execute(req, new User { Id = 1, UnpCode = "AB12", DisplayName = "Иван" });
+        Assert.True(res.Ok, res.Message);
+        Assert.Equal(220, res.RefundCents);
+        Assert.Equal("Хляб Б 1.20 x 2.000 -0.20", printer.Sold.Last());
+        Assert.Equal((780L, 1m), (cash.BalanceCents(), stornos.Lines(saleId)[0].RemainingQty));
+    }
+
     [Fact]
     public void StornoRecordsWhatIsReturnedOfASaleAndItsFailedAttempts()
     {
         using var root = new TempRoot();
         var db = NewDb();
         var sales = new SaleRepository(db);
-        var sale = new Sale { SaleNo = 1, Status = 1, OperatorUserId = 1, OpenedUtc = DateTime.UtcNow, TotalCents = 690, CurrencyId = 1 };
-        sale.Lines.Add(new SaleLine { ItemName = "Хляб", VatLetter = "Б", UnitPriceMicro = 1_200_000, Qty = 3, TotalCents = 330, DiscountCents = 30 });
-        sale.Lines.Add(new SaleLine { ItemName = "Мляко", VatLetter = "Б", UnitPriceMicro = 3_600_000, Qty = 1, TotalCents = 360 });
-        long saleId = sales.Insert(sale);
-        sales.UpdateStatus(saleId, 2, 17, "DT1");
-        sales.SaveFiscalReceipt(new FiscalReceipt { SaleId = saleId, FiscalOpId = 1, Utc = DateTime.UtcNow, FiscalMemoryNo = "02000001",
-            ReceiptNo = 17, DeviceTime = new DateTime(2026, 3, 4, 10, 30, 0), TotalCents = 690 });
+        long saleId = FiscalizedSale(sales);
 
         var repo = new StornoRepository(db);
         var receipt = Assert.Single(repo.Receipts(DateTime.Today.AddDays(-1), 1, "Хляб", 10));
