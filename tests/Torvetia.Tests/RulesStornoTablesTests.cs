@@ -56,7 +56,7 @@ public class RulesStornoTablesTests
     private static long FiscalizedSale(SaleRepository sales, long receiptNo = 17, DateTime? deviceTime = null)
     {
         var sale = new Sale { SaleNo = 1, Status = 1, OperatorUserId = 1, OpenedUtc = DateTime.UtcNow, TotalCents = 690, CurrencyId = 1 };
-        sale.Lines.Add(new SaleLine { ItemName = "Хляб", VatLetter = "Б", UnitPriceMicro = 1_200_000, Qty = 3, TotalCents = 330, DiscountCents = 30 });
+        sale.Lines.Add(new SaleLine { ItemId = 1, ItemName = "Хляб", VatLetter = "Б", UnitPriceMicro = 1_200_000, Qty = 3, TotalCents = 330, DiscountCents = 30 });
         sale.Lines.Add(new SaleLine { ItemName = "Мляко", VatLetter = "Б", UnitPriceMicro = 3_600_000, Qty = 1, TotalCents = 360 });
         long saleId = sales.Insert(sale);
         sales.UpdateStatus(saleId, 2, receiptNo, "DT1");
@@ -88,7 +88,7 @@ public class RulesStornoTablesTests
         var bread = stornos.Lines(saleId)[0];
         var req = new StornoRequest { Type = StornoType.Refund, Original = original, OrigReceiptNo = sold.ReceiptNo,
             OrigDeviceTime = sold.DeviceTime, OrigFiscalMemoryNo = "02000001" };
-        req.Lines.Add(new StornoRequestLine { OrigLineId = bread.LineId, ItemName = "Хляб", VatLetter = "Б", VatRatePercent = 20,
+        req.Lines.Add(new StornoRequestLine { OrigLineId = bread.LineId, ItemId = 1, ItemName = "Хляб", VatLetter = "Б", VatRatePercent = 20,
             UnitPriceMicro = 1_200_000, Qty = 4, TotalCents = bread.RefundCents(4) });
         Assert.Contains("available for return", svc.Validate(req));
         req.Lines[0].Qty = 2;
@@ -101,6 +101,8 @@ public class RulesStornoTablesTests
         Assert.Equal(220, res.RefundCents);
         Assert.Equal("Хляб Б 1.20 x 2.000 -0.20", printer.Sold.Last());
         Assert.Equal((780L, 1m), (cash.BalanceCents(), stornos.Lines(saleId)[0].RemainingQty));
+        // 3 sold, 2 back to stock
+        Assert.Equal(-1m, new StockRepository(db).StockOf(1));
     }
 
     [Fact]

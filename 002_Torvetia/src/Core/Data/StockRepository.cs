@@ -100,7 +100,8 @@ namespace Torvetia.Data
                     "SELECT item_id, SUM(q) FROM (" +
                     "SELECT m.item_id, m.qty AS q FROM stock_moves m JOIN stock_docs d ON d.id = m.doc_id WHERE d.annulled = 0 AND d.utc <= @at AND m.item_id IN @ids " +
                     "UNION ALL SELECT l.item_id, -l.qty FROM sale_lines l JOIN sales s ON s.id = l.sale_id " +
-                    "WHERE s.kind = 0 AND s.status = 2 AND s.closed_utc <= @at AND l.item_id IN @ids) GROUP BY item_id", new { at, ids }, tx)
+                    "WHERE (s.kind = 0 OR s.kind = 1 AND s.storno_stock = 0 AND s.stock_committed_utc IS NOT NULL) " +
+                    "AND s.status = 2 AND s.closed_utc <= @at AND l.item_id IN @ids) GROUP BY item_id", new { at, ids }, tx)
                 .ToDictionary(r => r.Id, r => (decimal)r.Qty);
         }
 
