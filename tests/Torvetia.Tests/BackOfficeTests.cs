@@ -144,6 +144,28 @@ public class BackOfficeTests
     }
 
     [Fact]
+    public void InvoiceNumbersAndIssuerAreReadUnderTheKeysTheProgramHandsIt()
+    {
+        using var root = new TempRoot();
+        var db = NewDb();
+        var settings = new SettingsRepository(db);
+        (InvoiceRepository.Scope, InvoiceRepository.StartKey, InvoiceRepository.EndKey, InvoiceRepository.CompanyNameKey) = ("Admin", "From", "To", "Firm");
+        try
+        {
+            settings.Set("Admin", "From", "500");
+            settings.Set("Admin", "To", "509");
+            settings.Set("Admin", "Firm", "Магазин ООД");
+            var invoices = new InvoiceRepository(db);
+            Assert.Equal(("0000000500", (long?)10), (invoices.NextNo(), invoices.NosLeft()));
+            Assert.Equal("Магазин ООД", InvoiceRepository.IssuerFrom(settings).Name);
+        }
+        finally
+        {
+            (InvoiceRepository.Scope, InvoiceRepository.StartKey, InvoiceRepository.EndKey, InvoiceRepository.CompanyNameKey) = ("Invoices", "InvoiceStart", "InvoiceEnd", "CompanyName");
+        }
+    }
+
+    [Fact]
     public void InvoiceIsIssuedInTheNumberRange_AndAnnulledOnce()
     {
         using var root = new TempRoot();

@@ -103,4 +103,29 @@ public class DataCoreTests
         Assert.Equal("before", settings.Get("App", "Name", null));
         Assert.Null(BackupService.ApplyPendingRestore(db.DbPath));
     }
+
+    [Fact]
+    public void BackupReadsItsSettingsUnderTheKeysTheProgramHandsIt()
+    {
+        using var root = new TempRoot();
+        var db = NewDb();
+        var settings = new SettingsRepository(db);
+        BackupService.Scope = "App";
+        BackupService.KeepKey = "BkKeep";
+        BackupService.EnabledKey = "BkOn";
+        try
+        {
+            var backup = new BackupService(db, settings);
+            settings.Set("App", "BkKeep", "1");
+            Assert.True(backup.Run("a").Ok);
+            Assert.True(backup.Run("b").Ok);
+            Assert.Single(backup.ListBackups());
+            settings.Set("App", "BkOn", "0");
+            Assert.False(backup.Run("c").Ok);
+        }
+        finally
+        {
+            (BackupService.Scope, BackupService.KeepKey, BackupService.EnabledKey) = ("Backup", "Keep", "Enabled");
+        }
+    }
 }

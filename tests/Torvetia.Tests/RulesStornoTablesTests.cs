@@ -52,10 +52,11 @@ public class RulesStornoTablesTests
         Assert.Equal(new[] { "Клиент" }, res.AppliedRuleNames);
     }
 
-    /// <summary>Бележка 17 (или дадената) на ФП 02000001: 3 хляба (330 с отстъпка 30) и мляко (360).</summary>
-    private static long FiscalizedSale(SaleRepository sales, long receiptNo = 17, DateTime? deviceTime = null)
+    /// <summary>Бележка 17 (или дадената) на ФП 02000001: 3 хляба (330 с отстъпка 30) и мляко (360); с клиент — на кредит.</summary>
+    private static long FiscalizedSale(SaleRepository sales, long receiptNo = 17, DateTime? deviceTime = null, int? partnerId = null)
     {
-        var sale = new Sale { SaleNo = 1, Status = 1, OperatorUserId = 1, OpenedUtc = DateTime.UtcNow, TotalCents = 690, CurrencyId = 1 };
+        var sale = new Sale { SaleNo = 1, Status = 1, OperatorUserId = 1, OpenedUtc = DateTime.UtcNow, TotalCents = 690, CurrencyId = 1, PartnerId = partnerId };
+        if (partnerId != null) sale.Payments.Add(new SalePayment { Kind = (int)PaymentKind.Credit, AmountCents = 690 });
         sale.Lines.Add(new SaleLine { ItemId = 1, ItemName = "Хляб", VatLetter = "Б", UnitPriceMicro = 1_200_000, Qty = 3, TotalCents = 330, DiscountCents = 30 });
         sale.Lines.Add(new SaleLine { ItemName = "Мляко", VatLetter = "Б", UnitPriceMicro = 3_600_000, Qty = 1, TotalCents = 360 });
         long saleId = sales.Insert(sale);
@@ -103,6 +104,41 @@ public class RulesStornoTablesTests
         Assert.Equal((780L, 1m), (cash.BalanceCents(), stornos.Lines(saleId)[0].RemainingQty));
         // 3 sold, 2 back to stock
         Assert.Equal(-1m, new StockRepository(db).StockOf(1));
+    }
+
+    [Fact]
+    public void StornoOfACreditSaleRepaysTheDebtInsteadOfPayingCashOut()
+    {
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        using var root = new TempRoot();
+        var db = NewDb();
+        var printer = new Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn(Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn.Dialect.Datecs);
+        var device = new Torvetia.Fiscal.Datecs.DatecsFiscalDevice(printer, "1", 1, 1251, 1, null, Torvetia.Fiscal.Datecs.DatecsVariant.FiscalPrinter);
+        device.OpenReceipt(FiscalReceiptType.Sale, null, "DT000001-AB12-0000001");
+        device.AddSaleLine("Хляб", 'Б', 1_200_000, 3m, 30);
+        device.AddSaleLine("Мляко", 'Б', 3_600_000, 1m);
+        device.Payment(PaymentKind.Cash, 690);
+        var sold = device.CloseReceipt();
+        var client = new Partner { Name = "Клиент" };
+        new AdminRepository(db).SavePartner(client, 1);
+        var sales = new SaleRepository(db);
+        long saleId = FiscalizedSale(sales, sold.ReceiptNo, sold.DeviceTime, client.Id);
+        var stornos = new StornoRepository(db);
+        var cash = new CashBookRepository(db);
+        // As MainWindow and the admin window's storno hook fill it.
+        var credits = new CreditRepository(db);
+        var svc = new Torvetia.Services.StornoService(() => device, stornos, sales, new FiscalOpRepository(db), cash, new SettingsRepository(db))
+            { CreditOutstanding = credits.Outstanding, CreditFormalRepay = credits.RepaySale, PartnerNameOfSale = credits.PartnerName };
+
+        var bread = stornos.Lines(saleId)[0];
+        var req = new StornoRequest { Type = StornoType.Refund, Original = stornos.FindByFiscal("02000001", sold.ReceiptNo, sold.DeviceTime),
+            OrigReceiptNo = sold.ReceiptNo, OrigDeviceTime = sold.DeviceTime, OrigFiscalMemoryNo = "02000001" };
+        req.Lines.Add(new StornoRequestLine { OrigLineId = bread.LineId, ItemId = 1, ItemName = "Хляб", VatLetter = "Б", VatRatePercent = 20,
+            UnitPriceMicro = 1_200_000, Qty = 2, TotalCents = bread.RefundCents(2) });
+        var res = svc.Execute(req, new User { Id = 1, UnpCode = "AB12", DisplayName = "Иван" });
+        Assert.True(res.Ok, res.Message);
+        // The 2,20 returned come off the debt: nothing leaves the empty cash box.
+        Assert.Equal((0L, 0L, 470L), (res.RefundCents, cash.BalanceCents(), credits.Outstanding(saleId)));
     }
 
     [Fact]

@@ -189,9 +189,34 @@ namespace Torvetia
             base.OnExit(e);
         }
 
+        // Core reads the backup, company and invoice settings under the keys that the admin window writes.
+        private static void ShareSettingKeys()
+        {
+            BackupService.Scope = StringTable.CachedString17();
+            BackupService.EnabledKey = StringTable.BackupEnabledKey();
+            BackupService.KeepKey = StringTable.BackupKeepKey();
+            BackupService.IdleKey = StringTable.BackupIdleKey();
+            BackupService.CopyDirKey = StringTable.BackupCopyDirKey();
+            BackupService.CopyKeepKey = StringTable.BackupCopyKeepKey();
+            InvoiceRepository.Scope = StringTable.CachedString74();
+            InvoiceRepository.StartKey = StringTable.InvoiceStartKey();
+            InvoiceRepository.EndKey = StringTable.InvoiceEndKey();
+            InvoiceRepository.CompanyNameKey = StringTable.CompanyNameKey();
+            InvoiceRepository.CompanyEikKey = StringTable.CompanyEikKey();
+            InvoiceRepository.VatNumberKey = StringTable.VatNumberKey();
+            InvoiceRepository.VatRegisteredKey = StringTable.VatRegisteredKey();
+            InvoiceRepository.MolKey = StringTable.MolKey();
+            InvoiceRepository.CityKey = StringTable.CityKey();
+            InvoiceRepository.AddressKey = StringTable.AddressKey();
+            InvoiceRepository.IbanKey = StringTable.IbanKey();
+            InvoiceRepository.BankKey = StringTable.BankKey();
+            InvoiceRepository.PlaceKey = StringTable.PlaceKey();
+        }
+
         protected override void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            ShareSettingKeys();
 
             // OR-ing adds TLS 1.2 without removing protocols already enabled.
             try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }

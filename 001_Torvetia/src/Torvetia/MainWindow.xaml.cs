@@ -360,7 +360,9 @@ namespace Torvetia
         private void OnStorno(object sender, RoutedEventArgs e)
         {
             var stornos = new StornoRepository(_db);
-            var service = new StornoService(() => _vm.FiscalDevice, stornos, new SaleRepository(_db), new FiscalOpRepository(_db), _cashBook, _settings);
+            var credits = new CreditRepository(_db);
+            var service = new StornoService(() => _vm.FiscalDevice, stornos, new SaleRepository(_db), new FiscalOpRepository(_db), _cashBook, _settings)
+                { CreditOutstanding = credits.Outstanding, CreditFormalRepay = credits.RepaySale, PartnerNameOfSale = credits.PartnerName };
             new StornoWindow(service, stornos, _items, _users, _cashBook, () => _vm.FiscalDevice, _vm.CurrentOperator) { Owner = this }.ShowDialog();
             FocusInput();
         }

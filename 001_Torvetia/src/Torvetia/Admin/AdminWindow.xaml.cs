@@ -143,8 +143,10 @@ public partial class AdminWindow : Window
         // A report row opens the storno of its receipt through this hook (ReportWindow), as this
         // user and on this window's device.
         var stornos = new StornoRepository(db);
+        var credits = new CreditRepository(db);
         ReportActions.OpenStorno = (search, owner) => new StornoWindow(
-            new StornoService(device, stornos, new SaleRepository(db), new FiscalOpRepository(db), cashBook, settings),
+            new StornoService(device, stornos, new SaleRepository(db), new FiscalOpRepository(db), cashBook, settings)
+                { CreditOutstanding = credits.Outstanding, CreditFormalRepay = credits.RepaySale, PartnerNameOfSale = credits.PartnerName },
             stornos, new ItemRepository(db), users, cashBook, device, user) { Owner = owner, InitialSearch = search }.ShowDialog();
 
         RoleTabs();

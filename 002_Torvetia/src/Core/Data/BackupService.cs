@@ -26,7 +26,9 @@ namespace Torvetia.Data
     /// </summary>
     public sealed class BackupService
     {
-        public const string Scope = "Backup";
+        // Разделът и ключовете, под които администрацията пише настройките; програмата ги подава при старта.
+        public static string Scope = "Backup";
+        public static string EnabledKey = "Enabled", KeepKey = "Keep", IdleKey = "IdleMinutes", CopyDirKey = "CopyDir", CopyKeepKey = "CopyKeep";
         private const string PendingFile = "restore.pending";
         private static readonly object Gate = new object();
 
@@ -41,11 +43,11 @@ namespace Torvetia.Data
 
         public static string BackupDir => Path.Combine(AppPaths.DataRoot, "backup");
 
-        public bool Enabled => _settings.GetBool(Scope, "Enabled", true);
-        public int Keep => Number("Keep", 30);
-        public int IdleMinutes => Number("IdleMinutes", 10);
-        public string CopyDir => _settings.Get(Scope, "CopyDir", "");
-        public int CopyKeep => Number("CopyKeep", 10);
+        public bool Enabled => _settings.GetBool(Scope, EnabledKey, true);
+        public int Keep => Number(KeepKey, 30);
+        public int IdleMinutes => Number(IdleKey, 10);
+        public string CopyDir => _settings.Get(Scope, CopyDirKey, "");
+        public int CopyKeep => Number(CopyKeepKey, 10);
         public string LastUtc => _settings.Get(Scope, "LastUtc", "");
         public string LastStatus => _settings.Get(Scope, "LastStatus", "");
 

@@ -120,6 +120,26 @@ namespace Torvetia.Data
             return plan;
         }
 
+        // Клиентът на продажбата; null — без клиент.
+        private (int Id, string Name)? PartnerOf(long saleId)
+        {
+            using (var c = Db.Open())
+                return c.QueryFirstOrDefault<(int Id, string Name)?>("SELECT p.id, p.name FROM sales s JOIN partners p ON p.id = s.partner_id WHERE s.id = @saleId", new { saleId });
+        }
+
+        /// <summary>Колко остава да се плати по продажбата на кредит; 0 — нищо.</summary>
+        public long Outstanding(long saleId)
+            => PartnerOf(saleId) is { } p ? Debts(p.Id, true).Where(d => d.SaleId == saleId).Sum(d => d.DueCents) : 0;
+
+        /// <summary>Погасяване по една продажба (сторно на продажба на кредит): дългът ѝ и внасянето в касовата книга.</summary>
+        public void RepaySale(long saleId, long cents, int userId, string note)
+        {
+            var p = PartnerOf(saleId) ?? throw new InvalidOperationException("Продажбата няма клиент.");
+            Repay(p.Id, Plan(p.Id, cents, new[] { saleId }), userId, note, null);
+        }
+
+        public string PartnerName(long saleId) => PartnerOf(saleId)?.Name;
+
         /// <summary>Записва погасяването по продажбите и прихода в касовата книга (внасяне).</summary>
         public void Repay(int partnerId, CreditRepayPlan plan, int userId, string note, long? fiscalOpId)
         {

@@ -14,9 +14,12 @@ namespace Torvetia.Data
     /// <summary>Издадените фактури: номериране в партидата от настройките, продажбите по тях, анулиране и плащане по банка.</summary>
     public sealed class InvoiceRepository
     {
-        // Настройките на фирмата и партидата номера.
-        public const string Scope = "Invoices";
-        public const string StartKey = "InvoiceStart", EndKey = "InvoiceEnd";
+        // Настройките на фирмата и партидата номера: разделът и ключовете, под които ги пише администрацията;
+        // програмата ги подава при старта.
+        public static string Scope = "Invoices";
+        public static string StartKey = "InvoiceStart", EndKey = "InvoiceEnd";
+        public static string CompanyNameKey = "CompanyName", CompanyEikKey = "CompanyEik", VatNumberKey = "VatNumber", VatRegisteredKey = "VatRegistered",
+            MolKey = "Mol", CityKey = "City", AddressKey = "Address", IbanKey = "Iban", BankKey = "Bank", PlaceKey = "Place";
 
         private sealed class Record
         {
@@ -48,8 +51,8 @@ namespace Torvetia.Data
             Func<string, string> get = k => s.Get(Scope, k, "");
             return new InvoiceIssuer
             {
-                Name = get("CompanyName"), Eik = get("CompanyEik"), VatNo = get("VatNumber"), VatRegistered = s.GetBool(Scope, "VatRegistered", false),
-                Mol = get("Mol"), City = get("City"), Address = get("Address"), Iban = get("Iban"), Bank = get("Bank"), Place = get("Place"),
+                Name = get(CompanyNameKey), Eik = get(CompanyEikKey), VatNo = get(VatNumberKey), VatRegistered = s.GetBool(Scope, VatRegisteredKey, false),
+                Mol = get(MolKey), City = get(CityKey), Address = get(AddressKey), Iban = get(IbanKey), Bank = get(BankKey), Place = get(PlaceKey),
             };
         }
 
