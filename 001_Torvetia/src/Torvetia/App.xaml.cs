@@ -189,9 +189,12 @@ namespace Torvetia
             base.OnExit(e);
         }
 
-        // Core reads the backup, company and invoice settings under the keys that the admin window writes.
+        // Core reads the backup, company and invoice settings under the keys that the admin window writes,
+        // and the workstation's settings (card terminal, tile order) where the device panel and the sale screen write them.
         private static void ShareSettingKeys()
         {
+            SettingsKeys.Point = StringTable.CachedString17();
+            SettingsKeys.TileSort = StringTable.TileSortSettingKey();
             BackupService.Scope = StringTable.CachedString17();
             BackupService.EnabledKey = StringTable.BackupEnabledKey();
             BackupService.KeepKey = StringTable.BackupKeepKey();

@@ -95,10 +95,11 @@ namespace Torvetia.ViewModels
         public const string TouchOnly = "touch";
     }
 
+    // The values that ToggleTileSort stores.
     public static class TileSorts
     {
-        public const string ByTouch = "code";
-        public const string ByName = "name";
+        public static string ByTouch => global::App.Resources.StringTable.SettingFalse();
+        public static string ByName => global::App.Resources.StringTable.SettingTrue();
     }
 
     /// <summary>Ключовете на четките в ресурсите на приложението (App.xaml).</summary>

@@ -3,9 +3,10 @@ namespace Torvetia.Core.Models
     /// <summary>Разделите и ключовете на настройките на екрана за продажба и стойностите им.</summary>
     public static class SettingsKeys
     {
-        // Раздели: продажбата и работното място (касата).
+        // Раздели: продажбата и работното място (касата). Работното място е разделът на устройствата, под който
+        // програмата пише и подредбата на плочките; тя го подава при старта, както и ключа на подредбата.
         public const string Sale = "Sale";
-        public const string Point = "Point";
+        public static string Point = "Point";
 
         public const string On = "on";
         public const string Off = "off";
@@ -37,7 +38,8 @@ namespace Torvetia.Core.Models
 
         public const string FiscalMode = "FiscalMode";
         public const string FiscalModeOff = Off;
-        public const string FiscalDevice = "FiscalDevice";
+        // Моделът на картовия терминал, както го пише панелът на устройствата.
+        public const string FiscalDevice = Torvetia.Devices.DeviceCatalog.TerminalKey + Torvetia.Devices.DeviceCatalog.ModelSuffix;
         public const string LabelPrinter = "LabelPrinter";
         public const string TouchMode = "TouchMode";
         public const string GroupsPosition = "GroupsPosition";
@@ -47,7 +49,7 @@ namespace Torvetia.Core.Models
         public const string TileColumns = "TileColumns";
         public const string TileMode = "TileMode";
         public const string Paging = "Paging";
-        public const string TileSort = "TileSort";
+        public static string TileSort = "TileSort";
         public const string QuickPay = "QuickPay";
         public const string ShowAllGroup = "ShowAllGroup";
     }
