@@ -66,19 +66,25 @@ public class RulesStornoTablesTests
         return saleId;
     }
 
-    [Fact]
-    public void StornoServiceRefusesAnOverReturnAndPrintsTheReturnOnTheDevice()
+    /// <summary>Същата бележка, напечатана на фискалното устройство (стенд) — сторно се прави само по негов документ.</summary>
+    private static (IFiscalDevice Device, Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn Printer, FiscalReceiptResult Sold) SaleOnTheDevice()
     {
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-        using var root = new TempRoot();
-        var db = NewDb();
         var printer = new Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn(Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn.Dialect.Datecs);
         var device = new Torvetia.Fiscal.Datecs.DatecsFiscalDevice(printer, "1", 1, 1251, 1, null, Torvetia.Fiscal.Datecs.DatecsVariant.FiscalPrinter);
         device.OpenReceipt(FiscalReceiptType.Sale, null, "DT000001-AB12-0000001");
         device.AddSaleLine("Хляб", 'Б', 1_200_000, 3m, 30);
         device.AddSaleLine("Мляко", 'Б', 3_600_000, 1m);
         device.Payment(PaymentKind.Cash, 690);
-        var sold = device.CloseReceipt();
+        return (device, printer, device.CloseReceipt());
+    }
+
+    [Fact]
+    public void StornoServiceRefusesAnOverReturnAndPrintsTheReturnOnTheDevice()
+    {
+        using var root = new TempRoot();
+        var db = NewDb();
+        var (device, printer, sold) = SaleOnTheDevice();
         var sales = new SaleRepository(db);
         long saleId = FiscalizedSale(sales, sold.ReceiptNo, sold.DeviceTime);
         var stornos = new StornoRepository(db);
@@ -109,16 +115,9 @@ public class RulesStornoTablesTests
     [Fact]
     public void StornoOfACreditSaleRepaysTheDebtInsteadOfPayingCashOut()
     {
-        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
         using var root = new TempRoot();
         var db = NewDb();
-        var printer = new Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn(Torvetia.Stubs.FiscalPrinter.FiscalPrinterStandIn.Dialect.Datecs);
-        var device = new Torvetia.Fiscal.Datecs.DatecsFiscalDevice(printer, "1", 1, 1251, 1, null, Torvetia.Fiscal.Datecs.DatecsVariant.FiscalPrinter);
-        device.OpenReceipt(FiscalReceiptType.Sale, null, "DT000001-AB12-0000001");
-        device.AddSaleLine("Хляб", 'Б', 1_200_000, 3m, 30);
-        device.AddSaleLine("Мляко", 'Б', 3_600_000, 1m);
-        device.Payment(PaymentKind.Cash, 690);
-        var sold = device.CloseReceipt();
+        var (device, printer, sold) = SaleOnTheDevice();
         var client = new Partner { Name = "Клиент" };
         new AdminRepository(db).SavePartner(client, 1);
         var sales = new SaleRepository(db);
