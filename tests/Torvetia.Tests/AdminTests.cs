@@ -9,7 +9,9 @@ using Torvetia.Core.Models;
 using Torvetia.Core.Services;
 using Torvetia.Core.Services.Printing;
 using Torvetia.Core.Services.Reports;
+using Torvetia.Admin;
 using Torvetia.Data;
+using Torvetia.Fiscal;
 using Torvetia.Services;
 using Xunit;
 
@@ -125,5 +127,30 @@ public class AdminTests
         Assert.Null(service.Url);
         using var again = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         await Assert.ThrowsAnyAsync<Exception>(() => again.GetStringAsync("http://localhost:" + port + "/"));
+    }
+
+    [Fact]
+    public void AdvancedSettingsWriteTheValuesTheirReadersCompare()
+    {
+        using var root = new TempRoot();
+        var settings = new SettingsRepository(NewDb());
+        // As the advanced tab saves an edited value: under the entry's scope and key, normalized.
+        void Save(string key, string value) { var s = AdvancedCatalog.Find(key); settings.Set(s.Scope, s.Key, s.Normalize(value)); }
+
+        Assert.Equal(new[] { RulesPreviewMode.Off, RulesPreviewMode.On, RulesPreviewMode.Auto },
+            AdvancedCatalog.Find(SettingsKeys.RulesPreview).Options.Select(o => SaleOptions.ParseRulesPreview(o.Value)));
+        Assert.Equal(Enum.GetValues<FiscalLineNameMode>(),
+            AdvancedCatalog.Find(SettingsKeys.FiscalLineName).Options.Select(o => SaleOptions.ParseFiscalLineName(o.Value)));
+        Assert.True(FiscalFactory.BlockWithoutDevice(settings));
+        Save("SELL_NO_FISCAL", AdvancedCatalog.Find("SELL_NO_FISCAL").Options[1].Value);
+        Assert.False(FiscalFactory.BlockWithoutDevice(settings));
+        Save(SettingsKeys.FiscalMode, "1");
+        Assert.NotEqual(SettingsKeys.FiscalModeOff, settings.Get(SettingsKeys.Point, SettingsKeys.FiscalMode, SettingsKeys.FiscalModeOff), StringComparer.OrdinalIgnoreCase);
+        Save("type", "1");
+        Assert.Equal("fptr", settings.Get("device", "type", ""));
+        Save(SettingsKeys.CancelAsOperationReturn, "true");
+        Assert.True(settings.GetBool(SettingsKeys.Sale, SettingsKeys.CancelAsOperationReturn, false));
+        Save(Sk.BackdateDays, "3");
+        Assert.Equal(DateTime.Today.AddDays(-3), BackdateHelper.GetEarliestBackdate(new User { Role = UserRole.Cashier }, settings));
     }
 }

@@ -69,6 +69,19 @@ public class DeviceTests
     }
 
     [Fact]
+    public void Scale_AsksTheNumberTheAdminWindowStored()
+    {
+        using var stand = new ScaleStandIn { Grams = 500, Number = 3 };
+        var s = ScaleAt(stand);
+        s.Set("device", ScaleConfig.NumberKey, "2");
+        using (var other = Scales.Create(ScaleConfig.From(s.Read)))
+            Assert.False(other.Read().Answered);
+        s.Set("device", ScaleConfig.NumberKey, "3");
+        using (var scale = Scales.Create(ScaleConfig.From(s.Read)))
+            Assert.Equal(0.5m, scale.ReadWeightKg());
+    }
+
+    [Fact]
     public void ElicomPlu_ProgramsTwoItems_ReadsThemBack_AndIsRefusedOutsideProgramming()
     {
         using var stand = new ScaleStandIn();

@@ -17,6 +17,7 @@ using Torvetia.Core.Abstractions;
 using Torvetia.Core.Services;
 using Torvetia.Core.Services.Licensing;
 using Torvetia.Data;
+using Torvetia.Devices;
 using Torvetia.Extensions;
 using Torvetia.Fiscal;
 using Torvetia.Services;
@@ -195,6 +196,17 @@ namespace Torvetia
         {
             SettingsKeys.Point = StringTable.CachedString17();
             SettingsKeys.TileSort = StringTable.TileSortSettingKey();
+            SettingsKeys.Office = StringTable.CachedString74();
+            SettingsKeys.PremiumReports = StringTable.PremiumReportsKey();
+            SettingsKeys.CustomerScreen = CustomerScreen.Key;
+            SettingsKeys.PinLogin = StringTable.CachedString103();
+            SettingsKeys.FlagOn = StringTable.CachedString105();
+            SettingsKeys.FlagOff = StringTable.CachedString104();
+            DeviceCatalog.PrinterKey = StringTable.PrinterGroupKey();
+            DeviceCatalog.ScaleKey = StringTable.ScaleGroupKey();
+            DeviceCatalog.TerminalKey = StringTable.TerminalGroupKey();
+            DeviceCatalog.EscPosModel = StringTable.EscPosModelKey();
+            ScaleConfig.NumberKey = StringTable.StringAt2656();
             BackupService.Scope = StringTable.CachedString17();
             BackupService.EnabledKey = StringTable.BackupEnabledKey();
             BackupService.KeepKey = StringTable.BackupKeepKey();

@@ -156,7 +156,8 @@ public partial class AdminWindow : Window
         toDatePicker.SelectedDate = DateTime.Today;
         RefreshReports();
 
-        var showTables = _settings.Get(StringTable.CachedString74(), StringTable.TablesModeKey(), StringTable.CachedString104()) == StringTable.CachedString105();
+        // Tables mode is the sale screen's restaurant mode, so both show the tables together.
+        var showTables = _settings.Get(SettingsKeys.Sale, SettingsKeys.RestaurantMode, SettingsKeys.Off) == SettingsKeys.On;
         tablesTab.Visibility = showTables ? Visibility.Visible : Visibility.Collapsed;
         if (showTables) reportsHost.Content = new TablesAdminPanel(new RestaurantRepository(db));
 
@@ -1786,7 +1787,7 @@ public partial class AdminWindow : Window
         var premium = Modules.Has(StringTable.PremiumModuleKey())
             && _settings.Get(StringTable.CachedString74(), StringTable.PremiumReportsKey(), StringTable.CachedString104()) == StringTable.CachedString105();
         var all = new ReportRepository(_db).All();
-        var tablesMode = _settings.Get(StringTable.CachedString74(), StringTable.TablesModeKey(), StringTable.CachedString104()) == StringTable.CachedString105();
+        var tablesMode = _settings.Get(SettingsKeys.Sale, SettingsKeys.RestaurantMode, SettingsKeys.Off) == SettingsKeys.On;
         // Reports in the tables category appear only in tables mode, even if the role allows them.
         Func<ReportDef, bool> allowed = r => ReportRepository.Allowed(r, _admin) && (r.Category != StringTable.TablesCategory() || tablesMode);
         // Tier 0 reports are always shown. Tier 1 needs extended reports, and tier 2 also needs

@@ -14,7 +14,7 @@ namespace Torvetia.Admin
     public static class BackdateHelper
     {
         // Дни назад (раздел Sk.Purchases): за касиер и за администратор.
-        private const string DaysKey = "BackdateDays";
+        private const string DaysKey = Sk.BackdateDays;
         private const string SupervisorDaysKey = "BackdateDaysSupervisor";
 
         /// <summary>Най-ранният ден, с който потребителят може да запише или анулира складов документ.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using App.Resources;
 using Torvetia.Core.Abstractions;
 
 namespace Torvetia.Services
@@ -24,9 +25,9 @@ namespace Torvetia.Services
         {
             foreach (var s in _all)
             {
-                // Only services whose "<key>.autostart" option is true start; a missing setting
-                // means off.
-                if (!settings.GetBool("options", s.Key + ".autostart", false)) continue;
+                // Only services ticked to start with the program in the admin window's services tab
+                // start; a missing setting means off.
+                if (!settings.GetBool(StringTable.CachedString17(), s.Key + StringTable.AutoStartSuffix(), false)) continue;
                 // A failure in one service is reported through toast and does not stop the rest
                 // from starting.
                 try { var r = s.Start(); if (toast != null) toast(s.Name + ": " + (r ?? s.Status)); }

@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using App.Resources;
 using Torvetia.Core.Abstractions;
 using Torvetia.Core.Services;
 using Torvetia.Fiscal;
@@ -37,13 +38,17 @@ namespace Torvetia.Services
         public static IFiscalDevice Create(ISettingsRepository settings, bool interactiveClockCheck)
             => Create(settings, interactiveClockCheck, false);
 
+        /// <summary>A device setting as the fiscal settings window saves it.</summary>
+        private static string Device(ISettingsRepository settings, string key, string fallback)
+            => settings.Get(StringTable.CachedString17(), key, fallback);
+
         /// <param name="quiet">No failure dialog — for the disconnected-mode reconnect loop.</param>
         public static IFiscalDevice Create(ISettingsRepository settings, bool interactiveClockCheck, bool quiet)
         {
-            var kind = settings.Get("DEVICE", "Type", "DEMO");
+            var kind = Device(settings, StringTable.CachedString37(), StringTable.CachedString79());
             // Demo is chosen from settings with no connection attempt, so no failure dialog can
             // follow.
-            if (string.Equals(kind, "DEMO", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(kind, StringTable.CachedString79(), StringComparison.OrdinalIgnoreCase))
             {
                 var demo = new DemoFiscalDevice();
                 demo.Capabilities.LineRounding = LineRounding(settings);
@@ -52,28 +57,28 @@ namespace Torvetia.Services
             try
             {
                 IFiscalTransport transport;
-                if (string.Equals(settings.Get("DEVICE", "Port", "COM"), "TCP", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(Device(settings, StringTable.CachedString80(), StringTable.CachedString81()), StringTable.CachedString202(), StringComparison.OrdinalIgnoreCase))
                 {
                     transport = new TcpFiscalTransport(
-                        settings.Get("DEVICE", "TcpHost", "127.0.0.1"),
-                        int.Parse(settings.Get("DEVICE", "TcpPort", "9100")),
+                        Device(settings, StringTable.CachedString203(), StringTable.CachedString204()),
+                        int.Parse(Device(settings, StringTable.CachedString86(), StringTable.CachedString87())),
                         // The login is passed only to a ZFP device — a value left over from a
                         // previous configuration must not reach a protocol that never expects one.
-                        string.Equals(kind, "ZFP", StringComparison.OrdinalIgnoreCase)
-                            ? settings.Get("DEVICE", "NetUser", "") : null);
+                        string.Equals(kind, StringTable.CachedString200(), StringComparison.OrdinalIgnoreCase)
+                            ? Device(settings, StringTable.CachedString88(), StringTable.CachedString19()) : null);
                 }
                 else
                 {
                     transport = new SerialFiscalTransport(
-                        settings.Get("DEVICE", "Name", "COM1"),
-                        int.Parse(settings.Get("DEVICE", "Baud", "115200")),
+                        Device(settings, StringTable.CachedString82(), StringTable.CachedString83()),
+                        int.Parse(Device(settings, StringTable.CachedString84(), StringTable.CachedString85())),
                         int.Parse(settings.Get("DEVICE", "ReadTimeout", "500")));
                 }
-                // Code page: 1251 on the XFP variant, else the device's native one (0).
-                var enc = settings.Get("DEVICE", "Variant", "ZFP") == "XFP" ? 1251 : 0;
+                // Code page: the device's native one (0) where the window saved it so, else 1251.
+                var enc = Device(settings, StringTable.CachedString91(), StringTable.CachedString92()) == StringTable.CachedString205() ? 0 : 1251;
                 // COM traffic log — opt-in; the debug recorder below is an independent channel.
                 System.Action<string> fLog = null;
-                if (settings.GetBool("DEVICE", "XFP_TLS", false))
+                if (Device(settings, StringTable.CachedString93(), StringTable.CachedString69()) == StringTable.CachedString70())
                     fLog = new FiscalComLog(FiscalComLog.DefaultPath()).Write;
                 if (Torvetia.Core.Services.DebugLog.Enabled)
                 {
@@ -82,19 +87,22 @@ namespace Torvetia.Services
                     // get every line.
                     fLog = s => { if (inner != null) inner(s); Torvetia.Core.Services.DebugLog.Write("COM", s); };
                     Torvetia.Core.Services.DebugLog.Write("COM", "Create: kind=" + kind + " port="
-                        + settings.Get("DEVICE", "Port", "COM") + " com=" + settings.Get("DEVICE", "Name", "COM1")
-                        + "/" + settings.Get("DEVICE", "Baud", "115200") + " tcp=" + settings.Get("DEVICE", "TcpHost", "127.0.0.1")
-                        + ":" + settings.Get("DEVICE", "TcpPort", "9100") + " to=" + settings.Get("DEVICE", "ReadTimeout", "500")
-                        + " dev=" + settings.Get("DEVICE", "DevNum", "0") + " opr=" + settings.Get("DEVICE", "Operator", "1")
-                        + " cp=" + settings.Get("DEVICE", "Variant", "ZFP"));
+                        + Device(settings, StringTable.CachedString80(), StringTable.CachedString81()) + " com=" + Device(settings, StringTable.CachedString82(), StringTable.CachedString83())
+                        + "/" + Device(settings, StringTable.CachedString84(), StringTable.CachedString85()) + " tcp=" + Device(settings, StringTable.CachedString203(), StringTable.CachedString204())
+                        + ":" + Device(settings, StringTable.CachedString86(), StringTable.CachedString87()) + " to=" + settings.Get("DEVICE", "ReadTimeout", "500")
+                        + " opr=" + Device(settings, StringTable.CachedString89(), StringTable.CachedString70())
+                        + " cp=" + enc);
                 }
-                var devNum = settings.Get("DEVICE", "DevNum", "0");
-                var opr = int.Parse(settings.Get("DEVICE", "Operator", "1"));
+                var devNum = Device(settings, StringTable.CachedString90(), StringTable.CachedString70());
+                // An operator number that is empty or not a number falls back to 1, as in the window.
+                int opr;
+                if (!int.TryParse(Device(settings, StringTable.CachedString89(), StringTable.CachedString70()).Trim(), out opr))
+                    opr = 1;
                 IFiscalDevice device;
-                if (string.Equals(kind, "ZFP", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(kind, StringTable.CachedString200(), StringComparison.OrdinalIgnoreCase))
                     device = new TremolZfpFiscalDevice(transport, devNum, opr, fLog,
-                        settings.Get("DEVICE", "ZFP_ADMIN_PASSWORD", "0000"));
-                else if (string.Equals(kind, "XFP", StringComparison.OrdinalIgnoreCase))
+                        settings.Get("DEVICE", "ZFP_ADMIN_PASSWORD", "0000"), Device(settings, StringTable.CachedString234(), null));
+                else if (string.Equals(kind, StringTable.CachedString199(), StringComparison.OrdinalIgnoreCase))
                 {
                     var xfp = new DatecsXFiscalDevice(transport, devNum, 1, opr, fLog);
                     int paCard;
@@ -110,7 +118,7 @@ namespace Torvetia.Services
                         xfp.CreditPay = paCredit;
                     device = xfp;
                 }
-                else if (string.Equals(kind, "Daisy", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(kind, StringTable.CachedString201(), StringComparison.OrdinalIgnoreCase))
                 {
                     var taxGr = settings.Get("DEVICE", "TaxGroup", "2");
                     var slipType = settings.Get("DEVICE", "SlipType", "C");
@@ -119,13 +127,13 @@ namespace Torvetia.Services
                 }
                 else
                     device = new DatecsFiscalDevice(transport, devNum, 1, enc, opr, fLog,
-                        string.Equals(kind, "DP", StringComparison.OrdinalIgnoreCase)
+                        string.Equals(kind, StringTable.CachedString197(), StringComparison.OrdinalIgnoreCase)
                             ? DatecsVariant.CashRegister
                             : DatecsVariant.FiscalPrinter);
                 int cols;
                 // A stored width wins and is locked, so the device query below runs only once per
                 // configuration.
-                if (int.TryParse(settings.Get("DEVICE", "Columns", ""), out cols) && cols > 0)
+                if (int.TryParse(Device(settings, StringTable.CachedString206(), StringTable.CachedString19()), out cols) && cols > 0)
                 {
                     device.Capabilities.ApplyColumns(cols, false);
                     device.Capabilities.ColumnsLocked = true;
@@ -142,9 +150,9 @@ namespace Torvetia.Services
                         // An unreachable device here only skips storing the width; it does not
                         // switch to demo.
                         device.GetInfo();
-                        settings.Set("DEVICE", "Columns", device.Capabilities.Columns.ToString());
-                        settings.Set("DEVICE", "ColumnsAuto", device.Capabilities.ColumnsFromDevice ? "1" : "0");
-                        settings.Set("DEVICE", "ColumnsReadOn", DateTime.Now.ToString("yyyy-MM-dd"));
+                        settings.Set(StringTable.CachedString17(), StringTable.CachedString206(), device.Capabilities.Columns.ToString());
+                        settings.Set(StringTable.CachedString17(), StringTable.CachedString207(), device.Capabilities.ColumnsFromDevice ? StringTable.CachedString212() : StringTable.CachedString213());
+                        settings.Set(StringTable.CachedString17(), StringTable.CachedString209(), DateTime.Now.ToString(StringTable.CachedString11()));
                     }
                     catch (Exception) { }
                 }

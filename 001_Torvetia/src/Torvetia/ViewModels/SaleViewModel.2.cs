@@ -267,9 +267,9 @@ namespace Torvetia.ViewModels
             var driver = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.FiscalDevice, FiscalDevices.None);
             cardTerminal = null;
             // cardTerminal is set only when the configured driver is an implemented model in the
-            // "Kkt" group. Otherwise it stays null.
+            // card terminal group. Otherwise it stays null.
             foreach (var g in DeviceCatalog.Groups)
-                if (g.Key == "Kkt")
+                if (g.Key == DeviceCatalog.TerminalKey)
                     foreach (var m in g.Models)
                         if (m.Key == driver && m.Implemented) cardTerminal = m.Key;
             Raise(nameof(CardEnabled));

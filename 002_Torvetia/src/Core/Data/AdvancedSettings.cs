@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Torvetia.Core.Models;
+using Torvetia.Fiscal;
 
 namespace Torvetia.Data
 {
@@ -164,6 +165,7 @@ namespace Torvetia.Data
             sale.Settings.Add(Bool(SettingsKeys.Sale, SettingsKeys.AutoSumClick, "Еднакви артикули се сумират в един ред", false));
             sale.Settings.Add(Bool(SettingsKeys.Sale, SettingsKeys.ShowStockColumn, "Наличност в редовете на бележката", false));
             sale.Settings.Add(Bool(SettingsKeys.Sale, SettingsKeys.ShowColumnHeaders, "Предупреждение при продажба над наличността", false));
+            sale.Settings.Add(Bool(SettingsKeys.Sale, SettingsKeys.CancelAsOperationReturn, "Еднакви редове се сливат в един върху касовата бележка", false));
             sale.Settings.Add(new AdvSetting
             {
                 Scope = SettingsKeys.Sale, Key = SettingsKeys.ItemTypeMode, Title = "Бутон „Продажба на кредит“", Kind = AdvKind.Choice, Default = SettingsKeys.Off,
@@ -176,11 +178,42 @@ namespace Torvetia.Data
             });
             sale.Settings.Add(Bool(SettingsKeys.Sale, SettingsKeys.RulesEnabled, "Ценови правила", true));
             sale.Settings.Add(Bool(SettingsKeys.Sale, SettingsKeys.RulesCombine, "Ценовите правила се съчетават", false));
+            sale.Settings.Add(new AdvSetting
+            {
+                Scope = SettingsKeys.Sale, Key = SettingsKeys.RulesPreview, Title = "Преглед на ценовите правила преди плащане", Kind = AdvKind.Choice, Default = nameof(RulesPreviewMode.Off),
+                Options = new List<AdvOption>
+                {
+                    new AdvOption { Value = nameof(RulesPreviewMode.Off), Label = "няма" },
+                    new AdvOption { Value = nameof(RulesPreviewMode.On), Label = "бутон" },
+                    new AdvOption { Value = nameof(RulesPreviewMode.Auto), Label = "сам при всяко плащане" },
+                },
+            });
             sale.Settings.Add(Int(SettingsKeys.Sale, SettingsKeys.MaxInlineQty, "Най-голямо количество, въведено пред кода", 100, 1));
             sale.Settings.Add(OnOff(SettingsKeys.AfterPickPanelMode, "При отваряне на плащането платеното е равно на дължимото"));
             sale.Settings.Add(OnOff(SettingsKeys.UnpFixedMode, "Един и същ код в УНП за всички оператори"));
             sale.Settings.Add(OnOff(SettingsKeys.RestaurantMode, "Ресторант (маси)"));
+            sale.Settings.Add(Bool(SettingsKeys.Office, SettingsKeys.PremiumReports, "Разширени справки (с модула им)", false, SettingsKeys.FlagOn, SettingsKeys.FlagOff));
             sale.Settings.Add(Int(SettingsKeys.Sale, SettingKeys.FiscalMaxItemNameChars, "Знаци от името на артикула върху касовата бележка", 22, 1, 255));
+            sale.Settings.Add(new AdvSetting
+            {
+                Scope = SettingsKeys.Sale, Key = SettingsKeys.FiscalLineName, Title = "Името на реда върху касовата бележка", Kind = AdvKind.Choice, Default = nameof(FiscalLineNameMode.Name),
+                Options = new List<AdvOption>
+                {
+                    new AdvOption { Value = nameof(FiscalLineNameMode.Name), Label = "името на артикула" },
+                    new AdvOption { Value = nameof(FiscalLineNameMode.Print), Label = "името за печат" },
+                    new AdvOption { Value = nameof(FiscalLineNameMode.Group), Label = "името на групата" },
+                    new AdvOption { Value = nameof(FiscalLineNameMode.GroupTop), Label = "името на главната група" },
+                },
+            });
+            sale.Settings.Add(new AdvSetting
+            {
+                Scope = "SELL", Key = "SELL_NO_FISCAL", Title = "Без достъпно фискално устройство", Kind = AdvKind.Choice, Default = "VSICHKI",
+                Options = new List<AdvOption>
+                {
+                    new AdvOption { Value = "VSICHKI", Label = "издаването се блокира" },
+                    new AdvOption { Value = "PAYLOAD", Label = "продажбата продължава в демо режим" },
+                },
+            });
 
             var point = new AdvGroup { Title = "Работно място", Note = "Важат за тази каса.", ProfilesKey = "point" };
             point.Settings.Add(Bool(SettingsKeys.Point, SettingsKeys.TouchMode, "Сензорен екран", false));
@@ -188,6 +221,11 @@ namespace Torvetia.Data
             point.Settings.Add(Int(SettingsKeys.Point, SettingsKeys.TileColumns, "Колони с плочки (0 = според екрана)", 0, 0, 8));
             point.Settings.Add(Bool(SettingsKeys.Point, SettingsKeys.QuickPay, "Бързо плащане", false));
             point.Settings.Add(Bool(SettingsKeys.Point, SettingsKeys.ShowAllGroup, "Група „Всички“", true));
+            point.Settings.Add(Bool(SettingsKeys.Point, SettingsKeys.FiscalMode, "Фискален режим: устройството се проверява преди продажба", false, SettingsKeys.On, SettingsKeys.FiscalModeOff));
+            point.Settings.Add(Bool(SettingsKeys.Point, SettingsKeys.PinLogin, "Вход с ПИН", false, SettingsKeys.FlagOn, SettingsKeys.FlagOff));
+            point.Settings.Add(Bool(SettingsKeys.Point, SettingsKeys.CustomerScreen, "Клиентски екран на втория монитор", false, SettingsKeys.FlagOn, SettingsKeys.FlagOff));
+            // Плащането с карта през фискалното устройство иска вида „fptr“ на устройството.
+            point.Settings.Add(Bool("device", "type", "Фискалното устройство приема и плащания с карта", false, "fptr", ""));
             point.Settings.Add(new AdvSetting
             {
                 Scope = SettingsKeys.Point, Key = SettingsKeys.UnpFixedCode, Title = "Код в УНП при един и същ код", Kind = AdvKind.Text,
@@ -198,6 +236,7 @@ namespace Torvetia.Data
             office.Settings.Add(new AdvSetting { Scope = Sk.Section, Key = Sk.Firm, Title = "Фирма в документите", Kind = AdvKind.Text });
             office.Settings.Add(Int(SettingKeys.Station, SettingKeys.ProfitPct, "Надценка при преоценка на доставка, %", int.Parse(SettingKeys.ProfitDefault), 0));
             office.Settings.Add(Bool(Sk.Purchases, Sk.OfferLinkOnSave, "При запис на доставка се предлага свързване с плащане", true));
+            office.Settings.Add(Int(Sk.Purchases, Sk.BackdateDays, "Дни назад за складов документ на касиер", 0, 0));
             office.Settings.Add(new AdvSetting
             {
                 Scope = Sk.Purchases, Key = Sk.SpayDefaultSource, Title = "Плащане към доставчик по подразбиране", Kind = AdvKind.Choice, Default = "0",

@@ -3,12 +3,15 @@ using System.Collections.Generic;
 namespace Torvetia.Devices
 {
     /// <summary>Групите устройства и моделите във всяка. Настройките на група се пазят
-    /// (в обхвата на устройствата) под ключ „група“ + наставка: ModelSuffix, PortSuffix …</summary>
+    /// (в обхвата на устройствата) под ключ „група“ + наставка: ModelSuffix, PortSuffix …
+    /// Имената на групите и на модела ESC/POS са тези, с които ги сравнява администрацията: програмата ги подава при
+    /// старта.</summary>
     public static class DeviceCatalog
     {
-        public const string PrinterKey = "Printer";
-        public const string ScaleKey = "Scale";
-        public const string TerminalKey = "Kkt";
+        public static string PrinterKey = "Printer";
+        public static string ScaleKey = "Scale";
+        public static string TerminalKey = "Kkt";
+        public static string EscPosModel = "escpos";
 
         public const string ModelSuffix = ".model";
         public const string PortSuffix = ".port";
@@ -17,9 +20,9 @@ namespace Torvetia.Devices
         public const string HostSuffix = ".host";
         public const string TcpPortSuffix = ".tcpport";
 
-        public static readonly IList<DeviceGroup> Groups = new List<DeviceGroup>
+        public static IList<DeviceGroup> Groups => new List<DeviceGroup>
         {
-            new DeviceGroup(PrinterKey, "Принтер за бележки", new DeviceModel("escpos", "ESC/POS принтер", true)),
+            new DeviceGroup(PrinterKey, "Принтер за бележки", new DeviceModel(EscPosModel, "ESC/POS принтер", true)),
             new DeviceGroup(ScaleKey, "Везна",
                 new DeviceModel(ScaleModels.Tis, "Elicom (протокол TIS) — COM или LAN", true),
                 new DeviceModel(ScaleModels.Datecs, "Datecs DT-W", true)),

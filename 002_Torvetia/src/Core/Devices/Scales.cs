@@ -46,10 +46,14 @@ namespace Torvetia.Devices
         /// <summary>Номер на везната; 0 — отговаря която и да е.</summary>
         public byte ScaleNo;
 
+        /// <summary>Ключът, под който администрацията пази номера на везната; програмата го подава при старта.</summary>
+        public static string NumberKey = "ScaleNo";
+
         public static ScaleConfig From(Func<string, string, string> read)
         {
             string g = DeviceCatalog.ScaleKey;
             int baud, netPort;
+            byte no;
             return new ScaleConfig
             {
                 Model = read(g + DeviceCatalog.ModelSuffix, ""),
@@ -58,6 +62,7 @@ namespace Torvetia.Devices
                 Baud = int.TryParse(read(g + DeviceCatalog.BaudSuffix, "9600"), out baud) ? baud : 9600,
                 Host = read(g + DeviceCatalog.HostSuffix, ""),
                 NetPort = int.TryParse(read(g + DeviceCatalog.TcpPortSuffix, "5001"), out netPort) ? netPort : 5001,
+                ScaleNo = byte.TryParse(read(NumberKey, "0"), out no) ? no : (byte)0,
             };
         }
 

@@ -39,7 +39,16 @@ namespace Torvetia.Core.Models
         public const string FiscalMode = "FiscalMode";
         public const string FiscalModeOff = Off;
         // Моделът на картовия терминал, както го пише панелът на устройствата.
-        public const string FiscalDevice = Torvetia.Devices.DeviceCatalog.TerminalKey + Torvetia.Devices.DeviceCatalog.ModelSuffix;
+        public static string FiscalDevice => Torvetia.Devices.DeviceCatalog.TerminalKey + Torvetia.Devices.DeviceCatalog.ModelSuffix;
+
+        // Подават се от програмата при старта: разделът на администрацията, ключовете на разширените справки и на
+        // клиентския екран, и стойностите „включено“/„изключено“, с които ги сравняват.
+        public static string Office = "Office";
+        public static string PremiumReports = "PremiumReports";
+        public static string CustomerScreen = "CustomerScreen";
+        public static string PinLogin = "PinLogin";
+        public static string FlagOn = On;
+        public static string FlagOff = Off;
         public const string LabelPrinter = "LabelPrinter";
         public const string TouchMode = "TouchMode";
         public const string GroupsPosition = "GroupsPosition";
@@ -84,5 +93,7 @@ namespace Torvetia.Core.Models
         public const string Purchases = "Purchases";
         public const string SpayDefaultSource = "SupplierPayDefaultSource";
         public const string OfferLinkOnSave = "OfferLinkOnSave";
+        // Дни назад за складов документ на касиер (BackdateHelper).
+        public const string BackdateDays = "BackdateDays";
     }
 }
