@@ -105,6 +105,22 @@ public class DataCoreTests
     }
 
     [Fact]
+    public void ResetEmptiesTheSales_AndTheSeededVatGroupsAndReportsAreAsInANewDatabase()
+    {
+        using var root = new TempRoot();
+        var db = NewDb();
+        string Seeded() { using var c = db.Open(); return string.Join("|", c.Query<string>("SELECT id || letter || rate_percent FROM vat_groups ORDER BY id")
+            .Concat(c.Query<string>("SELECT id || name || min_role || own_only || sql FROM reports ORDER BY id"))); }
+        var fresh = Seeded();
+        using (var c = db.Open()) c.Execute("UPDATE vat_groups SET rate_percent = 5; UPDATE reports SET min_role = 2");
+        new SaleRepository(db).Insert(new Sale { SaleNo = 1, Status = 2, OperatorUserId = 1, OpenedUtc = DateTime.UtcNow, TotalCents = 100 });
+
+        new BackupService(db, new SettingsRepository(db)).ResetToEmpty("test");
+        Assert.Equal(fresh, Seeded());
+        using (var c = db.Open()) Assert.Equal(0, c.ExecuteScalar<int>("SELECT COUNT(*) FROM sales"));
+    }
+
+    [Fact]
     public void BackupReadsItsSettingsUnderTheKeysTheProgramHandsIt()
     {
         using var root = new TempRoot();

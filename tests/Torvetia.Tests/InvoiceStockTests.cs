@@ -18,7 +18,7 @@ public class InvoiceStockTests
     static InvoiceStockTests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     // Фактура по продажба от два реда на клиент; фирмата е в настройките.
-    private static IssuedInvoice Issued(int payMethod)
+    private static IssuedInvoice Issued(int payMethod, long milkDiscount = 0)
     {
         var db = new Db();
         new MigrationRunner(db).Run();
@@ -27,9 +27,9 @@ public class InvoiceStockTests
         settings.Set(InvoiceRepository.Scope, "CompanyEik", "123456789");
         var client = new Partner { Name = "Клиент ЕООД", Eik = "987654321" };
         new AdminRepository(db).SavePartner(client, 1);
-        var sale = new Sale { SaleNo = 1, Status = 2, OperatorUserId = 1, PartnerId = client.Id, OpenedUtc = DateTime.UtcNow, ClosedUtc = DateTime.UtcNow, TotalCents = 1800 };
+        var sale = new Sale { SaleNo = 1, Status = 2, OperatorUserId = 1, PartnerId = client.Id, OpenedUtc = DateTime.UtcNow, ClosedUtc = DateTime.UtcNow, TotalCents = 1800 - milkDiscount, DiscountCents = milkDiscount };
         sale.Lines.Add(new SaleLine { ItemName = "Хляб бял", VatLetter = "Б", VatRatePercent = 20, UnitPriceMicro = 12_000_000, Qty = 1, TotalCents = 1200 });
-        sale.Lines.Add(new SaleLine { ItemName = "Мляко прясно 3,6% в стъклена бутилка от 1 литър", VatLetter = "Б", VatRatePercent = 20, UnitPriceMicro = 3_000_000, Qty = 2, TotalCents = 600 });
+        sale.Lines.Add(new SaleLine { ItemName = "Мляко прясно 3,6% в стъклена бутилка от 1 литър", VatLetter = "Б", VatRatePercent = 20, UnitPriceMicro = 3_000_000, Qty = 2, TotalCents = 600 - milkDiscount, DiscountCents = milkDiscount });
         var invoices = new InvoiceRepository(db);
         return invoices.Get(invoices.Issue(new SaleRepository(db).Insert(sale), payMethod, "Стоки по бон", 1).Id);
     }
@@ -59,7 +59,7 @@ public class InvoiceStockTests
     public void InvoiceSlipIsPrintedAsAServiceDocumentWithinTheDeviceWidth()
     {
         using var root = new TempRoot();
-        var inv = Issued(0);
+        var inv = Issued(0, 100);
         var printer = new FiscalPrinterStandIn(FiscalPrinterStandIn.Dialect.Datecs);
         using var dev = new DatecsFiscalDevice(printer, "1", 1, 1251, 1, null, DatecsVariant.FiscalPrinter);
         int width = Math.Min(dev.Capabilities.FreeTextMax, dev.Capabilities.Columns) - 2;
@@ -75,6 +75,8 @@ public class InvoiceStockTests
         int milk = lines.FindIndex(l => l.StartsWith("Мляко"));
         Assert.Equal("Мляко прясно 3,6% в стъклена бутилка от 1 литър", lines[milk] + " " + lines[milk + 1]);
         Assert.Matches("^2 x 3,00 +6,00$", lines.Single(l => l.StartsWith("2 x")));
-        Assert.Matches("^ОБЩО +18,00$", lines.Single(l => l.StartsWith("ОБЩО")));
+        // the discounted line shows its amount before the discount, so the lines add up to the total
+        Assert.Matches("^отстъпка +-1,00$", lines[milk + 3]);
+        Assert.Matches("^ОБЩО +17,00$", lines.Single(l => l.StartsWith("ОБЩО")));
     }
 }

@@ -11,9 +11,7 @@ using Xunit;
 
 namespace Torvetia.Tests;
 
-// Left out of the test build (Torvetia.Tests.csproj) until PrintService.cs is in Torvetia.csproj: it waits for
-// LicenseGate (issue 10) and ReportRepository.Descendants (issue 7); PrintingRepository.Groups reads the item
-// groups of the sales data. KitchenSend is used because a closed sale prints only under a licence.
+// KitchenSend is used because a closed sale prints only under a licence.
 public class PrintServiceTests
 {
     private static string Text(byte[] ticket) => Encoding.GetEncoding(28591).GetString(ticket);
@@ -40,6 +38,7 @@ public class PrintServiceTests
         var first = Text(Assert.Single(spare.Tickets(1)));
         Assert.Contains(Mik("РЕЗЕРВ вместо принтера \"Кухня\""), first);
         Assert.Contains(Mik("2 x Супа"), first);
+        Assert.True(first.StartsWith("\x1B@") && first.EndsWith("\x1D\x56\x42\0"));
         // the job is stored and the message raised after the ticket has gone
         Assert.True(System.Threading.SpinWait.SpinUntil(() => failed != null, 5000));
         var job = Assert.Single(svc.Repo.Jobs(10));

@@ -45,47 +45,6 @@ public class PrintingTests
         },
     };
 
-    /// <summary>Through the pieces that PrintService joins (it waits for LicenseGate and ReportRepository.Descendants):
-    /// a task's group takes its lines, the job is kept, and its payload goes to the TCP printer as the ESC/POS ticket.</summary>
-    [Fact]
-    public void KitchenTaskRoutesItsGroupsLines_JobIsKept_AndTheTicketReachesTheTcpPrinter()
-    {
-        using var root = new TempRoot();
-        using var printer = new EscPosPrinterStandIn();
-        var repo = new PrintingRepository(NewDb());
-        var bar = new PrinterDef { Name = "Бар", Kind = (int)PrinterKind.EscposTcp, Host = "127.0.0.1", TcpPort = printer.Port, Charset = EscPosCharset.Mik, Columns = 32 };
-        repo.SavePrinter(bar);
-        repo.SaveTask(new PrintTaskDef { Name = "Бар", Event = (int)PrintEvent.KitchenSend, Document = (int)PrintDocumentKind.KitchenDish, PrinterId = bar.Id, Rows = { new PrintTaskRow { Id = 5 } } });
-
-        var task = Assert.Single(repo.Tasks());
-        var lines = PrintDocuments.Match(Order(), task.Rows, Below);
-        Assert.Equal("Бира", Assert.Single(lines).Name);
-        var doc = PrintDocuments.Build(task, Order(), lines, bar.Columns);
-        var jobId = repo.AddJob(new PrintJob { TaskId = task.Id, PrinterId = bar.Id, Title = "Бар", Payload = PrintLine.ToJson(doc) });
-
-        var p = repo.Printers().Single();
-        using (var esc = EscPosPrinter.Tcp(p.Host, p.TcpPort))
-        {
-            Assert.False(esc.PaperStatus(2000).PaperOut);
-            esc.Send(EscPosRender.Render(PrintLine.FromJson(repo.Job(jobId).Payload)
-                .Select(l => new EscPosLine { Text = l.Text, Bold = l.Bold, Big = l.Big, Center = l.Center }).ToList(), p.CodePageCmd, p.Charset, p.Cut));
-        }
-        repo.UpdateJob(jobId, PrintJobStatus.Printed, bar.Id, null);
-
-        var ticket = Assert.Single(printer.Tickets(1));
-        Assert.Equal(new byte[] { 0x1B, 0x40 }, ticket.Take(2));
-        Assert.True(Find(ticket, EscPosCharset.Encode("2 x Бира", EscPosCharset.Mik)) > 0);
-        Assert.True(Find(ticket, EscPosCharset.Encode("Маса 4", EscPosCharset.Mik)) > 0);
-        Assert.Equal(-1, Find(ticket, EscPosCharset.Encode("салата", EscPosCharset.Mik)));
-        Assert.Equal(new byte[] { 0x1D, 0x56, 0x42, 0x00 }, ticket.Skip(ticket.Length - 4));
-        var job = Assert.Single(repo.Jobs(10));
-        Assert.Equal((PrintJobStatus.Printed, (int?)bar.Id), (job.Status, job.PrinterId));
-
-        printer.PaperOut = true;
-        using (var esc = EscPosPrinter.Tcp("127.0.0.1", printer.Port))
-            Assert.True(esc.PaperStatus(2000).PaperOut);
-    }
-
     [Fact]
     public void TaskRows_ExcludeAndItems_AndTheDocumentKinds()
     {

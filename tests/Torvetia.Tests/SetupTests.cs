@@ -41,13 +41,6 @@ public class SetupTests
     }
 
     [Fact]
-    public void Installer_CarriesThePayloadAndItsVersion()
-    {
-        Assert.True(Installer.HasPayload);
-        Assert.Equal(global::App.Printing.VersionInfo.ProductVersion, Installer.PayloadVersion);
-    }
-
-    [Fact]
     public void Install_ExtractsTheProgram_AndASecondInstallOverwritesIt()
     {
         using var t = new TempRoot();

@@ -160,22 +160,34 @@ namespace Torvetia.Data
             return Path.GetFileName(archivePath);
         }
 
-        /// <summary>Изчиства данните (всичко без потребителите и настройките); копие се прави преди това.</summary>
+        /// <summary>Изчиства данните (всичко без потребителите и настройките) и оставя редовете, които миграциите
+        /// слагат в нова база (ДДС групи, справки); копие се прави преди това.</summary>
         public string ResetToEmpty(string who)
         {
             var keep = new[] { "settings", "users", "schema_version" };
             int count = 0;
+            // Нова база от миграциите: от нея изчистените таблици взимат отново началните си редове.
+            var fresh = Path.Combine(Path.GetTempPath(), "torvetia-reset-" + Guid.NewGuid().ToString("N") + ".db");
+            new MigrationRunner(new Db(fresh)).Run();
             using (IDbConnection c = _db.Open())
-            using (var tx = c.BeginTransaction())
             {
-                foreach (var table in c.Query<string>("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'", transaction: tx))
+                c.Execute("ATTACH DATABASE @fresh AS fresh", new { fresh });
+                var seeded = c.Query<string>("SELECT name FROM fresh.sqlite_master WHERE type = 'table'").ToList();
+                using (var tx = c.BeginTransaction())
                 {
-                    if (keep.Contains(table)) continue;
-                    c.Execute("DELETE FROM \"" + table + "\"", transaction: tx);
-                    count++;
+                    foreach (var table in c.Query<string>("SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite_%'", transaction: tx))
+                    {
+                        if (keep.Contains(table)) continue;
+                        c.Execute("DELETE FROM \"" + table + "\"", transaction: tx);
+                        if (seeded.Contains(table)) c.Execute("INSERT INTO \"" + table + "\" SELECT * FROM fresh.\"" + table + "\"", transaction: tx);
+                        count++;
+                    }
+                    tx.Commit();
                 }
-                tx.Commit();
+                c.Execute("DETACH DATABASE fresh");
             }
+            Db.ClearPools();
+            File.Delete(fresh);
             MigrationRunner.Log("Базата е изчистена (" + who + ")");
             return "Изчистени таблици: " + count + ".";
         }

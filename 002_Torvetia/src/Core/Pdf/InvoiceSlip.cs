@@ -41,7 +41,7 @@ namespace Torvetia.Core.Pdf
             foreach (var l in inv.Sales.SelectMany(s => s.Lines))
             {
                 Add(l.ItemName);
-                Pair(Fmt.Qty(l.Qty) + " x " + Fmt.PricePlain(l.UnitPriceMicro), Fmt.MoneyPlain(l.TotalCents));
+                Pair(Fmt.Qty(l.Qty) + " x " + Fmt.PricePlain(l.UnitPriceMicro), Fmt.MoneyPlain(l.TotalCents + l.DiscountCents));
                 if (l.DiscountCents != 0) Pair("отстъпка", Fmt.MoneyPlain(-l.DiscountCents));
             }
             lines.Add(rule);
