@@ -196,6 +196,32 @@ public class BackOfficeTests
     }
 
     [Fact]
+    public void InvoiceOfAnOpenSaleCarriesItForTheReceipt_AndIsPaidOnceTheReceiptClosesIt()
+    {
+        using var root = new TempRoot();
+        var db = NewDb();
+        var admin = new AdminRepository(db);
+        var client = new Partner { Name = "Клиент", Eik = "987654321" };
+        admin.SavePartner(client, 1);
+        // The sale screen inserts its sale open (status 1) with the partner, then issues the invoice for it.
+        var sales = new SaleRepository(db);
+        var sale = new Sale { SaleNo = 7, Status = 1, OperatorUserId = 1, PartnerId = client.Id, OpenedUtc = DateTime.UtcNow, TotalCents = 1200 };
+        sale.Lines.Add(new SaleLine { ItemId = Item(admin, "1"), ItemName = "Хляб", VatLetter = "Б", VatRatePercent = 20, UnitPriceMicro = 6_000_000, Qty = 2, TotalCents = 1200 });
+        long saleId = sales.Insert(sale);
+        var inv = new InvoiceRepository(db).Issue(saleId, 0, null, 1);
+        var m = inv.Sales.Single(s => s.SaleId == saleId);
+        Assert.Equal((inv.DocNo, "Клиент", "987654321", 1200L, "Хляб", 2m), (m.InvoiceNo, m.PartnerName, m.PartnerEik, m.TotalCents, m.Lines.Single().ItemName, m.Lines.Single().Qty));
+        Assert.False(inv.Paid);
+        // What the receipt (FiscalizeInvoiced) records once the device has printed it.
+        sales.AddPayment(saleId, PaymentKind.Cash, m.TotalCents);
+        sales.UpdateStatus(saleId, 2, 31, "DT000001");
+        var paid = new InvoiceRepository(db).Get(inv.Id);
+        Assert.Equal((true, "31"), (paid.Paid, paid.ReceiptsSummary));
+        using (var c = db.Open())
+            Assert.Equal(1200L, c.ExecuteScalar<long>("SELECT amount_cents FROM sale_payments WHERE sale_id = @saleId AND kind = 0", new { saleId }));
+    }
+
+    [Fact]
     public void SupplierPaymentCoversDeliveries_AndItsFreeRestIsLinkedLater()
     {
         using var root = new TempRoot();

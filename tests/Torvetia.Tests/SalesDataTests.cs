@@ -231,4 +231,18 @@ public class SalesDataTests
         Assert.Null(Drafts.Load(kind));
         Assert.False(Drafts.Exists(kind));
     }
+
+    [Fact]
+    public void KeyGestureIsHeldByOneAction_TheActionItIsTakenFromIsLeftUnbound()
+    {
+        using var root = new TempRoot();
+        var keys = new KeyBindingRepository(NewDb());
+        keys.Set("Pay", "F5");
+        keys.Set("Search", "F2");
+        keys.Set("Lock", "f2");
+        keys.Set("Pay", "Ctrl+F5");
+        Assert.Equal(new[] { ("Lock", "f2"), ("Pay", "Ctrl+F5") }, keys.GetAll().Select(b => (b.Action, b.Gesture)));
+        // The sale screen's dictionary (ReloadBindings) can be built from what is stored.
+        Assert.Equal("Lock", keys.GetAll().ToDictionary(b => b.Gesture, b => b.Action, StringComparer.OrdinalIgnoreCase)["F2"]);
+    }
 }

@@ -265,6 +265,25 @@ namespace Torvetia
         private void OnCredit(object sender, RoutedEventArgs e) => _vm.FinishCredit();
         private void OnCloseOverlays(object sender, RoutedEventArgs e) { _vm.CloseOverlays(); FocusInput(); }
 
+        /// <summary>Продажба с фактура към контрагента на продажбата (или избран тук). Платена сега — бонът ѝ (в брой или с карта)
+        /// се пробива веднага; по банка — без бон.</summary>
+        private void OnInvoice(object sender, RoutedEventArgs e)
+        {
+            if (_vm.Partner == null) PickPartner();
+            if (_vm.Partner == null) return;
+            var now = MessageBox.Show(this, "Платена ли е фактурата сега? (Не — по банка)", "Фактура", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+            if (now == MessageBoxResult.Cancel) return;
+            int payMethod = now == MessageBoxResult.No ? 2
+                : _vm.CardEnabled && MessageBox.Show(this, "С карта? (Не — в брой)", "Фактура", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes ? 1 : 0;
+            var invoices = new InvoiceRepository(_db);
+            var sales = new SaleRepository(_db);
+            var message = _vm.FinishByInvoice(saleId => invoices.Issue(saleId, payMethod, null, _vm.CurrentOperator.Id), out _,
+                payMethod == 2 ? null : (saleId, inv) => _vm.FiscalizeInvoiced(inv.Sales.Single(s => s.SaleId == saleId),
+                    payMethod == 1 ? PaymentKind.Card : PaymentKind.Cash, sales.AddPayment));
+            if (message != null) ShowToastPublic(message);
+            FocusInput();
+        }
+
         private void OnPayKey(object sender, RoutedEventArgs e)
         {
             if (!(e.OriginalSource is Button b)) return;

@@ -1900,7 +1900,11 @@ public partial class AdminWindow : Window
 
     private void RefreshKeys()
     {
-        keyBindingsGrid.ItemsSource = _keys.GetAll().Select(b => new KeyRow { Action = b.Action, Gesture = b.Gesture }).ToList();
+        // Every action of the sale screen is listed, bound or not, so any of them can get a key.
+        var bound = _keys.GetAll();
+        keyBindingsGrid.ItemsSource = new[] { StringTable.ActionPick(), StringTable.ActionSearch(), StringTable.ActionPartner(), StringTable.ActionDelivery(),
+                StringTable.ActionMarkDelete(), StringTable.ActionPay(), StringTable.ActionPayCard(), StringTable.ActionLock() }
+            .Select(a => new KeyRow { Action = a, Gesture = bound.FirstOrDefault(b => b.Action == a)?.Gesture }).ToList();
     }
 
     private void EditKey(object sender, RoutedEventArgs e)

@@ -229,7 +229,8 @@ namespace Torvetia.ViewModels
         /// <summary>Перечитывает клавиатурные комбинации продажи.</summary>
         public void ReloadBindings()
         {
-            // ToDictionary throws when two bindings share an AssignedTo value, ignoring case.
+            // ToDictionary would throw on a gesture shared by two actions (ignoring case); the
+            // repository's save leaves one action on each gesture and stores no unbound action.
             bindingsByKey = keyBindingRepository.GetAll().ToDictionary(b => b.Gesture, b => b.Action, StringComparer.OrdinalIgnoreCase);
             // PartnerText embeds a key label, so it is refreshed along with the key texts.
             Raise(nameof(PartnerText));

@@ -23,10 +23,12 @@ namespace Torvetia.Data
                 return c.Query<KeyBinding>("SELECT action AS Action, gesture AS Gesture FROM key_bindings ORDER BY action").ToList();
         }
 
+        /// <summary>Комбинацията минава на действието: друго действие, което я е държало (без оглед на регистъра), остава без клавиш.</summary>
         public void Set(string action, string gesture)
         {
             using (IDbConnection c = Db.Open())
-                c.Execute("INSERT INTO key_bindings (action, gesture) VALUES (@action, @gesture) " +
+                c.Execute("DELETE FROM key_bindings WHERE gesture = @gesture COLLATE NOCASE AND action <> @action; " +
+                          "INSERT INTO key_bindings (action, gesture) VALUES (@action, @gesture) " +
                           "ON CONFLICT (action) DO UPDATE SET gesture = excluded.gesture", new { action, gesture });
         }
     }

@@ -70,6 +70,13 @@ namespace Torvetia.Data
                     new { saleId, status, receiptNo, deviceSerial, utc = Iso(DateTime.UtcNow) });
         }
 
+        /// <summary>Плащане към вече записана продажба (бонът към фактура се пробива след издаването ѝ).</summary>
+        public void AddPayment(long saleId, PaymentKind kind, long cents)
+        {
+            using (IDbConnection c = Db.Open())
+                c.Execute("INSERT INTO sale_payments (sale_id, kind, amount_cents) VALUES (@saleId, @kind, @cents)", new { saleId, kind = (int)kind, cents });
+        }
+
         public void SetUnp(long saleId, string unp)
         {
             using (IDbConnection c = Db.Open())
