@@ -204,13 +204,13 @@ namespace App.Printing
             SetRowVisible(baudCombo, kind == 0);
             SetRowVisible(hostBox, kind == 1);
             SetRowVisible(tcpPortBox, kind == 1);
-            // Kinds 2 and 3 both print through an installed Windows printer. Only kind 2 hides the
-            // ESC/POS rows, so kind 3 keeps them visible.
+            // Kinds 2 and 3 both print through an installed Windows printer. Only kind 3 hides the
+            // ESC/POS rows, so kind 2 keeps them visible.
             SetRowVisible(windowsPrinterCombo, kind >= 2);
-            SetRowVisible(codePageCommandCombo, kind != 2);
-            SetRowVisible(charsetCombo, kind != 2);
-            SetRowVisible(testButton, kind != 2);
-            SetRowVisible(cutCheck, kind != 2);
+            SetRowVisible(codePageCommandCombo, kind != 3);
+            SetRowVisible(charsetCombo, kind != 3);
+            SetRowVisible(testButton, kind != 3);
+            SetRowVisible(cutCheck, kind != 3);
         }
 
         int? ParseCodePageCommand()
