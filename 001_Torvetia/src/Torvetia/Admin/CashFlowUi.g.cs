@@ -48,7 +48,7 @@ namespace Torvetia.Admin {
             result = null;
             var bookCents = book.BalanceCents();
             var snap = Torvetia.Services.CashDrawer.Read(dev);
-            long pend = 0; try { if (kochan != null) { pend = kochan.PendingCashCents(); } } catch (Exception) { }
+            long pend = 0; try { if (kochan != null) { pend = kochan.PendingCashCents(); } } catch (Exception ex) { MessageBox.Show(owner, ex.Message, StringTable.rV(), MessageBoxButton.OK, MessageBoxImage.Warning); return false; }
             var w = new CashReconcileWindow(bookCents, snap == null ? (long?)null : snap.CashCents, pend, settings) { Owner = owner };
             if (w.ShowDialog() != true) { return false; }
             Torvetia.Core.Services.CashClosing done = Torvetia.Core.Services.CashSync.Close(bookCents, snap != null ? snap.CashCents + pend : bookCents, w.CountedCents, w.CountedCents);
@@ -64,7 +64,7 @@ namespace Torvetia.Admin {
             var snap = Torvetia.Services.CashDrawer.Read(dev);
             var w = new CashClosingWindow(bookCents, snap == null ? (long?)null : snap.CashCents, Torvetia.Services.CashDrawer.LastReserve(settings), settings) { Owner = owner };
             if (w.ShowDialog() != true) { return false; }
-            long pend = 0; try { if (kochan != null) { pend = kochan.PendingCashCents(); } } catch (Exception) { }
+            long pend = 0; try { if (kochan != null) { pend = kochan.PendingCashCents(); } } catch (Exception ex) { MessageBox.Show(owner, ex.Message, StringTable.rV(), MessageBoxButton.OK, MessageBoxImage.Warning); return false; }
             Torvetia.Core.Services.CashClosing done = Torvetia.Core.Services.CashSync.Close(bookCents, snap != null ? snap.CashCents + pend : bookCents, w.CountedCents, w.ReserveCents);
             Done(dev, snap != null, book, user, done, w.Reason, StringTable.SA());
             if (done.CollectCents > 0) {

@@ -52,9 +52,7 @@ namespace Torvetia.Services
             Torvetia.Core.Abstractions.ISettingsRepository settings)
         {
             long pending = 0;
-            // If the pending amount cannot be read it counts as 0, and the decision goes ahead as
-            // if nothing were pending.
-            try { if (kochan != null) pending = kochan.PendingCashCents(); } catch (Exception) { }
+            if (kochan != null) pending = kochan.PendingCashCents();
             return Torvetia.Core.Services.CashSync.Decide(new Torvetia.Core.Services.CashSyncInput
             {
                 KnownSerial = settings.Get(StringTable.CachedString17(), KSerial, ""),
