@@ -87,7 +87,7 @@ namespace Torvetia.Admin
         /// Clears any other output-order row first so only method 1 holds choice 3 afterwards;
         /// changes stay in the window until Write or the reset button.
         /// </summary>
-        private void DefaultMode(){if(!valuesRead){Say("Първо прочетете текущите стойности.",true);return;}foreach(PaymentRow r in paymentRows.Where(r=>r.Index!=0&&r.choiceCombo.SelectedIndex==3))r.choiceCombo.SelectedIndex=0;PaymentRow pri=paymentRows[1];pri.valueInput.Text="НАЛИЧНИ";pri.typeCombo.SelectedIndex=0;pri.choiceCombo.SelectedIndex=3;Say("Препоръчана схема: 1 Налични ПРИХОД, 2 SAFE SESAME невброен, 3 СТОКОВ КРЕДИТ ПРИХОД, 4 КСУПII-КАРТА невброен. Проверете и натиснете Запиши.");}
+        private void DefaultMode(){if(!valuesRead){Say("Първо прочетете текущите стойности.",true);return;}foreach(PaymentRow r in paymentRows.Where(r=>r.Index!=0&&r.choiceCombo.SelectedIndex==3))r.choiceCombo.SelectedIndex=0;PaymentRow pri=paymentRows[1];pri.valueInput.Text="НАЛИЧНИ";pri.typeCombo.SelectedIndex=1;pri.choiceCombo.SelectedIndex=3;Say("Препоръчана схема: 1 Налични ПРИХОД, 2 SAFE SESAME невброен, 3 СТОКОВ КРЕДИТ ПРИХОД, 4 КСУПII-КАРТА невброен. Проверете и натиснете Запиши.");}
         /// <summary>
         /// Builds the changed-row list before the valuesRead guard; with no read, saved values are
         /// null and every row with text would count as changed, so the guard must still return
