@@ -52,7 +52,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     public long CurrentCostCents { get; set; }
     public long OrigPriceMicro { get; set; }
     /// <summary>Количество как набрано — не схлопывается в decimal посреди набора.</summary>
-    public string QtyText { get => _qtyText; set { _qtyText = value; _n(nameof(QtyText), nameof(Qty), nameof(TotalText), nameof(Diff), nameof(DiffText)); } }
+    public string QtyText { get => _qtyText; set { _qtyText = value; _n(nameof(QtyText), nameof(Qty), nameof(TotalText), nameof(Diff), nameof(DiffText), nameof(DiffValueText)); } }
     public decimal? Qty => ControlFactory.TryParseDecimal(_qtyText);
     /// <summary>Примечание к строке.</summary>
     public string Note { get => _note; set { _note = value; _n(nameof(Note)); } }
