@@ -162,7 +162,8 @@ public sealed class InvoiceWindow : Window
         all = stock.DeliveriesOf(partnerId, unpaidOnly: false).ToList();
         // Deliveries of other suppliers are added only when already checked, so an invoice can
         // keep a delivery that was booked under another partner.
-        foreach (var d in stock.DeliveriesOf(null, unpaidOnly: false).Where(d => ch.Contains(d.DocNo))) all.Add(d);
+        var have = new HashSet<string>(all.Select(d => d.DocNo));
+        foreach (var d in stock.DeliveriesOf(null, unpaidOnly: false).Where(d => ch.Contains(d.DocNo) && have.Add(d.DocNo))) all.Add(d);
         // Последните 200 по време, подредени от старите към новите.
         all = all.OrderByDescending(d => d.Utc).Take(200).OrderBy(d => d.Utc).ToList();
 
