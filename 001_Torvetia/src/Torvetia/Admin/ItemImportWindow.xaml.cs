@@ -279,7 +279,15 @@ namespace Torvetia.Admin
             foreach (Torvetia.Data.ItemRow it in adminRepo.Items(StringTable.j()))
                 sb.Append(w(it.Code)).Append(';').Append(w(it.Name)).Append(';').Append(w(it.PrintName)).Append(';').Append((it.Name ?? StringTable.j()).Length).Append(';').Append(bw).Append(StringTable.Xp());
 
-            File.WriteAllText(d.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+            try
+            {
+                File.WriteAllText(d.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+            }
+            catch (System.Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                summaryText.Text = ex.Message;
+                return;
+            }
             summaryText.Text = StringTable.XQ() + d.FileName;
         }
     }
