@@ -225,7 +225,9 @@ public sealed class UnknownCodesPanel : UserControl
         }
         catch (Exception e)
         {
+            Refresh();
             statusText.Text = e.Message;
+            return;
         }
 
         Refresh();
@@ -245,7 +247,9 @@ public sealed class UnknownCodesPanel : UserControl
         }
         catch (Exception e)
         {
+            Refresh();
             statusText.Text = e.Message;
+            return;
         }
 
         Refresh();
@@ -271,7 +275,9 @@ public sealed class UnknownCodesPanel : UserControl
         }
         catch (Exception e)
         {
+            Refresh();
             statusText.Text = e.Message;
+            return;
         }
 
         Refresh();
@@ -294,7 +300,9 @@ public sealed class UnknownCodesPanel : UserControl
         }
         catch (Exception e)
         {
+            Refresh();
             statusText.Text = e.Message;
+            return;
         }
 
         Refresh();
