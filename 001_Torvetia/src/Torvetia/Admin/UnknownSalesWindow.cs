@@ -160,6 +160,7 @@ namespace Torvetia.Admin
         {
             var dev = DevGet();
             int prov = 0;
+            string greshka = null;
             Cursor = System.Windows.Input.Cursors.Wait;
             try
             {
@@ -185,7 +186,7 @@ namespace Torvetia.Admin
                     }
                 }
             }
-            catch (Exception ex) { infok.Text = StringTable.aeN() + ex.Message; }
+            catch (Exception ex) { greshka = StringTable.aeN() + ex.Message; }
             finally { Cursor = null; }
             // The list is reloaded even after an exception, so sales closed before the failure
             // disappear and their results stay in tsifik.
@@ -193,6 +194,7 @@ namespace Torvetia.Admin
             // This message replaces the one set by Zaredi, but only when at least one sale was
             // closed.
             if (prov > 0) infok.Text = StringTable.aen() + prov + StringTable.CachedString224();
+            if (greshka != null) infok.Text = greshka;
         }
 
         private void CancelOpenReceipt()
