@@ -120,11 +120,11 @@ public class CardPaymentWindow : Window
                 last.ResultText = StringTable.CachedString140() + result.ResultText + StringTable.CachedString23();
                 return last;
             }
-            // A matching decline needs no reference check, since adopting it books nothing.
+            // A matching decline may be an earlier attempt at the same amount, so it is only noted
+            // and the outcome stays Unknown.
             if (last != null && !last.Approved && last.AmountCents == _amount)
             {
-                last.ResultText = StringTable.CachedString141() + last.ResultText;
-                return last;
+                result.ResultText += StringTable.CachedString141() + last.ResultText;
             }
         }
         catch (Exception ex)
