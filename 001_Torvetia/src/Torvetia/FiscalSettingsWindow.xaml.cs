@@ -582,11 +582,11 @@ namespace Torvetia
                 report.AppendLine(StringTable.CachedString298());
 
                 step = StringTable.CachedString299();
-                device.AddSaleLine(StringTable.CachedString300(), 'Б', 1L, decimal.One);
+                device.AddSaleLine(StringTable.CachedString300(), 'Б', 100L * 10000L, decimal.One);
                 report.AppendLine(StringTable.CachedString301());
 
                 step = StringTable.CachedString302();
-                device.VoidSaleLine(StringTable.CachedString303(), 'Б', 1L, decimal.One);
+                device.VoidSaleLine(StringTable.CachedString303(), 'Б', 100L * 10000L, decimal.One);
                 report.AppendLine(StringTable.CachedString304());
 
                 step = StringTable.CachedString305();
