@@ -81,7 +81,13 @@ public partial class LocatorWindow : Window
         else if (e.Key == Key.Up) { Move(-1); e.Handled = true; }
         else if (e.Key == Key.Next) { Move(10); e.Handled = true; }
         else if (e.Key == Key.Prior) { Move(-10); e.Handled = true; }
-        else if (e.Key == Key.Return) { Choose(); e.Handled = true; }
+        else if (e.Key == Key.Return)
+        {
+            // A search still waiting on the timer runs now, so Enter picks from the typed term.
+            if (_timer.IsEnabled) { _timer.Stop(); Refresh(); }
+            Choose();
+            e.Handled = true;
+        }
     }
 
     private void Move(int delta)
