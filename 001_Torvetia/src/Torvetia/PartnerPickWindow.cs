@@ -40,7 +40,7 @@ namespace Torvetia
             var head = new StackPanel();
             head.Children.Add(new TextBlock { Text = current != null ? StringTable.StringAt547() + current.Name : StringTable.StringAt546(), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6) });
             _search.TextChanged += (_, _) => Filter();
-            _search.KeyDown += OnKey;
+            _search.PreviewKeyDown += OnKey;
             head.Children.Add(_search);
             Grid.SetRow(head, 0); root.Children.Add(head);
 
