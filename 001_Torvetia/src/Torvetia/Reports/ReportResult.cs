@@ -78,12 +78,17 @@ namespace Torvetia.Reports
         /// </summary>
         public string Total(ReportColumn c)
         {
+            return Total(c, Table.Rows.Cast<DataRow>());
+        }
+
+        private string Total(ReportColumn c, IEnumerable<DataRow> rows)
+        {
             if (!c.Summable) return "";
             double s = 0;
-            foreach (DataRow r in Table.Rows)
+            foreach (DataRow r in rows)
                 if (!(r[c.Key] is DBNull)) s += Convert.ToDouble(r[c.Key], CultureInfo.InvariantCulture);
-            // Total always sums every row of Table, not the rows passed to the exporters, so a
-            // filtered or truncated export still shows the full-table total.
+            // Total(c) sums every row of Table; the exporters pass the rows they actually show,
+            // so a filtered or truncated export totals only those rows.
             return s.ToString(c.Format ?? "N3", CultureInfo.InvariantCulture);
         }
 
@@ -101,7 +106,12 @@ namespace Torvetia.Reports
         /// </summary>
         public string[] TotalsRow()
         {
-            var totals = Visible.ToList().Select(Total).ToArray();
+            return TotalsRow(Table.Rows.Cast<DataRow>());
+        }
+
+        private string[] TotalsRow(IEnumerable<DataRow> rows)
+        {
+            var totals = Visible.ToList().Select(c => Total(c, rows)).ToArray();
             // Total returns "" for non-summable columns, so an empty first cell takes the label;
             // if the first visible column is summable the label is dropped.
             if (totals.Length > 0 && string.IsNullOrEmpty(totals[0])) totals[0] = Strings.AppTotal;
@@ -152,7 +162,7 @@ namespace Torvetia.Reports
                 // The spreadsheet gets raw rounded numbers, not formatted text, so the cell number
                 // format applies; rounding to 6 places trims binary noise, e.g. 0.1+0.2 becomes
                 // 0.3.
-                var totals = cols.Select(c => c.Summable ? (object)Math.Round(Table.Rows.Cast<DataRow>()
+                var totals = cols.Select(c => c.Summable ? (object)Math.Round(rows
                     .Sum(row => row[c.Key] is DBNull ? 0 : Convert.ToDouble(row[c.Key], CultureInfo.InvariantCulture)), 6) : null).ToArray();
                 // The label goes into the first cell only when that column has no total; a
                 // summable first column keeps its number and the row has no label.
@@ -176,7 +186,7 @@ namespace Torvetia.Reports
             if (!string.IsNullOrEmpty(FilterText)) table.SubLines.Add(Strings.ReportResultString9 + FilterText);
             table.SubLines.Add(Strings.ReportResultString5 + MadeAt.ToString("g", CultureInfo.InvariantCulture));
             foreach (var r in rows) table.Rows.Add(cols.Select(c => Text(r, c)).ToArray());
-            if (HasTotals) table.Totals = TotalsRow();
+            if (HasTotals) table.Totals = TotalsRow(rows);
             return PdfTableReport.Render(table);
         }
 
@@ -206,7 +216,7 @@ namespace Torvetia.Reports
             table.RowGroups.Add(body);
             body.Rows.Add(Cell(cols.Select(c => c.Header), cols, true, Brushes.Gainsboro));
             foreach (var r in rows) body.Rows.Add(Cell(cols.Select(c => Text(r, c)), cols, false, null));
-            if (HasTotals) body.Rows.Add(Cell(TotalsRow(), cols, true, null));
+            if (HasTotals) body.Rows.Add(Cell(TotalsRow(rows), cols, true, null));
             doc.Blocks.Add(table);
             return doc;
         }
@@ -244,11 +254,13 @@ namespace Torvetia.Reports
             if (!string.IsNullOrEmpty(FilterText)) foreach (var part in Wrap(FilterText, width)) lines.Add(part);
             lines.Add(new string('-', width));
             int n = 0;
+            var shown = new List<DataRow>();
             foreach (var r in rows)
             {
                 // The row past maxRows is replaced by a notice line and the loop stops; maxRows of
                 // 0 prints only the notice if any row exists.
                 if (n++ >= maxRows) { lines.Add(Strings.ReportResultString12); break; }
+                shown.Add(r);
                 // Non-numeric columns join into one header line, skipping empty values so no
                 // double spaces appear.
                 string head = string.Join(" ", main.Select(c => Text(r, c)).Where(v => v.Length > 0));
@@ -259,7 +271,7 @@ namespace Torvetia.Reports
             {
                 lines.Add(new string('=', width));
                 foreach (var c in cols.Where(c => c.Summable))
-                    lines.Add(Line(Strings.ReportResultString14 + c.Header, Total(c), width));
+                    lines.Add(Line(Strings.ReportResultString14 + c.Header, Total(c, shown), width));
             }
             lines.Add(MadeAt.ToString("g", CultureInfo.InvariantCulture));
             return lines;
