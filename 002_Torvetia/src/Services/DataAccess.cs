@@ -99,7 +99,7 @@ namespace Torvetia.Services
                     try
                     {
                         if (Directory.Exists(p)) continue;
-                        if (CanWriteFile(p)) continue;
+                        if (UsersCanWriteFile(p)) continue;
                         var fi = new FileInfo(p);
                         var facl = fi.GetAccessControl(AccessControlSections.Access);
                         // Files get no inheritance flags. The read-only attribute is cleared as
@@ -116,6 +116,23 @@ namespace Torvetia.Services
                 return UsersCanModify(dir);
             }
             catch (Exception) { return false; }
+        }
+
+        // Дали Users може да пише във файла: без read-only, с Modify и без Deny за запис.
+        private static bool UsersCanWriteFile(string path)
+        {
+            var fi = new FileInfo(path);
+            if ((fi.Attributes & FileAttributes.ReadOnly) != 0) return false;
+            var rules = fi.GetAccessControl(AccessControlSections.Access).GetAccessRules(true, true, typeof(SecurityIdentifier)).OfType<FileSystemAccessRule>();
+            var allow = (FileSystemRights)0;
+            var deny = (FileSystemRights)0;
+            foreach (var r in rules)
+            {
+                if (!Users.Equals(r.IdentityReference)) continue;
+                if (r.AccessControlType == AccessControlType.Deny) deny |= r.FileSystemRights;
+                else allow |= r.FileSystemRights;
+            }
+            return (allow & FileSystemRights.Modify) == FileSystemRights.Modify && (deny & FileSystemRights.Write) == 0;
         }
 
         // Отваря файла за четене и запис; зает файл (IOException) се брои за записваем.

@@ -93,8 +93,8 @@ namespace Torvetia.Services
                     {
                         // Folders get their rights through inheritance from the rule added above.
                         if (Directory.Exists(child)) continue;       // само листа, папките се подхващат през наследяването
-                        // Files that can already be opened for writing are not touched.
-                        if (CanWriteFile(child)) continue;
+                        // Files that Users can already write to are not touched.
+                        if (UsersCanWriteFile(child)) continue;
                         var fi = new FileInfo(child);
                         FileSecurity fsec = fi.GetAccessControl(AccessControlSections.Access);
                         fsec.AddAccessRule(new FileSystemAccessRule(BuiltinUsers, FullMod, AccessControlType.Allow));
@@ -107,6 +107,23 @@ namespace Torvetia.Services
                 return UsersCanModify(dir);
             }
             catch (Exception) { return false; }
+        }
+
+        private static bool UsersCanWriteFile(string path)
+        {
+            var fi = new FileInfo(path);
+            if ((fi.Attributes & FileAttributes.ReadOnly) != 0) return false;
+            var rules = fi.GetAccessControl(AccessControlSections.Access)
+                .GetAccessRules(true, true, typeof(SecurityIdentifier)).OfType<FileSystemAccessRule>();
+            FileSystemRights allow = 0, deny = 0;
+            foreach (FileSystemAccessRule rule in rules)
+            {
+                if (!BuiltinUsers.Equals(rule.IdentityReference)) continue;
+                if (rule.AccessControlType == AccessControlType.Deny) deny |= rule.FileSystemRights;
+                else allow |= rule.FileSystemRights;
+            }
+            return (allow & FileSystemRights.Modify) == FileSystemRights.Modify
+                && (deny & FileSystemRights.Write) == 0;
         }
 
         /// <summary>
