@@ -136,7 +136,7 @@ public sealed class UnknownCodeWindow : Window
         _attachSearch.TextChanged += (_, _) => RefreshAttachList();
         // The Down key moves from the search box into the list and selects the first row, so the
         // keyboard alone is enough to pick an item.
-        _attachSearch.PreviewKeyDown += (_, e) => { if (e.Key == Key.Down && _attachList.Items.Count > 0) { _attachList.SelectedIndex = 0; _attachList.Focus(); e.Handled = true; } };
+        _attachSearch.PreviewKeyDown += (_, e) => { if (e.Key == Key.Down && _attachList.Items.Count > 0) { _attachList.SelectedIndex = 0; _attachList.Focus(); e.Handled = true; } else if (e.Key == Key.Return) e.Handled = true; };
         _attachList.SelectionChanged += (_, _) => _attachConfirm.IsEnabled = _attachList.SelectedItem != null;
         _attachList.MouseDoubleClick += (_, _) => DoAttach();
         _attachList.PreviewKeyDown += (_, e) => { if (e.Key == Key.Return && _attachList.SelectedItem != null) { DoAttach(); e.Handled = true; } };
