@@ -409,6 +409,7 @@ namespace Torvetia.ViewModels
             var fop = new FiscalOp { Utc = System.DateTime.UtcNow, Kind = FiscalOpKind.Sale, SaleId = m.SaleId, Status = FiscalOpStatus.Pending };
             // The op id is needed later for the receipt record and the cash-book entry.
             fop.Id = fiscalOpRepository.Insert(fop);
+            bool receiptOpen = false;
             try
             {
                 var info = fiscalDevice!.GetInfo();
@@ -418,6 +419,7 @@ namespace Torvetia.ViewModels
                 // operator shares one code. Without a personal code, the user id is used.
                 var unp = UnpCounter.Next(info.SerialNumber, op, settingsRepository);
                 fiscalDevice!.OpenReceipt(FiscalReceiptType.Sale, null, unp);
+                receiptOpen = true;
                 if (settingsRepository.GetBool(StringTable.CachedString74(), StringTable.StringAt1183(), true))
                     fiscalDevice.AddNonFiscalText(StringTable.StringAt1184() + currentUser!.DisplayName);
                 if (invoiceText != null) { foreach (var t in invoiceText) fiscalDevice.AddNonFiscalText(t); }
@@ -435,6 +437,7 @@ namespace Torvetia.ViewModels
                     fiscalDevice.AddSaleLine(ln.Name, ln.Vat, ln.UnitPriceMicro, ln.Qty, ln.DiscountCents);
                 fiscalDevice.Payment(kind, m.TotalCents);
                 var res = fiscalDevice.CloseReceipt();
+                receiptOpen = false;
                 // The op is marked Ok right after CloseReceipt, before any bookkeeping. A later
                 // failure then cannot report a printed receipt as failed.
                 fop.Status = FiscalOpStatus.Done; fop.ReceiptNo = res.ReceiptNo; fop.DeviceSerial = info.SerialNumber; fiscalOpRepository.Update(fop);
@@ -466,6 +469,7 @@ namespace Torvetia.ViewModels
             {
                 // The device call failed, so the op is marked Failed with the message. The sale
                 // status is left unchanged.
+                if (receiptOpen) { try { fiscalDevice!.CancelReceipt(); } catch (Exception) { } }
                 fop.Status = FiscalOpStatus.Failed; fop.ErrorInfo = ex.Message;
                 try { fiscalOpRepository.Update(fop); } catch (Exception) { /* грешка при грешка */ }
                 return ex.Message + StringTable.StringAt3692();

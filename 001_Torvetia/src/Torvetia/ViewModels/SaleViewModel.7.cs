@@ -156,6 +156,7 @@ namespace Torvetia.ViewModels
         {
             var op = new FiscalOp { Utc = DateTime.UtcNow, Kind = FiscalOpKind.Sale, SaleId = pending.SaleId, Status = FiscalOpStatus.Pending };
             op.Id = fiscalOpRepository.Insert(op);
+            bool receiptOpen = false;
             try
             {
                 var info = fiscalDevice.GetInfo();
@@ -163,6 +164,7 @@ namespace Torvetia.ViewModels
                     : (!string.IsNullOrEmpty(currentUser.UnpCode) ? currentUser.UnpCode : currentUser.Id.ToString(StringTable.CachedString295()));
                 string pinDoc = UnpCounter.Next(info.SerialNumber, operatorCode, settingsRepository);
                 fiscalDevice.OpenReceipt(default, null, pinDoc);
+                receiptOpen = true;
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3723() + pending.ReceiptNo);
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3690() + pending.Local.ToString(StringTable.CachedString7()) + (string.IsNullOrEmpty(pending.Operator) ? StringTable.CachedString19() : StringTable.StringAt649() + pending.Operator));
                 foreach (var line in pending.Lines)
@@ -173,6 +175,7 @@ namespace Torvetia.ViewModels
                 foreach (var g in pending.Payments.GroupBy(p => p.Method))
                     fiscalDevice.Payment((PaymentKind)g.Key, g.Sum(p => p.AmountCents));
                 var res = fiscalDevice.CloseReceipt();
+                receiptOpen = false;
                 op.Status = FiscalOpStatus.Done; op.ReceiptNo = res.ReceiptNo; op.DeviceSerial = info.SerialNumber;
                 fiscalOpRepository.Update(op);
                 // The sale is closed and its fiscal number stored before the detailed receipt
@@ -204,6 +207,7 @@ namespace Torvetia.ViewModels
             }
             catch (Exception ex)
             {
+                if (receiptOpen) { try { fiscalDevice.CancelReceipt(); } catch (Exception) { } }
                 op.Status = FiscalOpStatus.Failed; op.ErrorInfo = ex.Message;
                 try { fiscalOpRepository.Update(op); } catch (Exception) { }
                 return ex.Message + StringTable.StringAt3724();
