@@ -255,6 +255,7 @@ namespace Torvetia.ViewModels
                 if (Set(ref _discountCents, value))
                 {
                     Raise("TotalText");
+                    Raise("TotalCents");
                     Raise("HasDiscount");
                     Raise("DiscountText");
                 }
