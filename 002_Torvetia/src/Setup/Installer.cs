@@ -242,6 +242,9 @@ public static class Installer
         // Precedence: explicit /from, then the registry, then the folder of the running exe.
         string dir = fromDir ?? InstalledDir ?? Path.GetDirectoryName(currentExe)!;
         dir = Path.GetFullPath(dir.TrimEnd('\\'));
+        // The exe folder is used only when it holds the program itself.
+        if (fromDir is null && InstalledDir is null && !File.Exists(Path.Combine(dir, ExeName)))
+            throw new InvalidOperationException("Сметалото не е инсталирано в тази папка.");
 
         // Процесът не може да трие папката, от която върви — продължава от временно копие.
         if (currentExe.StartsWith(dir, StringComparison.OrdinalIgnoreCase))
