@@ -118,6 +118,9 @@ public class PrintingTests
         var pdf = r.Pdf(rows, "Каса 1");
         Assert.Equal("%PDF-", Encoding.ASCII.GetString(pdf, 0, 5));
         Assert.Equal(1, PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import).PageCount);
+
+        // A receipt cut off after the first row totals the row it shows.
+        Assert.EndsWith(" 3.40", r.ReceiptLines(rows, 32, 1).Single(l => l.StartsWith("Общо Сума")));
     }
 
     [Fact]
