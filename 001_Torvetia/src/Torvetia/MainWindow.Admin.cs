@@ -36,7 +36,7 @@ namespace Torvetia
             var user = _vm.CurrentOperator;
             if (user.Role < UserRole.Supervisor)
             {
-                var login = new LoginWindow2(_users, false) { Owner = this };
+                var login = new AdminLoginWindow(_users, false) { Owner = this };
                 if (login.ShowDialog() != true || login.User == null) return;
                 if (login.User.Role < UserRole.Supervisor) { ShowToastPublic("Администрацията е само за управител."); return; }
                 user = login.User;

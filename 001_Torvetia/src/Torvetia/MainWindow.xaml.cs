@@ -196,7 +196,7 @@ namespace Torvetia
             var by = _vm.CurrentOperator;
             if (!_vm.OperatorCanDiscount)
             {
-                var login = new LoginWindow2(_users, false) { Owner = this };
+                var login = new AdminLoginWindow(_users, false) { Owner = this };
                 if (login.ShowDialog() != true || login.User == null) return;
                 if (login.User.Role < UserRole.Supervisor) { ShowToastPublic("Отстъпка разрешава само управител."); return; }
                 by = login.User;
@@ -323,7 +323,7 @@ namespace Torvetia
 
         private void CancelSent(SaleLineVm line)
         {
-            var login = new LoginWindow2(_users, false) { Owner = this };
+            var login = new AdminLoginWindow(_users, false) { Owner = this };
             if (login.ShowDialog() != true || login.User == null) return;
             var p = new TextPromptWindow("Отказ на пратен ред", "Причина:", "") { Owner = this };
             if (p.ShowDialog() != true || p.Value.Trim().Length == 0) return;
@@ -354,7 +354,7 @@ namespace Torvetia
             var manager = _vm.CurrentOperator;
             if (manager.Role < UserRole.Supervisor)
             {
-                var login = new LoginWindow2(_users, false) { Owner = this };
+                var login = new AdminLoginWindow(_users, false) { Owner = this };
                 if (login.ShowDialog() != true || login.User == null || login.User.Role < UserRole.Supervisor) return;
                 manager = login.User;
             }
@@ -393,7 +393,7 @@ namespace Torvetia
 
         private void OnPasswordLogin(object sender, RoutedEventArgs e)
         {
-            var login = new LoginWindow2(_users, false) { Owner = this };
+            var login = new AdminLoginWindow(_users, false) { Owner = this };
             if (login.ShowDialog() == true && login.User != null) _vm.TakeOver(login.User);
         }
 

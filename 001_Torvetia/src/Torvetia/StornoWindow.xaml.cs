@@ -347,7 +347,7 @@ namespace Torvetia
             // Role 5 and above confirms its own storno without the login dialog.
             if (currentUser.Role >= 5) { authorizer = currentUser; authorized = true; UpdateMode(); LoadReceipts(null); return; }
 
-            LoginWindow2 w = new LoginWindow2(userRepo, BlockPinAfterExtended) { Owner = this };
+            AdminLoginWindow w = new AdminLoginWindow(userRepo, BlockPinAfterExtended) { Owner = this };
             if (w.ShowDialog() != true) return;
             authorizer = w.User;
             // When BlockPinAfterExtended is set and the confirming user did not log in by

@@ -202,7 +202,7 @@ public sealed class UnknownCodeWindow : Window
             if (_operator.Role >= 5) _admin = _operator;
             else
             {
-                var login = new LoginWindow2(_users, false) { Owner = this, Title = S.hq() };
+                var login = new AdminLoginWindow(_users, false) { Owner = this, Title = S.hq() };
                 if (login.ShowDialog() != true || login.User == null)
                     return;
                 _admin = login.User;

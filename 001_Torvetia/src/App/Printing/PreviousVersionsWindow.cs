@@ -138,7 +138,7 @@ namespace App.Printing
             {
                 if (_receipts == null || _receipts.Count > 0)
                 {
-                    if (new LoginWindow2(_users, false) { Owner = this, Title = Strings.ULoginTitle }.ShowDialog() != true)
+                    if (new AdminLoginWindow(_users, false) { Owner = this, Title = Strings.ULoginTitle }.ShowDialog() != true)
                         return;
 
                     // The list is saved only for a known, non-empty set; if saving fails the start

@@ -100,7 +100,7 @@ namespace Torvetia.ViewModels
             // Users with role 5 or higher approve themselves past the limit. Other users need
             // another login to get past it.
             if (currentUser.Role >= 5) { adminId = currentUser.Id; return true; }
-            var w = new LoginWindow2(userRepository, false) {
+            var w = new AdminLoginWindow(userRepository, false) {
                 Owner = Application.Current != null ? Application.Current.MainWindow : null,
                 Title = StringTable.StringAt3710() + limit };
             if (!w.ShowDialog().GetValueOrDefault() || w.User == null) return false;

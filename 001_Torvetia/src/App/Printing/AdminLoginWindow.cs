@@ -10,7 +10,7 @@ namespace App.Printing
 {
     // Вход по PIN; кнопка под формой переключает на вход логином и паролем.
     // Пускаются только пользователи с ролью не ниже администратора.
-    internal class LoginWindow2 : Window
+    internal class AdminLoginWindow : Window
     {
         /// <summary>
         /// Read only; the window never changes users, it only checks PINs and passwords against the
@@ -36,7 +36,7 @@ namespace App.Printing
         /// primaryHint only picks which of two hint texts goes under the PIN field. It has no
         /// effect on how login is checked.
         /// </summary>
-        public LoginWindow2(Torvetia.Core.Abstractions.IUserRepository userRepository, bool primaryHint = true)
+        public AdminLoginWindow(Torvetia.Core.Abstractions.IUserRepository userRepository, bool primaryHint = true)
         {
             users = userRepository;
             Title = StringTable.StringAt731();
