@@ -142,8 +142,8 @@ public partial class CustomerScreenWindow : Window
         // Once closing has started, no state change may restart playback or timers.
         if (_closing) return;
         _state = state;
-        videoGrid.Visibility = state == ScreenMode.Ordering ? Visibility.Visible : Visibility.Collapsed;
-        saleGrid.Visibility = state == ScreenMode.Receipt ? Visibility.Visible : Visibility.Collapsed;
+        orderGrid.Visibility = state == ScreenMode.Ordering ? Visibility.Visible : Visibility.Collapsed;
+        receiptGrid.Visibility = state == ScreenMode.Receipt ? Visibility.Visible : Visibility.Collapsed;
         if (state == ScreenMode.Idle)
         {
             // A null Source means no playlist is loaded (never started, or nothing playable), so a

@@ -145,8 +145,8 @@ public partial class LoginWindow : Window
     private void SwitchMode(bool pin)
     {
         _pinMode = pin;
-        passwordPanel.Visibility = pin ? Visibility.Visible : Visibility.Collapsed;
-        pinPanel.Visibility = pin ? Visibility.Collapsed : Visibility.Visible;
+        pinPanel.Visibility = pin ? Visibility.Visible : Visibility.Collapsed;
+        passwordPanel.Visibility = pin ? Visibility.Collapsed : Visibility.Visible;
         // Подсказката се показва само при един (или никакъв) потребител.
         bool single = false;
         // A failed count is treated as more than one user, which hides the hint.

@@ -8,8 +8,7 @@ using Torvetia.Fiscal;
 
 namespace Torvetia
 {
-    // The sale screen's hooks to the admin window and the unknown-code dialog. They need AdminWindow,
-    // UnknownCodeWindow and DeliveryWindow (issue 13), so this file joins Torvetia.csproj with them.
+    // The sale screen's hooks to the admin window, the unknown-code dialog and the delivery window.
     public partial class MainWindow
     {
         partial void HookAdmin()
