@@ -57,12 +57,12 @@ namespace Torvetia.ViewModels
             {
                 return true;
             }
-            var ok = CardPayments.Unresolved();
-            if (ok.Count == 0)
+            var open = CardPayments.Unresolved();
+            if (open.Count == 0)
             {
                 return true;
             }
-            ReconcileCardPayments(ok);
+            ReconcileCardPayments(open);
             // Re-reads the repository rather than trusting the list passed in, so the caller gets
             // false while any payment is still open, including when the operator declined to
             // reconcile.
@@ -74,65 +74,65 @@ namespace Torvetia.ViewModels
         /// transaction. At most one open payment can be matched to it; every other one is marked
         /// declined.
         /// </summary>
-        private void ReconcileCardPayments(List<OpenCardPayment> o)
+        private void ReconcileCardPayments(List<OpenCardPayment> payments)
         {
-            Window p = Application.Current != null ? Application.Current.MainWindow : null;
-            string q = string.Join(StringTable.CachedString24(), o.Select((OpenCardPayment ale) => ale.SaleNo.ToString()));
+            Window owner = Application.Current != null ? Application.Current.MainWindow : null;
+            string saleNos = string.Join(StringTable.CachedString24(), payments.Select((OpenCardPayment x) => x.SaleNo.ToString()));
             // Nothing is touched unless the operator agrees; the open payments stay unresolved.
-            if (MessageBox.Show(p, StringTable.agl() + q + StringTable.agM(), StringTable.agm(), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
+            if (MessageBox.Show(owner, StringTable.agl() + saleNos + StringTable.agM(), StringTable.agm(), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) != MessageBoxResult.Yes)
             {
                 return;
             }
-            using (IPaymentTerminal r = PaymentTerminalFactory.Create(settingsRepository))
+            using (IPaymentTerminal terminal = PaymentTerminalFactory.Create(settingsRepository))
             {
                 // With no terminal configured the payments stay open and only a toast is shown.
-                if (r == null)
+                if (terminal == null)
                 {
                     PublishToast(StringTable.agN());
                     return;
                 }
-                CardResult s;
+                CardResult last;
                 try
                 {
                     // Any terminal failure here leaves every payment unresolved, so
                     // TryResolveCardPayments reports false.
-                    s = r.LastTransaction();
+                    last = terminal.LastTransaction();
                 }
-                catch (Exception t)
+                catch (Exception ex)
                 {
-                    MessageBox.Show(p, StringTable.agn() + t.Message, StringTable.CachedString131());
+                    MessageBox.Show(owner, StringTable.agn() + ex.Message, StringTable.CachedString131());
                     return;
                 }
-                foreach (OpenCardPayment v in o)
+                foreach (OpenCardPayment payment in payments)
                 {
                     // A payment is matched only when the last transaction was approved, has the
                     // same amount in cents, carries a reference number, and that reference is not
                     // already stored. Otherwise the payment is resolved as declined and the
                     // operator is told.
-                    if (s == null || !s.Approved || s.AmountCents != v.AmountCents
-                        || string.IsNullOrEmpty(s.Rrn) || CardPayments.RrnExists(s.Rrn))
+                    if (last == null || !last.Approved || last.AmountCents != payment.AmountCents
+                        || string.IsNullOrEmpty(last.Rrn) || CardPayments.RrnExists(last.Rrn))
                     {
-                        CardPayments.Resolve(v.Id, CardResult.Declined(StringTable.agO()));
-                        PublishToast(StringTable.ago() + v.SaleNo + StringTable.agP());
+                        CardPayments.Resolve(payment.Id, CardResult.Declined(StringTable.agO()));
+                        PublishToast(StringTable.ago() + payment.SaleNo + StringTable.agP());
                         continue;
                     }
                     // The payment is stored as settled before the void is offered, so declining
                     // the void still leaves it resolved with this transaction.
-                    s.ResultText = StringTable.agp();
-                    CardPayments.Resolve(v.Id, s);
-                    if (MessageBox.Show(p, StringTable.agQ() + Money.Text(v.AmountCents) + StringTable.agq() + s.MaskedPan + StringTable.agR() + s.Rrn + StringTable.agr(),
+                    last.ResultText = StringTable.agp();
+                    CardPayments.Resolve(payment.Id, last);
+                    if (MessageBox.Show(owner, StringTable.agQ() + Money.Text(payment.AmountCents) + StringTable.agq() + last.MaskedPan + StringTable.agR() + last.Rrn + StringTable.agr(),
                         StringTable.agS(), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
-                        CardResult x = r.Void(v.AmountCents, s.Rrn, s.AuthCode, null);
+                        CardResult reversal = terminal.Void(payment.AmountCents, last.Rrn, last.AuthCode, null);
                         // The reversal is recorded whatever the terminal answers; the toast
                         // reports whether it was approved.
-                        CardPayments.InsertReversal(v.Id, x, currentUser.Id);
-                        PublishToast(x.Approved ? StringTable.agT() : StringTable.ags() + x.ResultText);
+                        CardPayments.InsertReversal(payment.Id, reversal, currentUser.Id);
+                        PublishToast(reversal.Approved ? StringTable.agT() : StringTable.ags() + reversal.ResultText);
                     }
                     // Clearing the last transaction after its first use means the remaining open
                     // payments fall into the declined branch, so one terminal transaction never
                     // settles two sales.
-                    s = null;
+                    last = null;
                 }
                 return;
             }
@@ -143,35 +143,35 @@ namespace Torvetia.ViewModels
         /// terminal gives a declined result, and a window closed without a result gives an unknown
         /// one.
         /// </summary>
-        private CardResult RunCardPayment(SalePayment o)
+        private CardResult RunCardPayment(SalePayment payment)
         {
-            CardResult p;
-            using (IPaymentTerminal q = PaymentTerminalFactory.Create(settingsRepository))
+            CardResult result;
+            using (IPaymentTerminal terminal = PaymentTerminalFactory.Create(settingsRepository))
             {
-                if (q == null)
+                if (terminal == null)
                 {
-                    p = CardResult.Declined(StringTable.agt());
+                    result = CardResult.Declined(StringTable.agt());
                 }
                 else
                 {
-                    CardPaymentWindow r = new CardPaymentWindow(q, o.AmountCents, CardRrnExists);
+                    CardPaymentWindow window = new CardPaymentWindow(terminal, payment.AmountCents, CardRrnExists);
                     // An owner is set only once the main window is loaded; otherwise the dialog is
                     // shown without one.
                     if (Application.Current != null && Application.Current.MainWindow != null && Application.Current.MainWindow.IsLoaded)
                     {
-                        r.Owner = Application.Current.MainWindow;
+                        window.Owner = Application.Current.MainWindow;
                     }
-                    r.ShowDialog();
-                    p = r.Result ?? CardResult.Unknown(StringTable.agU());
+                    window.ShowDialog();
+                    result = window.Result ?? CardResult.Unknown(StringTable.agU());
                 }
             }
             // A failure while saving the outcome is only toasted, so the caller still gets the
             // terminal's result and the charge is not lost from the sale flow.
             try {
-                if (CardPayments != null) { CardPayments.Resolve(o.Id, p); }
+                if (CardPayments != null) { CardPayments.Resolve(payment.Id, result); }
             }
-            catch (Exception ale) { PublishToast(StringTable.agu() + ale.Message); }
-            return p;
+            catch (Exception ex) { PublishToast(StringTable.agu() + ex.Message); }
+            return result;
         }
 
         /// <summary>
@@ -179,7 +179,7 @@ namespace Torvetia.ViewModels
         /// setting defaults to true, so slips print unless turned off, and a printer error is only
         /// toasted and does not fail the sale.
         /// </summary>
-        private void PrintCardReceipt(CardResult o)
+        private void PrintCardReceipt(CardResult result)
         {
             if (!settingsRepository.GetBool(StringTable.CachedString74(), StringTable.agV(), true))
             {
@@ -187,20 +187,20 @@ namespace Torvetia.ViewModels
             }
             try
             {
-                foreach (string r in o.ReceiptLines())
+                foreach (string line in result.ReceiptLines())
                 {
-                    fiscalDevice.AddNonFiscalText(r);
+                    fiscalDevice.AddNonFiscalText(line);
                 }
             }
-            catch (Exception s)
+            catch (Exception ex)
             {
-                PublishToast(StringTable.agv() + s.Message);
+                PublishToast(StringTable.agv() + ex.Message);
             }
         }
 
-        private void CancelOnPinpadError(long o, FiscalOp p, Sale q, FiscalPinpadException r)
+        private void CancelOnPinpadError(long saleId, FiscalOp op, Sale sale, FiscalPinpadException ex)
         {
-            CancelSaleAfterFailure(o, p, q, StringTable.agW() + FiscalPinpadException.Text(r.Code) + StringTable.agw() + r.Code + StringTable.agX());
+            CancelSaleAfterFailure(saleId, op, sale, StringTable.agW() + FiscalPinpadException.Text(ex.Code) + StringTable.agw() + ex.Code + StringTable.agX());
         }
 
         /// <summary>
@@ -209,51 +209,51 @@ namespace Torvetia.ViewModels
         /// </summary>
         private void RunPinpadEndOfDay()
         {
-            IFiscalPinpad o = fiscalDevice as IFiscalPinpad;
-            if (o == null)
+            IFiscalPinpad pinpad = fiscalDevice as IFiscalPinpad;
+            if (pinpad == null)
             {
                 return;
             }
-            Window p = Application.Current != null ? Application.Current.MainWindow : null;
-            if (MessageBox.Show(p, StringTable.agx(), StringTable.agY(), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            Window owner = Application.Current != null ? Application.Current.MainWindow : null;
+            if (MessageBox.Show(owner, StringTable.agx(), StringTable.agY(), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             {
                 return;
             }
             // The previous cursor is saved so it can be restored on both the success and failure
             // paths.
-            Cursor q = Mouse.OverrideCursor;
+            Cursor previousCursor = Mouse.OverrideCursor;
             Mouse.OverrideCursor = Cursors.Wait;
             try
             {
                 DebugLog.Write(StringTable.RJ(), StringTable.agy());
-                o.PinpadEndOfDay();
+                pinpad.PinpadEndOfDay();
                 DebugLog.Write(StringTable.RJ(), StringTable.agZ());
             }
-            catch (Exception r)
+            catch (Exception ex)
             {
                 // The cursor is restored before the error box so the dialog does not show a wait
                 // cursor; finally restores it again, which is harmless.
-                Mouse.OverrideCursor = q;
-                DebugLog.Write(StringTable.RJ(), StringTable.agz() + r.Message);
-                MessageBox.Show(p, StringTable.aHA() + r.Message + StringTable.aHa(), StringTable.agY(), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                Mouse.OverrideCursor = previousCursor;
+                DebugLog.Write(StringTable.RJ(), StringTable.agz() + ex.Message);
+                MessageBox.Show(owner, StringTable.aHA() + ex.Message + StringTable.aHa(), StringTable.agY(), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
             finally
             {
-                Mouse.OverrideCursor = q;
+                Mouse.OverrideCursor = previousCursor;
             }
-            MessageBox.Show(p, StringTable.aHB(), StringTable.agY(), MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(owner, StringTable.aHB(), StringTable.agY(), MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         /// <summary>
         /// Builds the warning from the error code text and the code itself. The amount is added
         /// only when above zero, and the card digits only when not empty.
         /// </summary>
-        private void ShowPinpadError(FiscalPinpadException o)
+        private void ShowPinpadError(FiscalPinpadException ex)
         {
-            MessageBox.Show(Application.Current != null ? Application.Current.MainWindow : null, StringTable.aHb() + FiscalPinpadException.Text(o.Code) + StringTable.agw() + o.Code + StringTable.CachedString236()
-                + (o.AmountCents > 0 ? StringTable.aHC() + Money.Text(o.AmountCents) + StringTable.CachedString224() : StringTable.CachedString19())
-                + (o.CardLast.Length > 0 ? StringTable.aHc() + o.CardLast + StringTable.CachedString224() : StringTable.CachedString19()) + StringTable.aHD(),
+            MessageBox.Show(Application.Current != null ? Application.Current.MainWindow : null, StringTable.aHb() + FiscalPinpadException.Text(ex.Code) + StringTable.agw() + ex.Code + StringTable.CachedString236()
+                + (ex.AmountCents > 0 ? StringTable.aHC() + Money.Text(ex.AmountCents) + StringTable.CachedString224() : StringTable.CachedString19())
+                + (ex.CardLast.Length > 0 ? StringTable.aHc() + ex.CardLast + StringTable.CachedString224() : StringTable.CachedString19()) + StringTable.aHD(),
                 StringTable.CachedString131(), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
@@ -262,32 +262,32 @@ namespace Torvetia.ViewModels
         /// cancels the fiscal receipt, marks the fiscal operation with status 3 and the sale with
         /// status 4, and tells the operator, because money may have been taken.
         /// </summary>
-        private void ApplyCardOutcome(long o, FiscalOp p, Sale q, CardResult r)
+        private void ApplyCardOutcome(long saleId, FiscalOp op, Sale sale, CardResult result)
         {
-            if (r.Outcome == PaymentState.Declined)
+            if (result.Outcome == PaymentState.Declined)
             {
-                CancelSaleAfterFailure(o, p, q, StringTable.aHd() + r.ResultText);
+                CancelSaleAfterFailure(saleId, op, sale, StringTable.aHd() + result.ResultText);
                 return;
             }
-            string s = null;
+            string cancelError = null;
             // A failure to cancel the receipt is not thrown; its message is kept and added to the
             // stored error and the warning.
             try
             {
                 fiscalDevice.CancelReceipt();
             }
-            catch (Exception ale)
+            catch (Exception ex)
             {
-                s = ale.Message;
+                cancelError = ex.Message;
             }
-            p.Status = 3;
-            p.ErrorInfo = StringTable.aHE() + r.ResultText + (s != null ? StringTable.aHe() + s : StringTable.CachedString19());
-            fiscalOpRepository.Update(p);
-            saleRepository.UpdateStatus(o, 4, null, null);
+            op.Status = 3;
+            op.ErrorInfo = StringTable.aHE() + result.ResultText + (cancelError != null ? StringTable.aHe() + cancelError : StringTable.CachedString19());
+            fiscalOpRepository.Update(op);
+            saleRepository.UpdateStatus(saleId, 4, null, null);
             // The sale is reset before the warning is shown, so the screen is already clear while
             // the dialog is open.
             ResetSale();
-            MessageBox.Show(Application.Current != null ? Application.Current.MainWindow : null, StringTable.aHF() + (s != null ? StringTable.aHf() + s + StringTable.CachedString23() : StringTable.CachedString19()) + StringTable.HO() + r.ResultText + StringTable.aHG(),
+            MessageBox.Show(Application.Current != null ? Application.Current.MainWindow : null, StringTable.aHF() + (cancelError != null ? StringTable.aHf() + cancelError + StringTable.CachedString23() : StringTable.CachedString19()) + StringTable.HO() + result.ResultText + StringTable.aHG(),
                 StringTable.CachedString131(), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
@@ -529,12 +529,12 @@ namespace Torvetia.ViewModels
                 SelectedSuggestion = null;
                 return;
             }
-            IReadOnlyList<Item> m;
-            try { m = itemRepository.Search(text, 8); }
-            catch (Exception) { m = new List<Item>(); }
-            foreach (Item mi in m)
+            IReadOnlyList<Item> matches;
+            try { matches = itemRepository.Search(text, 8); }
+            catch (Exception) { matches = new List<Item>(); }
+            foreach (Item item in matches)
             {
-                Suggestions.Add(mi);
+                Suggestions.Add(item);
             }
             SelectedSuggestion = Suggestions.Count > 0 ? Suggestions[0] : null;
             SuggestVisible = Suggestions.Count > 0;
@@ -598,10 +598,10 @@ namespace Torvetia.ViewModels
         /// Every toast is also written to the debug log, even when nobody has subscribed to the
         /// event.
         /// </summary>
-        private void PublishToast(string o)
+        private void PublishToast(string text)
         {
-            DebugLog.Write(StringTable.aHJ(), o);
-            toastHandler?.Invoke(this, o);
+            DebugLog.Write(StringTable.aHJ(), text);
+            toastHandler?.Invoke(this, text);
         }
 
         IList<SaleLineVm> ISaleHost.Lines => Lines;
@@ -609,7 +609,7 @@ namespace Torvetia.ViewModels
         IFiscalDevice ISaleHost.Fiscal => fiscalDevice;
         ISettingsRepository ISaleHost.Settings => settingsRepository;
         IItemRepository ISaleHost.Items => itemRepository;
-        void ISaleHost.Toast(string o) => PublishToast(o);
+        void ISaleHost.Toast(string text) => PublishToast(text);
         void ISaleHost.FocusSale() => dupChosen?.Invoke(this, EventArgs.Empty);
         /// <summary>
         /// The exact-given amount is resynced between the two notifications, so the second property
