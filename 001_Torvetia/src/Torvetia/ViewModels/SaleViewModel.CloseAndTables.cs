@@ -141,7 +141,7 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
 
         // The fiscal operation row exists before any device call, so every catch below has a row
         // to mark failed.
-        var op = new FiscalOp { Utc = DateTime.UtcNow, Kind = 0, SaleId = saleId, Status = 0 };
+        var op = new FiscalOp { Utc = DateTime.UtcNow, Kind = FiscalOpKind.Sale, SaleId = saleId, Status = FiscalOpStatus.Pending };
         op.Id = fiscalOpRepository.Insert(op);
         try
         {
@@ -210,11 +210,11 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
             // After CloseReceipt the receipt exists on the device. Every later step must not reach
             // the outer catch, which would mark the sale failed.
             FiscalReceiptResult result = fiscalDevice.CloseReceipt();
-            op.Status = 1;
+            op.Status = FiscalOpStatus.Done;
             op.ReceiptNo = result.ReceiptNo;
             op.DeviceSerial = info.SerialNumber;
             fiscalOpRepository.Update(op);
-            saleRepository.UpdateStatus(saleId, 2, result.ReceiptNo, info.SerialNumber);
+            saleRepository.UpdateStatus(saleId, SaleStatus.Closed, result.ReceiptNo, info.SerialNumber);
             // A failure to store the receipt details is only reported. The device receipt and the
             // sale status set above stand.
             try
@@ -224,7 +224,7 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
                     SaleId = saleId,
                     FiscalOpId = op.Id,
                     Utc = DateTime.UtcNow,
-                    Kind = 0,
+                    Kind = FiscalOpKind.Sale,
                     DeviceModel = info.Model,
                     DeviceSerial = info.SerialNumber,
                     FiscalMemoryNo = info.FiscalMemoryNumber,
@@ -336,20 +336,20 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
         }
         catch (FiscalPinpadException ex)
         {
-            op.Status = 3;
+            op.Status = FiscalOpStatus.Failed;
             op.ErrorInfo = ex.Message
                 + (ex.AmountCents > 0 ? StringTable.StringAt3644() + Money.Text(ex.AmountCents) : StringTable.CachedString19())
                 + (ex.CardLast.Length > 0 ? StringTable.StringAt3645() + ex.CardLast : StringTable.CachedString19());
             fiscalOpRepository.Update(op);
-            saleRepository.UpdateStatus(saleId, 4, null, null);
+            saleRepository.UpdateStatus(saleId, SaleStatus.Cancelled, null, null);
             ShowPinpadError(ex);
         }
         catch (Exception ex)
         {
-            op.Status = 3;
+            op.Status = FiscalOpStatus.Failed;
             op.ErrorInfo = ex.Message;
             fiscalOpRepository.Update(op);
-            saleRepository.UpdateStatus(saleId, 4, null, null);
+            saleRepository.UpdateStatus(saleId, SaleStatus.Cancelled, null, null);
             PublishToast(StringTable.StringAt1200() + ex.Message + StringTable.StringAt3646());
         }
         ResetSale();
@@ -388,7 +388,7 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
             PublishToast(StringTable.StringAt3647() + ex.Message);
         }
         if (isZero)
-            saleRepository.UpdateStatus(saleId, 2, null, null);
+            saleRepository.UpdateStatus(saleId, SaleStatus.Closed, null, null);
         // The cash book gets an entry only for a positive cash part. No fiscal operation is linked
         // on this path.
         if (kind == PaymentKind.Cash && cashCents > 0)

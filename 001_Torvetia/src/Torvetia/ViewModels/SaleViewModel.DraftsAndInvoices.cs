@@ -354,7 +354,7 @@ namespace Torvetia.ViewModels
             {
                 // A failed issue moves the sale to status 3 and re-enables drafts. The lines stay
                 // on screen, so the operator can retry.
-                try { saleRepository.UpdateStatus(saleId, 3, null, null); } catch (Exception) { /* грешка при грешка */ }
+                try { saleRepository.UpdateStatus(saleId, SaleStatus.NotIssued, null, null); } catch (Exception) { /* грешка при грешка */ }
                 ResumeDrafts();
                 return ex.Message;
             }
@@ -446,7 +446,7 @@ namespace Torvetia.ViewModels
                 if (printed != null) { try { printed(res.GlobalDocNo ?? res.ReceiptNo); } catch (Exception) { } }
                 try { addPayment(m.SaleId, kind, m.TotalCents); }
                 catch (Exception ex) { PublishToast(StringTable.StringAt3691() + ex.Message); }
-                saleRepository.UpdateStatus(m.SaleId, 2, res.ReceiptNo, info.SerialNumber);
+                saleRepository.UpdateStatus(m.SaleId, SaleStatus.Closed, res.ReceiptNo, info.SerialNumber);
                 try
                 {
                     saleRepository.SaveFiscalReceipt(new FiscalReceipt

@@ -280,10 +280,10 @@ namespace Torvetia.ViewModels
             {
                 cancelError = ex.Message;
             }
-            op.Status = 3;
+            op.Status = FiscalOpStatus.Failed;
             op.ErrorInfo = StringTable.aHE() + result.ResultText + (cancelError != null ? StringTable.aHe() + cancelError : StringTable.CachedString19());
             fiscalOpRepository.Update(op);
-            saleRepository.UpdateStatus(saleId, 4, null, null);
+            saleRepository.UpdateStatus(saleId, SaleStatus.Cancelled, null, null);
             // The sale is reset before the warning is shown, so the screen is already clear while
             // the dialog is open.
             ResetSale();
