@@ -164,7 +164,7 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt2454() + selectedPartner.Name
                     + (string.IsNullOrEmpty(selectedPartner.Eik) ? StringTable.CachedString19() : StringTable.StringAt3635() + selectedPartner.Eik));
 
-            List<FiscalPrintLines.Line> printLines = FiscalPrintLines.Build(sale.Lines.Select(DelegateCache.Instance.ToFiscalLine), autoPrintReceipt);
+            List<FiscalPrintLines.Line> printLines = FiscalPrintLines.Build(sale.Lines.Select(DelegateCache.Instance.ToFiscalLine), mergeFiscalLines);
             foreach (FiscalPrintLines.Line printLine in printLines)
                 fiscalDevice.AddSaleLine(printLine.Name, printLine.Vat, printLine.UnitPriceMicro, printLine.Qty, printLine.DiscountCents);
             // A false result leaves the method without ResetSale, so the lines stay on screen.
@@ -174,9 +174,9 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
 
             if (cardPayment != null)
             {
-                // With a device that can read the subtotal and no active session, the card payment
-                // is resolved as declined. The sale is cancelled before the terminal is charged.
-                if (fiscalDevice.Capabilities.CanReadSubtotal && !isKochanActive)
+                // With a device that can read the subtotal and a subtotal that did not match, the
+                // card payment is resolved as declined. The sale is cancelled before the terminal is charged.
+                if (fiscalDevice.Capabilities.CanReadSubtotal && !subtotalMatched)
                 {
                     CardPayments?.Resolve(cardPayment.Id, CardResult.Declined(StringTable.StringAt3636(), null));
                     CancelSaleAfterFailure(saleId, op, sale, StringTable.StringAt3637());
@@ -371,7 +371,7 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
         Raise(StringTable.StringAt3467());
         ResumeDrafts();
         Recalc();
-        dupChosen?.Invoke(this, EventArgs.Empty);
+        focusSaleHandler?.Invoke(this, EventArgs.Empty);
         AfterSaleNavigation();
     }
 
@@ -454,8 +454,8 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
 
     public bool RestaurantMode
     {
-        get => isBusy;
-        private set => isBusy = value;
+        get => restaurantMode;
+        private set => restaurantMode = value;
     }
 
     public bool HasTable => table != null;
@@ -464,8 +464,8 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
 
     public event EventHandler TablesRequested
     {
-        add => changedHandler += value;
-        remove => changedHandler -= value;
+        add => tablesRequestedHandler += value;
+        remove => tablesRequestedHandler -= value;
     }
 
     public event EventHandler<SaleLineVm> CancelSentRequested
@@ -476,7 +476,7 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
 
     private void RaiseTablesRequested()
     {
-        changedHandler?.Invoke(this, EventArgs.Empty);
+        tablesRequestedHandler?.Invoke(this, EventArgs.Empty);
     }
 
     private void ClearTable()
@@ -533,7 +533,7 @@ public partial class SaleViewModel : ViewModelBase, Torvetia.Extensions.ISaleHos
         Raise(StringTable.StringAt3516());
         Raise(StringTable.StringAt3517());
         Recalc();
-        dupChosen?.Invoke(this, EventArgs.Empty);
+        focusSaleHandler?.Invoke(this, EventArgs.Empty);
         return null;
     }
 

@@ -18,8 +18,8 @@ namespace Torvetia.ViewModels
     {
         /// <summary>
         /// The table lines are saved before the unsent lines are marked and sent to the kitchen, so
-        /// nothing entered since the last save is lost. The disposed flag defers the return to the
-        /// tables view until AfterSaleNavigation.
+        /// nothing entered since the last save is lost. The returnToTables flag defers the return to
+        /// the tables view until AfterSaleNavigation.
         /// </summary>
         private void CloseTableOrder(long saleId)
         {
@@ -32,13 +32,13 @@ namespace Torvetia.ViewModels
             }
             RestaurantHub.Repo.CloseOrder(openOrderId.Value, saleId);
             ClearTable();
-            isDisposed = true;
+            returnToTables = true;
         }
         /// <summary>
         /// This is a one-shot flag, reset here so that a later navigation does not reopen the
         /// tables view.
         /// </summary>
-        public void AfterSaleNavigation() { if (isDisposed) { isDisposed = false; RaiseTablesRequested(); } }
+        public void AfterSaleNavigation() { if (returnToTables) { returnToTables = false; RaiseTablesRequested(); } }
 
         public void ClearSale()
         {
@@ -219,9 +219,9 @@ namespace Torvetia.ViewModels
         {
             {
                 if (o.PartnerId.HasValue && partnerById != null) { Partner? pp = null; try { pp = partnerById(o.PartnerId.Value); } catch (Exception) { /* контрагентът може вече да го няма */ } if (pp != null) SetPartner(pp); }
-                // Delete confirmation is turned off while lines are added and always restored in
+                // Merging of same items is turned off while lines are added and always restored in
                 // finally, even if AddItem throws.
-                var missing = 0; var wasAck = confirmOnDelete; confirmOnDelete = false;
+                var missing = 0; var wasMerging = mergeSameItems; mergeSameItems = false;
                 try
                 {
                     foreach (var l in o.Lines)
@@ -245,7 +245,7 @@ namespace Torvetia.ViewModels
                         if (l.DiscountPct.HasValue && l.DiscountPct.Value > 0) { row.ManualDiscountPct = l.DiscountPct.Value; row.ManualDiscountBy = l.DiscountBy; }
                     }
                 }
-                finally { confirmOnDelete = wasAck; }
+                finally { mergeSameItems = wasMerging; }
                 SaleNote = o.Note;
                 Recalc();
                 return missing;
@@ -433,7 +433,7 @@ namespace Torvetia.ViewModels
                     else { fiscalDevice.AddNonFiscalText(h1); fiscalDevice.AddNonFiscalText(h2); }
                     if (!string.IsNullOrEmpty(m.PartnerName)) fiscalDevice.AddNonFiscalText(StringTable.StringAt2454() + m.PartnerName + (string.IsNullOrEmpty(m.PartnerEik) ? StringTable.CachedString19() : (StringTable.StringAt3635() + m.PartnerEik)));
                 }
-                foreach (var ln in FiscalPrintLines.Build(m.Lines.Select(l => new FiscalPrintLines.Line(l.ItemName, l.VatLetter, l.UnitPriceMicro, l.Qty, l.DiscountCents)), autoPrintReceipt))
+                foreach (var ln in FiscalPrintLines.Build(m.Lines.Select(l => new FiscalPrintLines.Line(l.ItemName, l.VatLetter, l.UnitPriceMicro, l.Qty, l.DiscountCents)), mergeFiscalLines))
                     fiscalDevice.AddSaleLine(ln.Name, ln.Vat, ln.UnitPriceMicro, ln.Qty, ln.DiscountCents);
                 fiscalDevice.Payment(kind, m.TotalCents);
                 var res = fiscalDevice.CloseReceipt();

@@ -19,10 +19,10 @@ namespace Torvetia.ViewModels
         // ---- Пересчет скидок и правил ----
         public void Recalc()
         {
-            // In refund mode every distinct item on the receipt gets its stock text refreshed
-            // first, without warnings; duplicates by Id are collapsed so each item is looked up
-            // once.
-            if (isRefundMode)
+            // With the stock column shown, every distinct item on the receipt gets its stock text
+            // refreshed first, without warnings; duplicates by Id are collapsed so each item is
+            // looked up once.
+            if (showStockColumn)
                 foreach (var item in Lines.Select(l => l.Item).GroupBy(i => i.Id).Select(g => g.First()).ToList())
                     UpdateStockText(item, false);
 
@@ -30,9 +30,9 @@ namespace Torvetia.ViewModels
             // back after the engine runs.
             var ruleLines = Lines.Select(l => ToPriceRuleLine(l)).ToList();
             PriceRuleResult result;
-            // With isRoundingEnabled off, an empty result is used, so rule discounts, applied
+            // With rulesEnabled off, an empty result is used, so rule discounts, applied
             // names, messages and blocking are all cleared.
-            if (!isRoundingEnabled)
+            if (!rulesEnabled)
             {
                 result = new PriceRuleResult();
             }
@@ -173,7 +173,7 @@ namespace Torvetia.ViewModels
             // consumed and not passed on.
             if (action == StringTable.ActionPick())
             {
-                if (!AnyOverlay) dupChosen?.Invoke(this, EventArgs.Empty);
+                if (!AnyOverlay) focusSaleHandler?.Invoke(this, EventArgs.Empty);
                 return true;
             }
             if (action == StringTable.ActionSearch())
@@ -280,17 +280,17 @@ namespace Torvetia.ViewModels
             set { Set(ref currentGroup, value, StringTable.PropCurrentGroup()); }
         }
 
-        public ObservableCollection<Item> GroupItems { get { return availableItems; } }
+        public ObservableCollection<Item> GroupItems { get { return groupItems; } }
 
         public RelayCommand AddItemCommand { get { return addItemRelay; } }
-        public RelayCommand SelectGroupCommand { get { return endOfDayCommand; } }
+        public RelayCommand SelectGroupCommand { get { return selectGroupCommand; } }
 
         /// <summary>Верхние плитки - группы верхнего уровня; при включенной настройке
         /// первая плитка - «Все».</summary>
         public ObservableCollection<GroupTile> TopGroups { get { return topGroupTiles; } }
 
         /// <summary>Подгруппы выбранной верхней плитки.</summary>
-        public ObservableCollection<GroupTile> SubGroups { get { return allGroupTiles; } }
+        public ObservableCollection<GroupTile> SubGroups { get { return subGroupTiles; } }
 
         /// <summary>Есть ли подгруппы у выбранной группы.</summary>
         public bool HasSubGroups { get { return SubGroups.Count > 0; } }
@@ -362,14 +362,14 @@ namespace Torvetia.ViewModels
             }
             filteredItems = LocalSort(tileItems).ToList();
             // A new group always starts at the first tile page.
-            selectedGroupId = 0;
+            tilePage = 0;
             RefreshTilePage();
         }
 
         public bool ShowAllGroup
         {
-            get { return isTopGroupsVisible; }
-            private set { isTopGroupsVisible = value; }
+            get { return showAllGroup; }
+            private set { showAllGroup = value; }
         }
 
         public int TilePageCount
@@ -377,41 +377,41 @@ namespace Torvetia.ViewModels
             get
             {
                 // A page size of zero or less means no paging, so everything shows as one page.
-                if (pageIndex <= 0) return 1;
+                if (tilePageSize <= 0) return 1;
                 // Ceiling division, for example 45 items at 20 per page gives 3 pages; an empty
                 // list still counts as one page.
-                return Math.Max(1, (filteredItems.Count + pageIndex - 1) / pageIndex);
+                return Math.Max(1, (filteredItems.Count + tilePageSize - 1) / tilePageSize);
             }
         }
 
         public string TilePageText
-            { get { return (selectedGroupId + 1).ToString() + StringTable.CachedString39() + TilePageCount.ToString(); } }
-        public bool TileHasPrev { get { return selectedGroupId > 0; } }
-        public bool TileHasNext { get { return selectedGroupId + 1 < TilePageCount; } }
+            { get { return (tilePage + 1).ToString() + StringTable.CachedString39() + TilePageCount.ToString(); } }
+        public bool TileHasPrev { get { return tilePage > 0; } }
+        public bool TileHasNext { get { return tilePage + 1 < TilePageCount; } }
 
         public void SetTilePageSize(int size)
         {
             if (size < 0) size = 0;
-            if (size == pageIndex) return;
+            if (size == tilePageSize) return;
             // The page is recomputed from the first item shown, so the same items stay visible
             // after a resize: page 2 of size 10 starts at item 20 and becomes page 1 of size 15.
-            int firstItem = selectedGroupId * pageIndex;
-            pageIndex = size;
-            selectedGroupId = size > 0 ? firstItem / size : 0;
+            int firstItem = tilePage * tilePageSize;
+            tilePageSize = size;
+            tilePage = size > 0 ? firstItem / size : 0;
             RefreshTilePage();
         }
 
-        public void TilePrev() { if (TileHasPrev) { selectedGroupId--; RefreshTilePage(); } }
-        public void TileNext() { if (TileHasNext) { selectedGroupId++; RefreshTilePage(); } }
+        public void TilePrev() { if (TileHasPrev) { tilePage--; RefreshTilePage(); } }
+        public void TileNext() { if (TileHasNext) { tilePage++; RefreshTilePage(); } }
 
         private void RefreshTilePage()
         {
             // The page is clamped into the valid range because filtering or resizing can leave it
             // past the end.
-            if (selectedGroupId >= TilePageCount) selectedGroupId = TilePageCount - 1;
-            if (selectedGroupId < 0) selectedGroupId = 0;
-            var page = pageIndex > 0
-                ? filteredItems.Skip(selectedGroupId * pageIndex).Take(pageIndex).ToList()
+            if (tilePage >= TilePageCount) tilePage = TilePageCount - 1;
+            if (tilePage < 0) tilePage = 0;
+            var page = tilePageSize > 0
+                ? filteredItems.Skip(tilePage * tilePageSize).Take(tilePageSize).ToList()
                 : filteredItems;
             // Картинки плиток - отдельным запросом по странице
             var pageIds = page.Where(HasNoImage).Select(i => i.Id).ToList();
@@ -446,8 +446,8 @@ namespace Torvetia.ViewModels
 
         public bool TileSortByName
         {
-            get { return isCreditPending; }
-            private set { isCreditPending = value; }
+            get { return tileSortByName; }
+            private set { tileSortByName = value; }
         }
 
         public string TileSortText
@@ -462,7 +462,7 @@ namespace Torvetia.ViewModels
             Raise(StringTable.PropTileSortText());
             // The current list is re-sorted in place, with no reload from the repository.
             filteredItems = LocalSort(filteredItems).ToList();
-            selectedGroupId = 0;
+            tilePage = 0;
             RefreshTilePage();
         }
 
@@ -555,8 +555,8 @@ namespace Torvetia.ViewModels
                 if (denied != null) { PublishToast(denied); return; }
             }
             long price = priceOverrideMicro ?? item.PriceMicro;
-            // Zero or negative prices are rejected only when enableBarcode is set.
-            if (price <= 0 && enableBarcode)
+            // Zero or negative prices are rejected only when rejectNonPositivePrice is set.
+            if (price <= 0 && rejectNonPositivePrice)
             {
                 PublishToast(StringTable.StringAt481() + item.Name + StringTable.StringAt3592());
                 return;
@@ -564,7 +564,7 @@ namespace Torvetia.ViewModels
 
             SaleLineVm line = null;
             // тег (услуга из модуля) никогда не склеивается с товаром-двойником
-            if (qty != 0 && confirmOnDelete && tag == null)
+            if (qty != 0 && mergeSameItems && tag == null)
                 line = Lines.FirstOrDefault(l => l.Item.Id == item.Id && l.UnitPriceMicro == price && !l.Sent && l.Tag == null);
             if (line != null)
             {
@@ -587,7 +587,7 @@ namespace Torvetia.ViewModels
         private void UpdateStockText(Item item, bool warn)
         {
             if (item == null || item.ItemType != 0 || StockLookup == null
-                || (!isRefundMode && !askQuantity)) return;
+                || (!showStockColumn && !warnOverStock)) return;
             decimal stock;
             try { stock = StockLookup(item.Id); }
             catch (Exception) { return; }
@@ -597,10 +597,10 @@ namespace Torvetia.ViewModels
             decimal remaining = stock - lines.Sum(l => l.Qty);
             foreach (var l in lines)
             {
-                l.StockText = isRefundMode ? StringTable.StringAt3593() + remaining.ToString(StringTable.CachedString325(), CultureInfo.InvariantCulture) : null;
+                l.StockText = showStockColumn ? StringTable.StringAt3593() + remaining.ToString(StringTable.CachedString325(), CultureInfo.InvariantCulture) : null;
                 l.StockNegative = remaining < 0m;
             }
-            if (warn && askQuantity && remaining < 0m)
+            if (warn && warnOverStock && remaining < 0m)
                 PublishToast(StringTable.StringAt481() + item.Name + StringTable.StringAt3594() + stock.ToString(StringTable.CachedString325(), CultureInfo.InvariantCulture) + StringTable.StringAt3595());
         }
 

@@ -47,11 +47,11 @@ namespace Torvetia.ViewModels
                 MessageBox.Show(StringTable.StringAt3704() + s.StartedLocal.ToString(StringTable.CachedString11()) + StringTable.StringAt3705(), StringTable.StringAt3632(), MessageBoxButton.OK, MessageBoxImage.Information);
                 return null;
             }
-            // The printer is probed at most once every 2 minutes. lastSaleTime is reset before the
-            // probe, so a failed probe also waits the full interval before the next try.
-            if ((DateTime.UtcNow - lastSaleTime).TotalMinutes >= 2)
+            // The printer is probed at most once every 2 minutes. lastPrinterProbeUtc is reset
+            // before the probe, so a failed probe also waits the full interval before the next try.
+            if ((DateTime.UtcNow - lastPrinterProbeUtc).TotalMinutes >= 2)
             {
-                lastSaleTime = DateTime.UtcNow;
+                lastPrinterProbeUtc = DateTime.UtcNow;
                 // If the printer answers again, the manual session ends, so later sales go back to
                 // fiscal printing.
                 if (TryRefreshFiscalDevice())
@@ -215,12 +215,12 @@ namespace Torvetia.ViewModels
         }
         /// <summary>
         /// Returns true when the sale may go on. Any false result has already cancelled the receipt
-        /// and reset the sale. isKochanActive is cleared at the start and set again only on an
+        /// and reset the sale. subtotalMatched is cleared at the start and set again only on an
         /// exact match.
         /// </summary>
         private bool VerifySubtotal(long id, FiscalOp op, Sale sale, int maxDiffCents)
         {
-            isKochanActive = false;
+            subtotalMatched = false;
             if (!fiscalDevice.Capabilities.CanReadSubtotal) return true;
             long want = sale.Lines.Sum(l => l.TotalCents);
             var expVat = sale.Lines.GroupBy(l => ToVatLetter(l.VatLetter))
@@ -236,7 +236,7 @@ namespace Torvetia.ViewModels
             long drift = want - actual.TotalCents;
             string vatDiff = DescribeVatDifferences(expVat, actual);
             if (drift == 0)
-            { if (vatDiff != null) op.DetailJson = AppendDetail(op.DetailJson, StringTable.StringAt3726() + SanitizeText(vatDiff) + StringTable.StringAt498()); isKochanActive = true; return true; }
+            { if (vatDiff != null) op.DetailJson = AppendDetail(op.DetailJson, StringTable.StringAt3726() + SanitizeText(vatDiff) + StringTable.StringAt498()); subtotalMatched = true; return true; }
             // The tolerance is never below 1 cent. For example, maxDiffCents 0 still lets a drift
             // of plus or minus 1 be corrected.
             if (Math.Abs(drift) <= Math.Max(1, maxDiffCents))
@@ -253,7 +253,7 @@ namespace Torvetia.ViewModels
                     long final = fiscalDevice.ReadSubtotal().TotalCents;
                     op.DetailJson = AppendDetail(op.DetailJson, diag + StringTable.StringAt3732() + final + StringTable.JsonClose());
                     fiscalOpRepository.Update(op);
-                    if (final == want) { isKochanActive = true; return true; }
+                    if (final == want) { subtotalMatched = true; return true; }
                     return CancelSaleAfterFailure(id, op, sale, StringTable.StringAt3733() + Money.Text(want - final)
                         + StringTable.StringAt3734() + Money.Text(final) + StringTable.StringAt3735() + Money.Text(want) + StringTable.CachedString23());
                 }

@@ -39,7 +39,7 @@ namespace Torvetia.ViewModels
         {
             DupVisible = false;
             AddItem(item, dupQuantity, null, dupIsManual, null);
-            dupChosen?.Invoke(this, EventArgs.Empty);
+            focusSaleHandler?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>
@@ -52,9 +52,9 @@ namespace Torvetia.ViewModels
         }
 
         /// <summary>
-        /// Payment panel visibility is stored in the isCreditRequired field.
+        /// Payment panel visibility is stored in the payVisible field.
         /// </summary>
-        public bool PayVisible { get => isCreditRequired; set => Set(ref isCreditRequired, value); }
+        public bool PayVisible { get => payVisible; set => Set(ref payVisible, value); }
 
         /// <summary>Prepaid portion of the sale, summed over the sale extensions.</summary>
         public long PrepaidCents => Modules.Sale.Sum(e => e.PrepaidCents);
@@ -71,7 +71,7 @@ namespace Torvetia.ViewModels
 
         /// <summary>Credit is offered when the mode is on, or in auto mode for users
         /// with a role of at least 5.</summary>
-        public bool CreditVisible => barcodeHint == "on" || barcodeHint == "auto" && currentUser != null && currentUser.Role >= 5;
+        public bool CreditVisible => creditMode == "on" || creditMode == "auto" && currentUser != null && currentUser.Role >= 5;
 
         public void FinishCredit()
         {
@@ -88,7 +88,7 @@ namespace Torvetia.ViewModels
                 if (picked == null)
                 {
                     PublishToast(Strings.SaleCreditCancelled);
-                    attentionRequested?.Invoke(this, EventArgs.Empty);
+                    focusPaymentHandler?.Invoke(this, EventArgs.Empty);
                     return;
                 }
                 // Choosing a partner can change the amount still due, so the due and change
@@ -113,7 +113,7 @@ namespace Torvetia.ViewModels
                 GivenCents = initPart,
                 CardEnabled = CardEnabled
             });
-            if (ans == null || ans.CreditCents <= 0) { attentionRequested?.Invoke(this, EventArgs.Empty); return; }
+            if (ans == null || ans.CreditCents <= 0) { focusPaymentHandler?.Invoke(this, EventArgs.Empty); return; }
             creditCents = ans.CreditCents;
             balanceAfterCents = ans.BalanceAfterCents;
             // The credit amount only lives for the length of this payment. The finally block
@@ -163,7 +163,7 @@ namespace Torvetia.ViewModels
             // empty, the method returns false, so payment does not open on an empty bill.
             var dead = Lines.Where(l => l.StockNegative).ToList();
             if (dead.Count == 0) return true;
-            if (enableQuickKeys)
+            if (stockBlocksPayment)
             {
                 SelectedLine = dead[0];
                 PublishToast("„" + dead[0].Item.Name + "“ — няма в наличност.");
@@ -200,12 +200,12 @@ namespace Torvetia.ViewModels
                 exactGivenText = null;
             }
             PayVisible = true;
-            attentionRequested?.Invoke(this, EventArgs.Empty);
+            focusPaymentHandler?.Invoke(this, EventArgs.Empty);
         }
 
         public void SetExact() => GivenText = ((decimal)DueCents / 100).ToString("0.00", CultureInfo.InvariantCulture);
 
-        public bool QuickPay { get => isCardReading; private set => isCardReading = value; }
+        public bool QuickPay { get => quickPay; private set => quickPay = value; }
 
         // One key closes the sale with exact cash.
         public void QuickCash()
@@ -259,8 +259,8 @@ namespace Torvetia.ViewModels
 
         public string SaleNote
         {
-            get => receiptHeader;
-            set { receiptHeader = value; Raise(nameof(SaleNote)); ScheduleDraftSave(); }
+            get => saleNote;
+            set { saleNote = value; Raise(nameof(SaleNote)); ScheduleDraftSave(); }
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace Torvetia.ViewModels
             if (fiscalCard && !KochanActive && !string.Equals(settingsRepository.Get("device", "type", ""), "fptr", StringComparison.OrdinalIgnoreCase))
             {
                 PublishToast(Strings.SaleCardNeedsFiscal);
-                attentionRequested?.Invoke(this, EventArgs.Empty);
+                focusPaymentHandler?.Invoke(this, EventArgs.Empty);
                 return;
             }
             if (viaTerm && !KochanActive && !TryResolveCardPayments())
@@ -383,7 +383,7 @@ namespace Torvetia.ViewModels
             if (cardTerminal == PayTerminals.Cuples || ((viaTerm || fiscalCard) && KochanActive))
             {
                 if (MessageBox.Show("Терминалът е пуснат за " + Money.Text(DueCents) + "?", "Карта", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
-                { PublishToast(Strings.SaleNotChargedChosen); attentionRequested?.Invoke(this, EventArgs.Empty); return; }
+                { PublishToast(Strings.SaleNotChargedChosen); focusPaymentHandler?.Invoke(this, EventArgs.Empty); return; }
             }
             CloseSale(PaymentKind.Card);
         }

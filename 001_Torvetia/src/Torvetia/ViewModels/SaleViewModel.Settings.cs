@@ -150,11 +150,11 @@ namespace Torvetia.ViewModels
 
         public string OperatorText => "Текущий оператор — " + currentUser.DisplayName + " (№" + currentUser.OperatorNo + ")";
 
-        public bool LockVisible { get => isPartnerRequired; set => Set(ref isPartnerRequired, value); }
+        public bool LockVisible { get => lockVisible; set => Set(ref lockVisible, value); }
 
         public string PinDots => new string('●', pinBuffer.Length);
 
-        public RelayCommand PinDigitCommand => extraCommand;
+        public RelayCommand PinDigitCommand => pinDigitCommand;
 
         public void Lock()
         {
@@ -220,7 +220,7 @@ namespace Torvetia.ViewModels
             Raise(nameof(OperatorName));
             LockVisible = false;
             PublishToast("Вход выполнен: " + user.DisplayName);
-            dupChosen?.Invoke(this, EventArgs.Empty);
+            focusSaleHandler?.Invoke(this, EventArgs.Empty);
             RefreshAndNotify(changed);
             return true;
         }
@@ -244,24 +244,24 @@ namespace Torvetia.ViewModels
         }
 
         // --- настройки продажи ---
-        public Func<int, decimal> StockLookup { get => quantityPriceFunc; set => quantityPriceFunc = value; }
+        public Func<int, decimal> StockLookup { get => stockLookup; set => stockLookup = value; }
         /// <summary>Вызывается непосредственно перед пробитием чека.</summary>
         public Action BeforeFiscalCash { get => beforeFiscalCashAction; set => beforeFiscalCashAction = value; }
-        public bool ShowStockColumn => isRefundMode;
+        public bool ShowStockColumn => showStockColumn;
 
         public void ReloadSaleSettings()
         {
-            enableBarcode = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.LookingForSmthg, true);
-            enableQuickKeys = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.LookingOn1from, true);
-            confirmOnDelete = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.AutoSumClick, false);
-            autoPrintReceipt = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.CancelAsOperationReturn, false);
-            isRefundMode = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.ShowStockColumn, false);
-            askQuantity = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.ShowColumnHeaders, false);
+            rejectNonPositivePrice = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.LookingForSmthg, true);
+            stockBlocksPayment = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.LookingOn1from, true);
+            mergeSameItems = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.AutoSumClick, false);
+            mergeFiscalLines = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.CancelAsOperationReturn, false);
+            showStockColumn = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.ShowStockColumn, false);
+            warnOverStock = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.ShowColumnHeaders, false);
             Raise(nameof(ShowStockColumn));
 
-            barcodeHint = settingsRepository.Get(SettingsKeys.Sale, SettingsKeys.ItemTypeMode, SettingsKeys.Off);
+            creditMode = settingsRepository.Get(SettingsKeys.Sale, SettingsKeys.ItemTypeMode, SettingsKeys.Off);
             Raise(nameof(CreditVisible));
-            isRoundingEnabled = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.RulesEnabled, true);
+            rulesEnabled = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.RulesEnabled, true);
             combineRules = settingsRepository.GetBool(SettingsKeys.Sale, SettingsKeys.RulesCombine, false);
 
             TouchMode = settingsRepository.GetBool(SettingsKeys.Point, SettingsKeys.TouchMode, false);
@@ -275,7 +275,7 @@ namespace Torvetia.ViewModels
                         if (m.Key == driver && m.Implemented) cardTerminal = m.Key;
             Raise(nameof(CardEnabled));
             Raise(nameof(PayButtonColumns));
-            cashierName = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.LabelPrinter, FiscalDevices.None);
+            labelPrinter = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.LabelPrinter, FiscalDevices.None);
             GroupsPosition = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.GroupsPosition, GroupsPositions.Left);
             GroupSize = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.GroupSize, GroupsSizes.Normal);
             TileSize = settingsRepository.Get(SettingsKeys.Point, SettingsKeys.TileSize, GroupsSizes.Normal);
@@ -346,11 +346,11 @@ namespace Torvetia.ViewModels
         // --- режим тач / обычный (из настроек точки) -------------------------------------
         public bool TouchMode
         {
-            get => isCartDirty;
+            get => touchMode;
             set
             {
                 // The dependent sizes are raised only when the value actually changes.
-                if (Set(ref isCartDirty, value))
+                if (Set(ref touchMode, value))
                 {
                     Raise(nameof(TileWidth));
                     Raise(nameof(TileHeight)); Raise(nameof(TileImageHeight)); Raise(nameof(TileBoxHeight));
@@ -363,14 +363,14 @@ namespace Torvetia.ViewModels
         private string groupsPositionValue;
         public string GroupsPosition { get => groupsPositionValue; private set => groupsPositionValue = value; }
         public string GroupSize { get => groupSizeValue; private set => groupSizeValue = value; }
-        public string TileSize { get => footerText; private set => footerText = value; }
+        public string TileSize { get => tileSize; private set => tileSize = value; }
         public bool Contrast { get => contrastValue; private set => contrastValue = value; }
         // 0 — по ширине панели; 2–8 — фиксированное число колонок
-        public int TileColumns { get => selectedLineIndex; private set => selectedLineIndex = value; }
+        public int TileColumns { get => tileColumns; private set => tileColumns = value; }
         public bool TileColumnsFixed => TileColumns > 0;
-        public bool TileNameOnly { get => isWeightMode; private set => isWeightMode = value; }
+        public bool TileNameOnly { get => tileNameOnly; private set => tileNameOnly = value; }
         public bool TileShowDetails => !TileNameOnly;
-        public string TilePagingMode { get => helpText; private set => helpText = value; }
+        public string TilePagingMode { get => tilePagingMode; private set => tilePagingMode = value; }
         public bool TilePaging => TilePagingMode == PagingModes.On || (TilePagingMode == PagingModes.TouchOnly && TouchMode);
 
         /// <summary>
@@ -391,7 +391,7 @@ namespace Torvetia.ViewModels
         public double GroupFontSize => System.Math.Round((TouchMode ? 16 : 14) * SizeScale(GroupSize));
         public double TileBaseWidth => System.Math.Round((TouchMode ? 150 : 130) * SizeScale(TileSize));
         // при фиксированном числе колонок ширину плитки задаёт сетка; при авто — считаем по ширине панели
-        public double TileWidth => TileColumns > 0 ? double.NaN : (double.IsNaN(lastPrice) ? TileBaseWidth : lastPrice);
+        public double TileWidth => TileColumns > 0 ? double.NaN : (double.IsNaN(autoTileWidth) ? TileBaseWidth : autoTileWidth);
         /// <summary>Ширина плитки из доступной ширины панели: сколько помещается базовых плиток,
         /// остальное делим между ними. При фиксированных колонках или узкой панели — TileBaseWidth.</summary>
         public void SetTileAvailableWidth(double w)
@@ -408,8 +408,8 @@ namespace Torvetia.ViewModels
             }
             // Equals is used because NaN == NaN is false. Repeated NaN widths would otherwise
             // re-raise every time.
-            if (nw.Equals(lastPrice)) return;
-            lastPrice = nw;
+            if (nw.Equals(autoTileWidth)) return;
+            autoTileWidth = nw;
             Raise(nameof(TileWidth));
         }
         public double TileHeight => System.Math.Round((TouchMode ? 150 : 76) * SizeScale(TileSize));
@@ -489,7 +489,7 @@ namespace Torvetia.ViewModels
         public bool RulesPreviewAuto => SaleOptions.RulesPreview == RulesPreviewMode.Auto;
         /// <summary>Были ли применены правила цены к чеку.</summary>
         public bool RulesTouched => priceRuleResult.AppliedRuleNames.Count > 0 || priceRuleResult.Blocked;
-        public bool RulesEnabled => isRoundingEnabled;
+        public bool RulesEnabled => rulesEnabled;
         public bool RulesCombine => combineRules;
         public PriceRuleResult LastRuleResult => priceRuleResult;
 

@@ -303,9 +303,9 @@ namespace Torvetia.ViewModels
         private readonly SaleInputResolver saleInputResolver;
         private EventHandler<SaleClosedEventArgs> saleClosedHandler;
         private EventHandler<string> toastHandler;
-        private EventHandler dupChosen;
+        private EventHandler focusSaleHandler;
         private EventHandler deliveryHandler;
-        private EventHandler attentionRequested;
+        private EventHandler focusPaymentHandler;
         private EventHandler searchHandler;
         private EventHandler partnerHandler;
         private EventHandler rulePreviewHandler;
@@ -317,33 +317,33 @@ namespace Torvetia.ViewModels
         private bool deviceOkValue;
         private User currentUser;
         private Partner selectedPartner;
-        private bool isPartnerRequired;
+        private bool lockVisible;
         private string pinBuffer = StringTable.CachedString19();
-        private readonly RelayCommand extraCommand;
-        private bool enableBarcode = true;
-        private bool enableQuickKeys = true;
-        private bool confirmOnDelete;
-        private bool autoPrintReceipt;
-        private bool isRefundMode;
-        private bool askQuantity;
-        private Func<int, decimal> quantityPriceFunc;
+        private readonly RelayCommand pinDigitCommand;
+        private bool rejectNonPositivePrice = true;
+        private bool stockBlocksPayment = true;
+        private bool mergeSameItems;
+        private bool mergeFiscalLines;
+        private bool showStockColumn;
+        private bool warnOverStock;
+        private Func<int, decimal> stockLookup;
         private Action beforeFiscalCashAction;
-        private bool isRoundingEnabled = true;
+        private bool rulesEnabled = true;
         private bool combineRules;
         private IReadOnlyList<PriceRule> priceRules = new List<PriceRule>();
         private string lastMessageText = StringTable.CachedString19();
-        private bool isCartDirty;
+        private bool touchMode;
         private string modeText = StringTable.aHg();
         private string groupSizeValue = StringTable.RS();
-        private string footerText = StringTable.RS();
+        private string tileSize = StringTable.RS();
         private bool contrastValue;
-        private int selectedLineIndex;
-        private bool isWeightMode;
-        private string helpText = StringTable.aHH();
+        private int tileColumns;
+        private bool tileNameOnly;
+        private string tilePagingMode = StringTable.aHH();
         /// <summary>
-        /// NaN until a price has been recorded.
+        /// NaN until a width has been computed.
         /// </summary>
-        private double lastPrice = double.NaN;
+        private double autoTileWidth = double.NaN;
         private double tileAvailableWidth;
         private long discountCents;
         private bool isBlocked;
@@ -353,13 +353,13 @@ namespace Torvetia.ViewModels
         private SaleLineVm selectedLine;
         private readonly bool shortCodeEnabled;
         private readonly ObservableCollection<SaleLineVm> lines = new ObservableCollection<SaleLineVm>();
-        private readonly ObservableCollection<Item> availableItems = new ObservableCollection<Item>();
+        private readonly ObservableCollection<Item> groupItems = new ObservableCollection<Item>();
         private readonly ObservableCollection<GroupTile> topGroupTiles = new ObservableCollection<GroupTile>();
-        private readonly ObservableCollection<GroupTile> allGroupTiles = new ObservableCollection<GroupTile>();
+        private readonly ObservableCollection<GroupTile> subGroupTiles = new ObservableCollection<GroupTile>();
         private readonly ObservableCollection<Group> groupList;
-        private bool isTopGroupsVisible = true;
+        private bool showAllGroup = true;
         private readonly RelayCommand addItemRelay;
-        private readonly RelayCommand endOfDayCommand;
+        private readonly RelayCommand selectGroupCommand;
         private List<Item> filteredItems = new List<Item>();
         private readonly Dictionary<int, byte[]> imageCache = new Dictionary<int, byte[]>();
         private readonly ObservableCollection<Item> dupChoices = new ObservableCollection<Item>();
@@ -368,37 +368,37 @@ namespace Torvetia.ViewModels
         /// Group id used for the tile that lists items from every group.
         /// </summary>
         public const int AllGroupId = -1;
-        private int selectedGroupId;
-        private int pageIndex;
-        private bool isCreditPending;
+        private int tilePage;
+        private int tilePageSize;
+        private bool tileSortByName;
         private Func<UnknownCodeRequest, bool> unknownCodeHandler;
         private bool dupIsManual;
         private bool dupVisible;
         private int dupIndex;
         private readonly RelayCommand chooseItemCommand;
-        private bool isCreditRequired;
+        private bool payVisible;
         private Func<CreditAsk, CreditAnswer> askCredit;
         private Func<Partner> partnerProvider;
         private long creditCents;
-        private string barcodeHint = StringTable.CachedString104();
+        private string creditMode = StringTable.CachedString104();
         private long balanceAfterCents;
-        private bool isCardReading;
+        private bool quickPay;
         private string givenAmountText = StringTable.CachedString19();
         private bool exactOnOpen;
-        private string receiptHeader;
+        private string saleNote;
         private string exactGivenText;
-        private string cashierName;
-        private bool isBusy;
+        private string labelPrinter;
+        private bool restaurantMode;
         private string cardTerminal;
         private TableState table;
         private long? openOrderId;
-        private EventHandler changedHandler;
+        private EventHandler tablesRequestedHandler;
         /// <summary>
-        /// MinValue until the first sale has been recorded.
+        /// MinValue until the printer has first been probed.
         /// </summary>
-        private DateTime lastSaleTime = DateTime.MinValue;
+        private DateTime lastPrinterProbeUtc = DateTime.MinValue;
         private EventHandler<SaleLineVm> cancelSentHandler;
-        private bool isDisposed;
+        private bool returnToTables;
         private DispatcherTimer draftTimer;
         private bool draftArmed;
         private bool draftSuppressed;
@@ -408,7 +408,7 @@ namespace Torvetia.ViewModels
         private KochanRepository kochanRepository;
         private EventHandler kochanHandler;
         private KochanSession kochanSession;
-        private bool isKochanActive;
+        private bool subtotalMatched;
 
         /// <summary>
         /// The order matters: settings are loaded before the groups, and the tiles are built before
@@ -441,11 +441,10 @@ namespace Torvetia.ViewModels
             ReloadBindings();
             InitDeviceText();
             addItemRelay = new RelayCommand(AddItemFromTag, null);
-            // This command is bound to choosing a group from a tile's tag, whatever the field name
-            // suggests.
-            endOfDayCommand = new RelayCommand(ChooseGroupFromTag, null);
+            // This command is bound to choosing a group from a tile's tag.
+            selectGroupCommand = new RelayCommand(ChooseGroupFromTag, null);
             chooseItemCommand = new RelayCommand(ChooseItemFromTag, null);
-            extraCommand = new RelayCommand(ChooseItemByCode, null);
+            pinDigitCommand = new RelayCommand(ChooseItemByCode, null);
         }
 
         public event EventHandler<SaleClosedEventArgs> SaleClosed
@@ -462,8 +461,8 @@ namespace Torvetia.ViewModels
 
         public event EventHandler FocusSaleRequested
         {
-            add { dupChosen += value; }
-            remove { dupChosen -= value; }
+            add { focusSaleHandler += value; }
+            remove { focusSaleHandler -= value; }
         }
 
         public event EventHandler DeliveryRequested
@@ -474,8 +473,8 @@ namespace Torvetia.ViewModels
 
         public event EventHandler FocusPaymentRequested
         {
-            add { attentionRequested += value; }
-            remove { attentionRequested -= value; }
+            add { focusPaymentHandler += value; }
+            remove { focusPaymentHandler -= value; }
         }
 
         public event EventHandler SearchRequested
@@ -589,7 +588,7 @@ namespace Torvetia.ViewModels
             }
             // The focus event fires even when no item was given, so the sale input gets focus back
             // after the list closes.
-            dupChosen?.Invoke(this, EventArgs.Empty);
+            focusSaleHandler?.Invoke(this, EventArgs.Empty);
         }
 
         #endregion
@@ -610,7 +609,7 @@ namespace Torvetia.ViewModels
         ISettingsRepository ISaleHost.Settings => settingsRepository;
         IItemRepository ISaleHost.Items => itemRepository;
         void ISaleHost.Toast(string text) => PublishToast(text);
-        void ISaleHost.FocusSale() => dupChosen?.Invoke(this, EventArgs.Empty);
+        void ISaleHost.FocusSale() => focusSaleHandler?.Invoke(this, EventArgs.Empty);
         /// <summary>
         /// The exact-given amount is resynced between the two notifications, so the second property
         /// is raised with the updated value.
