@@ -215,16 +215,16 @@ namespace Torvetia.ViewModels
 
         // Възстановява документ (чернова) в текущата касова; връща броя артикули, които
         // НЕ влязоха (изтрити междувременно).
-        private int RestoreDraftLines(DraftDoc o, Func<int, Item> itemById, Func<int, Partner> partnerById)
+        private int RestoreDraftLines(DraftDoc doc, Func<int, Item> itemById, Func<int, Partner> partnerById)
         {
             {
-                if (o.PartnerId.HasValue && partnerById != null) { Partner? pp = null; try { pp = partnerById(o.PartnerId.Value); } catch (Exception) { /* контрагентът може вече да го няма */ } if (pp != null) SetPartner(pp); }
+                if (doc.PartnerId.HasValue && partnerById != null) { Partner? pp = null; try { pp = partnerById(doc.PartnerId.Value); } catch (Exception) { /* контрагентът може вече да го няма */ } if (pp != null) SetPartner(pp); }
                 // Merging of same items is turned off while lines are added and always restored in
                 // finally, even if AddItem throws.
                 var missing = 0; var wasMerging = mergeSameItems; mergeSameItems = false;
                 try
                 {
-                    foreach (var l in o.Lines)
+                    foreach (var l in doc.Lines)
                     {
                         Item? it = null;
                         try { it = itemById(l.ItemId); }
@@ -246,7 +246,7 @@ namespace Torvetia.ViewModels
                     }
                 }
                 finally { mergeSameItems = wasMerging; }
-                SaleNote = o.Note;
+                SaleNote = doc.Note;
                 Recalc();
                 return missing;
             }
@@ -413,11 +413,11 @@ namespace Torvetia.ViewModels
             try
             {
                 var info = fiscalDevice!.GetInfo();
-                var op = SaleOptions.UnpFixedMode ? SaleOptions.UnpFixedCode
+                var unpOperator = SaleOptions.UnpFixedMode ? SaleOptions.UnpFixedCode
                     : (string.IsNullOrEmpty(currentUser!.UnpCode) ? currentUser.Id.ToString(StringTable.CachedString295()) : currentUser.UnpCode);
                 // The UNP counter is keyed by device serial and operator code. In fixed mode every
                 // operator shares one code. Without a personal code, the user id is used.
-                var unp = UnpCounter.Next(info.SerialNumber, op, settingsRepository);
+                var unp = UnpCounter.Next(info.SerialNumber, unpOperator, settingsRepository);
                 fiscalDevice!.OpenReceipt(FiscalReceiptType.Sale, null, unp);
                 receiptOpen = true;
                 if (settingsRepository.GetBool(StringTable.CachedString74(), StringTable.StringAt1183(), true))

@@ -71,8 +71,8 @@ namespace Torvetia.ViewModels
                 // A device is rebuilt only when the current one is unavailable, or is the demo
                 // device while a real model is configured. Otherwise the existing device is just
                 // queried.
-                bool cur = fiscalDevice is UnavailableFiscalDevice || (!isDefaultDevice && fiscalDevice is DemoFiscalDevice);
-                if (cur)
+                bool rebuild = fiscalDevice is UnavailableFiscalDevice || (!isDefaultDevice && fiscalDevice is DemoFiscalDevice);
+                if (rebuild)
                 {
                     var dev = Torvetia.Services.FiscalFactory.Create(settingsRepository, false, true);
                     // A freshly created device that is still unavailable, or is demo when a real
@@ -85,18 +85,18 @@ namespace Torvetia.ViewModels
             }
             catch (Exception) { return false; }
         }
-        private string PromptReceiptNo(long free)
+        private string PromptReceiptNo(long totalCents)
         {
-            var w = new KochanReceiptWindow(Kochan, free) { Owner = Application.Current != null ? Application.Current.MainWindow : null };
+            var w = new KochanReceiptWindow(Kochan, totalCents) { Owner = Application.Current != null ? Application.Current.MainWindow : null };
             if (!w.ShowDialog().GetValueOrDefault()) return null;
             return w.ReceiptNo;
         }
-        private bool ResolveSellerOverride(long free, out int? adminId)
+        private bool ResolveSellerOverride(long sessionId, out int? adminId)
         {
             adminId = null;
             // A missing, non-numeric or negative limit falls back to 20.
             int limit; if (!int.TryParse(settingsRepository.Get(StringTable.CachedString74(), StringTable.StringAt3708(), StringTable.StringAt3709()), out limit) || limit < 0) limit = 20;
-            if ((Kochan.FreeCount(free)) < limit) return true;
+            if ((Kochan.FreeCount(sessionId)) < limit) return true;
             // Users with role 5 or higher approve themselves past the limit. Other users need
             // another login to get past it.
             if (currentUser.Role >= 5) { adminId = currentUser.Id; return true; }
@@ -162,8 +162,8 @@ namespace Torvetia.ViewModels
                 var info = fiscalDevice.GetInfo();
                 string operatorCode = SaleOptions.UnpFixedMode ? SaleOptions.UnpFixedCode
                     : (!string.IsNullOrEmpty(currentUser.UnpCode) ? currentUser.UnpCode : currentUser.Id.ToString(StringTable.CachedString295()));
-                string pinDoc = UnpCounter.Next(info.SerialNumber, operatorCode, settingsRepository);
-                fiscalDevice.OpenReceipt(default, null, pinDoc);
+                string unp = UnpCounter.Next(info.SerialNumber, operatorCode, settingsRepository);
+                fiscalDevice.OpenReceipt(default, null, unp);
                 receiptOpen = true;
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3723() + pending.ReceiptNo);
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3690() + pending.Local.ToString(StringTable.CachedString7()) + (string.IsNullOrEmpty(pending.Operator) ? StringTable.CachedString19() : StringTable.StringAt649() + pending.Operator));
@@ -188,7 +188,7 @@ namespace Torvetia.ViewModels
                         SaleId = pending.SaleId, FiscalOpId = op.Id, Utc = DateTime.UtcNow,
                         Kind = FiscalOpKind.Sale, DeviceModel = info.Model,
                         DeviceSerial = info.SerialNumber, FiscalMemoryNo = info.FiscalMemoryNumber,
-                        Unp = res.Unp ?? pinDoc,
+                        Unp = res.Unp ?? unp,
                         ReceiptNo = res.ReceiptNo, GlobalDocNo = res.GlobalDocNo,
                         DeviceTime = res.DeviceTime == default ? (DateTime?)null : res.DeviceTime,
                         OperatorNo = res.OperatorNo, TillNo = res.TillNo,
@@ -301,15 +301,15 @@ namespace Torvetia.ViewModels
             // is treated as 'Б', the same default used when printing lines.
             return i < 0 ? c : StringTable.NormalizedVatLetters()[i];
         }
-        private static string DescribeVatDifferences(Dictionary<char, long> ex, FiscalSubtotal act)
+        private static string DescribeVatDifferences(Dictionary<char, long> expected, FiscalSubtotal actual)
         {
             var sb = new StringBuilder();
             // The keys from both sides are joined, so a VAT group found on only one side shows up
             // with 0 on the other.
-            foreach (char ch in ex.Keys.Union(act.ByVat.Keys).OrderBy(c => c))
+            foreach (char ch in expected.Keys.Union(actual.ByVat.Keys).OrderBy(c => c))
             {
-                ex.TryGetValue(ch, out long e); act.ByVat.TryGetValue(ch, out long q);
-                if (e != q) sb.Append(ch).Append(StringTable.CachedString182()).Append(e).Append(StringTable.StringAt3735()).Append(q).Append(StringTable.DiffSeparator());
+                expected.TryGetValue(ch, out long expectedCents); actual.ByVat.TryGetValue(ch, out long actualCents);
+                if (expectedCents != actualCents) sb.Append(ch).Append(StringTable.CachedString182()).Append(expectedCents).Append(StringTable.StringAt3735()).Append(actualCents).Append(StringTable.DiffSeparator());
             }
             return sb.Length == 0 ? null : sb.ToString().TrimEnd(' ', ';');
         }

@@ -163,12 +163,12 @@ namespace Torvetia.ViewModels
             LockVisible = true;
         }
 
-        private void HandlePinInput(string s)
+        private void HandlePinInput(string key)
         {
             // "C" clears the buffer and "✕" submits it. Every other key is treated as a digit.
-            if (s == "C") { pinBuffer = ""; Raise(nameof(PinDots)); return; }
-            if (s == "✕") { SubmitPin(); return; }
-            PinKey(s);
+            if (key == "C") { pinBuffer = ""; Raise(nameof(PinDots)); return; }
+            if (key == "✕") { SubmitPin(); return; }
+            PinKey(key);
         }
 
         /// <summary>Цифра с цифровой панели, не больше шести знаков.</summary>
