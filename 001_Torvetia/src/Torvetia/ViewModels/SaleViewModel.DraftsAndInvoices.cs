@@ -84,7 +84,7 @@ namespace Torvetia.ViewModels
             // This is a one-second debounce. Each change restarts the timer, so a burst of edits
             // produces a single save.
             if (!draftArmed || draftSuppressed) return;
-            if (draftTimer == null) { draftTimer = new System.Windows.Threading.DispatcherTimer(); draftTimer.Interval = System.TimeSpan.FromSeconds(1); draftTimer.Tick += OnSessionTimerTick; }
+            if (draftTimer == null) { draftTimer = new System.Windows.Threading.DispatcherTimer(); draftTimer.Interval = System.TimeSpan.FromSeconds(1); draftTimer.Tick += OnDraftTimerTick; }
             draftTimer.Stop(); draftTimer.Start();
         }
         /// <summary>

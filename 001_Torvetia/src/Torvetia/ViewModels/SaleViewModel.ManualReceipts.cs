@@ -346,7 +346,7 @@ namespace Torvetia.ViewModels
             var item = tag as Item;
             if (item != null) ChooseDup(item);
         }
-        private void ChooseItemByCode(object tag)
+        private void PinKeyFromTag(object tag)
         {
             HandlePinInput((string)tag);
         }
@@ -362,7 +362,7 @@ namespace Torvetia.ViewModels
         {
             return settingsRepository.Get(StringTable.CachedString17(), key, fallback);
         }
-        private void OnSessionTimerTick(object sender, EventArgs e)
+        private void OnDraftTimerTick(object sender, EventArgs e)
         {
             // The timer is stopped before saving, so a draft is saved once per restart of the
             // timer and not on every tick.

@@ -444,7 +444,7 @@ namespace Torvetia.ViewModels
             // This command is bound to choosing a group from a tile's tag.
             selectGroupCommand = new RelayCommand(ChooseGroupFromTag, null);
             chooseItemCommand = new RelayCommand(ChooseItemFromTag, null);
-            pinDigitCommand = new RelayCommand(ChooseItemByCode, null);
+            pinDigitCommand = new RelayCommand(PinKeyFromTag, null);
         }
 
         public event EventHandler<SaleClosedEventArgs> SaleClosed
