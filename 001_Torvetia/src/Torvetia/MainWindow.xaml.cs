@@ -123,8 +123,8 @@ namespace Torvetia
             var key = e.Key == Key.System ? e.SystemKey : e.Key;
             if (_vm.LockVisible)
             {
-                if (key >= Key.D0 && key <= Key.D9) _vm.PinKey(((int)(key - Key.D0)).ToString());
-                else if (key >= Key.NumPad0 && key <= Key.NumPad9) _vm.PinKey(((int)(key - Key.NumPad0)).ToString());
+                if (key >= Key.D0 && key <= Key.D9) _vm.PinKey((key - Key.D0).ToString());
+                else if (key >= Key.NumPad0 && key <= Key.NumPad9) _vm.PinKey((key - Key.NumPad0).ToString());
                 else if (key == Key.Back) _vm.PinBackspace();
                 else if (key == Key.Enter) _vm.PinEnter();
                 else return;

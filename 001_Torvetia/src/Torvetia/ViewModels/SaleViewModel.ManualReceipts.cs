@@ -168,7 +168,7 @@ namespace Torvetia.ViewModels
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3723() + pending.ReceiptNo);
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3690() + pending.Local.ToString(StringTable.CachedString7()) + (string.IsNullOrEmpty(pending.Operator) ? StringTable.CachedString19() : StringTable.StringAt649() + pending.Operator));
                 foreach (var line in pending.Lines)
-                    fiscalDevice.AddSaleLine(line.Name, string.IsNullOrEmpty(line.VatLetter) ? 'Б' : line.VatLetter[0], line.UnitPriceMicro, (decimal)line.Qty, line.DiscountCents);
+                    fiscalDevice.AddSaleLine(line.Name, string.IsNullOrEmpty(line.VatLetter) ? 'Б' : line.VatLetter[0], line.UnitPriceMicro, line.Qty, line.DiscountCents);
                 // Payments are summed per method, so the device gets one payment call per kind.
                 // For example, two cash entries of 500 and 300 become a single cash payment of
                 // 800.
