@@ -37,14 +37,14 @@ namespace Torvetia.ViewModels
         {
             if (Kochan == null) return null;
             RefreshKochan();
-            var s = kochanSession;
-            if (s == null) return null;
+            var session = kochanSession;
+            if (session == null) return null;
             // A session started on an earlier day is ended automatically. Manual receipts
             // therefore never span more than one local date.
-            if (s.StartedLocal.Date < DateTime.Today)
+            if (session.StartedLocal.Date < DateTime.Today)
             {
                 EndKochan(null, StringTable.StringAt3703());
-                MessageBox.Show(StringTable.StringAt3704() + s.StartedLocal.ToString(StringTable.CachedString11()) + StringTable.StringAt3705(), StringTable.StringAt3632(), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(StringTable.StringAt3704() + session.StartedLocal.ToString(StringTable.CachedString11()) + StringTable.StringAt3705(), StringTable.StringAt3632(), MessageBoxButton.OK, MessageBoxImage.Information);
                 return null;
             }
             // The printer is probed at most once every 2 minutes. lastPrinterProbeUtc is reset
@@ -61,7 +61,7 @@ namespace Torvetia.ViewModels
                     return null;
                 }
             }
-            return s;
+            return session;
         }
         private bool TryRefreshFiscalDevice()
         {

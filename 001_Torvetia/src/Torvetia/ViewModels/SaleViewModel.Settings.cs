@@ -508,9 +508,9 @@ namespace Torvetia.ViewModels
                         // cannot loop forever. A missing parent stops at the last group found.
                         for (int guard = 0; grp.ParentId != null && guard < 20; guard++)
                         {
-                            var p = Groups.FirstOrDefault(g => g.Id == grp.ParentId);
-                            if (p == null) break;
-                            grp = p;
+                            var parent = Groups.FirstOrDefault(g => g.Id == grp.ParentId);
+                            if (parent == null) break;
+                            grp = parent;
                         }
                     }
                     // A group with a blank name falls through to the item-based name.
