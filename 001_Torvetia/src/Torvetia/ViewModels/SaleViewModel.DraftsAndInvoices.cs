@@ -18,8 +18,8 @@ namespace Torvetia.ViewModels
     {
         /// <summary>
         /// The table lines are saved before the unsent lines are marked and sent to the kitchen, so
-        /// nothing entered since the last save is lost. The disposed flag defers the return to the
-        /// tables view until AfterSaleNavigation.
+        /// nothing entered since the last save is lost. The returnToTables flag defers the return to
+        /// the tables view until AfterSaleNavigation.
         /// </summary>
         private void CloseTableOrder(long saleId)
         {
@@ -32,13 +32,13 @@ namespace Torvetia.ViewModels
             }
             RestaurantHub.Repo.CloseOrder(openOrderId.Value, saleId);
             ClearTable();
-            isDisposed = true;
+            returnToTables = true;
         }
         /// <summary>
         /// This is a one-shot flag, reset here so that a later navigation does not reopen the
         /// tables view.
         /// </summary>
-        public void AfterSaleNavigation() { if (isDisposed) { isDisposed = false; RaiseTablesRequested(); } }
+        public void AfterSaleNavigation() { if (returnToTables) { returnToTables = false; RaiseTablesRequested(); } }
 
         public void ClearSale()
         {
@@ -84,7 +84,7 @@ namespace Torvetia.ViewModels
             // This is a one-second debounce. Each change restarts the timer, so a burst of edits
             // produces a single save.
             if (!draftArmed || draftSuppressed) return;
-            if (draftTimer == null) { draftTimer = new System.Windows.Threading.DispatcherTimer(); draftTimer.Interval = System.TimeSpan.FromSeconds(1); draftTimer.Tick += OnSessionTimerTick; }
+            if (draftTimer == null) { draftTimer = new System.Windows.Threading.DispatcherTimer(); draftTimer.Interval = System.TimeSpan.FromSeconds(1); draftTimer.Tick += OnDraftTimerTick; }
             draftTimer.Stop(); draftTimer.Start();
         }
         /// <summary>
@@ -215,16 +215,16 @@ namespace Torvetia.ViewModels
 
         // Възстановява документ (чернова) в текущата касова; връща броя артикули, които
         // НЕ влязоха (изтрити междувременно).
-        private int RestoreDraftLines(DraftDoc o, Func<int, Item> itemById, Func<int, Partner> partnerById)
+        private int RestoreDraftLines(DraftDoc doc, Func<int, Item> itemById, Func<int, Partner> partnerById)
         {
             {
-                if (o.PartnerId.HasValue && partnerById != null) { Partner? pp = null; try { pp = partnerById(o.PartnerId.Value); } catch (Exception) { /* контрагентът може вече да го няма */ } if (pp != null) SetPartner(pp); }
-                // Delete confirmation is turned off while lines are added and always restored in
+                if (doc.PartnerId.HasValue && partnerById != null) { Partner? pp = null; try { pp = partnerById(doc.PartnerId.Value); } catch (Exception) { /* контрагентът може вече да го няма */ } if (pp != null) SetPartner(pp); }
+                // Merging of same items is turned off while lines are added and always restored in
                 // finally, even if AddItem throws.
-                var missing = 0; var wasAck = confirmOnDelete; confirmOnDelete = false;
+                var missing = 0; var wasMerging = mergeSameItems; mergeSameItems = false;
                 try
                 {
-                    foreach (var l in o.Lines)
+                    foreach (var l in doc.Lines)
                     {
                         Item? it = null;
                         try { it = itemById(l.ItemId); }
@@ -245,8 +245,8 @@ namespace Torvetia.ViewModels
                         if (l.DiscountPct.HasValue && l.DiscountPct.Value > 0) { row.ManualDiscountPct = l.DiscountPct.Value; row.ManualDiscountBy = l.DiscountBy; }
                     }
                 }
-                finally { confirmOnDelete = wasAck; }
-                SaleNote = o.Note;
+                finally { mergeSameItems = wasMerging; }
+                SaleNote = doc.Note;
                 Recalc();
                 return missing;
             }
@@ -354,7 +354,7 @@ namespace Torvetia.ViewModels
             {
                 // A failed issue moves the sale to status 3 and re-enables drafts. The lines stay
                 // on screen, so the operator can retry.
-                try { saleRepository.UpdateStatus(saleId, 3, null, null); } catch (Exception) { /* грешка при грешка */ }
+                try { saleRepository.UpdateStatus(saleId, SaleStatus.NotIssued, null, null); } catch (Exception) { /* грешка при грешка */ }
                 ResumeDrafts();
                 return ex.Message;
             }
@@ -413,11 +413,11 @@ namespace Torvetia.ViewModels
             try
             {
                 var info = fiscalDevice!.GetInfo();
-                var op = SaleOptions.UnpFixedMode ? SaleOptions.UnpFixedCode
+                var unpOperator = SaleOptions.UnpFixedMode ? SaleOptions.UnpFixedCode
                     : (string.IsNullOrEmpty(currentUser!.UnpCode) ? currentUser.Id.ToString(StringTable.CachedString295()) : currentUser.UnpCode);
                 // The UNP counter is keyed by device serial and operator code. In fixed mode every
                 // operator shares one code. Without a personal code, the user id is used.
-                var unp = UnpCounter.Next(info.SerialNumber, op, settingsRepository);
+                var unp = UnpCounter.Next(info.SerialNumber, unpOperator, settingsRepository);
                 fiscalDevice!.OpenReceipt(FiscalReceiptType.Sale, null, unp);
                 receiptOpen = true;
                 if (settingsRepository.GetBool(StringTable.CachedString74(), StringTable.StringAt1183(), true))
@@ -433,7 +433,7 @@ namespace Torvetia.ViewModels
                     else { fiscalDevice.AddNonFiscalText(h1); fiscalDevice.AddNonFiscalText(h2); }
                     if (!string.IsNullOrEmpty(m.PartnerName)) fiscalDevice.AddNonFiscalText(StringTable.StringAt2454() + m.PartnerName + (string.IsNullOrEmpty(m.PartnerEik) ? StringTable.CachedString19() : (StringTable.StringAt3635() + m.PartnerEik)));
                 }
-                foreach (var ln in FiscalPrintLines.Build(m.Lines.Select(l => new FiscalPrintLines.Line(l.ItemName, l.VatLetter, l.UnitPriceMicro, l.Qty, l.DiscountCents)), autoPrintReceipt))
+                foreach (var ln in FiscalPrintLines.Build(m.Lines.Select(l => new FiscalPrintLines.Line(l.ItemName, l.VatLetter, l.UnitPriceMicro, l.Qty, l.DiscountCents)), mergeFiscalLines))
                     fiscalDevice.AddSaleLine(ln.Name, ln.Vat, ln.UnitPriceMicro, ln.Qty, ln.DiscountCents);
                 fiscalDevice.Payment(kind, m.TotalCents);
                 var res = fiscalDevice.CloseReceipt();
@@ -446,7 +446,7 @@ namespace Torvetia.ViewModels
                 if (printed != null) { try { printed(res.GlobalDocNo ?? res.ReceiptNo); } catch (Exception) { } }
                 try { addPayment(m.SaleId, kind, m.TotalCents); }
                 catch (Exception ex) { PublishToast(StringTable.StringAt3691() + ex.Message); }
-                saleRepository.UpdateStatus(m.SaleId, 2, res.ReceiptNo, info.SerialNumber);
+                saleRepository.UpdateStatus(m.SaleId, SaleStatus.Closed, res.ReceiptNo, info.SerialNumber);
                 try
                 {
                     saleRepository.SaveFiscalReceipt(new FiscalReceipt

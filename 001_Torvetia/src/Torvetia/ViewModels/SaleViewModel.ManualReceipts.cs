@@ -37,21 +37,21 @@ namespace Torvetia.ViewModels
         {
             if (Kochan == null) return null;
             RefreshKochan();
-            var s = kochanSession;
-            if (s == null) return null;
+            var session = kochanSession;
+            if (session == null) return null;
             // A session started on an earlier day is ended automatically. Manual receipts
             // therefore never span more than one local date.
-            if (s.StartedLocal.Date < DateTime.Today)
+            if (session.StartedLocal.Date < DateTime.Today)
             {
                 EndKochan(null, StringTable.StringAt3703());
-                MessageBox.Show(StringTable.StringAt3704() + s.StartedLocal.ToString(StringTable.CachedString11()) + StringTable.StringAt3705(), StringTable.StringAt3632(), MessageBoxButton.OK, MessageBoxImage.Information);
+                MessageBox.Show(StringTable.StringAt3704() + session.StartedLocal.ToString(StringTable.CachedString11()) + StringTable.StringAt3705(), StringTable.StringAt3632(), MessageBoxButton.OK, MessageBoxImage.Information);
                 return null;
             }
-            // The printer is probed at most once every 2 minutes. lastSaleTime is reset before the
-            // probe, so a failed probe also waits the full interval before the next try.
-            if ((DateTime.UtcNow - lastSaleTime).TotalMinutes >= 2)
+            // The printer is probed at most once every 2 minutes. lastPrinterProbeUtc is reset
+            // before the probe, so a failed probe also waits the full interval before the next try.
+            if ((DateTime.UtcNow - lastPrinterProbeUtc).TotalMinutes >= 2)
             {
-                lastSaleTime = DateTime.UtcNow;
+                lastPrinterProbeUtc = DateTime.UtcNow;
                 // If the printer answers again, the manual session ends, so later sales go back to
                 // fiscal printing.
                 if (TryRefreshFiscalDevice())
@@ -61,7 +61,7 @@ namespace Torvetia.ViewModels
                     return null;
                 }
             }
-            return s;
+            return session;
         }
         private bool TryRefreshFiscalDevice()
         {
@@ -71,8 +71,8 @@ namespace Torvetia.ViewModels
                 // A device is rebuilt only when the current one is unavailable, or is the demo
                 // device while a real model is configured. Otherwise the existing device is just
                 // queried.
-                bool cur = fiscalDevice is UnavailableFiscalDevice || (!isDefaultDevice && fiscalDevice is DemoFiscalDevice);
-                if (cur)
+                bool rebuild = fiscalDevice is UnavailableFiscalDevice || (!isDefaultDevice && fiscalDevice is DemoFiscalDevice);
+                if (rebuild)
                 {
                     var dev = Torvetia.Services.FiscalFactory.Create(settingsRepository, false, true);
                     // A freshly created device that is still unavailable, or is demo when a real
@@ -85,18 +85,18 @@ namespace Torvetia.ViewModels
             }
             catch (Exception) { return false; }
         }
-        private string PromptReceiptNo(long free)
+        private string PromptReceiptNo(long totalCents)
         {
-            var w = new KochanReceiptWindow(Kochan, free) { Owner = Application.Current != null ? Application.Current.MainWindow : null };
+            var w = new KochanReceiptWindow(Kochan, totalCents) { Owner = Application.Current != null ? Application.Current.MainWindow : null };
             if (!w.ShowDialog().GetValueOrDefault()) return null;
             return w.ReceiptNo;
         }
-        private bool ResolveSellerOverride(long free, out int? adminId)
+        private bool ResolveSellerOverride(long sessionId, out int? adminId)
         {
             adminId = null;
             // A missing, non-numeric or negative limit falls back to 20.
             int limit; if (!int.TryParse(settingsRepository.Get(StringTable.CachedString74(), StringTable.StringAt3708(), StringTable.StringAt3709()), out limit) || limit < 0) limit = 20;
-            if ((Kochan.FreeCount(free)) < limit) return true;
+            if ((Kochan.FreeCount(sessionId)) < limit) return true;
             // Users with role 5 or higher approve themselves past the limit. Other users need
             // another login to get past it.
             if (currentUser.Role >= 5) { adminId = currentUser.Id; return true; }
@@ -162,13 +162,13 @@ namespace Torvetia.ViewModels
                 var info = fiscalDevice.GetInfo();
                 string operatorCode = SaleOptions.UnpFixedMode ? SaleOptions.UnpFixedCode
                     : (!string.IsNullOrEmpty(currentUser.UnpCode) ? currentUser.UnpCode : currentUser.Id.ToString(StringTable.CachedString295()));
-                string pinDoc = UnpCounter.Next(info.SerialNumber, operatorCode, settingsRepository);
-                fiscalDevice.OpenReceipt(default, null, pinDoc);
+                string unp = UnpCounter.Next(info.SerialNumber, operatorCode, settingsRepository);
+                fiscalDevice.OpenReceipt(default, null, unp);
                 receiptOpen = true;
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3723() + pending.ReceiptNo);
                 fiscalDevice.AddNonFiscalText(StringTable.StringAt3690() + pending.Local.ToString(StringTable.CachedString7()) + (string.IsNullOrEmpty(pending.Operator) ? StringTable.CachedString19() : StringTable.StringAt649() + pending.Operator));
                 foreach (var line in pending.Lines)
-                    fiscalDevice.AddSaleLine(line.Name, string.IsNullOrEmpty(line.VatLetter) ? 'Б' : line.VatLetter[0], line.UnitPriceMicro, (decimal)line.Qty, line.DiscountCents);
+                    fiscalDevice.AddSaleLine(line.Name, string.IsNullOrEmpty(line.VatLetter) ? 'Б' : line.VatLetter[0], line.UnitPriceMicro, line.Qty, line.DiscountCents);
                 // Payments are summed per method, so the device gets one payment call per kind.
                 // For example, two cash entries of 500 and 300 become a single cash payment of
                 // 800.
@@ -188,7 +188,7 @@ namespace Torvetia.ViewModels
                         SaleId = pending.SaleId, FiscalOpId = op.Id, Utc = DateTime.UtcNow,
                         Kind = FiscalOpKind.Sale, DeviceModel = info.Model,
                         DeviceSerial = info.SerialNumber, FiscalMemoryNo = info.FiscalMemoryNumber,
-                        Unp = res.Unp ?? pinDoc,
+                        Unp = res.Unp ?? unp,
                         ReceiptNo = res.ReceiptNo, GlobalDocNo = res.GlobalDocNo,
                         DeviceTime = res.DeviceTime == default ? (DateTime?)null : res.DeviceTime,
                         OperatorNo = res.OperatorNo, TillNo = res.TillNo,
@@ -215,12 +215,12 @@ namespace Torvetia.ViewModels
         }
         /// <summary>
         /// Returns true when the sale may go on. Any false result has already cancelled the receipt
-        /// and reset the sale. isKochanActive is cleared at the start and set again only on an
+        /// and reset the sale. subtotalMatched is cleared at the start and set again only on an
         /// exact match.
         /// </summary>
         private bool VerifySubtotal(long id, FiscalOp op, Sale sale, int maxDiffCents)
         {
-            isKochanActive = false;
+            subtotalMatched = false;
             if (!fiscalDevice.Capabilities.CanReadSubtotal) return true;
             long want = sale.Lines.Sum(l => l.TotalCents);
             var expVat = sale.Lines.GroupBy(l => ToVatLetter(l.VatLetter))
@@ -236,7 +236,7 @@ namespace Torvetia.ViewModels
             long drift = want - actual.TotalCents;
             string vatDiff = DescribeVatDifferences(expVat, actual);
             if (drift == 0)
-            { if (vatDiff != null) op.DetailJson = AppendDetail(op.DetailJson, StringTable.StringAt3726() + SanitizeText(vatDiff) + StringTable.StringAt498()); isKochanActive = true; return true; }
+            { if (vatDiff != null) op.DetailJson = AppendDetail(op.DetailJson, StringTable.StringAt3726() + SanitizeText(vatDiff) + StringTable.StringAt498()); subtotalMatched = true; return true; }
             // The tolerance is never below 1 cent. For example, maxDiffCents 0 still lets a drift
             // of plus or minus 1 be corrected.
             if (Math.Abs(drift) <= Math.Max(1, maxDiffCents))
@@ -253,7 +253,7 @@ namespace Torvetia.ViewModels
                     long final = fiscalDevice.ReadSubtotal().TotalCents;
                     op.DetailJson = AppendDetail(op.DetailJson, diag + StringTable.StringAt3732() + final + StringTable.JsonClose());
                     fiscalOpRepository.Update(op);
-                    if (final == want) { isKochanActive = true; return true; }
+                    if (final == want) { subtotalMatched = true; return true; }
                     return CancelSaleAfterFailure(id, op, sale, StringTable.StringAt3733() + Money.Text(want - final)
                         + StringTable.StringAt3734() + Money.Text(final) + StringTable.StringAt3735() + Money.Text(want) + StringTable.CachedString23());
                 }
@@ -301,15 +301,15 @@ namespace Torvetia.ViewModels
             // is treated as 'Б', the same default used when printing lines.
             return i < 0 ? c : StringTable.NormalizedVatLetters()[i];
         }
-        private static string DescribeVatDifferences(Dictionary<char, long> ex, FiscalSubtotal act)
+        private static string DescribeVatDifferences(Dictionary<char, long> expected, FiscalSubtotal actual)
         {
             var sb = new StringBuilder();
             // The keys from both sides are joined, so a VAT group found on only one side shows up
             // with 0 on the other.
-            foreach (char ch in ex.Keys.Union(act.ByVat.Keys).OrderBy(c => c))
+            foreach (char ch in expected.Keys.Union(actual.ByVat.Keys).OrderBy(c => c))
             {
-                ex.TryGetValue(ch, out long e); act.ByVat.TryGetValue(ch, out long q);
-                if (e != q) sb.Append(ch).Append(StringTable.CachedString182()).Append(e).Append(StringTable.StringAt3735()).Append(q).Append(StringTable.DiffSeparator());
+                expected.TryGetValue(ch, out long expectedCents); actual.ByVat.TryGetValue(ch, out long actualCents);
+                if (expectedCents != actualCents) sb.Append(ch).Append(StringTable.CachedString182()).Append(expectedCents).Append(StringTable.StringAt3735()).Append(actualCents).Append(StringTable.DiffSeparator());
             }
             return sb.Length == 0 ? null : sb.ToString().TrimEnd(' ', ';');
         }
@@ -346,7 +346,7 @@ namespace Torvetia.ViewModels
             var item = tag as Item;
             if (item != null) ChooseDup(item);
         }
-        private void ChooseItemByCode(object tag)
+        private void PinKeyFromTag(object tag)
         {
             HandlePinInput((string)tag);
         }
@@ -362,7 +362,7 @@ namespace Torvetia.ViewModels
         {
             return settingsRepository.Get(StringTable.CachedString17(), key, fallback);
         }
-        private void OnSessionTimerTick(object sender, EventArgs e)
+        private void OnDraftTimerTick(object sender, EventArgs e)
         {
             // The timer is stopped before saving, so a draft is saved once per restart of the
             // timer and not on every tick.
