@@ -163,7 +163,7 @@ public partial class AdminWindow : Window
 
         // The stock, invoice and unknown-codes panels are created only for role 5 and above.
         // RefreshUnknownCodes and ShowUnknownCodes rely on the panel staying null below that.
-        if (_admin.Role >= 5)
+        if (_admin.Role >= UserRole.Supervisor)
         {
             pricesHost.Content = new StockPanel(db, _repo, new ItemRepository(db), _settings, _admin, _device);
             invoicesHost.Content = new InvoicePanel(db, _repo, _settings, _admin, _device);
@@ -197,8 +197,8 @@ public partial class AdminWindow : Window
     {
         // Role 5 and above gets the setup tabs, role 9 and above the admin-only ones. The report
         // tab is always visible.
-        var canSetup = _admin.Role >= 5;
-        var isAdmin = _admin.Role >= 9;
+        var canSetup = _admin.Role >= UserRole.Supervisor;
+        var isAdmin = _admin.Role >= UserRole.Admin;
         setupTab.Visibility = canSetup ? Visibility.Visible : Visibility.Collapsed;
         usersTab.Visibility = isAdmin ? Visibility.Visible : Visibility.Collapsed;
         vatTab.Visibility = isAdmin ? Visibility.Visible : Visibility.Collapsed;
@@ -1823,7 +1823,7 @@ public partial class AdminWindow : Window
         reportTitleText.Text = report != null ? report.Name : StringTable.NoReportSelected();
         reportDescriptionText.Text = report == null ? StringTable.SelectReportHint() : report.Description ?? StringTable.CachedString19();
         // Only role 9 and above can see and change report rights.
-        reportRightsPanel.Visibility = report != null && _admin.Role >= 9 ? Visibility.Visible : Visibility.Collapsed;
+        reportRightsPanel.Visibility = report != null && _admin.Role >= UserRole.Admin ? Visibility.Visible : Visibility.Collapsed;
         reportRightsStatusText.Text = StringTable.CachedString19();
         if (report != null)
         {

@@ -367,7 +367,7 @@ namespace Torvetia.Admin
             if (doc.Local.Date < from)
             {
                 System.Windows.MessageBox.Show(win, label + StringTable.aaq() + doc.Local.ToString(StringTable.CachedString11()) + StringTable.aaR()
-                    + (user.Role >= 5 ? StringTable.aaS() : StringTable.aar()), StringTable.aas(), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                    + (user.Role >= UserRole.Supervisor ? StringTable.aaS() : StringTable.aar()), StringTable.aas(), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 return false;
             }
             // Any revision of one of this document's items that is later than the document makes

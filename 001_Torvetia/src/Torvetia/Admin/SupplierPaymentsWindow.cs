@@ -97,7 +97,7 @@ namespace Torvetia.Admin
             _grid.ItemsSource = list.Select(p => new Row { Payment = p }).ToList();
             _info.Text = list.Count == 0
                 ? "По выбранным поступлениям платежей нет."
-                : "Двойной щелчок — изменить платёж." + (_user.Role >= 5 ? StringTable.CachedString19() : "  От имени администратора.");
+                : "Двойной щелчок — изменить платёж." + (_user.Role >= UserRole.Supervisor ? StringTable.CachedString19() : "  От имени администратора.");
         }
 
         private void EditSelected()

@@ -75,7 +75,7 @@ public partial class UserEditWindow
             UserNameTextBox.Text = existing.UserName;
             DisplayNameTextBox.Text = existing.DisplayName;
             // Role 9 and up maps to index 2 (admin), 5 to 8 to index 1, anything lower to index 0.
-            RoleComboBox.SelectedIndex = existing.Role >= 9 ? 2 : existing.Role >= 5 ? 1 : 0;
+            RoleComboBox.SelectedIndex = existing.Role >= UserRole.Admin ? 2 : existing.Role >= UserRole.Supervisor ? 1 : 0;
             OperatorNoTextBox.Text = existing.OperatorNo?.ToString() ?? "";
             UnpCodeTextBox.Text = existing.UnpCode ?? existing.Id.ToString("D4");
             // A stored code that differs from the padded operator number (e.g. operator 12 with
@@ -244,10 +244,10 @@ public partial class UserEditWindow
         { ShowError("Šis UNP kodas jau naudojamas kitos kasos."); return; }
         // The combo indices 0, 1 and 2 map to roles 1, 5 and 9. The cast only types the
         // conditional; the result is never null.
-        var role = RoleComboBox.SelectedIndex == 2 ? 9 : RoleComboBox.SelectedIndex == 1 ? (int?)5 : 1;
+        var role = RoleComboBox.SelectedIndex == 2 ? UserRole.Admin : RoleComboBox.SelectedIndex == 1 ? (int?)UserRole.Supervisor : UserRole.Cashier;
         // An admin cannot lower their own role below 9.
         if (!isAdd && _me != null && _me.Id == _existing!.Id &&
-            role < 9 && _me.Role >= 9)
+            role < UserRole.Admin && _me.Role >= UserRole.Admin)
         { ShowError("Negalima pažeminti savo paskyros."); return; }
         try
         {
