@@ -46,8 +46,8 @@ public partial class AdminWindow : Window
         try
         {
             using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.EtikatorRegistryKey());
-            var manifest = k?.GetValue(StringTable.EtikatorInstallValue()) as string;
-            if (!string.IsNullOrWhiteSpace(manifest)) candidates.Add(Path.Combine(manifest, StringTable.EtikatorExeName()));
+            var installDir = k?.GetValue(StringTable.EtikatorInstallValue()) as string;
+            if (!string.IsNullOrWhiteSpace(installDir)) candidates.Add(Path.Combine(installDir, StringTable.EtikatorExeName()));
         }
         catch (Exception) { }
         candidates.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, StringTable.EtikatorFolderName(), StringTable.EtikatorExeName()));

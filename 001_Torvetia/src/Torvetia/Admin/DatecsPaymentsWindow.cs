@@ -61,7 +61,7 @@ namespace Torvetia.Admin
         /// Reads a stored method index; anything unparsable or outside 0..5 falls back, e.g. "7"
         /// with fallback 2 gives 2.
         /// </summary>
-        private int Find(string value,int fallback){int i;return int.TryParse(settingsRepository.Get("Hardware",value,fallback.ToString()),out i)&&i>=0&&i<=5?i:fallback;}
+        private int Find(string key,int fallback){int i;return int.TryParse(settingsRepository.Get("Hardware",key,fallback.ToString()),out i)&&i>=0&&i<=5?i:fallback;}
         private void Say(string s,bool bad=false){statusText.Text=s;statusText.Foreground=bad?Brushes.Firebrick:Brushes.DarkGreen;}
         /// <summary>
         /// Compares trimmed text to the saved name, so trailing spaces alone do not flag a change.

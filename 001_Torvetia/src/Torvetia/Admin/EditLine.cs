@@ -10,7 +10,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
     string _code, _name, _qtyText = StringTable.CachedString70(), _note = StringTable.CachedString19();
     string _rawCost = StringTable.CachedString19(), _ownCost, _rawPrice = StringTable.CachedString19(), _rawMarkup = StringTable.CachedString19();
-    bool _userPrice, _userMarkup, _pricePercent, _applyPrice = true;
+    bool _userPrice, _userMarkup, _priceManual, _applyPrice = true;
     /// <summary>Канон себестоимости: true — с НДС, false — без.</summary>
     public static bool CostBasisWithVat = true;
     /// <summary>Основной столбец себестоимости и сумма строки показываются с НДС.</summary>
@@ -133,7 +133,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
         set { _rawPrice = value ?? StringTable.CachedString19(); _userPrice = true; _userMarkup = false;
             // Any non-blank input marks the price as manual. Propose() and ApplyPrice then stop
             // overwriting the price.
-            _pricePercent = !string.IsNullOrWhiteSpace(_rawPrice);
+            _priceManual = !string.IsNullOrWhiteSpace(_rawPrice);
             // A blank entry reverts to the original price. A negative, unparsable or
             // unrepresentable entry sets null, which makes PriceValid false.
             PriceMicro = string.IsNullOrWhiteSpace(_rawPrice) ? OrigPriceMicro
@@ -145,7 +145,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     public string MarkupText { get => _userMarkup ? _rawMarkup : Markup is { } m ? m.ToString(StringTable.tm(), System.Globalization.CultureInfo.InvariantCulture) : StringTable.CachedString19();
         // Typing a markup discards any typed price, the same as in the PriceText setter.
         set { _rawMarkup = value ?? StringTable.CachedString19(); _userMarkup = true; _userPrice = false;
-            _pricePercent = !string.IsNullOrWhiteSpace(_rawMarkup);
+            _priceManual = !string.IsNullOrWhiteSpace(_rawMarkup);
             // A markup is turned into a price only when the gross cost is positive. If the cost is
             // zero or missing, or the markup does not parse, the previous price is kept instead of
             // being set to null.
@@ -160,7 +160,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     /// <summary>Предложенная цена (micro); null — правило не даёт значения.</summary>
     public long? ProposedMicro { get; private set; }
     /// <summary>Оператор вводил цену/наценку вручную.</summary>
-    public bool PriceManual => _pricePercent;
+    public bool PriceManual => _priceManual;
     /// <summary>Пересчитать предложение по текущей себестоимости и правилу; без ручного ввода и не для ручного правила — подставить его в цену по «сохранить цену».</summary>
     public bool Propose()
     {
@@ -171,7 +171,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
             ProposedMicro = Pricing.Propose(Rule, CostGrossCents.Value, VatRate, OrigPriceMicro);
         // A proposal never overrides manual input. The rule's Apply value compared here also
         // suppresses auto-application, and its proposal is only shown (see ProposalText).
-        if (ProposedMicro is not null && !_pricePercent && Rule!.Apply != StringTable.Yi())
+        if (ProposedMicro is not null && !_priceManual && Rule!.Apply != StringTable.Yi())
             PriceMicro = _applyPrice ? ProposedMicro : OrigPriceMicro;
         _r(); return ProposedMicro is not null;
     }
@@ -181,14 +181,14 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     {
         // Without a proposal, or after manual input, the checkbox reflects whether the price
         // differs from the original, not the stored toggle.
-        get => ProposedMicro is null || _pricePercent ? PriceChanged : _applyPrice;
+        get => ProposedMicro is null || _priceManual ? PriceChanged : _applyPrice;
         set
         {
             _applyPrice = value;
             // With an active proposal, the toggle switches between the proposal and the original
             // price.
-            if (ProposedMicro is not null && !_pricePercent) PriceMicro = value ? ProposedMicro : OrigPriceMicro;
-            else if (!value) { PriceMicro = OrigPriceMicro; _pricePercent = false; _rawPrice = StringTable.CachedString19(); _rawMarkup = StringTable.CachedString19(); }
+            if (ProposedMicro is not null && !_priceManual) PriceMicro = value ? ProposedMicro : OrigPriceMicro;
+            else if (!value) { PriceMicro = OrigPriceMicro; _priceManual = false; _rawPrice = StringTable.CachedString19(); _rawMarkup = StringTable.CachedString19(); }
             _r();
         }
     }
@@ -202,7 +202,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
         // notifications are skipped.
         if (_ownCost == null && !_userPrice && !_userMarkup) return;
         // Clearing the ownership flags makes every column reformat from the canonical values.
-        // _pricePercent stays set, so a manual price remains protected from proposals.
+        // _priceManual stays set, so a manual price remains protected from proposals.
         _ownCost = null; _userPrice = false; _userMarkup = false;
         _c(); _r();
     }

@@ -175,8 +175,8 @@ namespace Torvetia.Admin
         {
             var inv = Full(); if (inv == null) return;
             // A null result means success; any other value is the reason shown to the user.
-            var t = InvoiceActions.PrintInvoiceSlip(Dev(), _repo, inv, _user.Id, true);
-            _status.Text = t == null ? "Фактура " + inv.DocNo + " фискализирана с фискален бон." : "Не е фискализирана: " + t;
+            var error = InvoiceActions.PrintInvoiceSlip(Dev(), _repo, inv, _user.Id, true);
+            _status.Text = error == null ? "Фактура " + inv.DocNo + " фискализирана с фискален бон." : "Не е фискализирана: " + error;
         }
 
         private void Print()

@@ -39,8 +39,8 @@ private void OnKindChanged(object sender, SelectionChangedEventArgs e) {
 // This can run while InitializeComponent is still building the form, before valueLabel exists, so
 // it returns early. Kinds 0 to 2 take a number and kinds 3 and 4 take a text. The scope selector
 // is shown only for kind 1.
-if(valueLabel == null) return; var kind=actionKindBox.SelectedIndex; var value=kind <= 2; var message=kind == 1; valueLabel.Text=kind==0 ? "Процент (напр. 5 — намаляване с 5%)" : kind == 2 ? "Сума в лв. без ДДС" : kind == 1 ? "Цена в лв. без ДДС" : string.Empty; valueLabel.Visibility=valueBox.Visibility=value ? Visibility.Visible : Visibility.Collapsed;
-scopeLabel.Visibility=scopeBox.Visibility=message ? Visibility.Visible : Visibility.Collapsed; actionTextLabel.Visibility=actionTextBox.Visibility=kind >= 3 ? Visibility.Visible : Visibility.Collapsed; }
+if(valueLabel == null) return; var kind=actionKindBox.SelectedIndex; var takesNumber=kind <= 2; var showsScope=kind == 1; valueLabel.Text=kind==0 ? "Процент (напр. 5 — намаляване с 5%)" : kind == 2 ? "Сума в лв. без ДДС" : kind == 1 ? "Цена в лв. без ДДС" : string.Empty; valueLabel.Visibility=valueBox.Visibility=takesNumber ? Visibility.Visible : Visibility.Collapsed;
+scopeLabel.Visibility=scopeBox.Visibility=showsScope ? Visibility.Visible : Visibility.Collapsed; actionTextLabel.Visibility=actionTextBox.Visibility=kind >= 3 ? Visibility.Visible : Visibility.Collapsed; }
 
 private void OnAddTerm(object sender, RoutedEventArgs e) { addTerm(includedTermsList, false); }
 private void OnAddException(object sender, RoutedEventArgs e) { addTerm(exceptionTermsList, true); }

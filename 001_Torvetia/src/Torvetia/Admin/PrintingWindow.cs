@@ -290,7 +290,7 @@ namespace Torvetia.Admin
             // This button opens a printer menu instead of reprinting directly, so it is created
             // without a handler and wired here to a local function that can reach the button
             // itself.
-            reprintOnCarbon.Click += captureButtonRect;
+            reprintOnCarbon.Click += showReprintMenu;
 
             return WithButtons(
                 jobsGrid,
@@ -298,7 +298,7 @@ namespace Torvetia.Admin
                 reprintOnCarbon,
                 MakeButton(StringTable.yQ(), (sender, args) => Reload()));
 
-            void captureButtonRect(object sender, RoutedEventArgs e)
+            void showReprintMenu(object sender, RoutedEventArgs e)
             {
                 ShowMenu(reprintOnCarbon);
             }

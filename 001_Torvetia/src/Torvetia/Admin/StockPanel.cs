@@ -417,10 +417,10 @@ namespace Torvetia.Admin
                 // the invoice id no longer resolves.
                 invoiced = inv != null;
             }
-            var allocatedTo = new Torvetia.Data.SupplierPaymentRepository(stock.Database);
+            var payments = new Torvetia.Data.SupplierPaymentRepository(stock.Database);
             System.Collections.Generic.List<Torvetia.Core.Models.PartnerPayment> stays, returned;
-            allocatedTo.SplitFor(doc.DocNo, out stays, out returned);
-            var merged = allocatedTo.AllocatedTo(doc.DocNo);
+            payments.SplitFor(doc.DocNo, out stays, out returned);
+            var merged = payments.AllocatedTo(doc.DocNo);
             // Share of a shared payment that was allocated to this delivery, by payment id. A
             // payment missing from the allocation map counts as 0, so it adds nothing to the cover
             // or cash totals and is skipped when refunding.
@@ -483,8 +483,8 @@ namespace Torvetia.Admin
                                     StringTable.aBF() + r.Id + (r.PartnerName == null ? StringTable.CachedString19() : StringTable.CachedString251() + r.PartnerName),
                                     StringTable.aBf() + (r.PartnerName ?? StringTable.Qv()) + StringTable.CachedString254() + Fmt.Money(paid)))
                             { surprises.Add(StringTable.LH() + r.Id); continue; }
-                            if (separate) allocatedTo.Annul(r.Id, StringTable.aBG() + doc.DocNo + StringTable.CachedString182() + w.Reason, user);
-                            else allocatedTo.Edit(r.Id, r.Method, r.PaidCents - paid, r.ReceiptNo, r.ReceiptDate, StringTable.aBg() + Fmt.MoneyPlain(paid) + StringTable.aBH() + doc.DocNo + StringTable.CachedString182() + w.Reason, null, user);
+                            if (separate) payments.Annul(r.Id, StringTable.aBG() + doc.DocNo + StringTable.CachedString182() + w.Reason, user);
+                            else payments.Edit(r.Id, r.Method, r.PaidCents - paid, r.ReceiptNo, r.ReceiptDate, StringTable.aBg() + Fmt.MoneyPlain(paid) + StringTable.aBH() + doc.DocNo + StringTable.CachedString182() + w.Reason, null, user);
                             if (r.Method == CashMethod) cancelledCash += paid;
                             cancelled++;
                         }

@@ -209,24 +209,24 @@ public partial class UserEditWindow
     {
         ErrorText.Text = ""; // clear status line before each Save attempt
         var isAdd = _existing == null;
-        var user = UserNameTextBox.Text.Trim();
+        var userName = UserNameTextBox.Text.Trim();
         var name = DisplayNameTextBox.Text.Trim();
         var pass = PasswordInput.Password;
-        var pass2 = PinInput.Password;
-        if (user.Length == 0 || name.Length == 0) { ShowError("Įveskite prisijungimo vardą ir rodomą vardą."); return; }
+        var pin = PinInput.Password;
+        if (userName.Length == 0 || name.Length == 0) { ShowError("Įveskite prisijungimo vardą ir rodomą vardą."); return; }
         // A new account needs a password.
         if (isAdd && pass.Length == 0) { ShowError("Įveskite slaptažodį naujam vartotojui."); return; }
         var removePin = NoPinCheckBox.IsChecked == true;
-        if (removePin) pass2 = ""; // "be PIN" explicitly overrides anything typed
+        if (removePin) pin = ""; // "be PIN" explicitly overrides anything typed
         // An empty PIN is allowed only when the account already holds one, meaning "keep it".
-        if (!removePin && pass2.Length == 0 && !_initialHasPin) { ShowError("Įveskite PIN kodą arba pažymėkite „be PIN“."); return; }
-        if (pass2.Length > 0)
+        if (!removePin && pin.Length == 0 && !_initialHasPin) { ShowError("Įveskite PIN kodą arba pažymėkite „be PIN“."); return; }
+        if (pin.Length > 0)
         {
-            if (pass2.Length is < 4 or > 6 || !pass2.All(char.IsDigit))
+            if (pin.Length is < 4 or > 6 || !pin.All(char.IsDigit))
             { ShowError("PIN — 4–6 skaitmenys."); return; }
         }
         // The account's own Id is excluded from the check; 0 is passed for a new account.
-        if (pass2.Length > 0 && _users.PinInUse(pass2, isAdd ? 0 : _existing!.Id))
+        if (pin.Length > 0 && _users.PinInUse(pin, isAdd ? 0 : _existing!.Id))
         { ShowError("Šis PIN jau naudojamas kito vartotojo."); return; }
         var opText = OperatorNoTextBox.Text.Trim();
         var parsedOp = ParsedOperator();
@@ -252,19 +252,19 @@ public partial class UserEditWindow
         try
         {
             if (isAdd)
-                _users.Add(new User { UserName = user, DisplayName = name, Role = role!.Value,
+                _users.Add(new User { UserName = userName, DisplayName = name, Role = role!.Value,
                     Level = 1, OperatorNo = parsedOp, UnpCode = unp.Length > 0 ? unp : null,
                     HideOnLogin = HideOnLoginCheckBox.IsChecked == true },
-                    pass, pass2.Length == 0 ? null : pass2);
+                    pass, pin.Length == 0 ? null : pin);
             else
             {
-                _existing!.UserName = user; _existing.DisplayName = name; _existing.Role = role!.Value;
+                _existing!.UserName = userName; _existing.DisplayName = name; _existing.Role = role!.Value;
                 _existing.OperatorNo = parsedOp;
                 _existing.UnpCode = unp.Length > 0 ? unp : null;
                 _existing.IsActive = IsActiveCheckBox.IsChecked == true;
                 _existing.HideOnLogin = HideOnLoginCheckBox.IsChecked == true;
                 // A null password or PIN keeps the stored one.
-                _users.Update(_existing, pass.Length == 0 ? null : pass, pass2.Length == 0 ? null : pass2);
+                _users.Update(_existing, pass.Length == 0 ? null : pass, pin.Length == 0 ? null : pin);
                 // The PIN is removed only if one existed. The acting user is recorded, falling
                 // back to the account itself.
                 if (removePin && _initialHasPin)
