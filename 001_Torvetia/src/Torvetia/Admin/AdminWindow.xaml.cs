@@ -45,8 +45,8 @@ public partial class AdminWindow : Window
         var candidates = new List<string>();
         try
         {
-            using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.EtikatorRegistryKey());
-            var installDir = k?.GetValue(StringTable.EtikatorInstallValue()) as string;
+            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(StringTable.EtikatorRegistryKey());
+            var installDir = key?.GetValue(StringTable.EtikatorInstallValue()) as string;
             if (!string.IsNullOrWhiteSpace(installDir)) candidates.Add(Path.Combine(installDir, StringTable.EtikatorExeName()));
         }
         catch (Exception) { }

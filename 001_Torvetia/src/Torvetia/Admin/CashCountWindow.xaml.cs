@@ -28,34 +28,34 @@ namespace Torvetia.Admin
         /// Empty segments are dropped, so an empty setting or "a||b" gives no blank entries.
         /// Duplicates already in the stored string are kept as they are.
         /// </summary>
-        public static System.Collections.Generic.List<string> Load(ISettingsRepository s)
-            => System.Linq.Enumerable.ToList(s.Get(Section, Key, Default).Split(new[] { '|' },
+        public static System.Collections.Generic.List<string> Load(ISettingsRepository settings)
+            => System.Linq.Enumerable.ToList(settings.Get(Section, Key, Default).Split(new[] { '|' },
                 System.StringSplitOptions.RemoveEmptyEntries));
 
         /// <summary>Запомня нова причина.</summary>
-        public static void Remember(ISettingsRepository s, string reason)
+        public static void Remember(ISettingsRepository settings, string reason)
         {
             // A null reason becomes "" and is then ignored. Surrounding spaces are trimmed so "
             // Инкасо " matches the stored "Инкасо".
             reason = (reason ?? "").Trim();
             if (reason.Length == 0 || reason.Contains("|")) return;     // '|' е разделителят — не го допускаме
-            var list = Load(s);
+            var list = Load(settings);
             // The comparison ignores case, so "инкасо" is not added next to "Инкасо". Existing
             // spelling wins.
             if (System.Linq.Enumerable.Any(list, x => string.Equals(x, reason, System.StringComparison.OrdinalIgnoreCase))) return;
             // Appends to the current list, which is the Default list if nothing was saved before.
             // With an empty list the result would start with "|", and Load drops that empty
             // segment.
-            s.Set(Section, Key, string.Join("|", list) + "|" + reason);
+            settings.Set(Section, Key, string.Join("|", list) + "|" + reason);
         }
 
         /// <summary>Редактируем ComboBox със запомнените причини.</summary>
-        public static System.Windows.Controls.ComboBox Box(ISettingsRepository s)
+        public static System.Windows.Controls.ComboBox Box(ISettingsRepository settings)
         {
             // Editable so staff can type a new reason. Only reasons passed to Remember appear in
             // later dialogs.
             var cb = new System.Windows.Controls.ComboBox { IsEditable = true, FontSize = 14 };
-            foreach (var r in Load(s)) cb.Items.Add(r);
+            foreach (var r in Load(settings)) cb.Items.Add(r);
             return cb;
         }
     }
@@ -67,7 +67,7 @@ namespace Torvetia.Admin
     {
         private const string HeaderTail = "<unreadable>";
 
-        private readonly TextBox  _mainput = new TextBox { FontSize = 22, Padding = new Thickness(6), TextAlignment = TextAlignment.Right };
+        private readonly TextBox  _count = new TextBox { FontSize = 22, Padding = new Thickness(6), TextAlignment = TextAlignment.Right };
         private readonly ComboBox _reason;
         private readonly TextBlock _err = new TextBlock { Foreground = Brushes.Firebrick, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 6, 0, 0) };
         private readonly long _book;
@@ -125,7 +125,7 @@ namespace Torvetia.Admin
             // With mustCount the field starts empty and staff must type a count. Otherwise it is
             // prefilled with the book balance, so confirming at once means no difference and no
             // reason is needed.
-            _mainput.Text = mustCount ? "" : Fmt.MoneyPlain(bookCents);
+            _count.Text = mustCount ? "" : Fmt.MoneyPlain(bookCents);
 
             var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(16) };
             AddHeader(panel, action, deviceCents, bookCents);
@@ -134,7 +134,7 @@ namespace Torvetia.Admin
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 10) });
 
             panel.Children.Add(new System.Windows.Controls.TextBlock { Text = "Брой в касата (лв.)", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 4) });
-            panel.Children.Add(_mainput);
+            panel.Children.Add(_count);
 
             panel.Children.Add(new System.Windows.Controls.TextBlock { Text = "Причина (в книгата): " + Fmt.Money(bookCents) + ".",
                 Margin = new Thickness(0, 10, 0, 4) });
@@ -153,16 +153,16 @@ namespace Torvetia.Admin
             panel.Children.Add(row);
 
             Content = panel;
-            Loaded += (_, __) => { _mainput.Focus(); _mainput.SelectAll(); };
+            Loaded += (_, __) => { _count.Focus(); _count.SelectAll(); };
         }
 
         private void TryClose()
         {
             // A negative amount is rejected the same way as unparsable text.
-            if (!Calc.TryParse(_mainput.Text, out var amt) || amt < 0)
+            if (!Calc.TryParse(_count.Text, out var amt) || amt < 0)
             {
                 _err.Text = "Въведи броя на касата.";
-                _mainput.Focus();
+                _count.Focus();
                 return;
             }
             // Converts to cents with banker's rounding (decimal.Round's default). For example,

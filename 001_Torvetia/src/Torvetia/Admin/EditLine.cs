@@ -16,7 +16,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     /// <summary>Основной столбец себестоимости и сумма строки показываются с НДС.</summary>
     public static bool ShowWithVat = true;
     /// <summary>Рассылает PropertyChanged всем перечисленным свойствам.</summary>
-    void _n(params string[] names)
+    void Notify(params string[] names)
     {
         var h = PropertyChanged; if (h == null) return;
         foreach (var n in names) h(this, new System.ComponentModel.PropertyChangedEventArgs(n));
@@ -36,8 +36,8 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     public bool IsModified
         => MoveId != 0 && (Qty != OrigQty || CostCents != OrigCostCents
             || (Note ?? "").Trim() != (OrigNote ?? "").Trim() || PriceChanged);
-    public string Code { get => _code; set { _code = value; _n(StringTable.tY()); } }
-    public string Name { get => _name; set { _name = value; _n(StringTable.StringAt576()); } }
+    public string Code { get => _code; set { _code = value; Notify(StringTable.tY()); } }
+    public string Name { get => _name; set { _name = value; Notify(StringTable.StringAt576()); } }
     public string Unit { get; set; }
     public string Barcode { get; set; }
     /// <summary>Применённые поправки к цене (текст, если есть).</summary>
@@ -52,10 +52,10 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     public long CurrentCostCents { get; set; }
     public long OrigPriceMicro { get; set; }
     /// <summary>Количество как набрано — не схлопывается в decimal посреди набора.</summary>
-    public string QtyText { get => _qtyText; set { _qtyText = value; _n(nameof(QtyText), nameof(Qty), nameof(TotalText), nameof(Diff), nameof(DiffText), nameof(DiffValueText)); } }
+    public string QtyText { get => _qtyText; set { _qtyText = value; Notify(nameof(QtyText), nameof(Qty), nameof(TotalText), nameof(Diff), nameof(DiffText), nameof(DiffValueText)); } }
     public decimal? Qty => ControlFactory.TryParseDecimal(_qtyText);
     /// <summary>Примечание к строке.</summary>
-    public string Note { get => _note; set { _note = value; _n(nameof(Note)); } }
+    public string Note { get => _note; set { _note = value; Notify(nameof(Note)); } }
     /// <summary>Себестоимость за ед. в центах; null = пусто/не разобрано. Хранится КАНОНИЧЕСКИ (с или без НДС — см. CostBasisWithVat); для текста столбцов — CostText/CostNetText/CostGrossText.</summary>
     public long? CostCents { get; private set; }
     /// <summary>
@@ -68,7 +68,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     /// </summary>
     public long? CostGrossCents => CostCents is { } c ? CostBasisWithVat ? c : PriceMath.GrossCents(c, VatRate) : null;
     /// <summary>Установка канонической себестоимости без ввода оператора.</summary>
-    public void InitCost(long canonicalCents) { CostCents = canonicalCents; _rawCost = StringTable.CachedString19(); _ownCost = null; _c(); }
+    public void InitCost(long canonicalCents) { CostCents = canonicalCents; _rawCost = StringTable.CachedString19(); _ownCost = null; NotifyCost(); }
     /// <summary>
     /// Each cost column writes through this method. A value typed in a column whose VAT basis
     /// differs from the canon is converted into the canon. The raw text and its column are kept so
@@ -80,11 +80,11 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
         var c = ControlFactory.ParseCents(v);
         // Unparsable or empty input clears the cost. The raw text stays, so the typing column
         // still shows it.
-        if (c == null) { CostCents = null; _c(); return; }
+        if (c == null) { CostCents = null; NotifyCost(); return; }
         // Three cases: same basis is stored as typed; gross input with a net canon is stored as
         // net; net input with a gross canon is stored as gross.
         CostCents = withVat == CostBasisWithVat ? c : withVat ? PriceMath.NetCents(c.Value, VatRate) : PriceMath.GrossCents(c.Value, VatRate);
-        _c();
+        NotifyCost();
     }
     /// <summary>Текст столбца себестоимости; если ввод был в этом столбце — возвращает его как есть (round-trip без потерь).</summary>
     string GetCost(string ownRaw, bool withVat) => _ownCost == ownRaw ? _rawCost
@@ -98,9 +98,9 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     /// Every cost change must also refresh the total and the dependent columns, otherwise the
     /// totals show stale values.
     /// </summary>
-    void _c() => _n(nameof(CostText), nameof(CostNetText), nameof(CostGrossText), nameof(TotalText), StringTable.aAa(), StringTable.aAf());
+    void NotifyCost() => Notify(nameof(CostText), nameof(CostNetText), nameof(CostGrossText), nameof(TotalText), StringTable.aAa(), StringTable.aAf());
     /// <summary>Переуведомляет столбцы себестоимости и суммы.</summary>
-    public void NotifyBasis() => _c();
+    public void NotifyBasis() => NotifyCost();
     /// <summary>Буква и ставка НДС.</summary>
     public string VatText => !string.IsNullOrEmpty(VatLetter) ? VatLetter + " " + VatRate.ToString(StringTable.tm(), System.Globalization.CultureInfo.InvariantCulture) + " %" : StringTable.CachedString19();
     /// <summary>Сумма НДС (центы) = qty × (гросс − нетто).</summary>
@@ -123,7 +123,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     /// Loading a price resets the original and current values together. PriceChanged is therefore
     /// false, and ApplyPrice reports false until a proposal exists.
     /// </summary>
-    public void InitPrice(long micro) { OrigPriceMicro = micro; PriceMicro = micro; _rawPrice = _rawMarkup = StringTable.CachedString19(); _userPrice = _userMarkup = false; _r(); }
+    public void InitPrice(long micro) { OrigPriceMicro = micro; PriceMicro = micro; _rawPrice = _rawMarkup = StringTable.CachedString19(); _userPrice = _userMarkup = false; NotifyPrice(); }
     public bool PriceValid => PriceMicro is not null;
     public bool PriceChanged => PriceMicro is { } p && p != OrigPriceMicro;
     /// <summary>Цена как набрана; пусто → как в документе.</summary>
@@ -138,7 +138,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
             // unrepresentable entry sets null, which makes PriceValid false.
             PriceMicro = string.IsNullOrWhiteSpace(_rawPrice) ? OrigPriceMicro
                 : Calc.TryParse(_rawPrice, out var d) && d >= 0 && Micro.IsRepresentable(d) ? Micro.FromEuro(d)
-                : (long?)null; _r(); } }
+                : (long?)null; NotifyPrice(); } }
     /// <summary>Наценка % от себестоимости (гросс). null — нет цены/себестоимости.</summary>
     public decimal? Markup => PriceMicro is not { } p || CostGrossCents is not { } c ? null : PriceMath.Markup(c, p);
     /// <summary>Текст столбца %: набранное или пересчитанное от цены; пусто, когда нет цены/себестоимости.</summary>
@@ -151,8 +151,8 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
             // being set to null.
             PriceMicro = string.IsNullOrWhiteSpace(_rawMarkup) ? OrigPriceMicro
                 : Calc.TryParse(_rawMarkup, out var m) && CostGrossCents is { } c && c > 0
-                    ? PriceMath.PriceMicroForMarkup(c, m) : PriceMicro; _r(); } }
-    void _r() => _n(StringTable.UA(), StringTable.aAf(), StringTable.aAg(), StringTable.aAH());
+                    ? PriceMath.PriceMicroForMarkup(c, m) : PriceMicro; NotifyPrice(); } }
+    void NotifyPrice() => Notify(StringTable.UA(), StringTable.aAf(), StringTable.aAg(), StringTable.aAH());
     /// <summary>Текущая себестоимость для отображения на карточке.</summary>
     public string CurrentCostText => Fmt.MoneyPlain(CurrentCostCents);
     /// <summary>Правило ценообразования товара (null — не задано, цена не предлагается).</summary>
@@ -173,7 +173,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
         // suppresses auto-application, and its proposal is only shown (see ProposalText).
         if (ProposedMicro is not null && !_priceManual && Rule!.Apply != StringTable.Yi())
             PriceMicro = _applyPrice ? ProposedMicro : OrigPriceMicro;
-        _r(); return ProposedMicro is not null;
+        NotifyPrice(); return ProposedMicro is not null;
     }
     /// <summary>«Сохранить цену за этим товаром» — переключатель обоих направлений. Без предложения или при ручном вводе показывает, изменена ли цена;
     /// выключение без предложения сбрасывает ручной ввод к исходной цене.</summary>
@@ -189,7 +189,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
             // price.
             if (ProposedMicro is not null && !_priceManual) PriceMicro = value ? ProposedMicro : OrigPriceMicro;
             else if (!value) { PriceMicro = OrigPriceMicro; _priceManual = false; _rawPrice = StringTable.CachedString19(); _rawMarkup = StringTable.CachedString19(); }
-            _r();
+            NotifyPrice();
         }
     }
     /// <summary>Подпись на карточке: «3,00 → 3,99» или пусто.</summary>
@@ -204,7 +204,7 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
         // Clearing the ownership flags makes every column reformat from the canonical values.
         // _priceManual stays set, so a manual price remains protected from proposals.
         _ownCost = null; _userPrice = false; _userMarkup = false;
-        _c(); _r();
+        NotifyCost(); NotifyPrice();
     }
 
     /// <summary>Остаток на дату (приёмка/ревизия).</summary>
@@ -221,5 +221,5 @@ public sealed class EditLine : System.ComponentModel.INotifyPropertyChanged
     /// <summary>Денежное значение разницы: (факт − система) × себестоимость.</summary>
     public string DiffValueText => Diff is not { } d ? StringTable.CachedString19() : Fmt.MoneySigned((long)System.Math.Round(d * UnitCostCents, System.MidpointRounding.AwayFromZero));
     /// <summary>Обновляет остаток и разницу после пересчёта.</summary>
-    public void Refresh() => _n(nameof(StockText), nameof(DiffText), nameof(DiffValueText));
+    public void Refresh() => Notify(nameof(StockText), nameof(DiffText), nameof(DiffValueText));
 }

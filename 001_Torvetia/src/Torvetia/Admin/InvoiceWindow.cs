@@ -54,13 +54,13 @@ public sealed class InvoiceWindow : Window
         try { Background = (Brush)Application.Current.FindResource(Theme.BgKey); } catch { }
 
         // A null selection is treated as empty.
-        var ch = new HashSet<string>(selected ?? Array.Empty<string>());
+        var checkedDocNos = new HashSet<string>(selected ?? Array.Empty<string>());
         // When an existing invoice is opened, its own deliveries are checked along with the
         // caller's selection.
-        var invoice = invoiceId is { } fid ? stock.Invoice(fid) : null;
+        var invoice = invoiceId is { } id ? stock.Invoice(id) : null;
         if (invoice is not null)
         {
-            foreach (var d in invoice.DeliveryDocNos) ch.Add(d);
+            foreach (var d in invoice.DeliveryDocNos) checkedDocNos.Add(d);
             docNoBox.Text = invoice.DocNo;
             docDate.SelectedDate = invoice.DocDate;
             amountBox.Text = Fmt.MoneyPlain(invoice.DeclaredCents);
@@ -102,7 +102,7 @@ public sealed class InvoiceWindow : Window
         root.Children.Add(new ScrollViewer { Content = docList, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         Content = root;
 
-        Reload(ch);
+        Reload(checkedDocNos);
 
         // Без записана сума началната е сборът на отметнатите доставки.
         if (string.IsNullOrWhiteSpace(amountBox.Text))
@@ -157,13 +157,13 @@ public sealed class InvoiceWindow : Window
         }
     }
 
-    private void Reload(HashSet<string> ch)
+    private void Reload(HashSet<string> checkedDocNos)
     {
         all = stock.DeliveriesOf(partnerId, unpaidOnly: false).ToList();
         // Deliveries of other suppliers are added only when already checked, so an invoice can
         // keep a delivery that was booked under another partner.
         var have = new HashSet<string>(all.Select(d => d.DocNo));
-        foreach (var d in stock.DeliveriesOf(null, unpaidOnly: false).Where(d => ch.Contains(d.DocNo) && have.Add(d.DocNo))) all.Add(d);
+        foreach (var d in stock.DeliveriesOf(null, unpaidOnly: false).Where(d => checkedDocNos.Contains(d.DocNo) && have.Add(d.DocNo))) all.Add(d);
         // Последните 200 по време, подредени от старите към новите.
         all = all.OrderByDescending(d => d.Utc).Take(200).OrderBy(d => d.Utc).ToList();
 
@@ -178,7 +178,7 @@ public sealed class InvoiceWindow : Window
             {
                 Content = $"№{d.DocNo} · {d.Local:dd.MM.yyyy} · {(string.IsNullOrEmpty(d.ExtDocText) ? "без документ" : d.ExtDocText)} · {Fmt.Money(d.TotalCents)}{mark}",
                 Tag = d.DocNo,
-                IsChecked = ch.Contains(d.DocNo),
+                IsChecked = checkedDocNos.Contains(d.DocNo),
                 Margin = new Thickness(0, 3, 0, 3),
             };
             // The handlers are attached after IsChecked is set in the initializer, so building the

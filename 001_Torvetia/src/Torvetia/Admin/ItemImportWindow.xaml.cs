@@ -71,9 +71,9 @@ namespace Torvetia.Admin
             try
             {
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
-                LoaderSource.Manifest mf;
-                string csv = LoaderSource.Download(cfg, out mf);
-                filePathText.Text = StringTable.wz() + mf.Client + StringTable.XA() + (mf.Generated ?? StringTable.j()).Replace('T', ' ') + StringTable.CachedString251() + mf.Items + StringTable.StringAt437();
+                LoaderSource.Manifest manifest;
+                string csv = LoaderSource.Download(cfg, out manifest);
+                filePathText.Text = StringTable.wz() + manifest.Client + StringTable.XA() + (manifest.Generated ?? StringTable.j()).Replace('T', ' ') + StringTable.CachedString251() + manifest.Items + StringTable.StringAt437();
                 LoadFile(csv);
             }
             catch (System.Exception ex)
@@ -128,9 +128,9 @@ namespace Torvetia.Admin
 
         // ------------------------------------------------------- Import ---
 
-        private bool IsAccepted(AdminRepository.ImportRow d) => !d.Status.StartsWith(StringTable.Xt()) && (!OnlyNew || d.Status.StartsWith(StringTable.Xm()));
+        private bool IsAccepted(AdminRepository.ImportRow row) => !row.Status.StartsWith(StringTable.Xt()) && (!OnlyNew || row.Status.StartsWith(StringTable.Xm()));
 
-        private List<AdminRepository.ImportRow> Accepted() => importLines.Select(cq => cq.Row).Where(IsAccepted).ToList();
+        private List<AdminRepository.ImportRow> Accepted() => importLines.Select(line => line.Row).Where(IsAccepted).ToList();
 
         private void Recount()
         {
@@ -191,8 +191,8 @@ namespace Torvetia.Admin
                 for (int i = 1; i < lines.Length; i++)
                 {
                     if (lines[i].Trim().Length == 0) continue;
-                    List<string> fv = SplitCsv(lines[i]);
-                    System.Func<int, string> cell = k => k < 0 || k >= fv.Count ? StringTable.j() : fv[k].Trim();
+                    List<string> fields = SplitCsv(lines[i]);
+                    System.Func<int, string> cell = k => k < 0 || k >= fields.Count ? StringTable.j() : fields[k].Trim();
                     string code = cell(c), pn = cell(cpn);
                     AdminRepository.ImportRow row = new AdminRepository.ImportRow { Code = code, PrintName = pn, PrintNameOnly = true, Name = StringTable.j(), Group = StringTable.j(),
                         Unit = StringTable.j(), VatLetter = StringTable.j(), ImageFile = StringTable.j() };
@@ -208,8 +208,8 @@ namespace Torvetia.Admin
             for (int i = 1; i < lines.Length; i++)
             {
                 if (lines[i].Trim().Length == 0) continue;
-                List<string> fv = SplitCsv(lines[i]);
-                System.Func<int, string> cell = k => k < 0 || k >= fv.Count ? StringTable.j() : fv[k].Trim();
+                List<string> fields = SplitCsv(lines[i]);
+                System.Func<int, string> cell = k => k < 0 || k >= fields.Count ? StringTable.j() : fields[k].Trim();
                 AdminRepository.ImportRow row = new AdminRepository.ImportRow
                 {
                     Code = cell(c), Name = cell(cn), Group = cell(cg), Unit = cell(cu), VatLetter = cell(cv), ImageFile = cell(ci),
@@ -232,10 +232,10 @@ namespace Torvetia.Admin
                 rows.Add(new ItemImportWindow.ImportLine { Row = row });
             }
             // Classify against the database, not merely against other rows of the file.
-            adminRepo.MarkLoaderRows(rows.Select(cq => cq.Row).ToList());
+            adminRepo.MarkLoaderRows(rows.Select(line => line.Row).ToList());
 
             // Rows that rename an existing code get their own status instead of new or existing.
-            foreach (KeyValuePair<AdminRepository.ImportRow, string> rename in AdminRepository.PlanRenames(rows.Select(cq => cq.Row).ToList(), adminRepo.AllItemCodes()))
+            foreach (KeyValuePair<AdminRepository.ImportRow, string> rename in AdminRepository.PlanRenames(rows.Select(line => line.Row).ToList(), adminRepo.AllItemCodes()))
                 if (rename.Key.Status == StringTable.Xm() || rename.Key.Status == StringTable.XN())
                     rename.Key.Status = StringTable.Xn() + rename.Value + StringTable.StringAt621() + rename.Key.Code;
             return rows;
@@ -244,19 +244,19 @@ namespace Torvetia.Admin
         /// <summary>Split one CSV line, honouring double-quoted fields.</summary>
         private static List<string> SplitCsv(string line)
         {
-            List<string> result = new List<string>(); System.Text.StringBuilder sb = new System.Text.StringBuilder(); bool inq = false;
+            List<string> result = new List<string>(); System.Text.StringBuilder sb = new System.Text.StringBuilder(); bool inQuotes = false;
             for (int i = 0; i < line.Length; i++)
             {
-                char cj = line[i];
-                if (inq)
+                char ch = line[i];
+                if (inQuotes)
                 {
-                    if (cj == '"' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
-                    else if (cj == '"') inq = false;
-                    else sb.Append(cj);
+                    if (ch == '"' && i + 1 < line.Length && line[i + 1] == '"') { sb.Append('"'); i++; }
+                    else if (ch == '"') inQuotes = false;
+                    else sb.Append(ch);
                 }
-                else if (cj == '"') inq = true;
-                else if (cj == ';') { result.Add(sb.ToString()); sb.Clear(); }
-                else sb.Append(cj);
+                else if (ch == '"') inQuotes = true;
+                else if (ch == ';') { result.Add(sb.ToString()); sb.Clear(); }
+                else sb.Append(ch);
             }
             result.Add(sb.ToString()); return result;
         }

@@ -23,9 +23,9 @@ namespace Torvetia.Admin
         /// Shared with SupplierPayWindow for its checkbox captions. Format: free amount, date,
         /// partner (a fallback label when null), source, and the trimmed note only when not blank.
         /// </summary>
-        public static string Text(PartnerPayment o)
-            => Fmt.MoneyPlain(o.FreeCents) + " · " + o.Local.ToString("d.MM.yyyy") + " · " + (o.PartnerName ?? "Гw11") + " · "
-             + PartnerPayment.SourceName(o.Method) + (string.IsNullOrWhiteSpace(o.Note) ? "" : " · «" + o.Note.Trim() + "»");
+        public static string Text(PartnerPayment payment)
+            => Fmt.MoneyPlain(payment.FreeCents) + " · " + payment.Local.ToString("d.MM.yyyy") + " · " + (payment.PartnerName ?? "Гw11") + " · "
+             + PartnerPayment.SourceName(payment.Method) + (string.IsNullOrWhiteSpace(payment.Note) ? "" : " · «" + payment.Note.Trim() + "»");
 
         private readonly List<CheckBox> checks = new();
         public LinkPaymentsWindow(string question, IEnumerable<PartnerPayment> open, int? partnerId)
@@ -50,7 +50,7 @@ namespace Torvetia.Admin
             var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0) };
             // Selection is read from the checkboxes' Tag, which must hold the payment id as a
             // boxed long.
-            buttons.Children.Add(ControlFactory.CreateButton("Cvenzan", (_, __) => { Selected = checks.Where(e => e.IsChecked == true).Select(e => (long)e.Tag).ToList(); DialogResult = true; }, true));
+            buttons.Children.Add(ControlFactory.CreateButton("Cvenzan", (_, __) => { Selected = checks.Where(c => c.IsChecked == true).Select(c => (long)c.Tag).ToList(); DialogResult = true; }, true));
             buttons.Children.Add(ControlFactory.CreateButton("Peron36nе", (_, __) => { DialogResult = false; }, false));
             root.Children.Add(buttons);
             Content = root;

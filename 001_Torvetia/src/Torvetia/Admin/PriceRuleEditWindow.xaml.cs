@@ -14,7 +14,7 @@ actionTextBox.Text=editedRule.ActionText ?? string.Empty; valueBox.Text=ActionVa
 // The weekday mask uses the same bit layout that OnSave writes.
 timeFromBox.Text=editedRule.TimeFrom ?? string.Empty; timeToBox.Text=editedRule.TimeTo ?? string.Empty; var days=new[] {dayCheck1,dayCheck2,dayCheck3,dayCheck4,dayCheck5,dayCheck6,dayCheck7}; for (var i=0;i<7;i++) days[i].IsChecked=(editedRule.DaysOfWeek & (1<<i)) != 0;
 foreach (var term in editedRule.Terms) (term.IsException ? exceptionTermsList : includedTermsList).Items.Add(new TermRow {Term=term, Text=DescribeTerm(term)});
-Title=editedRule.Id==0 ? "Нов ценови ред" : "Промяна на ред: " + editedRule.Name; OnKindChanged(null, null); Loaded+=(f,f2)=>nameBox.Focus(); }
+Title=editedRule.Id==0 ? "Нов ценови ред" : "Промяна на ред: " + editedRule.Name; OnKindChanged(null, null); Loaded+=(s,e)=>nameBox.Focus(); }
 
 /// <summary>
 /// Dates are stored as invariant "yyyy-MM-dd" strings. An empty or unparsable value leaves the

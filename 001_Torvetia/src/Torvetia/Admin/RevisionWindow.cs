@@ -75,10 +75,10 @@ namespace Torvetia.Admin
             dateBox = BackdateHelper.CreateDateBox(user, settings);
             dateBox.SelectedDateChanged += OnDateChanged;
             noteBox.TextChanged += OnNoteChanged;
-            TextBlock td = ControlFactory.CreateTextBlock(StringTable.DateLabel()); DockPanel.SetDock(td, Dock.Left); top.Children.Add(td);
+            TextBlock dateLabel = ControlFactory.CreateTextBlock(StringTable.DateLabel()); DockPanel.SetDock(dateLabel, Dock.Left); top.Children.Add(dateLabel);
             DockPanel.SetDock(dateBox, Dock.Left); top.Children.Add(dateBox);
-            TextBlock tc = ControlFactory.CreateTextBlock(StringTable.NoteCaption()); DockPanel.SetDock(tc, Dock.Left); top.Children.Add(tc);
-            Button tb = ControlFactory.CreateButton(StringTable.ColumnsButton(), OnColumnsClick, false); DockPanel.SetDock(tb, Dock.Right); top.Children.Add(tb);
+            TextBlock noteLabel = ControlFactory.CreateTextBlock(StringTable.NoteCaption()); DockPanel.SetDock(noteLabel, Dock.Left); top.Children.Add(noteLabel);
+            Button columnsButton = ControlFactory.CreateButton(StringTable.ColumnsButton(), OnColumnsClick, false); DockPanel.SetDock(columnsButton, Dock.Right); top.Children.Add(columnsButton);
             top.Children.Add(noteBox); DockPanel.SetDock(top, Dock.Top); root.Children.Add(top);
 
             extraColumns = ExtraColumns.Parse(settings.Get(StringTable.CachedString17(), StringTable.ExtraColumnsKey(), StringTable.CachedString19()));

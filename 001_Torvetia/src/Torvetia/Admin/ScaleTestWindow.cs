@@ -87,15 +87,15 @@ namespace Torvetia.Admin
         /// </summary>
         private static Brush ResourceBrush(string key, Brush fallback) { try { return (Brush)Application.Current.FindResource(key); } catch (Exception) { return fallback; } }
 
-        public static string Run(DevicePanel p, ISettingsRepository settings)
+        public static string Run(DevicePanel panel, ISettingsRepository settings)
         {
             // If parsing fails, scaleNo stays 0.
             byte scaleNo; byte.TryParse(settings.Get(global::App.Resources.StringTable.CachedString17(), global::App.Resources.StringTable.StringAt2656(), "01"), out scaleNo);
-            var scale = Scales.Create(new ScaleConfig { Model = p.ModelKey, Network = p.IsTcp, Port = p.Port, Baud = p.Baud, Host = p.Host, NetPort = p.TcpPort, ScaleNo = scaleNo });
+            var scale = Scales.Create(new ScaleConfig { Model = panel.ModelKey, Network = panel.IsTcp, Port = panel.Port, Baud = panel.Baud, Host = panel.Host, NetPort = panel.TcpPort, ScaleNo = scaleNo });
             // A null result means no specific scale model was chosen.
             if (scale == null) return "Выберите конкретные весы (TIS или DT-W).";
-            string caption = p.ModelKey == ScaleModels.Datecs ? "DT-W" : (p.IsTcp ? p.Host + ":" + p.TcpPort : p.Port + " " + p.Baud);
-            new ScaleTestWindow(scale, caption) { Owner = Window.GetWindow(p) }.ShowDialog();
+            string caption = panel.ModelKey == ScaleModels.Datecs ? "DT-W" : (panel.IsTcp ? panel.Host + ":" + panel.TcpPort : panel.Port + " " + panel.Baud);
+            new ScaleTestWindow(scale, caption) { Owner = Window.GetWindow(panel) }.ShowDialog();
             return "Тест весов завершен.";
         }
 

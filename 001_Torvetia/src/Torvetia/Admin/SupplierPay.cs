@@ -40,10 +40,10 @@ public static class SupplierPay
         {
             // A missing device is turned into an exception so it takes the same warning-and-false
             // path as a device error.
-            var f = device?.Invoke() ?? throw new InvalidOperationException(Strings.FErrNoDevice);
-            CashFlowUi.Check(owner, f, new CashBookRepository(db), new KochanRepository(db), settings, user,
+            var dev = device?.Invoke() ?? throw new InvalidOperationException(Strings.FErrNoDevice);
+            CashFlowUi.Check(owner, dev, new CashBookRepository(db), new KochanRepository(db), settings, user,
                 action);
-            CashDrawer.Move(f, signedCents, text);
+            CashDrawer.Move(dev, signedCents, text);
             return true;
         }
         catch (Exception ex)
@@ -59,8 +59,8 @@ public static class SupplierPay
     /// <summary>
     /// Document numbers in the given order, joined for payment and cash-book texts.
     /// </summary>
-    static string Docs(IEnumerable<StockDoc> a)
-        => string.Join(Strings.DocsJoin, a.Select(c => c.DocNo));
+    static string Docs(IEnumerable<StockDoc> docs)
+        => string.Join(Strings.DocsJoin, docs.Select(d => d.DocNo));
 
     /// <summary>
     /// Оплата по поставкам одного поставщика: привязка свободных оплат или новая оплата (наличные — через кассу).
@@ -93,9 +93,9 @@ public static class SupplierPay
             {
                 // This early check is best effort: with no device or on any error it is skipped,
                 // and the real drawer movement below checks again.
-                var f = device?.Invoke();
-                if (f != null)
-                    CashFlowUi.Check(owner, f, cashBook, new KochanRepository(stock.Database), settings, user,
+                var dev = device?.Invoke();
+                if (dev != null)
+                    CashFlowUi.Check(owner, dev, cashBook, new KochanRepository(stock.Database), settings, user,
                         payText + Strings.PayDrawerActionSuffix);
             }
             catch { /* ошибка здесь не прерывает оплату */ }
@@ -138,14 +138,14 @@ public static class SupplierPay
                 UserId = user.Id,
                 CashBookNote = cashBookNote
             };
-            var r = repo.Pay(request);
+            var result = repo.Pay(request);
             // The part of the amount not allocated to these deliveries stays as a free payment,
             // and the user is told the split.
-            if (r.FreeCents > 0)
+            if (result.FreeCents > 0)
                 MessageBox.Show(owner,
                     Strings.PayOverPre + Fmt.Money(dlg.AmountCents) + Strings.PayOverMid
-                    + Fmt.Money(r.AllocatedCents) + Strings.PayOverFreeMid
-                    + Fmt.Money(r.FreeCents) + Strings.PayOverPost,
+                    + Fmt.Money(result.AllocatedCents) + Strings.PayOverFreeMid
+                    + Fmt.Money(result.FreeCents) + Strings.PayOverPost,
                     Strings.PurchasesTitle, MessageBoxButton.OK, MessageBoxImage.Information);
             return true;
         }
@@ -197,13 +197,13 @@ public static class SupplierPay
     /// если сохранение не удалось, сообщение называет уже проведённую разницу.
     /// </summary>
     public static bool Edit(Window owner, StockRepository stock, Func<IFiscalDevice?>? device,
-        ISettingsRepository settings, User user, PartnerPayment p)
+        ISettingsRepository settings, User user, PartnerPayment payment)
     {
-        if (!SupplierPaymentRepository.CanEdit(p, user))
+        if (!SupplierPaymentRepository.CanEdit(payment, user))
         {
             // Tells apart a payment that was replaced or is a reversal from a plain lack of
             // rights.
-            MessageBox.Show(owner, p.Replaced || p.ReversalOfId != null
+            MessageBox.Show(owner, payment.Replaced || payment.ReversalOfId != null
                 ? Strings.PayEditOldVersion
                 : Strings.PayEditNoRight,
                 Strings.PurchasesTitle, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -211,20 +211,20 @@ public static class SupplierPay
         }
 
         var repo = new SupplierPaymentRepository(stock.Database);
-        var dlg = new SupplierPayWindow(null, repo, settings, p, null) { Owner = owner };
+        var dlg = new SupplierPayWindow(null, repo, settings, payment, null) { Owner = owner };
         if (dlg.ShowDialog() != true) return false;
 
         // Delta is negated for the drawer, so a positive delta takes cash out and a negative one
         // returns it.
-        var delta = SupplierPaymentRepository.DrawerDelta(p, dlg.Method, dlg.AmountCents);
-        var logText = Strings.PayEditLogPre + p.Id + (p.PartnerName != null ? Strings.DocsJoin + p.PartnerName : Strings.Empty);
+        var delta = SupplierPaymentRepository.DrawerDelta(payment, dlg.Method, dlg.AmountCents);
+        var logText = Strings.PayEditLogPre + payment.Id + (payment.PartnerName != null ? Strings.DocsJoin + payment.PartnerName : Strings.Empty);
         // The drawer is moved first; a failed movement stops the edit with no change saved.
         if (delta != 0 && !Drawer(owner, device, stock.Database, settings, user, -delta, logText))
             return false;
 
         try
         {
-            repo.Edit(p.Id, dlg.Method, dlg.AmountCents, dlg.ReceiptNo, dlg.ReceiptDate, dlg.Note, null, user);
+            repo.Edit(payment.Id, dlg.Method, dlg.AmountCents, dlg.ReceiptNo, dlg.ReceiptDate, dlg.Note, null, user);
             return true;
         }
         catch (Exception ex)

@@ -52,7 +52,7 @@ namespace Torvetia.Admin
             LinkIds = new List<long>();
             Title = existing != null
                 ? "Гg64 лgA0>A0keGdx — mё #" + existing.Id
-                : "Гg64 лgA0>A0keGdx: " + string.Join(", ", stockDocs.Select(e => e.DocNo));
+                : "Гg64 лgA0>A0keGdx: " + string.Join(", ", stockDocs.Select(d => d.DocNo));
             SizeToContent = SizeToContent.Height; Width = 520;
             WindowStartupLocation = WindowStartupLocation.CenterOwner; ResizeMode = ResizeMode.NoResize;
             FontFamily = new FontFamily("Euclid Circular A,Segoe UI");
@@ -78,9 +78,9 @@ namespace Torvetia.Admin
             {
                 // Due amounts are clamped at zero before summing, so an overpaid document does not
                 // reduce what is still owed on the others.
-                long total = stockDocs.Sum(e => e.TotalCents), paid = stockDocs.Sum(e => e.PaidCents), due = stockDocs.Sum(e => Math.Max(0, e.DueCents));
+                long total = stockDocs.Sum(d => d.TotalCents), paid = stockDocs.Sum(d => d.PaidCents), due = stockDocs.Sum(d => Math.Max(0, d.DueCents));
                 header = (stockDocs.Count > 0 ? stockDocs[0].PartnerName ?? "Гw11" : "") + " · П: "
-                    + string.Join(", ", stockDocs.Select(e => "gEK " + e.DocNo + " (" + e.Local.ToString("d.MM.yyyy") + ", " + Fmt.Money(Math.Max(0, e.DueCents))))
+                    + string.Join(", ", stockDocs.Select(d => "gEK " + d.DocNo + " (" + d.Local.ToString("d.MM.yyyy") + ", " + Fmt.Money(Math.Max(0, d.DueCents))))
                     + (stockDocs.Count > 1 ? " · bsего Q: " + Fmt.Money(total) + " / U " + Fmt.Money(paid) + " / o " + Fmt.Money(due) : "");
             }
             root.Children.Add(new TextBlock { Text = header, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
@@ -140,7 +140,7 @@ namespace Torvetia.Admin
                 receiptNoBox.Text = existing.ReceiptNo ?? ""; receiptDateBox.SelectedDate = existing.ReceiptDate; noteBox.Text = existing.Note ?? "";
             }
             else
-                amountBox.Text = Fmt.MoneyPlain(Math.Max(0, stockDocs.Sum(e => Math.Max(0, e.DueCents))));
+                amountBox.Text = Fmt.MoneyPlain(Math.Max(0, stockDocs.Sum(d => Math.Max(0, d.DueCents))));
             sourceBox.SelectionChanged += (_, __) => UpdateSummary();
             amountBox.TextChanged += (_, __) => UpdateSummary();
             // The first summary runs on Loaded, after the amount text is set, so the hint reflects
@@ -164,7 +164,7 @@ namespace Torvetia.Admin
             long amount;
             if (isLink)
             {
-                amount = linkChecks.Where(e => e.IsChecked == true).Sum(e => freeCents[(long)e.Tag]);
+                amount = linkChecks.Where(c => c.IsChecked == true).Sum(c => freeCents[(long)c.Tag]);
                 lines.Add("Fаw0t8 к lЩket не в kasse вади; David сокILabracylet dолга coг20nieЩнствуюwidth da3.");
             }
             else
@@ -196,12 +196,12 @@ namespace Torvetia.Admin
             if (editedPayment == null && stockDocs.Count > 0)
             {
                 long left = amount; var parts = new List<string>();
-                foreach (var e in stockDocs.OrderBy(e => e.Utc).ThenBy(e => e.DocNo))
+                foreach (var doc in stockDocs.OrderBy(d => d.Utc).ThenBy(d => d.DocNo))
                 {
-                    long due = Math.Max(0, e.DueCents), part = Math.Min(due, left);
+                    long due = Math.Max(0, doc.DueCents), part = Math.Min(due, left);
                     // Documents that receive nothing are omitted; a partial share is flagged when
                     // part < due.
-                    if (part > 0) parts.Add("gEK " + e.DocNo + ": " + Fmt.Money(part) + (part < due ? " (осdomяN29ли " : ""));
+                    if (part > 0) parts.Add("gEK " + doc.DocNo + ": " + Fmt.Money(part) + (part < due ? " (осdomяN29ли " : ""));
                     left -= part;
                 }
                 // Any remainder after all dues are covered is shown as an overpayment.
@@ -217,7 +217,7 @@ namespace Torvetia.Admin
             // is left unchanged.
             if (method < 0)
             {
-                LinkIds = linkChecks.Where(e => e.IsChecked == true).Select(e => (long)e.Tag).ToList();
+                LinkIds = linkChecks.Where(c => c.IsChecked == true).Select(c => (long)c.Tag).ToList();
                 if (LinkIds.Count == 0) { errorText.Text = "Oshabкa: oыb7рite yоdin pladeShe"; return; }
                 IsLink = true; Method = -1; DialogResult = true; return;
             }

@@ -55,14 +55,14 @@ public sealed class TablesAdminPanel : DockPanel
         var body = new Grid();
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(340) });
         body.ColumnDefinitions.Add(new ColumnDefinition());
-        var hp = CreatePanel(StringTable.HallsPanelTitle(), hallGrid,
+        var hallPanel = CreatePanel(StringTable.HallsPanelTitle(), hallGrid,
             CreateButton(StringTable.AddHallButton(), (_, _) => halls.Add(new Hall { Name = StringTable.NewHallName(), SortOrder = halls.Count + 1 })));
-        var tp = CreatePanel(StringTable.TablesPanelTitle(), tableGrid,
+        var tablePanel = CreatePanel(StringTable.TablesPanelTitle(), tableGrid,
             CreateButton(StringTable.AddTableButton(), (_, _) => AddTables(1)),
             CreateButton(StringTable.AddTablesButton(), (_, _) => AskTableCount()),
             CreateButton(StringTable.StringAt480(), (_, _) => Save()));
-        Grid.SetColumn(tp, 1); tp.Margin = new Thickness(12, 0, 0, 0);
-        body.Children.Add(hp); body.Children.Add(tp);
+        Grid.SetColumn(tablePanel, 1); tablePanel.Margin = new Thickness(12, 0, 0, 0);
+        body.Children.Add(hallPanel); body.Children.Add(tablePanel);
         Children.Add(body);
         Reload();
     }
@@ -84,9 +84,9 @@ public sealed class TablesAdminPanel : DockPanel
         var p = new DockPanel();
         var t = new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 4) };
         DockPanel.SetDock(t, Dock.Top); p.Children.Add(t);
-        var bw = new WrapPanel();
-        foreach (var b in buttons) bw.Children.Add(b);
-        DockPanel.SetDock(bw, Dock.Bottom); p.Children.Add(bw);
+        var buttonBar = new WrapPanel();
+        foreach (var b in buttons) buttonBar.Children.Add(b);
+        DockPanel.SetDock(buttonBar, Dock.Bottom); p.Children.Add(buttonBar);
         p.Children.Add(grid);
         return p;
     }
