@@ -75,7 +75,7 @@ public partial class UserEditWindow
             UserNameTextBox.Text = existing.UserName;
             DisplayNameTextBox.Text = existing.DisplayName;
             // Role 9 and up maps to index 2 (admin), 5 to 8 to index 1, anything lower to index 0.
-            RoleComboBox.SelectedIndex = existing.Role >= 9 ? 2 : existing.Role >= 5 ? 1 : 0;
+            RoleComboBox.SelectedIndex = existing.Role >= UserRole.Admin ? 2 : existing.Role >= UserRole.Supervisor ? 1 : 0;
             OperatorNoTextBox.Text = existing.OperatorNo?.ToString() ?? "";
             UnpCodeTextBox.Text = existing.UnpCode ?? existing.Id.ToString("D4");
             // A stored code that differs from the padded operator number (e.g. operator 12 with
@@ -209,24 +209,24 @@ public partial class UserEditWindow
     {
         ErrorText.Text = ""; // clear status line before each Save attempt
         var isAdd = _existing == null;
-        var user = UserNameTextBox.Text.Trim();
+        var userName = UserNameTextBox.Text.Trim();
         var name = DisplayNameTextBox.Text.Trim();
         var pass = PasswordInput.Password;
-        var pass2 = PinInput.Password;
-        if (user.Length == 0 || name.Length == 0) { ShowError("Įveskite prisijungimo vardą ir rodomą vardą."); return; }
+        var pin = PinInput.Password;
+        if (userName.Length == 0 || name.Length == 0) { ShowError("Įveskite prisijungimo vardą ir rodomą vardą."); return; }
         // A new account needs a password.
         if (isAdd && pass.Length == 0) { ShowError("Įveskite slaptažodį naujam vartotojui."); return; }
         var removePin = NoPinCheckBox.IsChecked == true;
-        if (removePin) pass2 = ""; // "be PIN" explicitly overrides anything typed
+        if (removePin) pin = ""; // "be PIN" explicitly overrides anything typed
         // An empty PIN is allowed only when the account already holds one, meaning "keep it".
-        if (!removePin && pass2.Length == 0 && !_initialHasPin) { ShowError("Įveskite PIN kodą arba pažymėkite „be PIN“."); return; }
-        if (pass2.Length > 0)
+        if (!removePin && pin.Length == 0 && !_initialHasPin) { ShowError("Įveskite PIN kodą arba pažymėkite „be PIN“."); return; }
+        if (pin.Length > 0)
         {
-            if (pass2.Length is < 4 or > 6 || !pass2.All(char.IsDigit))
+            if (pin.Length is < 4 or > 6 || !pin.All(char.IsDigit))
             { ShowError("PIN — 4–6 skaitmenys."); return; }
         }
         // The account's own Id is excluded from the check; 0 is passed for a new account.
-        if (pass2.Length > 0 && _users.PinInUse(pass2, isAdd ? 0 : _existing!.Id))
+        if (pin.Length > 0 && _users.PinInUse(pin, isAdd ? 0 : _existing!.Id))
         { ShowError("Šis PIN jau naudojamas kito vartotojo."); return; }
         var opText = OperatorNoTextBox.Text.Trim();
         var parsedOp = ParsedOperator();
@@ -244,27 +244,27 @@ public partial class UserEditWindow
         { ShowError("Šis UNP kodas jau naudojamas kitos kasos."); return; }
         // The combo indices 0, 1 and 2 map to roles 1, 5 and 9. The cast only types the
         // conditional; the result is never null.
-        var role = RoleComboBox.SelectedIndex == 2 ? 9 : RoleComboBox.SelectedIndex == 1 ? (int?)5 : 1;
+        var role = RoleComboBox.SelectedIndex == 2 ? UserRole.Admin : RoleComboBox.SelectedIndex == 1 ? (int?)UserRole.Supervisor : UserRole.Cashier;
         // An admin cannot lower their own role below 9.
         if (!isAdd && _me != null && _me.Id == _existing!.Id &&
-            role < 9 && _me.Role >= 9)
+            role < UserRole.Admin && _me.Role >= UserRole.Admin)
         { ShowError("Negalima pažeminti savo paskyros."); return; }
         try
         {
             if (isAdd)
-                _users.Add(new User { UserName = user, DisplayName = name, Role = role!.Value,
+                _users.Add(new User { UserName = userName, DisplayName = name, Role = role!.Value,
                     Level = 1, OperatorNo = parsedOp, UnpCode = unp.Length > 0 ? unp : null,
                     HideOnLogin = HideOnLoginCheckBox.IsChecked == true },
-                    pass, pass2.Length == 0 ? null : pass2);
+                    pass, pin.Length == 0 ? null : pin);
             else
             {
-                _existing!.UserName = user; _existing.DisplayName = name; _existing.Role = role!.Value;
+                _existing!.UserName = userName; _existing.DisplayName = name; _existing.Role = role!.Value;
                 _existing.OperatorNo = parsedOp;
                 _existing.UnpCode = unp.Length > 0 ? unp : null;
                 _existing.IsActive = IsActiveCheckBox.IsChecked == true;
                 _existing.HideOnLogin = HideOnLoginCheckBox.IsChecked == true;
                 // A null password or PIN keeps the stored one.
-                _users.Update(_existing, pass.Length == 0 ? null : pass, pass2.Length == 0 ? null : pass2);
+                _users.Update(_existing, pass.Length == 0 ? null : pass, pin.Length == 0 ? null : pin);
                 // The PIN is removed only if one existed. The acting user is recorded, falling
                 // back to the account itself.
                 if (removePin && _initialHasPin)
