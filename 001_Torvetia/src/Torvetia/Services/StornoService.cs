@@ -13,22 +13,22 @@ namespace Torvetia.Services
     /// </summary>
     public class StornoService
     {
-        private readonly Func<IFiscalDevice> cfw;
-        private readonly IStornoRepository cfx;
-        private readonly ISaleRepository cfy;
-        private readonly IFiscalOpRepository cfz;
-        private readonly ICashBookRepository cga;
-        private readonly ISettingsRepository cgb;
+        private readonly Func<IFiscalDevice> fiscalDevice;
+        private readonly IStornoRepository stornoRepo;
+        private readonly ISaleRepository saleRepo;
+        private readonly IFiscalOpRepository fiscalOpRepo;
+        private readonly ICashBookRepository cashBookRepo;
+        private readonly ISettingsRepository settingsRepo;
 
         public StornoService(Func<IFiscalDevice> fiscal, IStornoRepository stornos, ISaleRepository sales,
             IFiscalOpRepository fiscalOps, ICashBookRepository cashBook, ISettingsRepository settings)
         {
-            cfw = fiscal;
-            cfx = stornos;
-            cfy = sales;
-            cfz = fiscalOps;
-            cga = cashBook;
-            cgb = settings;
+            fiscalDevice = fiscal;
+            stornoRepo = stornos;
+            saleRepo = sales;
+            fiscalOpRepo = fiscalOps;
+            cashBookRepo = cashBook;
+            settingsRepo = settings;
         }
 
         public Func<long, long> CreditOutstanding { get; set; }
@@ -69,7 +69,7 @@ namespace Torvetia.Services
             // without one, only a repeat of the same fiscal receipt is refused.
             if (req.Original != null)
             {
-                var origLines = cfx.Lines(req.Original.SaleId)
+                var origLines = stornoRepo.Lines(req.Original.SaleId)
                     .ToDictionary(l => l.LineId);
                 foreach (var l in req.Lines)
                 {
@@ -88,7 +88,7 @@ namespace Torvetia.Services
                         return "«" + l.ItemName + "»: - - of this type while the service is not active.";
                 }
             }
-            else if (cfx.FindByFiscal(req.OrigFiscalMemoryNo, req.OrigReceiptNo.Value,
+            else if (stornoRepo.FindByFiscal(req.OrigFiscalMemoryNo, req.OrigReceiptNo.Value,
                          req.OrigDeviceTime) != null)
             {
                 return "The receipt → " + req.OrigReceiptNo +
@@ -105,7 +105,7 @@ namespace Torvetia.Services
                         .ToDictionary(l => l.OrigLineId.Value, l => l.Qty);
                     // Original lines already returned in full are skipped; any other line must be
                     // returned with at least its remaining quantity.
-                    foreach (var o in cfx.Lines(req.Original.SaleId))
+                    foreach (var o in stornoRepo.Lines(req.Original.SaleId))
                     {
                         if (o.RemainingQty <= 0) continue;
                         // A missing entry leaves left at 0, so an unreturned line fails the check.
@@ -114,9 +114,9 @@ namespace Torvetia.Services
                     }
                 }
                 // allowed within the current month, or for the previous month up to the 7th
-                var age = req.OrigDeviceTime.Value.Date;
+                var origDay = req.OrigDeviceTime.Value.Date;
                 var mStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-                if (age < mStart && (age < mStart.AddMonths(-1) || DateTime.Today.Day > 7))
+                if (origDay < mStart && (origDay < mStart.AddMonths(-1) || DateTime.Today.Day > 7))
                     return "Exchange/evaluty — up to 7 in the calendar month. Use a manual correction.";
             }
             else if (req.Type == StornoType.Refund)
@@ -125,7 +125,7 @@ namespace Torvetia.Services
                 long pool = 0;
                 // A failing balance read leaves the pool at 0, which blocks any refund with a
                 // positive cash part.
-                try { pool = cga.BalanceCents(); } catch { }
+                try { pool = cashBookRepo.BalanceCents(); } catch { }
                 // Only the part not covered by the unpaid part of the original has to come out of
                 // the cash-box.
                 retLineSum -= CreditPart(req, retLineSum);
@@ -149,23 +149,23 @@ namespace Torvetia.Services
             var err = Validate(req);
             if (err != null) return new Result { Message = err };
 
-            var fiscalDev = cfw();
+            var fiscalDev = fiscalDevice();
             if (fiscalDev == null || fiscalDev is UnavailableFiscalDevice)
                 return new Result { Message = "The fiscal device is not configured." };
 
             long retSum = req.Lines.Sum(l => l.TotalCents);
             // the unpaid part of the original is taken in first; only the rest leaves the cash-box
-            long cashBack = CreditPart(req, retSum);
-            long refundCents = retSum - cashBack;
+            long creditBack = CreditPart(req, retSum);
+            long refundCents = retSum - creditBack;
             // A covered part cannot be booked against the original without the repay callback, so
             // the return stops before anything is stored.
-            if (cashBack > 0 && CreditFormalRepay == null)
+            if (creditBack > 0 && CreditFormalRepay == null)
                 return new Result { Message = "The return is for a protected amount " +
-                    Fmt.Money(cashBack) + " — the cash-box return service is not connected." };
+                    Fmt.Money(creditBack) + " — the cash-box return service is not connected." };
 
             var storno = new Sale
             {
-                SaleNo = cfy.NextSaleNo(),
+                SaleNo = saleRepo.NextSaleNo(),
                 OperatorUserId = operatorUser.Id,
                 OpenedUtc = DateTime.UtcNow,
                 Status = 1,
@@ -214,7 +214,7 @@ namespace Torvetia.Services
 
             // The storno sale and its fiscal operation are stored before the device is touched, so
             // a failure on the device still leaves a record to mark as failed or unknown.
-            long stornoId = cfx.Insert(storno);
+            long stornoId = stornoRepo.Insert(storno);
             var op = new FiscalOp
             {
                 Utc = DateTime.UtcNow,
@@ -222,7 +222,7 @@ namespace Torvetia.Services
                 SaleId = stornoId,
                 Status = 0
             };
-            op.Id = cfz.Insert(op);
+            op.Id = fiscalOpRepo.Insert(op);
 
             bool openedFiscal = false;
             FiscalDeviceInfo dev = null;
@@ -233,7 +233,7 @@ namespace Torvetia.Services
             string creditPartner = null;
             // The partner name is only needed for the cash-in slip and repay note; a failing
             // lookup leaves it null.
-            if (cashBack > 0 && PartnerNameOfSale != null)
+            if (creditBack > 0 && PartnerNameOfSale != null)
             {
                 try { creditPartner = PartnerNameOfSale(req.Original.SaleId); } catch { }
             }
@@ -243,16 +243,16 @@ namespace Torvetia.Services
                 dev = fiscalDev.GetInfo();
                 // The unpaid part is paid into the device before the storno receipt opens, so the
                 // receipt's cash payment of retSum is covered by cash the device already counts.
-                if (cashBack > 0)
+                if (creditBack > 0)
                 {
                     if (fiscalDev is IServiceCashText)
-                        ((IServiceCashText)fiscalDev).ServiceCash(cashBack, "return#" + req.OrigReceiptNo);
+                        ((IServiceCashText)fiscalDev).ServiceCash(creditBack, "return#" + req.OrigReceiptNo);
                     else
-                        fiscalDev.ServiceCashIn(cashBack);
+                        fiscalDev.ServiceCashIn(creditBack);
                     // Set right after the cash-in so the error path knows a compensating cash-out
                     // is needed.
                     creditDone = true;
-                    TryPrintSlip(fiscalDev, StornoService.FormalInLines(req.OrigReceiptNo, creditPartner, cashBack, refundCents));
+                    TryPrintSlip(fiscalDev, StornoService.FormalInLines(req.OrigReceiptNo, creditPartner, creditBack, refundCents));
                 }
                 creditDoc = new StornoDocument
                 {
@@ -273,13 +273,13 @@ namespace Torvetia.Services
                 else
                     unpCode = SaleOptions.UnpFixedCode;
                 // A new UNP is drawn per attempt from the device serial and that code.
-                creditDoc.NewUnp = UnpCounter.Next(dev.SerialNumber, unpCode, cgb);
+                creditDoc.NewUnp = UnpCounter.Next(dev.SerialNumber, unpCode, settingsRepo);
                 fiscalDev.OpenStornoReceipt(0, null, creditDoc);
                 // Marks that the receipt is open on the device, so an error from here on tries
                 // CancelReceipt first.
                 openedFiscal = true;
 
-                if (cgb.GetBool(SettingKeys.OpenPrintName, Defaults.OpenPrintName, true))
+                if (settingsRepo.GetBool(SettingKeys.OpenPrintName, Defaults.OpenPrintName, true))
                     fiscalDev.AddNonFiscalText("Cashier " + operatorUser.DisplayName);
 
                 foreach (var l in req.Lines)
@@ -315,29 +315,29 @@ namespace Torvetia.Services
                         try
                         {
                             if (fiscalDev is IServiceCashText)
-                                ((IServiceCashText)fiscalDev).ServiceCash(-cashBack, "irreturn#" + req.OrigReceiptNo);
+                                ((IServiceCashText)fiscalDev).ServiceCash(-creditBack, "irreturn#" + req.OrigReceiptNo);
                             else
-                                fiscalDev.ServiceCashOut(cashBack);
+                                fiscalDev.ServiceCashOut(creditBack);
                             TryPrintSlip(fiscalDev, new System.Collections.Generic.List<string>
                             {
                                 "ПАРИЧЕН АКТ",
                                 "Check #" + req.OrigReceiptNo,
                                 "СТОРНО неуспешно — файдата върната / the cash-box return cancelled",
-                                "After the service the amount is " + Fmt.MoneyPlain(cashBack)
+                                "After the service the amount is " + Fmt.MoneyPlain(creditBack)
                             });
-                            tail = "  The cash-box got the amount of " + Fmt.Money(cashBack) + " back.";
+                            tail = "  The cash-box got the amount of " + Fmt.Money(creditBack) + " back.";
                         }
-                        catch (Exception r)
+                        catch (Exception ex2)
                         {
-                            tail = "  The device returned the cash-box amount of " + Fmt.Money(cashBack) +
-                                   " — now ReverseCash from the cash-box manually: " + r.Message + ".";
-                            LicenseManager.Log("storno #" + stornoId + ": compensation " + cashBack + " ServiceCashOut failed — " + r.Message);
+                            tail = "  The device returned the cash-box amount of " + Fmt.Money(creditBack) +
+                                   " — now ReverseCash from the cash-box manually: " + ex2.Message + ".";
+                            LicenseManager.Log("storno #" + stornoId + ": compensation " + creditBack + " ServiceCashOut failed — " + ex2.Message);
                         }
                     }
                     op.Status = 2;
                     op.ErrorInfo = ex.Message;
-                    cfz.Update(op);
-                    cfx.MarkFailed(stornoId, ex.Message + tail);
+                    fiscalOpRepo.Update(op);
+                    stornoRepo.MarkFailed(stornoId, ex.Message + tail);
                     return new Result { Message = "The storno check is not closed: " + ex.Message + tail };
                 }
                 // The receipt was opened and could not be cancelled, or a non-protocol error came
@@ -345,8 +345,8 @@ namespace Torvetia.Services
                 // manual resolution and the cash-in is left as it stands.
                 op.Status = 3;
                 op.ErrorInfo = ex.Message;
-                cfz.Update(op);
-                cfy.UpdateStatus(stornoId, 4, null, dev != null ? dev.SerialNumber : null);
+                fiscalOpRepo.Update(op);
+                saleRepo.UpdateStatus(stornoId, 4, null, dev != null ? dev.SerialNumber : null);
                 return new Result
                 {
                     Message =
@@ -357,7 +357,7 @@ namespace Torvetia.Services
             }
 
             // Receives the local error text appended to the success message.
-            string psl = null;
+            string localError = null;
             // From here the receipt is closed on the device, so errors are only logged and the
             // result still reports success.
             try
@@ -365,14 +365,14 @@ namespace Torvetia.Services
                 op.Status = 1;
                 op.ReceiptNo = fres.ReceiptNo;
                 op.DeviceSerial = dev.SerialNumber;
-                cfz.Update(op);
+                fiscalOpRepo.Update(op);
 
-                cfy.UpdateStatus(stornoId, 2, fres.ReceiptNo, dev.SerialNumber);
+                saleRepo.UpdateStatus(stornoId, 2, fres.ReceiptNo, dev.SerialNumber);
                 // Failure to save the receipt copy is ignored so that books and stock are still
                 // updated.
                 try
                 {
-                    cfy.SaveFiscalReceipt(new FiscalReceipt
+                    saleRepo.SaveFiscalReceipt(new FiscalReceipt
                     {
                         SaleId = stornoId,
                         FiscalOpId = op.Id,
@@ -396,10 +396,10 @@ namespace Torvetia.Services
                 catch { }
 
                 // The covered part is booked as repaid against the original sale.
-                if (cashBack > 0) CreditFormalRepay?.Invoke(req.Original.SaleId, cashBack, operatorUser.Id,
+                if (creditBack > 0) CreditFormalRepay?.Invoke(req.Original.SaleId, creditBack, operatorUser.Id,
                     "refund check #" + storno.OrigReceiptNo + (creditPartner != null ? "; " + creditPartner : "") + ".");
                 // The cash book gets the full return sum as one negative entry.
-                cga.Add(new CashBookEntry
+                cashBookRepo.Add(new CashBookEntry
                 {
                     Utc = DateTime.UtcNow,
                     DeviceId = 1,
@@ -411,7 +411,7 @@ namespace Torvetia.Services
                     Note = storno.OrigReceiptNo == null ? "Return." : "Return для чека #" + storno.OrigReceiptNo
                 });
 
-                cfx.CommitStock(stornoId);
+                stornoRepo.CommitStock(stornoId);
                 if (req.Original != null)
                     foreach (var l in req.Lines.Where(l => l.ItemType != 0))
                         foreach (var ext in Extensions.Modules.Storno)
@@ -420,7 +420,7 @@ namespace Torvetia.Services
             catch (Exception ex)
             {
                 // The receipt is closed on the device — only the local write failed
-                psl = "  Local write error: " + ex.Message + ".";
+                localError = "  Local write error: " + ex.Message + ".";
                 LicenseManager.Log("storno #" + stornoId + ": local postprocess error — " + ex.Message);
             }
 
@@ -430,8 +430,8 @@ namespace Torvetia.Services
                 ReceiptNo = fres.ReceiptNo,
                 RefundCents = refundCents,
                 Message = "Storno check № " + fres.ReceiptNo + ";" +
-                          (cashBack > 0 ? " compensation for the return of the protected amount " + Fmt.Money(cashBack) + ";" : "") +
-                          (refundCents > 0 || cashBack == 0 ? " return to the cash-box " + Fmt.Money(refundCents) + "." : ".") + psl
+                          (creditBack > 0 ? " compensation for the return of the protected amount " + Fmt.Money(creditBack) + ";" : "") +
+                          (refundCents > 0 || creditBack == 0 ? " return to the cash-box " + Fmt.Money(refundCents) + "." : ".") + localError
             };
         }
 
