@@ -285,7 +285,7 @@ namespace Torvetia
 
             // Only document type 1 is accepted for storno here; any other type stops before the
             // form is touched.
-            if (doc.DocType != 1) { ShowMessage("Чек № " + recNo + " на устройстве - " + doc.DocType + ". Сторонить можно только кассовый чек."); return; }
+            if (doc.DocType != KlenDocument.Receipt) { ShowMessage("Чек № " + recNo + " на устройстве - " + doc.DocType + ". Сторонить можно только кассовый чек."); return; }
 
             // Values read from the device overwrite the form. An empty fiscal memory number or UNP
             // from the device keeps what is already in the box.
@@ -345,7 +345,7 @@ namespace Torvetia
         private void AuthorizeButton_Click(object sender, RoutedEventArgs e)
         {
             // Role 5 and above confirms its own storno without the login dialog.
-            if (currentUser.Role >= 5) { authorizer = currentUser; authorized = true; UpdateMode(); LoadReceipts(null); return; }
+            if (currentUser.Role >= UserRole.Supervisor) { authorizer = currentUser; authorized = true; UpdateMode(); LoadReceipts(null); return; }
 
             AdminLoginWindow w = new AdminLoginWindow(userRepo, BlockPinAfterExtended) { Owner = this };
             if (w.ShowDialog() != true) return;

@@ -99,7 +99,7 @@ public sealed class UnknownCodeWindow : Window
         {
             Content = S.hN(), MinHeight = 38, Padding = new Thickness(12, 0, 12, 0),
             Margin = new Thickness(0, 10, 0, 0), HorizontalAlignment = HorizontalAlignment.Left,
-            ToolTip = _operator.Role >= 5 ? S.hO() : S.hn(),
+            ToolTip = _operator.Role >= UserRole.Supervisor ? S.hO() : S.hn(),
         };
         root.Children.Add(btnAttach);
 
@@ -199,7 +199,7 @@ public sealed class UnknownCodeWindow : Window
         if (_admin == null)
         {
             // A user who is already an admin acts as the approver without logging in again.
-            if (_operator.Role >= 5) _admin = _operator;
+            if (_operator.Role >= UserRole.Supervisor) _admin = _operator;
             else
             {
                 var login = new AdminLoginWindow(_users, false) { Owner = this, Title = S.hq() };

@@ -73,7 +73,7 @@ namespace App.Printing
         public static bool TryAnnul(Window owner, InvoiceRepository repo, Torvetia.Core.Models.User user, IssuedInvoice inv)
         {
             // Roles below 5 may not annul.
-            if (user.Role < 5)
+            if (user.Role < UserRole.Supervisor)
             {
                 MessageBox.Show(owner, "Анулирането е само за администратори.", "Фактури", MessageBoxButton.OK, MessageBoxImage.Information);
                 return false;

@@ -220,7 +220,7 @@ namespace Torvetia.Services
                 Utc = DateTime.UtcNow,
                 Kind = 8,
                 SaleId = stornoId,
-                Status = 0
+                Status = FiscalOpStatus.Pending
             };
             op.Id = fiscalOpRepo.Insert(op);
 
@@ -334,7 +334,7 @@ namespace Torvetia.Services
                             LicenseManager.Log("storno #" + stornoId + ": compensation " + creditBack + " ServiceCashOut failed — " + ex2.Message);
                         }
                     }
-                    op.Status = 2;
+                    op.Status = FiscalOpStatus.Cancelled;
                     op.ErrorInfo = ex.Message;
                     fiscalOpRepo.Update(op);
                     stornoRepo.MarkFailed(stornoId, ex.Message + tail);
@@ -343,10 +343,10 @@ namespace Torvetia.Services
                 // The receipt was opened and could not be cancelled, or a non-protocol error came
                 // before opening: the device state is unknown, so the sale gets status 4 for
                 // manual resolution and the cash-in is left as it stands.
-                op.Status = 3;
+                op.Status = FiscalOpStatus.Failed;
                 op.ErrorInfo = ex.Message;
                 fiscalOpRepo.Update(op);
-                saleRepo.UpdateStatus(stornoId, 4, null, dev != null ? dev.SerialNumber : null);
+                saleRepo.UpdateStatus(stornoId, SaleStatus.Cancelled, null, dev != null ? dev.SerialNumber : null);
                 return new Result
                 {
                     Message =
@@ -362,12 +362,12 @@ namespace Torvetia.Services
             // result still reports success.
             try
             {
-                op.Status = 1;
+                op.Status = FiscalOpStatus.Done;
                 op.ReceiptNo = fres.ReceiptNo;
                 op.DeviceSerial = dev.SerialNumber;
                 fiscalOpRepo.Update(op);
 
-                saleRepo.UpdateStatus(stornoId, 2, fres.ReceiptNo, dev.SerialNumber);
+                saleRepo.UpdateStatus(stornoId, SaleStatus.Closed, fres.ReceiptNo, dev.SerialNumber);
                 // Failure to save the receipt copy is ignored so that books and stock are still
                 // updated.
                 try

@@ -89,7 +89,7 @@ namespace Torvetia.Services
                 {
                     // A matching document that is not type 1 is not treated as a receipt for the
                     // sale, so the operator has to decide.
-                    if (d.DocType != 1)
+                    if (d.DocType != KlenDocument.Receipt)
                         return new UnknownCheck
                         {
                             Outcome = UnknownOutcome.CannotTell,
