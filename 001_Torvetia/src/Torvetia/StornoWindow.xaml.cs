@@ -147,15 +147,15 @@ namespace Torvetia
             // fiscal search: "FM*receiptNo" or "FM*receiptNo*date"
             if (q.Contains("*"))
             {
-                string[] p = q.Split('*');
-                if (p.Length >= 2 && long.TryParse(p[1].Trim(), out long receiptNo))
+                string[] parts = q.Split('*');
+                if (parts.Length >= 2 && long.TryParse(parts[1].Trim(), out long receiptNo))
                 {
-                    DateTime? date = p.Length >= 3 && DateTime.TryParse(p[2].Trim(),
+                    DateTime? date = parts.Length >= 3 && DateTime.TryParse(parts[2].Trim(),
                         System.Globalization.CultureInfo.InvariantCulture,
                         System.Globalization.DateTimeStyles.None, out DateTime d2) ? d2 : (DateTime?)null;
-                    StornoReceipt sr = stornoRepo.FindByFiscal(p[0].Trim(), receiptNo, date);
+                    StornoReceipt sr = stornoRepo.FindByFiscal(parts[0].Trim(), receiptNo, date);
                     if (sr == null)
-                        ShowMessage("ПРОДАЖИ НЕ НАЙДЕНЫ: № фискальной памяти " + p[0].Trim()
+                        ShowMessage("ПРОДАЖИ НЕ НАЙДЕНЫ: № фискальной памяти " + parts[0].Trim()
                           + " № чека " + receiptNo + " - такого чека нет ни в одной базе." + (authorized ? " Возможно, касса работала без подключения к ИС." : ""));
                     else if (!authorized && (sr.OperatorUserId != currentUser.Id || !sr.ClosedUtc.HasValue || sr.ClosedUtc.Value.ToLocalTime() < Cutoff))
                         ShowMessage("Чек № " + sr.ReceiptNo + " уже вне Вашего текущего периода "
@@ -352,13 +352,13 @@ namespace Torvetia
             authorizer = w.User;
             // When BlockPinAfterExtended is set and the confirming user did not log in by
             // password, that user's PIN is blocked right after this one use.
-            bool AfterExpiryOnCode = BlockPinAfterExtended && !w.ByPassword;
-            if (AfterExpiryOnCode) userRepo.BlockPin(authorizer.Id);
+            bool pinBlocked = BlockPinAfterExtended && !w.ByPassword;
+            if (pinBlocked) userRepo.BlockPin(authorizer.Id);
             authorized = true;
             UpdateMode();
             LoadReceipts(null);
             MessageBox.Show(this, "Сторнирование подтвердил: " + authorizer.DisplayName + "."
-                                  + (!AfterExpiryOnCode ? "" : " ВНИМАНИЕ: 2-й расширенный размер вышел - этот вход заблокировал запрос от " + authorizer.DisplayName + "."),
+                                  + (!pinBlocked ? "" : " ВНИМАНИЕ: 2-й расширенный размер вышел - этот вход заблокировал запрос от " + authorizer.DisplayName + "."),
                 "Адрес подтверждён", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
