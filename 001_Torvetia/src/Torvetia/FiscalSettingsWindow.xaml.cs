@@ -114,16 +114,16 @@ namespace Torvetia
             if (SerialPanel == null || TcpPanel == null)
                 return; // designer builds before the controls are initialised
 
-            Visibility comp = IsTcp ? Visibility.Collapsed : Visibility.Visible; // COM
-            Visibility tcpp = IsTcp ? Visibility.Visible : Visibility.Collapsed; // Ethernet
-            PortLabel.Visibility = comp;
-            SerialPanel.Visibility = comp;
-            BaudLabel.Visibility = comp;
-            BaudRateBox.Visibility = comp;
-            HostLabel.Visibility = tcpp;
-            TcpPanel.Visibility = tcpp;
+            Visibility comVisibility = IsTcp ? Visibility.Collapsed : Visibility.Visible; // COM
+            Visibility tcpVisibility = IsTcp ? Visibility.Visible : Visibility.Collapsed; // Ethernet
+            PortLabel.Visibility = comVisibility;
+            SerialPanel.Visibility = comVisibility;
+            BaudLabel.Visibility = comVisibility;
+            BaudRateBox.Visibility = comVisibility;
+            HostLabel.Visibility = tcpVisibility;
+            TcpPanel.Visibility = tcpVisibility;
             if (TcpPasswordPanel != null)
-                TcpPasswordPanel.Visibility = tcpp == Visibility.Visible && DeviceModeBox.SelectedIndex == 4 ? Visibility.Visible : Visibility.Collapsed;
+                TcpPasswordPanel.Visibility = tcpVisibility == Visibility.Visible && DeviceModeBox.SelectedIndex == 4 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void RefreshPorts_Click(object sender, RoutedEventArgs e) => UpdateComAvailability();
@@ -216,12 +216,12 @@ namespace Torvetia
                     DatecsXResponse reply = protocol.Send((byte)0x5A, StringTable.CachedString218(), 1500);
                     if (reply.ErrorCode == 0 && reply.Fields.Length >= 8)
                     {
-                        var kind = reply.Fields[0].Trim();
+                        var model = reply.Fields[0].Trim();
                         DeviceModeBox.SelectedIndex = 3;
-                        ModelBox.Text = kind;
+                        ModelBox.Text = model;
                         SerialNumberBox.Text = reply.Fields[6].Trim();
-                        ShowStatus(StringTable.CachedString219() + kind + StringTable.CachedString41() + reply.Fields[6].Trim() + StringTable.CachedString220());
-                        ApplyOperators(DeviceOperators.ReadX(protocol, 30), 3, kind);
+                        ShowStatus(StringTable.CachedString219() + model + StringTable.CachedString41() + reply.Fields[6].Trim() + StringTable.CachedString220());
+                        ApplyOperators(DeviceOperators.ReadX(protocol, 30), 3, model);
                         return true;
                     }
                 }
