@@ -79,7 +79,7 @@ public partial class LoginWindow : Window
         foreach (User u in _loginList)
         {
             // Бутонът показва DisplayName с пренасяне на редове; Tag е UserName.
-            string u2 = u.UserName;
+            string userName = u.UserName;
             var b = new Button
             {
                 Content = new TextBlock
@@ -88,7 +88,7 @@ public partial class LoginWindow : Window
                     TextWrapping = TextWrapping.Wrap,
                     TextAlignment = TextAlignment.Center,
                 },
-                Tag = u2,
+                Tag = userName,
                 MinHeight = 52,
                 Margin = new Thickness(3),
                 Padding = new Thickness(6, 4, 6, 4),
@@ -96,7 +96,7 @@ public partial class LoginWindow : Window
             };
             b.Click += (_, _) =>
             {
-                PickUser(u2);
+                PickUser(userName);
                 passwordBox.Clear();
                 passwordBox.Focus();
             };
