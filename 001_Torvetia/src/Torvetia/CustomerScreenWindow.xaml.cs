@@ -314,8 +314,8 @@ public partial class CustomerScreenWindow : Window
     private void ApplyStyles()
     {
         var hwnd = new WindowInteropHelper(this).Handle;
-        var ex = GetWindowLong(hwnd, GWL_EXSTYLE);
-        SetWindowLong(hwnd, GWL_EXSTYLE, ex | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE);
+        var exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
+        SetWindowLong(hwnd, GWL_EXSTYLE, exStyle | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE);
     }
 
     /// <summary>
