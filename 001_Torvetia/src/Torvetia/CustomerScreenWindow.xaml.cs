@@ -283,11 +283,10 @@ public partial class CustomerScreenWindow : Window
             if (!Directory.Exists(_videoDir)) return new List<string>();
             // Sorted by file name ignoring case so the play order is stable between scans; an
             // unreadable folder yields an empty list.
-            var entries = Directory.GetFiles(_videoDir)
+            return Directory.GetFiles(_videoDir)
                 .Where(f => VideoExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
                 .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            return entries;
         }
         catch (Exception) { return new List<string>(); }
     }
