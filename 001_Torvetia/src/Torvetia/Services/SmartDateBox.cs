@@ -138,9 +138,9 @@ namespace Torvetia.Services
                 return;
             }
 
-            DateTime? p = Parse(s);
-            if (p != null)
-                SetSelectedDate(p, true);
+            DateTime? parsed = Parse(s);
+            if (parsed != null)
+                SetSelectedDate(parsed, true);
             else
                 ShowDate(selectedDate);
         }
@@ -197,14 +197,14 @@ namespace Torvetia.Services
             DateTime d = Parse(textBox.Text) ?? selectedDate ?? DateTime.Today;
             // AddMonths clamps to the month's last day. For example, 31.01.2024 with PageUp gives
             // 29.02.2024.
-            DateTime d2 = d.AddDays(days).AddMonths(months);
+            DateTime stepped = d.AddDays(days).AddMonths(months);
             // The end bound is applied first, then the start bound. If the start is later than the
             // end, the start wins.
-            if (displayDateEnd != null && d2 > displayDateEnd.Value.Date)
-                d2 = displayDateEnd.Value.Date;
-            if (displayDateStart != null && d2 < displayDateStart.Value.Date)
-                d2 = displayDateStart.Value.Date;
-            SetSelectedDate(d2, true);
+            if (displayDateEnd != null && stepped > displayDateEnd.Value.Date)
+                stepped = displayDateEnd.Value.Date;
+            if (displayDateStart != null && stepped < displayDateStart.Value.Date)
+                stepped = displayDateStart.Value.Date;
+            SetSelectedDate(stepped, true);
             // The whole text is selected so that the next typed characters replace the date.
             textBox.SelectAll();
         }
@@ -244,7 +244,7 @@ namespace Torvetia.Services
                     textBox.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));
                     break;
                 case Key.Escape:
-                    string str = selectedDate != null ? selectedDate.Value.ToString(StringTable.CachedString11(), CultureInfo.InvariantCulture) : StringTable.CachedString19();
+                    string selectedText = selectedDate != null ? selectedDate.Value.ToString(StringTable.CachedString11(), CultureInfo.InvariantCulture) : StringTable.CachedString19();
                     // Escape is marked handled only when it closed the popup or undid edits.
                     // Otherwise it keeps routing to the window, for example to cancel a dialog.
                     if (popup.IsOpen)
@@ -252,7 +252,7 @@ namespace Torvetia.Services
                         popup.IsOpen = false;
                         e.Handled = true;
                     }
-                    else if (textBox.Text != str)
+                    else if (textBox.Text != selectedText)
                     {
                         ShowDate(selectedDate);
                         UpdateRangeHighlight(selectedDate);
@@ -292,32 +292,32 @@ namespace Torvetia.Services
             // the layout.
             if (s.IndexOfAny(SmartDateBox.Separators) >= 0)
             {
-                string[] array = s.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
-                if (array.Length < 1 || array.Length > 3)
+                string[] parts = s.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length < 1 || parts.Length > 3)
                     return null;
-                int[] array2 = new int[array.Length];
-                for (int i = 0; i < array.Length; i++)
+                int[] numbers = new int[parts.Length];
+                for (int i = 0; i < parts.Length; i++)
                 {
                     // NumberStyles.None rejects signs, spaces and group marks, so "-5" or "+3"
                     // fails instead of giving a date.
-                    if (!int.TryParse(array[i], NumberStyles.None, CultureInfo.InvariantCulture, out array2[i]))
+                    if (!int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out numbers[i]))
                         return null;
                 }
                 // A four-digit first part among three marks year-first order. For example,
                 // 2024.05.17 gives 17 May 2024.
-                if (array.Length == 3 && array[0].Length == 4)
+                if (parts.Length == 3 && parts[0].Length == 4)
                 {
-                    year = array2[0];
-                    month = array2[1];
-                    day = array2[2];
+                    year = numbers[0];
+                    month = numbers[1];
+                    day = numbers[2];
                 }
                 else
                 {
-                    day = array2[0];
+                    day = numbers[0];
                     // Missing parts come from today. For example, "17.5" gives 17 May of this
                     // year.
-                    month = array.Length > 1 ? array2[1] : today.Month;
-                    year = array.Length > 2 ? array2[2] : today.Year;
+                    month = parts.Length > 1 ? numbers[1] : today.Month;
+                    year = parts.Length > 2 ? numbers[2] : today.Year;
                 }
             }
             else
