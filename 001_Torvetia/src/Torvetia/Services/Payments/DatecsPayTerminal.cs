@@ -59,9 +59,9 @@ namespace Torvetia.Services.Payments
             {
                 // The private padTimeout member is read by reflection and disposed if it is
                 // disposable. If the member is absent or access fails, nothing happens.
-                var f = typeof(DatecsPay).GetField("padTimeout", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public);
-                if (f == null) return;
-                var d = f.GetValue(f.IsStatic ? null : p) as IDisposable;
+                var field = typeof(DatecsPay).GetField("padTimeout", BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public);
+                if (field == null) return;
+                var d = field.GetValue(field.IsStatic ? null : p) as IDisposable;
                 if (d != null) d.Dispose();
             }
             catch { }
@@ -345,7 +345,7 @@ namespace Torvetia.Services.Payments
         /// Cents are split into whole units and remainder, joined by a separator. Example: 12345
         /// becomes 123, separator, then 45 formatted with StringAt683.
         /// </summary>
-        private static string Cents(long a) { return (a / 100).ToString(CultureInfo.InvariantCulture) + StringTable.CachedString224() + (a % 100).ToString(StringTable.StringAt683(), CultureInfo.InvariantCulture); }
+        private static string Cents(long cents) { return (cents / 100).ToString(CultureInfo.InvariantCulture) + StringTable.CachedString224() + (cents % 100).ToString(StringTable.StringAt683(), CultureInfo.InvariantCulture); }
         private static string MessageText(EMV_UI_STATUS_MESSAGE msg)
         {
             switch (msg)
