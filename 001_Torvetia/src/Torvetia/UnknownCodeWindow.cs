@@ -25,7 +25,7 @@ public sealed class UnknownCodeWindow : Window
     private readonly IUserRepository _users;
     private readonly User _operator;
     private readonly UnknownCodeRequest _req;
-    private readonly UnknownCodeRepository _usRepo;
+    private readonly UnknownCodeRepository _unknownCodes;
     private readonly AdminRepository _itemRepo;
     /// <summary>
     /// Set on the first open of the attach panel; attaching and creating need it, so they are only
@@ -44,7 +44,7 @@ public sealed class UnknownCodeWindow : Window
     public UnknownCodeWindow(Db db, IUserRepository users, User user, UnknownCodeRequest req)
     {
         _db = db; _users = users; _operator = user; _req = req;
-        _usRepo = new UnknownCodeRepository(db);
+        _unknownCodes = new UnknownCodeRepository(db);
         _itemRepo = new AdminRepository(db);
 
         Title = S.hh();
@@ -154,7 +154,7 @@ public sealed class UnknownCodeWindow : Window
     private void SendToQueue()
     {
         // On a failure the error is shown and the dialog stays open, so Outcome is not set.
-        try { _usRepo.Record(_req.Code, _req.Parametric, _operator.Id, Context); }
+        try { _unknownCodes.Record(_req.Code, _req.Parametric, _operator.Id, Context); }
         catch (Exception ex) { _error.Text = S.hp() + ex.Message; return; }
         Outcome = UnknownCodeOutcome.Queued;
         DialogResult = true;
@@ -166,7 +166,7 @@ public sealed class UnknownCodeWindow : Window
         if (MessageBox.Show(this, S.StringAt515() + _req.Code + S.hQ(), S.hM(),
                 MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             return;
-        try { _usRepo.Ignore(_req.Code, _operator.Id, null); }
+        try { _unknownCodes.Ignore(_req.Code, _operator.Id, null); }
         catch (Exception ex) { _error.Text = S.hp() + ex.Message; return; }
         Outcome = UnknownCodeOutcome.Ignored;
         DialogResult = true;
@@ -185,7 +185,7 @@ public sealed class UnknownCodeWindow : Window
         if (editor.ShowDialog() != true || editor.SavedItem == null || editor.SavedItem.Id == 0)
             return;
 
-        try { _usRepo.MarkNewItem(_req.Code, _req.Parametric, editor.SavedItem.Id, _admin!.Id); }
+        try { _unknownCodes.MarkNewItem(_req.Code, _req.Parametric, editor.SavedItem.Id, _admin!.Id); }
         catch (Exception ex) { _error.Text = ex.Message; return; }
 
         ItemId = editor.SavedItem.Id;
@@ -240,7 +240,7 @@ public sealed class UnknownCodeWindow : Window
     {
         // Double-click or Enter with no selection does nothing.
         if (_attachList.SelectedItem is not ItemChoice chosen) return;
-        try { _usRepo.Attach(_req.Code, _req.Parametric, chosen.Id, _admin!.Id); }
+        try { _unknownCodes.Attach(_req.Code, _req.Parametric, chosen.Id, _admin!.Id); }
         catch (Exception ex) { _error.Text = ex.Message; return; }
         ItemId = chosen.Id;
         Outcome = UnknownCodeOutcome.Attached;
