@@ -214,14 +214,14 @@ namespace Torvetia.Reports
             foreach (var c in cols) table.Columns.Add(new TableColumn());
             var body = new TableRowGroup();
             table.RowGroups.Add(body);
-            body.Rows.Add(Cell(cols.Select(c => c.Header), cols, true, Brushes.Gainsboro));
-            foreach (var r in rows) body.Rows.Add(Cell(cols.Select(c => Text(r, c)), cols, false, null));
-            if (HasTotals) body.Rows.Add(Cell(TotalsRow(rows), cols, true, null));
+            body.Rows.Add(TableRowOf(cols.Select(c => c.Header), cols, true, Brushes.Gainsboro));
+            foreach (var r in rows) body.Rows.Add(TableRowOf(cols.Select(c => Text(r, c)), cols, false, null));
+            if (HasTotals) body.Rows.Add(TableRowOf(TotalsRow(rows), cols, true, null));
             doc.Blocks.Add(table);
             return doc;
         }
 
-        private static TableRow Cell(IEnumerable<string> values, List<ReportColumn> cols, bool bold, Brush fill)
+        private static TableRow TableRowOf(IEnumerable<string> values, List<ReportColumn> cols, bool bold, Brush fill)
         {
             var row = new TableRow();
             if (fill != null) row.Background = fill;
