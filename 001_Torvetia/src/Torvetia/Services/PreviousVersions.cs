@@ -48,14 +48,14 @@ namespace Torvetia.Services
                 if (!Directory.Exists(Root)) return res;
                 foreach (var dir in Directory.GetDirectories(Root))
                 {
-                    var info = Path.Combine(dir, FO.kK());
+                    var infoFile = Path.Combine(dir, FO.kK());
                     if (Path.GetFileName(dir).Contains(FO.kk())) continue;
-                    if (!File.Exists(info)) continue;
+                    if (!File.Exists(infoFile)) continue;
                     if (!File.Exists(Path.Combine(dir, FO.kL(), SM.kl()))) continue;
 
                     // Each line splits on the first '=' only, so values may contain '='; for a
                     // repeated key the first occurrence wins, and lines without '=' are dropped.
-                    var kv = File.ReadAllLines(info, Encoding.UTF8)
+                    var kv = File.ReadAllLines(infoFile, Encoding.UTF8)
                                  .Select(l => l.Split(new[] { '=' }, 2))
                                  .Where(p => p.Length == 2)
                                  .GroupBy(p => p[0].Trim())
@@ -65,13 +65,13 @@ namespace Torvetia.Services
                     // DateTime.MinValue, which sorts such folders last in the descending order.
                     DateTime.TryParse(kv.ContainsKey(SM.kM()) ? kv[SM.kM()] : SM.CachedString19(),
                         CultureInfo.InvariantCulture,
-                        DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var cr);
+                        DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var created);
 
                     res.Add(new Info
                     {
                         Folder = dir,
                         Version = kv.ContainsKey(SM.km()) ? kv[SM.km()] : Path.GetFileName(dir),
-                        CreatedUtc = cr,
+                        CreatedUtc = created,
                         DbCopy = DbCopyIn(dir, kv.ContainsKey(SM.kN()) ? kv[SM.kN()] : null),
                     });
                 }
@@ -164,7 +164,7 @@ namespace Torvetia.Services
             Directory.CreateDirectory(AppPaths.DocumentsDir);
             // The file name carries the local time, so two saves within the same formatted time
             // unit overwrite each other.
-            var f = Path.Combine(AppPaths.DocumentsDir, FO.kp() + DateTime.Now.ToString(FO.StringAt606()) + FO.kQ());
+            var file = Path.Combine(AppPaths.DocumentsDir, FO.kp() + DateTime.Now.ToString(FO.StringAt606()) + FO.kQ());
             var sb = new StringBuilder();
             sb.AppendLine(FO.kq() + prev.Version + FO.kR() + prev.CreatedUtc.ToLocalTime().ToString(SM.CachedString7()) + FO.CachedString23());
             sb.AppendLine(FO.kr());
@@ -176,8 +176,8 @@ namespace Torvetia.Services
                               r.Operator + SM.jz() + r.Unp);
             // The UTF-8 encoding writes a byte-order mark so Cyrillic text is recognised by
             // editors that guess the encoding.
-            File.WriteAllText(f, sb.ToString(), new UTF8Encoding(true));
-            return f;
+            File.WriteAllText(file, sb.ToString(), new UTF8Encoding(true));
+            return file;
         }
 
         public static void Start(Info prev, bool withDb)
@@ -215,8 +215,8 @@ namespace Torvetia.Services
                 var crashes = 0;
                 if (File.Exists(MarkerPath))
                 {
-                    var p = File.ReadAllText(MarkerPath).Split('|');
-                    if (p.Length == 2 && p[0] == SM.jP()) int.TryParse(p[1], out crashes);
+                    var parts = File.ReadAllText(MarkerPath).Split('|');
+                    if (parts.Length == 2 && parts[0] == SM.jP()) int.TryParse(parts[1], out crashes);
                 }
                 // The marker is rewritten before startup finishes, so a run that never reaches
                 // StartupOk leaves the count one higher; a marker from another version restarts
@@ -248,17 +248,17 @@ namespace Torvetia.Services
                 if (!File.Exists(copied)) return;
                 // The shell object is reached late-bound through COM, so a missing ProgID just
                 // skips the shortcut.
-                var t = Type.GetTypeFromProgID(FO.Iq());
-                if (t == null) return;
-                object sh = Activator.CreateInstance(t);
-                object l = t.InvokeMember(FO.IR(), System.Reflection.BindingFlags.InvokeMethod, null, sh, new object[] { lnk });
-                var T = l.GetType();
-                T.InvokeMember(FO.Ir(), System.Reflection.BindingFlags.SetProperty, null, l, new object[] { copied });
-                T.InvokeMember(FO.IS(), System.Reflection.BindingFlags.SetProperty, null, l, new object[] { SM.ky() });
-                T.InvokeMember(FO.Is(), System.Reflection.BindingFlags.SetProperty, null, l, new object[] { dirname });
-                T.InvokeMember(FO.kZ(), System.Reflection.BindingFlags.SetProperty, null, l, new object[] { Path.Combine(dirname, FO.kl()) + SM.kz() });
-                T.InvokeMember(FO.IT(), System.Reflection.BindingFlags.SetProperty, null, l, new object[] { SM.LA() });
-                T.InvokeMember(FO.IU(), System.Reflection.BindingFlags.InvokeMethod, null, l, null);
+                var shellType = Type.GetTypeFromProgID(FO.Iq());
+                if (shellType == null) return;
+                object shell = Activator.CreateInstance(shellType);
+                object shortcut = shellType.InvokeMember(FO.IR(), System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { lnk });
+                var shortcutType = shortcut.GetType();
+                shortcutType.InvokeMember(FO.Ir(), System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { copied });
+                shortcutType.InvokeMember(FO.IS(), System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { SM.ky() });
+                shortcutType.InvokeMember(FO.Is(), System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { dirname });
+                shortcutType.InvokeMember(FO.kZ(), System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { Path.Combine(dirname, FO.kl()) + SM.kz() });
+                shortcutType.InvokeMember(FO.IT(), System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { SM.LA() });
+                shortcutType.InvokeMember(FO.IU(), System.Reflection.BindingFlags.InvokeMethod, null, shortcut, null);
             }
             catch (Exception) { }
         }
