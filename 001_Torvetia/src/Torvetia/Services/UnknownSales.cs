@@ -184,15 +184,15 @@ namespace Torvetia.Services
             long newestId = list.Max(x => x.Id);
             foreach (var s in list)
             {
-                var c = Check(dev, s, s.Id == newestId);
-                if (c.Outcome == UnknownOutcome.Issued)
+                var check = Check(dev, s, s.Id == newestId);
+                if (check.Outcome == UnknownOutcome.Issued)
                 {
                     try
                     {
                         // A failure closing one sale leaves it open and moves on; it is counted in
                         // the open total and retried on the next start.
-                        CloseIssued(db, dev, s, c.Doc.ReceiptNo, c.Doc.Time, c.Doc.FiscalMemoryNo, c.Doc.Unp,
-                            StringTable.StringAt1230() + c.Doc.ReceiptNo, null);
+                        CloseIssued(db, dev, s, check.Doc.ReceiptNo, check.Doc.Time, check.Doc.FiscalMemoryNo, check.Doc.Unp,
+                            StringTable.StringAt1230() + check.Doc.ReceiptNo, null);
                         issued++;
                     }
                     catch (Exception) { /* we will try the next time around */ }
