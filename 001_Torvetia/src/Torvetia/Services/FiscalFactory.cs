@@ -93,18 +93,18 @@ namespace Torvetia.Services
                         + " opr=" + Device(settings, StringTable.CachedString89(), StringTable.CachedString70())
                         + " cp=" + enc);
                 }
-                var devNum = Device(settings, StringTable.CachedString90(), StringTable.CachedString70());
+                var operatorPassword = Device(settings, StringTable.CachedString90(), StringTable.CachedString70());
                 // An operator number that is empty or not a number falls back to 1, as in the window.
                 int opr;
                 if (!int.TryParse(Device(settings, StringTable.CachedString89(), StringTable.CachedString70()).Trim(), out opr))
                     opr = 1;
                 IFiscalDevice device;
                 if (string.Equals(kind, StringTable.CachedString200(), StringComparison.OrdinalIgnoreCase))
-                    device = new TremolZfpFiscalDevice(transport, devNum, opr, fLog,
+                    device = new TremolZfpFiscalDevice(transport, operatorPassword, opr, fLog,
                         settings.Get("DEVICE", "ZFP_ADMIN_PASSWORD", "0000"), Device(settings, StringTable.CachedString234(), null));
                 else if (string.Equals(kind, StringTable.CachedString199(), StringComparison.OrdinalIgnoreCase))
                 {
-                    var xfp = new DatecsXFiscalDevice(transport, devNum, 1, opr, fLog);
+                    var xfp = new DatecsXFiscalDevice(transport, operatorPassword, 1, opr, fLog);
                     int paCard;
                     // A payment index is accepted only from 0 to 5; outside that, or not a number,
                     // the device keeps its own default.
@@ -122,11 +122,11 @@ namespace Torvetia.Services
                 {
                     var taxGr = settings.Get("DEVICE", "TaxGroup", "2");
                     var slipType = settings.Get("DEVICE", "SlipType", "C");
-                    device = new DaisyFiscalDevice(transport, devNum, opr, fLog,
+                    device = new DaisyFiscalDevice(transport, operatorPassword, opr, fLog,
                         taxGr.Length > 0 ? taxGr[0] : '2', slipType.Length > 0 ? slipType[0] : 'C');
                 }
                 else
-                    device = new DatecsFiscalDevice(transport, devNum, 1, enc, opr, fLog,
+                    device = new DatecsFiscalDevice(transport, operatorPassword, 1, enc, opr, fLog,
                         string.Equals(kind, StringTable.CachedString197(), StringComparison.OrdinalIgnoreCase)
                             ? DatecsVariant.CashRegister
                             : DatecsVariant.FiscalPrinter);
