@@ -106,10 +106,10 @@ namespace Torvetia.Services
         {
             // A zero move would still issue a document on the device, so it is skipped.
             if (signedCents == 0) return;
-            var dt = dev as Torvetia.Fiscal.IServiceCashText;
+            var cashText = dev as Torvetia.Fiscal.IServiceCashText;
             // A device that takes text with the move prints both in one document, so the separate
             // slip below is not printed.
-            if (dt != null) { dt.ServiceCash(signedCents, text); return; }   // the ECR prints text + the move itself
+            if (cashText != null) { cashText.ServiceCash(signedCents, text); return; }   // the ECR prints text + the move itself
             if (signedCents > 0) dev.ServiceCashIn(signedCents);
             else dev.ServiceCashOut(-signedCents);
             // The slip is best effort: a failure here is swallowed, because the cash move has
@@ -130,12 +130,12 @@ namespace Torvetia.Services
         {
             // With nothing to move, neither the device nor the book is touched.
             if (signedCents == 0) return;
-            string r = string.IsNullOrWhiteSpace(reason) ? "коригиране" : reason.Trim();
-            Move(dev, signedCents, r);
+            string reasonText = string.IsNullOrWhiteSpace(reason) ? "коригиране" : reason.Trim();
+            Move(dev, signedCents, reasonText);
             // The book line carries amount 0: this money exists only in the device, so the book
             // balance does not change.
             Book(book, userId, Torvetia.Core.Models.CashBookKind.DeviceOnly, 0,
-                "Само в касата (без място): " + (signedCents > 0 ? "+" : "−") + Torvetia.Core.Services.Fmt.MoneyPlain(Math.Abs(signedCents)) + " € · " + r);
+                "Само в касата (без място): " + (signedCents > 0 ? "+" : "−") + Torvetia.Core.Services.Fmt.MoneyPlain(Math.Abs(signedCents)) + " € · " + reasonText);
         }
 
         /// <summary>Writes the cash drawer's books — one line: what is in the book, and how it came to be.</summary>
