@@ -74,8 +74,8 @@ namespace App.Printing
             long? num = null;
             try
             {
-                long ld = dev.ReadStatus().LastDocNo;
-                if (ld > 0) num = ld;
+                long lastDocNo = dev.ReadStatus().LastDocNo;
+                if (lastDocNo > 0) num = lastDocNo;
             }
             catch (Exception) { } // num stays null
             // Log the print — a log failure must not break anything.
@@ -105,8 +105,8 @@ namespace App.Printing
 
         public static void SaveInvoicePdf(Window owner, IssuedInvoice inv)
         {
-            bool? mail = ConfirmInvoiceOutputMode(owner, inv);
-            if (!mail.HasValue) return;
+            bool? printLayout = ConfirmInvoiceOutputMode(owner, inv);
+            if (!printLayout.HasValue) return;
             var dlg = new SaveFileDialog
             {
                 Filter = StringTable.PdfFilter(),
@@ -115,7 +115,7 @@ namespace App.Printing
             if (dlg.ShowDialog(owner) != true) return;
             try
             {
-                File.WriteAllBytes(dlg.FileName, InvoicePdf.Render(inv, mail.Value, DateTime.Now));
+                File.WriteAllBytes(dlg.FileName, InvoicePdf.Render(inv, printLayout.Value, DateTime.Now));
             }
             catch (Exception ex)
             {
@@ -295,8 +295,8 @@ namespace App.Printing
             User opener, IssuedInvoice inv)
         {
             if (!EnsureMailConfigured(owner, repo, opener)) return null;
-            var sendAs = ConfirmInvoiceOutputMode(owner, inv);
-            if (sendAs == null) return null;
+            var printLayout = ConfirmInvoiceOutputMode(owner, inv);
+            if (printLayout == null) return null;
             string partnerEmail = FindPartnerEmail(admin, inv.PartnerId);
             string src = partnerEmail ?? repo.Get(StringTable.CachedString17(), StringTable.LastRecipientKey(), StringTable.CachedString19());
             var w = new TextPromptWindow(
@@ -311,7 +311,7 @@ namespace App.Printing
             string err;
             using (new WaitCursorScope()) // sending can take seconds
             {
-                err = SendInvoiceByEmail(repo, inv, to, sendAs.Value);
+                err = SendInvoiceByEmail(repo, inv, to, printLayout.Value);
             }
             if (err != null)
             {
@@ -505,14 +505,14 @@ namespace App.Printing
             bar.Children.Add(ControlFactory.CreateButton(StringTable.SavePdfButton(), (s, e) => InvoiceActions.SaveInvoicePdf(this, inv), false));
             bar.Children.Add(ControlFactory.CreateButton(StringTable.EmailButton(), (s, e) =>
             {
-                string err = InvoiceActions.RunInvoiceEmailFlow(this, repo, admin, user, inv);
-                if (err != null)
+                string outcome = InvoiceActions.RunInvoiceEmailFlow(this, repo, admin, user, inv);
+                if (outcome != null)
                 {
                     // RunInvoiceEmailFlow returns both success text and error text. The colour is
                     // picked by matching the prefix, so this string must stay the same as the
                     // success prefix used there.
-                    status.Foreground = err.StartsWith(StringTable.SentToPrefix()) ? System.Windows.Media.Brushes.DarkGreen : System.Windows.Media.Brushes.Firebrick;
-                    status.Text = err;
+                    status.Foreground = outcome.StartsWith(StringTable.SentToPrefix()) ? System.Windows.Media.Brushes.DarkGreen : System.Windows.Media.Brushes.Firebrick;
+                    status.Text = outcome;
                 }
             }, false));
             var close = ControlFactory.CreateButton(StringTable.CloseButton(), (s, e) => Close(), false);
