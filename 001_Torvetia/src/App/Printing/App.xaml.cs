@@ -61,9 +61,9 @@ internal static class AssemblyResolver
         Assembly[] loadedArray = domain.GetAssemblies();
         foreach (Assembly assembly in loadedArray)
         {
-            AssemblyName loadedList = assembly.GetName();
-            if (string.Equals(loadedList.Name, assemblyName.Name, StringComparison.InvariantCultureIgnoreCase)
-                && string.Equals(CultureName(loadedList.CultureInfo), CultureName(assemblyName.CultureInfo),
+            AssemblyName loadedName = assembly.GetName();
+            if (string.Equals(loadedName.Name, assemblyName.Name, StringComparison.InvariantCultureIgnoreCase)
+                && string.Equals(CultureName(loadedName.CultureInfo), CultureName(assemblyName.CultureInfo),
                     StringComparison.InvariantCultureIgnoreCase))
                 return assembly;
         }
@@ -134,11 +134,11 @@ internal static class AssemblyResolver
         string assemblyName = name.Name.ToLowerInvariant();
         if (name.CultureInfo != null && !String.IsNullOrEmpty(name.CultureInfo.Name))
             assemblyName = name.CultureInfo.Name + "." + assemblyName;
-        byte[] array;
+        byte[] assemblyBytes;
         using (Stream libraryStream = ResolveResourceStream(libraries, assemblyName) ?? null)
         {
             if (libraryStream == null) return null;
-            array = ReadAllBytes(libraryStream);
+            assemblyBytes = ReadAllBytes(libraryStream);
         }
         // Symbols are optional; when they are present, they are loaded together with the assembly.
         using (Stream symbolStream = ResolveResourceStream(symbols, assemblyName))
@@ -146,10 +146,10 @@ internal static class AssemblyResolver
             if (symbolStream != null)
             {
                 byte[] symbolBytes = ReadAllBytes(symbolStream);
-                return Assembly.Load(array, symbolBytes);
+                return Assembly.Load(assemblyBytes, symbolBytes);
             }
         }
-        return Assembly.Load(array);
+        return Assembly.Load(assemblyBytes);
     }
 
 }
