@@ -47,9 +47,9 @@ namespace App.Printing
 
             // The schema of the version's database copy is compared to the live database; if
             // either is unknown, there is no match.
-            var currentSchema = PreviousVersions.SchemaOf(info.DbCopy);
+            var savedSchema = PreviousVersions.SchemaOf(info.DbCopy);
             var liveSchema = PreviousVersions.SchemaOf(Db.DefaultPath());
-            var structuralMatch = currentSchema.HasValue && liveSchema.HasValue && currentSchema.Value == liveSchema.Value;
+            var structuralMatch = savedSchema.HasValue && liveSchema.HasValue && savedSchema.Value == liveSchema.Value;
 
             // Касовите бележки, издадени след като е запазена версията.
             _receipts = PreviousVersions.ReceiptsAfter(info.CreatedUtc);
@@ -59,11 +59,11 @@ namespace App.Printing
             stack.Children.Add(Hint(Strings.UMadeOn + info.CreatedUtc.ToLocalTime().ToString(Strings.Date), true));
 
             string status;
-            if (currentSchema.HasValue && liveSchema.HasValue)
+            if (savedSchema.HasValue && liveSchema.HasValue)
             {
                 status = structuralMatch
                     ? Strings.UMatch + liveSchema.Value + Strings.UMatchEnd
-                    : Strings.UMismatch1 + currentSchema.Value + Strings.UMismatch2 + liveSchema.Value + Strings.UMismatch3;
+                    : Strings.UMismatch1 + savedSchema.Value + Strings.UMismatch2 + liveSchema.Value + Strings.UMismatch3;
             }
             else
             {
