@@ -35,16 +35,16 @@ internal sealed class ItemPickerWindow : Window
         FontSize = 15;
         Background = (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(StringTable.StringAt527());
 
-        StackPanel p = new StackPanel { Margin = new Thickness(16) };
-        p.Children.Add(new TextBlock
+        StackPanel panel = new StackPanel { Margin = new Thickness(16) };
+        panel.Children.Add(new TextBlock
         {
             Text = prompt,
             TextWrapping = TextWrapping.Wrap,
             FontWeight = FontWeights.SemiBold,
             Margin = new Thickness(0, 0, 0, 8)
         });
-        p.Children.Add(searchBox);
-        p.Children.Add(resultsList);
+        panel.Children.Add(searchBox);
+        panel.Children.Add(resultsList);
 
         Button ok = new Button
         {
@@ -63,8 +63,8 @@ internal sealed class ItemPickerWindow : Window
         System.Windows.Controls.Primitives.UniformGrid actions = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
         actions.Children.Add(ok);
         actions.Children.Add(cancel);
-        p.Children.Add(actions);
-        Content = p;
+        panel.Children.Add(actions);
+        Content = panel;
 
         searchBox.TextChanged += OnSearchTextChanged;
         searchBox.PreviewKeyDown += OnSearchKeyDown;
