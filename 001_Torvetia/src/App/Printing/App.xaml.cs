@@ -57,9 +57,7 @@ internal static class AssemblyResolver
 
     private static Assembly ResolveFromLoadedAssemblies(AssemblyName assemblyName)
     {
-        AppDomain domain = AppDomain.CurrentDomain;
-        Assembly[] loadedArray = domain.GetAssemblies();
-        foreach (Assembly assembly in loadedArray)
+        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
             AssemblyName loadedName = assembly.GetName();
             if (string.Equals(loadedName.Name, assemblyName.Name, StringComparison.InvariantCultureIgnoreCase)
@@ -75,8 +73,7 @@ internal static class AssemblyResolver
         // The handler is attached once, even if this is called from several threads.
         if (Interlocked.Exchange(ref registered, 1) == 1)
             return;
-        AppDomain currentDomain = AppDomain.CurrentDomain;
-        currentDomain.AssemblyResolve += ResolveAssembly;
+        AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
     }
 
     private static void CopyStream(Stream source, Stream destination)
