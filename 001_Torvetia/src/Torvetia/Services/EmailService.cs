@@ -76,11 +76,11 @@ namespace Torvetia.Services
                     SmtpDirect.Send(c.Host, c.Port, c.User, pass ?? "", c.From, rcpts, msg, 20000);
                     return;
                 }
-                catch (SmtpDirect.ServerException sex)
+                catch (SmtpDirect.ServerException ex)
                 {
                     // 530, 534 and 535 are SMTP authentication refusals and get the login hint.
-                    throw Friendly(sex, sex.Code == 535 || sex.Code == 534 || sex.Code == 530
-                        || sex.Message.Contains("Application-specific"), c);
+                    throw Friendly(ex, ex.Code == 535 || ex.Code == 534 || ex.Code == 530
+                        || ex.Message.Contains("Application-specific"), c);
                 }
                 catch (IOException iex) { throw new InvalidOperationException("Неуспешно изпращане: " + iex.Message, iex); }
                 catch (System.Net.Sockets.SocketException se)
@@ -113,12 +113,12 @@ namespace Torvetia.Services
                     {
                         smtp.Send(msg);
                     }
-                    catch (SmtpException sex)
+                    catch (SmtpException ex)
                     {
-                        var full = sex.Message + (sex.InnerException != null ? " / " + sex.InnerException.Message : "");
+                        var full = ex.Message + (ex.InnerException != null ? " / " + ex.InnerException.Message : "");
                         // SmtpClient gives no reply code here, so a refused login is recognised
                         // from the message text, including the inner exception.
-                        throw Friendly(sex, full.Contains("Application-specific") || (full.IndexOf("STARTTLS", StringComparison.OrdinalIgnoreCase) >= 0), c);
+                        throw Friendly(ex, full.Contains("Application-specific") || (full.IndexOf("STARTTLS", StringComparison.OrdinalIgnoreCase) >= 0), c);
                     }
                 }
             }
