@@ -50,7 +50,7 @@ public partial class TimeCheckWindow : Window
                 catch (Exception ex) { fiscalError = ex.Message; }
                 finally { try { device.Dispose(); } catch { } }
             }
-            onlineTime = OnlineNowUtc();
+            onlineTime = OnlineNow();
         });
 
         DeviceTimeText.Text = fiscalTime.HasValue ? fiscalTime.Value.ToString(S.CachedString271()) : S.aeo();
@@ -74,14 +74,14 @@ public partial class TimeCheckWindow : Window
     /// </summary>
     private static string FormatDelta(TimeSpan d)
     {
-        var a = Math.Abs(d.TotalSeconds);
-        if (a < 5) return S.hD();
-        if (a < 120) return S.hd() + ((int)a) + S.hE();
+        var seconds = Math.Abs(d.TotalSeconds);
+        if (seconds < 5) return S.hD();
+        if (seconds < 120) return S.hd() + ((int)seconds) + S.hE();
         return S.hd() + ((int)Math.Abs(d.TotalMinutes)) + S.hc();
     }
 
     /// <summary>Интернэтийн цагийг хариултын Date заголовокоос уншина. Алдаа гарвал null.</summary>
-    private static DateTime? OnlineNowUtc()
+    private static DateTime? OnlineNow()
     {
         try
         {
