@@ -115,17 +115,17 @@ namespace Torvetia
         /// Builds a button with an optional grey hint under it and returns both as one block. A
         /// null or empty hint adds no hint text.
         /// </summary>
-        private static FrameworkElement Button(string t, string hint, Action a, bool primary = false)
+        private static FrameworkElement Button(string text, string hint, Action action, bool primary = false)
         {
             StackPanel sp = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
             Button b = new Button
             {
-                Content = t, MinHeight = 36, Padding = new Thickness(12, 4, 12, 4),
+                Content = text, MinHeight = 36, Padding = new Thickness(12, 4, 12, 4),
                 HorizontalContentAlignment = HorizontalAlignment.Left,
             };
             // Only the recommended option is drawn in semibold.
             if (primary) b.FontWeight = FontWeights.SemiBold;
-            b.Click += delegate { a(); };
+            b.Click += delegate { action(); };
             sp.Children.Add(b);
             if (!string.IsNullOrEmpty(hint)) sp.Children.Add(new TextBlock { Text = hint, TextWrapping = TextWrapping.Wrap, Foreground = Brushes.DimGray, FontSize = 12.5, Margin = new Thickness(4, 2, 0, 0) });
             return sp;

@@ -67,10 +67,10 @@ namespace Torvetia
             Loaded += (_, _) => { Filter(); _search.Focus(); };
         }
 
-        private static Button MkBtn(string t, RoutedEventHandler h, bool touch)
+        private static Button MkBtn(string text, RoutedEventHandler click, bool touch)
         {
-            var b = new Button { Content = t, MinWidth = 120, MinHeight = touch ? 48 : 36, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(12, 4, 12, 4) };
-            b.Click += h;
+            var b = new Button { Content = text, MinWidth = 120, MinHeight = touch ? 48 : 36, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(12, 4, 12, 4) };
+            b.Click += click;
             return b;
         }
 
