@@ -40,8 +40,8 @@ namespace Torvetia
 
         private void TakeScale(object sender, RoutedEventArgs e)
         {
-            var w = _readScale(out string error);
-            if (w == null)
+            var weight = _readScale(out string error);
+            if (weight == null)
             {
                 MessageBox.Show(this, error, Strings.Title, MessageBoxButton.OK, MessageBoxImage.Information);
                 amountBox.Focus();
@@ -50,7 +50,7 @@ namespace Torvetia
             // After a scale reading the next keypad press replaces the weight instead of appending
             // to it.
             _firstKey = true;
-            amountBox.Text = w.Value.ToString(Format.QtyInputFormat, CultureInfo.InvariantCulture);
+            amountBox.Text = weight.Value.ToString(Format.QtyInputFormat, CultureInfo.InvariantCulture);
             amountBox.Focus();
             amountBox.SelectAll();
         }
