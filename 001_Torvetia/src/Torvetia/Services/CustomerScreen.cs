@@ -64,16 +64,16 @@ namespace Torvetia.Services
                 System.Windows.Forms.Screen secondary = System.Windows.Forms.Screen.AllScreens.FirstOrDefault(s => !s.Primary);
                 System.Drawing.Rectangle? target = secondary != null ? secondary.Bounds : (System.Drawing.Rectangle?)null;
                 // За разработка — виртуален клиентски екран върху основния, ако е зададен размер.
-                var pex = DevClientSize();
+                var devSize = DevClientSize();
                 // The development size overrides the real second screen, even when one is
                 // attached.
-                if (pex != null)
+                if (devSize != null)
                 {
-                    var pep = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+                    var primary = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
                     // The window sits 20 px from the right edge and 60 px down, but never left of
                     // the primary screen's left edge.
-                    target = new System.Drawing.Rectangle(Math.Max(pep.X, pep.Right - pex.Value.Width - 20),
-                        pep.Y + 60, pex.Value.Width, pex.Value.Height);
+                    target = new System.Drawing.Rectangle(Math.Max(primary.X, primary.Right - devSize.Value.Width - 20),
+                        primary.Y + 60, devSize.Value.Width, devSize.Value.Height);
                 }
                 // Turning the feature off and losing the second screen both close the window
                 // through the same path.
@@ -107,11 +107,11 @@ namespace Torvetia.Services
         {
             string v = Environment.GetEnvironmentVariable("TB_PUB_DEV_CLIENT_SIZE");
             if (string.IsNullOrEmpty(v)) return null;
-            string[] p = v.ToLowerInvariant().Split('x');
+            string[] parts = v.ToLowerInvariant().Split('x');
             int w, h;
             // Sizes below 320x200 or malformed values are ignored, so the real screen logic
             // applies.
-            if (p.Length == 2 && int.TryParse(p[0], out w) && int.TryParse(p[1], out h) && w >= 320 && h >= 200)
+            if (parts.Length == 2 && int.TryParse(parts[0], out w) && int.TryParse(parts[1], out h) && w >= 320 && h >= 200)
                 return new System.Drawing.Size(w, h);
             return null;
         }
