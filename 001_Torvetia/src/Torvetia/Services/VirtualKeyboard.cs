@@ -83,14 +83,14 @@ namespace Torvetia.Services
             {
                 // Hooked once per process, because the handler is static and the window object may
                 // be recreated after Close.
-                System.Windows.Interop.ComponentDispatcher.EnterThreadModal += (_, __) => textFocus();
+                System.Windows.Interop.ComponentDispatcher.EnterThreadModal += (_, __) => KeepEnabled();
                 _modalHooked = true;
             }
 
             // The window is enabled again after Show because a modal dialog may already have
             // disabled it.
             _w.Show();
-            textFocus();
+            KeepEnabled();
         }
 
         public static void Hide() { if (_w != null) _w.Hide(); }
@@ -139,7 +139,7 @@ namespace Torvetia.Services
         }
 
         /// <summary>Keeps the keyboard window enabled, also while a modal dialog is open.</summary>
-        private static void textFocus()
+        private static void KeepEnabled()
         {
             if (_w == null || !_w.IsVisible) return;
 
