@@ -283,11 +283,10 @@ public partial class CustomerScreenWindow : Window
             if (!Directory.Exists(_videoDir)) return new List<string>();
             // Sorted by file name ignoring case so the play order is stable between scans; an
             // unreadable folder yields an empty list.
-            var entries = Directory.GetFiles(_videoDir)
+            return Directory.GetFiles(_videoDir)
                 .Where(f => VideoExtensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
                 .OrderBy(Path.GetFileName, StringComparer.OrdinalIgnoreCase)
                 .ToList();
-            return entries;
         }
         catch (Exception) { return new List<string>(); }
     }
@@ -314,8 +313,8 @@ public partial class CustomerScreenWindow : Window
     private void ApplyStyles()
     {
         var hwnd = new WindowInteropHelper(this).Handle;
-        var ex = GetWindowLong(hwnd, GWL_EXSTYLE);
-        SetWindowLong(hwnd, GWL_EXSTYLE, ex | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE);
+        var exStyle = GetWindowLong(hwnd, GWL_EXSTYLE);
+        SetWindowLong(hwnd, GWL_EXSTYLE, exStyle | WS_EX_TOOLWINDOW | WS_EX_NOACTIVATE);
     }
 
     /// <summary>

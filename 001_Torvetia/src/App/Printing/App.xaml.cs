@@ -57,13 +57,11 @@ internal static class AssemblyResolver
 
     private static Assembly ResolveFromLoadedAssemblies(AssemblyName assemblyName)
     {
-        AppDomain domain = AppDomain.CurrentDomain;
-        Assembly[] loadedArray = domain.GetAssemblies();
-        foreach (Assembly assembly in loadedArray)
+        foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
         {
-            AssemblyName loadedList = assembly.GetName();
-            if (string.Equals(loadedList.Name, assemblyName.Name, StringComparison.InvariantCultureIgnoreCase)
-                && string.Equals(CultureName(loadedList.CultureInfo), CultureName(assemblyName.CultureInfo),
+            AssemblyName loadedName = assembly.GetName();
+            if (string.Equals(loadedName.Name, assemblyName.Name, StringComparison.InvariantCultureIgnoreCase)
+                && string.Equals(CultureName(loadedName.CultureInfo), CultureName(assemblyName.CultureInfo),
                     StringComparison.InvariantCultureIgnoreCase))
                 return assembly;
         }
@@ -75,8 +73,7 @@ internal static class AssemblyResolver
         // The handler is attached once, even if this is called from several threads.
         if (Interlocked.Exchange(ref registered, 1) == 1)
             return;
-        AppDomain currentDomain = AppDomain.CurrentDomain;
-        currentDomain.AssemblyResolve += ResolveAssembly;
+        AppDomain.CurrentDomain.AssemblyResolve += ResolveAssembly;
     }
 
     private static void CopyStream(Stream source, Stream destination)
@@ -134,11 +131,11 @@ internal static class AssemblyResolver
         string assemblyName = name.Name.ToLowerInvariant();
         if (name.CultureInfo != null && !String.IsNullOrEmpty(name.CultureInfo.Name))
             assemblyName = name.CultureInfo.Name + "." + assemblyName;
-        byte[] array;
+        byte[] assemblyBytes;
         using (Stream libraryStream = ResolveResourceStream(libraries, assemblyName) ?? null)
         {
             if (libraryStream == null) return null;
-            array = ReadAllBytes(libraryStream);
+            assemblyBytes = ReadAllBytes(libraryStream);
         }
         // Symbols are optional; when they are present, they are loaded together with the assembly.
         using (Stream symbolStream = ResolveResourceStream(symbols, assemblyName))
@@ -146,10 +143,10 @@ internal static class AssemblyResolver
             if (symbolStream != null)
             {
                 byte[] symbolBytes = ReadAllBytes(symbolStream);
-                return Assembly.Load(array, symbolBytes);
+                return Assembly.Load(assemblyBytes, symbolBytes);
             }
         }
-        return Assembly.Load(array);
+        return Assembly.Load(assemblyBytes);
     }
 
 }
