@@ -175,10 +175,10 @@ public static class Installer
             CreateShortcut(Path.Combine(folder, "Деинсталиране на Сметалото.lnk"),
                            setupExe, dir, "Деинсталиране на Сметалото", "/uninstall");
             // This shortcut is created only if the package contains the updater.
-            string rollback = Path.Combine(dir, "Torvetia.Update.exe");
-            if (File.Exists(rollback))
+            string updater = Path.Combine(dir, "Torvetia.Update.exe");
+            if (File.Exists(updater))
                 CreateShortcut(Path.Combine(folder, "Сметалото — предишна версия.lnk"),
-                               rollback, dir, "Връщане на предишната версия на Сметалото", "--rollback-ui");
+                               updater, dir, "Връщане на предишната версия на Сметалото", "--rollback-ui");
         }
 
         // Правата върху папката с данните; самите данни не се пипат при update/uninstall.

@@ -139,9 +139,9 @@ public partial class SetupWindow : Window
                 string dir = ChosenDir;
                 // Empty only when the custom option is chosen with a blank box.
                 if (dir.Length == 0) { StatusText.Text = "Избери папка."; ActionBtn.IsEnabled = true; return; }
-                bool desk = DesktopChk.IsChecked == true;
-                bool sm = StartMenuChk.IsChecked == true;
-                await Task.Run(() => Installer.Install(dir, desk, sm, progress));
+                bool desktopShortcut = DesktopChk.IsChecked == true;
+                bool startMenu = StartMenuChk.IsChecked == true;
+                await Task.Run(() => Installer.Install(dir, desktopShortcut, startMenu, progress));
                 StatusText.Text = $"Готово! Сметалото {Installer.PayloadVersion} е инсталирано в {dir}.";
                 if (LaunchChk.IsChecked == true) Installer.Launch(dir);
             }
