@@ -103,15 +103,15 @@ namespace Torvetia.Data
         public int Add(User user, string password, string pin)
         {
             CheckCodes(user, pin);
-            var pass = NewHash(password ?? "");
-            var p = pin == null ? null : NewHash(pin);
+            var passwordHash = NewHash(password ?? "");
+            var pinHash = pin == null ? null : NewHash(pin);
             using (IDbConnection c = Db.Open())
             {
                 user.Id = c.ExecuteScalar<int>(
                     "INSERT INTO users (user_name, display_name, role, level, operator_no, unp_code, is_active, hide_on_login, password_hash, password_salt, pin_hash, pin_salt) " +
                     "VALUES (@UserName, @DisplayName, @Role, @Level, @OperatorNo, @UnpCode, @IsActive, @HideOnLogin, @ph, @ps, @pinh, @pins); SELECT last_insert_rowid();",
                     new { user.UserName, user.DisplayName, user.Role, user.Level, user.OperatorNo, user.UnpCode, user.IsActive, user.HideOnLogin,
-                          ph = pass.Item1, ps = pass.Item2, pinh = p?.Item1, pins = p?.Item2 });
+                          ph = passwordHash.Item1, ps = passwordHash.Item2, pinh = pinHash?.Item1, pins = pinHash?.Item2 });
             }
             return user.Id;
         }
