@@ -52,14 +52,14 @@ namespace Torvetia.Core.Services
     /// <summary>Сверява касовата книга с парите във фискалния апарат и с преброеното.</summary>
     public static class CashSync
     {
-        public static CashSyncDecision Decide(CashSyncInput i)
+        public static CashSyncDecision Decide(CashSyncInput input)
         {
-            var d = new CashSyncDecision { BookCents = i.BookCents, KochanPendingCents = i.KochanPendingCashCents };
+            var d = new CashSyncDecision { BookCents = input.BookCents, KochanPendingCents = input.KochanPendingCashCents };
             // Парите от кочана са в книгата, но не и в апарата.
-            long expected = i.BookCents - i.KochanPendingCashCents;
-            if (Changed(i.KnownSerial, i.Serial) || Changed(i.KnownFiscalMemory, i.FiscalMemory)) d.Kind = CashSyncKind.DeviceChanged;
-            else if (i.DeviceCashCents > expected) d.Kind = CashSyncKind.DeviceAbove;
-            else if (i.DeviceCashCents < expected && (i.DeviceDayTotalsCents == null || i.DeviceDayTotalsCents.All(t => t == 0))) d.Kind = CashSyncKind.CarryOver;
+            long expected = input.BookCents - input.KochanPendingCashCents;
+            if (Changed(input.KnownSerial, input.Serial) || Changed(input.KnownFiscalMemory, input.FiscalMemory)) d.Kind = CashSyncKind.DeviceChanged;
+            else if (input.DeviceCashCents > expected) d.Kind = CashSyncKind.DeviceAbove;
+            else if (input.DeviceCashCents < expected && (input.DeviceDayTotalsCents == null || input.DeviceDayTotalsCents.All(t => t == 0))) d.Kind = CashSyncKind.CarryOver;
             return d;
         }
 

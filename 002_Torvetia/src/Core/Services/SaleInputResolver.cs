@@ -94,8 +94,8 @@ namespace Torvetia.Core.Services
             var byCode = _items.FindByCode(m.Code);
             var all = new List<Item>();
             if (byCode != null) all.Add(byCode);
-            foreach (var i in _items.FindByBarcode(m.Code))
-                if (byCode == null || i.Id != byCode.Id) all.Add(i);
+            foreach (var item in _items.FindByBarcode(m.Code))
+                if (byCode == null || item.Id != byCode.Id) all.Add(item);
             if (all.Count > 0)
             {
                 m.Kind = byCode != null ? InputKind.Code : InputKind.Barcode;
