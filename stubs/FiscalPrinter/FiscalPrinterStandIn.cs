@@ -97,7 +97,7 @@ namespace Torvetia.Stubs.FiscalPrinter
             string answer = null;
             int error = -1;
             try { answer = Execute(cmd, data); }
-            catch (Refused x) { error = x.Bit; }
+            catch (Refused ex) { error = ex.Bit; }
             catch (Exception) { error = 0; }   // a field that does not read: syntax error
             var st = Status();
             var r = new List<byte>();
