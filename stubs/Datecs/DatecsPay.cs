@@ -77,7 +77,7 @@ namespace Datecs
         private static readonly Dictionary<string, Terminal> Terminals = new Dictionary<string, Terminal>();
         private readonly string _port;
         private readonly ManualResetEvent _end = new ManualResetEvent(false);
-        private Terminal _t;
+        private Terminal _terminal;
         public bool connected;
 
         public event TransactionHandler OnTransactionComplete;
@@ -91,7 +91,7 @@ namespace Datecs
             if (string.IsNullOrEmpty(_port)) return;
             lock (Terminals)
             {
-                if (!Terminals.TryGetValue(_port, out _t)) Terminals[_port] = _t = new Terminal();
+                if (!Terminals.TryGetValue(_port, out _terminal)) Terminals[_port] = _terminal = new Terminal();
             }
             connected = true;
         }
@@ -107,16 +107,16 @@ namespace Datecs
         public PinPadStatus GetPinPadStatus()
         {
             Check();
-            lock (_t) return new PinPadStatus { Rvrsl = _t.Pending ? Reversal.HangTransaction_C : Reversal.None, EndOfDayRequred = false };
+            lock (_terminal) return new PinPadStatus { Rvrsl = _terminal.Pending ? Reversal.HangTransaction_C : Reversal.None, EndOfDayRequred = false };
         }
 
         public TLV[] GetReportTags_AllWithTLV(TRANSACTION_RECORD_TYPE type)
         {
             Check();
-            lock (_t)
+            lock (_terminal)
             {
-                if (_t.Last == null) throw new PinpadException(PPErrors.DT_PPAD_ENO_DATA, "Няма записи.");
-                return _t.Last;
+                if (_terminal.Last == null) throw new PinpadException(PPErrors.DT_PPAD_ENO_DATA, "Няма записи.");
+                return _terminal.Last;
             }
         }
 
@@ -131,11 +131,11 @@ namespace Datecs
                 Status(EMV_UI_STATUS_MESSAGE.PRESENT_CARD);
                 bool cancelled = _end.WaitOne(CardWaitMs);
                 TLV[] tags;
-                lock (_t)
+                lock (_terminal)
                 {
-                    tags = Record(_t, (long)(value * 100), cancelled ? "Операцията е прекъсната." : "Не е представена карта.");
-                    _t.Last = tags;
-                    _t.Batch.Add(tags);
+                    tags = Record(_terminal, (long)(value * 100), cancelled ? "Операцията е прекъсната." : "Не е представена карта.");
+                    _terminal.Last = tags;
+                    _terminal.Batch.Add(tags);
                 }
                 Complete(tags);
             });
@@ -153,10 +153,10 @@ namespace Datecs
         {
             Check();
             TLV[][] report;
-            lock (_t)
+            lock (_terminal)
             {
-                report = _t.Batch.ToArray();
-                _t.Batch.Clear();
+                report = _terminal.Batch.ToArray();
+                _terminal.Batch.Clear();
             }
             var now = DateTime.Now;
             Begin(() => Complete(new[]
@@ -180,17 +180,17 @@ namespace Datecs
         /// <summary>One operation at a time, run on a worker thread as the terminal answers later.</summary>
         private void Begin(Action work)
         {
-            lock (_t)
+            lock (_terminal)
             {
-                if (_t.Pending) throw new PinpadException(PPErrors.DT_PPAD_EBUSY, "Терминалът изпълнява друга операция.");
-                _t.Pending = true;
+                if (_terminal.Pending) throw new PinpadException(PPErrors.DT_PPAD_EBUSY, "Терминалът изпълнява друга операция.");
+                _terminal.Pending = true;
             }
             _end.Reset();
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 try { work(); }
                 catch (Exception) { }
-                finally { lock (_t) _t.Pending = false; }
+                finally { lock (_terminal) _terminal.Pending = false; }
             });
         }
 
@@ -202,7 +202,7 @@ namespace Datecs
 
         private void Complete(TLV[] tags)
         {
-            lock (_t) _t.Pending = false;
+            lock (_terminal) _terminal.Pending = false;
             var h = OnTransactionComplete;
             if (h != null) h(tags);
         }
