@@ -66,13 +66,13 @@ namespace Torvetia.Core.Services.Printing
             return doc;
         }
 
-        private static List<PrintLine> Kitchen(PrintTaskDef task, PrintSale sale, List<PrintSaleLine> lines, int w, string cancel)
+        private static List<PrintLine> Kitchen(PrintTaskDef task, PrintSale sale, List<PrintSaleLine> lines, int w, string cancelReason)
         {
             var doc = new List<PrintLine>();
-            if (cancel != null)
+            if (cancelReason != null)
             {
                 doc.Add(new PrintLine { Text = "ОТМЕНЕНО", Bold = true, Center = true, Big = true });
-                if (cancel.Length > 0) doc.Add(new PrintLine { Text = "Причина: " + cancel, Center = true });
+                if (cancelReason.Length > 0) doc.Add(new PrintLine { Text = "Причина: " + cancelReason, Center = true });
             }
             doc.AddRange(Head(task, sale));
             doc.Add(PrintLine.T(new string('-', w)));
