@@ -500,7 +500,7 @@ namespace Torvetia
                     DateTime deviceTime = device.ReadClock();
                     // A gap of more than five minutes in either direction shows the clock panel; a
                     // smaller gap only appends the device time.
-                    if (Math.Abs((deviceTime - DateTime.Now).TotalMinutes) > 5)
+                    if (Math.Abs((deviceTime - DateTime.Now).TotalMinutes) > Services.FiscalFactory.ClockToleranceMinutes)
                     {
                         ClockText.Text = StringTable.CachedString270() + deviceTime.ToString(StringTable.CachedString271())
                             + StringTable.CachedString272() + DateTime.Now.ToString(StringTable.CachedString271());
