@@ -187,7 +187,6 @@ namespace Torvetia.Admin
                     System.Windows.MessageBox.Show(win, summary, StringTable.aaC(), System.Windows.MessageBoxButton.OK, plan.Nothing ? System.Windows.MessageBoxImage.Information : System.Windows.MessageBoxImage.Warning);
                     return;
                 }
-                import.Remember(plan);
                 // The default answer is No, so a stray Enter imports no deliveries.
                 bool deliveries = plan.HasSure && System.Windows.MessageBox.Show(win, summary + StringTable.aac(), StringTable.aaC(), System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question, System.Windows.MessageBoxResult.No) == System.Windows.MessageBoxResult.Yes;
                 bool mergeLookalikes = false;
@@ -211,6 +210,8 @@ namespace Torvetia.Admin
                 string result;
                 try { result = import.Apply(plan, user.Id, stockGoods, stockUpdatePurchase, stockOptions, mergeLookalikes, deliveries); }
                 finally { System.Windows.Input.Mouse.OverrideCursor = null; }
+                // Only after the import: declined or failed deliveries are offered again.
+                if (deliveries) import.Remember(plan);
                 Load();
                 status.Text = result;
             }

@@ -41,8 +41,11 @@ public static class HtmlPrinter
         var setup = PageSetupScope.OverridePageSetup();
         try
         {
-            if (showDialog) wb.ShowPrintDialog();
-            else wb.Print();
+            // ExecWB print (6) with the dialog (1) or without (2), and PRINT_WAITFORCOMPLETION
+            // (2), so the job is spooled before the settings, file and control go; a cancelled
+            // dialog is ignored, as ShowPrintDialog does.
+            try { wb.ActiveXInstance.GetType().InvokeMember("ExecWB", System.Reflection.BindingFlags.InvokeMethod, null, wb.ActiveXInstance, new object[] { 6, showDialog ? 1 : 2, (short)2 }); }
+            catch (System.Reflection.TargetInvocationException) { }
         }
         finally
         {
