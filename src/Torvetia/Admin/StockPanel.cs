@@ -208,10 +208,10 @@ namespace Torvetia.Admin
                 var stockOptions = new Torvetia.Core.Models.StockSaveOptions { CorrectSold = settings.GetBool(StringTable.CachedString74(), StringTable.aae(), true) };
                 System.Windows.Input.Mouse.OverrideCursor = System.Windows.Input.Cursors.Wait;
                 string result;
+                // Apply remembers each delivery it enters or merges; declined or failed ones are
+                // offered again.
                 try { result = import.Apply(plan, user.Id, stockGoods, stockUpdatePurchase, stockOptions, mergeLookalikes, deliveries); }
                 finally { System.Windows.Input.Mouse.OverrideCursor = null; }
-                // Only after the import: declined or failed deliveries are offered again.
-                if (deliveries) import.Remember(plan);
                 Load();
                 status.Text = result;
             }
